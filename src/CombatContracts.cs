@@ -1,0 +1,1 @@
+using Protocol1401.Domain;namespace Protocol1401.Combat;public static class FixedDisplayInput{public static Fix Coordinate(double value)=>Fix.Parse(value.ToString("R",System.Globalization.CultureInfo.InvariantCulture));}
