@@ -11,7 +11,16 @@ namespace Godot;
 /// <summary>Every live GodotObject, registered at construction and removed when disposed.</summary>
 internal static class DisposablesTracker
 {
+    private static int _registrations;
     public static ConcurrentDictionary<WeakReference<GodotObject>, byte> GodotObjectInstances { get; } = new();
+
+    /// <summary>Registers an object; every 4096 registrations, entries of collected objects are dropped.</summary>
+    internal static void Register(WeakReference<GodotObject> tracked)
+    {
+        GodotObjectInstances.TryAdd(tracked, 0);
+        if (Interlocked.Increment(ref _registrations) % 4096 != 0) return;
+        foreach (var key in GodotObjectInstances.Keys) if (!key.TryGetTarget(out _)) GodotObjectInstances.TryRemove(key, out _);
+    }
 }
 
 [AttributeUsage(AttributeTargets.Delegate)]
@@ -40,7 +49,7 @@ public class GodotObject : IDisposable
     public GodotObject()
     {
         _tracked = new WeakReference<GodotObject>(this);
-        DisposablesTracker.GodotObjectInstances.TryAdd(_tracked, 0);
+        DisposablesTracker.Register(_tracked);
     }
 
     /// <summary>Generated per class by Godot's source generator; derived classes extend it.</summary>
