@@ -127,7 +127,7 @@ public class GodotObject : IDisposable
     /// <summary>Calls every callable connected to the signal with the arguments, in connection order.</summary>
     public Error EmitSignal(StringName signal, params Variant[] args)
     {
-        if (_connections is null || !_connections.TryGetValue(signal.ToString(), out var list)) return Error.Unavailable;
+        if (_connections is null || !_connections.TryGetValue(signal.ToString(), out var list)) return Error.Ok;
         foreach (var callable in list.ToArray()) callable.Call(args);
         return Error.Ok;
     }
