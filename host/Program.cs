@@ -92,8 +92,9 @@ public static class Program
             var ps = m.GetParameters();
             if (m.Name != method || m.IsGenericMethodDefinition || args.Length > ps.Length || ps.Skip(args.Length).Any(p => !p.IsOptional)) continue;
             var values = new object?[ps.Length];
-            try { for (int i = 0; i < ps.Length; i++) values[i] = i < args.Length ? Values.Arg(args[i], ps[i].ParameterType) : Type.Missing; }
-            catch (Exception e) { why = e.Message; continue; }
+            int i = 0;
+            try { for (; i < ps.Length; i++) values[i] = i < args.Length ? Values.Arg(args[i], ps[i].ParameterType) : Type.Missing; }
+            catch (Exception e) { why = e is KeyNotFoundException ? e.Message : $"argument {i + 1}: {args[i].GetRawText()} does not convert to {ps[i].ParameterType.Name}"; continue; }
             try { return m.Invoke(self, values); }
             catch (TargetInvocationException e) when (e.InnerException is not null) { ExceptionDispatchInfo.Throw(e.InnerException); }
         }

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Reflection;
 using System.Text.Encodings.Web;
 using System.Text.Json;
@@ -36,6 +37,7 @@ static class Values
         if (j.ValueKind == JsonValueKind.Object && Tagged(j) is Variant tagged) return Coerce(tagged, t);
         if (t == typeof(string)) return j.ValueKind == JsonValueKind.String ? j.GetString() : Substitute(j)?.ToJsonString(Print) ?? "null";
         if (j.ValueKind == JsonValueKind.Null && !t.IsValueType) return null;
+        if (t == typeof(StringName)) return new StringName(j.GetString()!);
         if (t == typeof(bool)) return j.GetBoolean();
         if (t.IsEnum) return j.ValueKind == JsonValueKind.String ? Enum.Parse(t, j.GetString()!) : Enum.ToObject(t, j.GetInt64());
         if (t == typeof(double) || t == typeof(float)) return Convert.ChangeType(j.GetDouble(), t);
@@ -191,13 +193,17 @@ static class Values
         Vector2 v => new JsonArray(v.X, v.Y),
         Vector3 v => new JsonArray(v.X, v.Y, v.Z),
         Enum e => Convert.ToInt64(e),
-        float f => float.IsFinite(f) ? (JsonNode)f : f.ToString(),
-        double d => double.IsFinite(d) ? (JsonNode)d : d.ToString(),
+        float f => Number(f),
+        double d => Number(d),
         ulong u => u,
         long or int or short or sbyte or byte or ushort or uint => Convert.ToInt64(o),
         System.Collections.IEnumerable e => new JsonArray(e.Cast<object?>().Select(Out).ToArray()),
         _ => Implicit(o) is Variant v ? OutVariant(v) : o.ToString(),
     };
+
+    /// <summary>A Float stays a float in print (1.0, not 1); NaN and infinities print as strings.</summary>
+    static JsonNode Number(double d) =>
+        !double.IsFinite(d) ? d.ToString(CultureInfo.InvariantCulture) : d == Math.Floor(d) && Math.Abs(d) < 1e15 ? JsonNode.Parse(d.ToString("0.0", CultureInfo.InvariantCulture))! : d;
 
     static JsonNode? OutVariant(Variant v) => v.VariantType switch
     {
