@@ -41,7 +41,7 @@ static class Values
         if (t == typeof(bool)) return j.GetBoolean();
         if (t.IsEnum) return j.ValueKind == JsonValueKind.String ? Enum.Parse(t, j.GetString()!) : Enum.ToObject(t, j.GetInt64());
         if (t == typeof(double) || t == typeof(float)) return Convert.ChangeType(j.GetDouble(), t);
-        if (t.IsPrimitive) return Convert.ChangeType(j.GetInt64(), t);
+        if (t.IsPrimitive) return Convert.ChangeType(j.TryGetInt64(out long l) ? l : j.GetDouble() is var d && d == Math.Floor(d) ? (long)d : throw Unfit(j, t), t);
         if (t == typeof(byte[])) return Convert.FromBase64String(j.GetString()!);
         if (t == typeof(Vector2)) { var f = Floats(j, 2); return new Vector2(f[0], f[1]); }
         if (t == typeof(Vector3)) { var f = Floats(j, 3); return new Vector3(f[0], f[1], f[2]); }
