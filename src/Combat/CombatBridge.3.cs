@@ -130,7 +130,7 @@ public partial class CombatBridge : RefCounted
         {
             BattlePolicyJson = packet["battle_policy_json"].AsString(), SearchRooms = searchRooms, PatrolRoutes = routeMap.Select(r => new PatrolRoute(r.Key, r.Value.ToArray())).ToArray(),
             WorldEpoch = Integer(packet, "world_epoch"), Seed = (ulong)Integer(packet, "seed"), Round = checked((uint)Integer(packet, "round")),
-            ContentDigest = Owned(packet, "content_digest"), RosterDigest = Owned(packet, "roster_digest"),
+            ContentDigest = ReadDigest(packet, "content_digest"), RosterDigest = ReadDigest(packet, "roster_digest"),
             Definitions = definitions,
             Actors = ReadRecords<ActorInit>(new Rows(tables, "actor_init"), InputMetadata.ActorIntegers, InputMetadata.ActorFloats), Terrain = ReadGeometry(packet, tables, shapes, movement), MechanismBindings = bindings, Limits = ReadLimits(packet),
         };

@@ -242,7 +242,7 @@ public partial class CombatBridge : RefCounted
             _visibleDrops.Clear();
             foreach (var drop in drops.Flying)
             {
-                var row = DropRow(drop, true);
+                var row = BuildDropDictionary(drop, true);
                 row["fly_to"] = new Vector3((float)drop.Destination.X, (float)drop.Destination.Y, (float)drop.Destination.Z);
                 // Ticks since birth divided by 30, so 45 ticks gives 1.5.
                 row["flight_age"] = (frame.Tick - drop.BornTick) / 30.0;
@@ -253,7 +253,7 @@ public partial class CombatBridge : RefCounted
                 // Each collected drop is delivered once per key until the tick-0 reset. The same
                 // row goes to the drop inbox and the pickup list.
                 if (_deliveredDrops.ContainsKey(drop.Key)) continue;
-                var row = DropRow(drop, false);
+                var row = BuildDropDictionary(drop, false);
                 _deliveredDrops[drop.Key] = row;
                 _dropInbox[drop.Key] = row;
                 _pickupInbox.Add(row);
@@ -438,8 +438,19 @@ public partial class CombatBridge : RefCounted
         _terrainRevision = _worker.Invoke(world => world.TerrainRevision);
         return WriteFrame(frame);
     });
-    public Godot.Collections.Dictionary RequestWallPlacement(long requestId, Godot.Collections.Dictionary packet)
-        => Boundary(() => QueueRequest(world => world.RequestWallPlacement(requestId, ReadExistingWallPlacement(packet))));
+    /// <summary>
+    /// Queues a wall preview on the worker. The packet is decoded here, on the calling thread, and
+    /// the answer arrives as a geometry_results row of the next frame.
+    /// </summary>
+    public Godot.Collections.Dictionary RequestWallPlacement(long requestId, Godot.Collections.Dictionary packet) => Boundary(() =>
+    {
+        using var tables = Tables(packet);
+        var wall = At(ReadTerrain(tables, ReadShapes(tables)), 0);
+        long epoch = Integer(packet, "world_epoch"), actor = Integer(packet, "actor");
+        var range = new Fix(Integer(packet, "range"));
+        _worker.Post(world => world.QueueWallPreview(requestId, epoch, actor, wall, range));
+        return new Godot.Collections.Dictionary { ["ok"] = true, ["request_id"] = requestId };
+    });
 
     public Godot.Collections.Dictionary SubmitStep(Godot.Collections.Dictionary packet) => Boundary(this, packet, (bridge, value) =>
     {
@@ -497,7 +508,7 @@ public partial class CombatBridge : RefCounted
         return WriteFrame(frame);
     }
 
-    public void Dispose() => base.Dispose();
+    public new void Dispose() => base.Dispose();
 
     protected override void Dispose(bool disposing)
     {
