@@ -1004,7 +1004,7 @@ public sealed partial class CombatGeometry : IDisposable
             return new[] { s.Center - side, s.End - side, s.End + side, s.Center + side };
         }
         V2d b = new(FixMath.OutwardHalf(s.Size.X), FixMath.OutwardHalf(s.Size.Z));
-        return new[] { new(-b.X, -b.Z), new(b.X, -b.Z), new(b.X, b.Z), new(-b.X, b.Z) }.Select(p => s.Center + s.Rotate(p, false)).ToArray();
+        return new V2d[] { new(-b.X, -b.Z), new(b.X, -b.Z), new(b.X, b.Z), new(-b.X, b.Z) }.Select(p => s.Center + s.Rotate(p, false)).ToArray();
     }
     public static bool Contains(ShapeDefinition s, V2d p) => FixedGeometry.SignedDistance(s, p) <= Epsilon;
     private static (Fix Low, Fix High) Union((Fix Low, Fix High) a, (Fix Low, Fix High) b) =>
@@ -2605,7 +2605,7 @@ public sealed partial class CombatGeometry : IDisposable
             // An eye inside a blocker sees nothing in any wedge.
             if (FixedGeometry.SignedDistance(shape, origin.XZ) <= 0)
             { Array.Fill(distances, (Fix)0); break; }
-            ReadOnlySpan<V2d> points;
+            scoped ReadOnlySpan<V2d> points;
             if (shape.Kind == ShapeKind.Box)
             { FixedGeometry.PolygonCorners(shape, corners); points = corners; }
             else if (shape.Kind == ShapeKind.Convex) points = shape.Vertices;

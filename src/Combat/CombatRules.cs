@@ -268,6 +268,7 @@ public static class CombatAbi
 
 public readonly record struct V2d(Fix X, Fix Z)
 {
+    public static readonly V2d Zero = default;
     public static V2d operator +(V2d a, V2d b) => new(a.X + b.X, a.Z + b.Z);
     public static V2d operator -(V2d a, V2d b) => new(a.X - b.X, a.Z - b.Z);
     public static V2d operator *(V2d a, Fix b) => new(a.X * b, a.Z * b);
@@ -295,6 +296,7 @@ public readonly record struct V3d(Fix X, Fix Y, Fix Z) : IComparable<V3d>
         // A zero-length vector yields Up instead of dividing by zero.
         get { var length = Length; return length.Raw > 0L ? this * ((Fix)1 / length) : Up; }
     }
+    public static readonly V3d Zero = default;
     public static readonly V3d Up = new((Fix)0, (Fix)1, (Fix)0);
 }
 public readonly record struct Bounds2d(Fix MinX, Fix MinZ, Fix MaxX, Fix MaxZ)

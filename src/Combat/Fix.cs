@@ -20,6 +20,8 @@ public readonly record struct Fix(long Raw) : IComparable<Fix>
 
     public static readonly Fix Zero = new(0);
     public static readonly Fix One = new(Scale);
+    public static readonly Fix Half = new(Scale / 2);
+    public static readonly Fix Two = new(2 * Scale);
 
     public static readonly Fix Epsilon = new(1);
 
@@ -69,6 +71,8 @@ public readonly record struct Fix(long Raw) : IComparable<Fix>
     public override string ToString() => JsonNumber();
 
     public static Fix FromInt(long v) => new(checked(v * Scale));
+    public static Fix From(long v) => FromInt(v);
+    public static Fix FromRaw(long raw) => new(raw);
 
     /// <summary>
     /// Truncates toward zero, so Ratio(1, 3) is raw 21845. A zero d throws, and the narrowing cast

@@ -26,7 +26,7 @@ public readonly record struct SweepResult(
     Fix Fraction,
     V3d Position,
     V3d Normal,
-    long BodyId);
+    long BodyId = 0);
 
 public readonly record struct ShotTrace(
     bool Hit,

@@ -1,7 +1,3 @@
-using Protocol1401.Combat.Queries;
-using Protocol1401.Core.Geometry;
-using Protocol1401.Core.Math;
-using Protocol1401.Gameplay;
 using System;
 
 namespace Protocol1401.Combat;
