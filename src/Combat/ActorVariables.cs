@@ -1,5 +1,4 @@
 using System;
-using Protocol1401.Controllers;
 using System.Linq;
 namespace Protocol1401.Combat;
 /// <summary>Actor-local variables read only from declared command inputs.</summary>

@@ -1,7 +1,5 @@
 using System.Buffers;
 using System.Text.Json;
-using Components;
-using Contracts;
 
 namespace Protocol1401.Combat;
 
@@ -31,19 +29,19 @@ public sealed partial class CombatWorld : IDisposable {
         return FixMath.Abs(delta.Dot(context.right)) < context.halfWidth &&
             FixMath.Abs(delta.Dot(context.depth) * FixMath.Sin(context.pitch)) < context.halfHeight;
     }
-    static void ValidateUiCondition(EffectCondition condition, ref EffectBinding binding) {
+    static void ValidateUiCondition(EffectCondition condition, ref AbilityBinding binding) {
         if (condition.Op == "variable")
             binding.Variables.GetValueOrDefault(condition.Key);
         foreach (var child in condition.Children)
             ValidateUiCondition(child, ref binding);
     }
-    static void ValidateUiRules(EffectRule[] rules, ref EffectBinding binding) {
+    static void ValidateUiRules(EffectRule[] rules, ref AbilityBinding binding) {
         foreach (var rule in rules) {
             ValidateUiCondition(rule.Condition, ref binding);
             ValidateUiActions(rule.Actions, ref binding);
         }
     }
-    static void ValidateUiActions(EffectAction[] actions, ref EffectBinding binding) {
+    static void ValidateUiActions(EffectAction[] actions, ref AbilityBinding binding) {
         foreach (var action in actions) {
             if (action.Op == EffectOp.SetVariable)
                 binding.Variables.GetValueOrDefault(action.Id);
@@ -52,7 +50,7 @@ public sealed partial class CombatWorld : IDisposable {
         }
     }
     static bool IntersectProgressAxis(Fix origin, Fix velocity, Fix min, Fix max,
-        ref ProgressIntersection intersection) {
+        ref (Fix low, Fix high) intersection) {
         // A velocity near zero would blow up the division. The ray then meets this slab only if it
         // already starts inside it, and the interval is left as it is.
         if (FixMath.Abs(velocity) < new Fix(1))
@@ -166,7 +164,7 @@ public sealed partial class CombatWorld : IDisposable {
     readonly ArrayPool<long> _actorQueryIds = ArrayPool<long>.Create();
     readonly ArrayPool<ActorState> _actorQueryBuffers = ArrayPool<ActorState>.Create();
     CombatSpatialIndex _actorIndex = new((Fix)1);
-    readonly List<(long ActorId, long SeatIndex, long Lock, TerrainBody Body, Fix Radius)> _wallPreviews = new();
+    readonly List<(long Id, long Epoch, long Actor, TerrainBody Wall, Fix Range)> _wallPreviews = new();
     readonly FrameBuffer<FlightView> _flightViews = new();
     readonly List<long> _pathRequests = new();
     readonly StableMap<int, MovementProfile> _landedProfiles = new();
@@ -387,5 +385,13 @@ public sealed partial class CombatWorld : IDisposable {
         internal HashSet<long> AllowedTargets = new();
     }
     readonly record struct DamageScaleLease(long Until, Fix Factor);
+    struct DetectionVolumeContext {
+        internal V3d point;
+        internal V2d right, depth;
+        internal Fix pitch, halfWidth, halfHeight;
+    }
+    struct ProgressActorContext {
+        internal ActorState owner;
+    }
     readonly partial record struct DamageCredit(long SourceId, long CommandSeq);
 }

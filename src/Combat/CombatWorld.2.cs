@@ -5,8 +5,6 @@ using System.Linq;
 using System.Text;
 using System.Text.Json;
 using System.Security.Cryptography;
-using Protocol1401.Progress;
-using Protocol1401.Data;
 
 namespace Protocol1401.Combat;
 
@@ -190,11 +188,11 @@ if(json.Length==0)return;
 using var document=JsonDocument.Parse(json);
 var root=document.RootElement;
 var formation=root.GetProperty("formation");
-_formationRadius=PolicyRule(formation,"radius");
-_formationClumpDistance=PolicyRule(formation,"clump_distance");
-_alarmActiveRatio=PolicyRule(root,"alarm_active_ratio");
-_shootRevealTicks=Numeric.Ticks(PolicyRule(root,"shoot_reveal_seconds"));
-_fogCellSize=PolicyRule(root,"fog_cell_size");
+_formationRadius=BattlePolicy(formation,"radius");
+_formationClumpDistance=BattlePolicy(formation,"clump_distance");
+_alarmActiveRatio=BattlePolicy(root,"alarm_active_ratio");
+_shootRevealTicks=Numeric.Ticks(BattlePolicy(root,"shoot_reveal_seconds"));
+_fogCellSize=BattlePolicy(root,"fog_cell_size");
 if(_formationRadius<=Fix.Zero||_alarmActiveRatio>Fix.One)throw new CombatInputException("Invalid formation/alarm policy",ResultCode.InvalidInput);
 if(_fogCellSize<FogCellMinimum)throw new CombatInputException("Invalid fog cell size",ResultCode.InvalidInput);
 }
@@ -346,7 +344,7 @@ if(_progress is not null)foreach(var flow in _progress.Instances){foreach(var de
 return _objectiveCenter;
 }
 /// <summary>
-/// Returns false with no living allies, or as soon as any OutsideCameraView check is true. It
+/// Returns false with no living allies, or as soon as any InsideDetection check is true. It
 /// returns true only when every check is false.
 /// </summary>
 bool OutsideBattleCamera(V3d point)
@@ -359,9 +357,10 @@ var halfWidth=baseSize*new Fix(32768L)*Number(_periodic,"view_max_aspect")+Numbe
 V2d total=default;int count=0;foreach(var actor in _actors)if(actor.Team==Team.Allies&&actor.Hp>Fix.Zero){total+=actor.Position.XZ;count++;}
 // count is nonzero here, so the division cannot fault.
 if(count==0)return false;total*=new Fix(65536L)/(Fix)count;
-if(OutsideCameraView(CameraTrackingRules.Target<V3d>(new V3d(total.X,Fix.Zero,total.Z),default,false,default,false).XZ,point,pitch,right,depth,halfHeight,halfWidth))return false;
-if(OutsideCameraView(CameraTrackingRules.Target<V3d>(default,default,false,_objectiveCenter,true).XZ,point,pitch,right,depth,halfHeight,halfWidth))return false;
-foreach(var actor in _actors)if(actor.Team==Team.Allies&&actor.Hp>Fix.Zero&&OutsideCameraView(CameraTrackingRules.Target<V3d>(default,actor.Position,true,default,false).XZ,point,pitch,right,depth,halfHeight,halfWidth))return false;
+var view=new DetectionVolumeContext{point=point,pitch=pitch,right=right,depth=depth,halfHeight=halfHeight,halfWidth=halfWidth};
+if(InsideDetection(CameraTrackingRules.Target<V3d>(new V3d(total.X,Fix.Zero,total.Z),default,false,default,false).XZ,ref view))return false;
+if(InsideDetection(CameraTrackingRules.Target<V3d>(default,default,false,_objectiveCenter,true).XZ,ref view))return false;
+foreach(var actor in _actors)if(actor.Team==Team.Allies&&actor.Hp>Fix.Zero&&InsideDetection(CameraTrackingRules.Target<V3d>(default,actor.Position,true,default,false).XZ,ref view))return false;
 return true;
 }
 }

@@ -335,7 +335,7 @@ namespace Protocol1401.Combat
             var binding = new AbilityBinding { Index = index, Owner = owner.Id, OwnerState = owner, Profile = profile, Program = program, Variables = owner.Variables };
             _ = binding.Variables.GetValueOrDefault(program.IntervalVariable);
             _ = binding.Variables.GetValueOrDefault(program.RangeVariable);
-            foreach (var rules in program.Events) BindEventRules(binding, rules);
+            foreach (var rules in program.Events) ValidateUiRules(rules, ref binding);
             _abilities.Add(binding);
             _abilityIndex.Add((owner.Id, profile), index);
             return index;

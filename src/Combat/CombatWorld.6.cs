@@ -472,9 +472,10 @@ void PrepareProgressEffects()
             owner=new ActorState{Id=missingOwnerId--,Position=point,Team=Team.Enemies,Flags=ActorFlags.Enabled,Hp=Fix.One,MaxHp=Fix.One};
             _progressAnchors.Add(point,owner);
             }
-            Emit(device.Binding,owner);
+            var context=new ProgressActorContext{owner=owner};
+            ValidateProgressValue(device.Binding,ref context);
             foreach(var rules in instance.Events.Values)
-                foreach(var rule in rules)Emit(rule.Actions,owner);
+                foreach(var rule in rules)ValidateProgressActions(rule.Actions,ref context);
         }
     }
 }

@@ -1,5 +1,4 @@
 using Protocol1401.Core;
-using Protocol1401.Windows;
 
 namespace Protocol1401.Combat;
 public sealed partial class CombatWorld : IDisposable

@@ -1,5 +1,4 @@
 using System.Runtime.CompilerServices;
-using Protocol1401.Protocol;
 
 namespace Protocol1401.Combat;
 public sealed partial class CombatWorld:IDisposable

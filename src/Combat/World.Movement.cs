@@ -4,12 +4,6 @@ using Protocol1401;
 
 public sealed partial class CombatWorld : System.IDisposable
 {
-    private Fix _formationRadius;
-    private Fix _formationClumpDistance;
-    private long _selectedActorId;
-    private long _formationLeaderId;
-    private SquadMovementMode _movementMode;
-
     /// <summary>
     /// Movement counts as pending for an explicit progress assignment, or for a player order from a
     /// command generation above zero that still has a goal, an enabled attack target or an
