@@ -50,19 +50,8 @@ public sealed partial class CombatWorld : IDisposable {
         }
     }
     static bool IntersectProgressAxis(Fix origin, Fix velocity, Fix min, Fix max,
-        ref (Fix low, Fix high) intersection) {
-        // A velocity near zero would blow up the division. The ray then meets this slab only if it
-        // already starts inside it, and the interval is left as it is.
-        if (FixMath.Abs(velocity) < new Fix(1))
-            return origin >= min && origin <= max;
-        var left = (min - origin) / velocity;
-        var right = (max - origin) / velocity;
-        // Slab test: each axis narrows [low, high], and the ray hits the box only while low <=
-        // high.
-        intersection.low = FixMath.Max(intersection.low, FixMath.Min(left, right));
-        intersection.high = FixMath.Min(intersection.high, FixMath.Max(left, right));
-        return intersection.low <= intersection.high;
-    }
+        ref (Fix low, Fix high) intersection) =>
+        FixedGeometry.ClipBracketed(origin, velocity, min, max, ref intersection.low, ref intersection.high, default);
     internal static bool FiniteAt(Fix v, Fix lo, Fix hi) => Numeric.Finite(v) && v >= lo && v <= hi;
     void ValidateProgressValue(JsonElement node, ref ProgressActorContext actorContext) {
         if (node.ValueKind == JsonValueKind.Object) {

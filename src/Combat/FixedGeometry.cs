@@ -161,6 +161,59 @@ public static class FixedGeometry
             ? crossBig * cos.Raw <= dotBig * sin.Raw
             : crossBig * -cos.Raw >= -dotBig * sin.Raw;
     }
+    /// <summary>
+    /// Planar signed distance from p to the shape outline: negative inside, zero on the boundary,
+    /// positive outside. A wall is a capsule of half-width Radius around Center to End; a box uses
+    /// OutwardHalf extents; convex vertices run CCW, so inside is on the left of every edge.
+    /// </summary>
+    public static Fix SignedDistance(ShapeDefinition s, V2d p)
+    {
+        switch (s.Kind)
+        {
+            case ShapeKind.Circle: return Length(p - s.Center) - s.Radius;
+            case ShapeKind.Wall: return RawDistance(SegmentDistanceSquaredRaw(p, s.Center, s.End)) - s.Radius;
+            case ShapeKind.Box:
+            {
+                var q = s.Rotate(p - s.Center, true);
+                var dx = Fix.Abs(q.X) - FixMath.OutwardHalf(s.Size.X);
+                var dz = Fix.Abs(q.Z) - FixMath.OutwardHalf(s.Size.Z);
+                return dx > Fix.Zero || dz > Fix.Zero
+                    ? Length(new V2d(Fix.Max(dx, Fix.Zero), Fix.Max(dz, Fix.Zero)))
+                    : Fix.Max(dx, dz);
+            }
+            default:
+            {
+                var v = s.Vertices;
+                bool inside = true;
+                Int128 nearest = Int128.MaxValue;
+                for (int i = 0; i < v.Length; i++)
+                {
+                    V2d a = v[i], b = v[(i + 1) % v.Length];
+                    inside &= CombatGeometry.Cross(b - a, p - a) >= 0;
+                    nearest = Int128.Min(nearest, SegmentDistanceSquaredRaw(p, a, b));
+                }
+                var distance = RawDistance(nearest);
+                return inside ? -distance : distance;
+            }
+        }
+    }
+
+    /// <summary>
+    /// One slab of a ray-box clip: narrows [low, high] to the parameters where start + t·velocity
+    /// lies in [min, max]. A speed at or below stillSpeed (by default only zero) would blow up the
+    /// division, so the ray then meets the slab only if it already starts inside it, and the
+    /// interval is left as it is. The ray hits the box only while low &lt;= high.
+    /// </summary>
+    public static bool ClipBracketed(Fix start, Fix velocity, Fix min, Fix max, ref Fix low, ref Fix high, Fix stillSpeed)
+    {
+        if (FixMath.Abs(velocity) <= stillSpeed)
+            return start >= min && start <= max;
+        var left = (min - start) / velocity;
+        var right = (max - start) / velocity;
+        low = FixMath.Max(low, FixMath.Min(left, right));
+        high = FixMath.Min(high, FixMath.Max(left, right));
+        return low <= high;
+    }
     public static Fix Length(V2d a)
     {
         var squared = checked((Int128)a.X.Raw * a.X.Raw + (Int128)a.Z.Raw * a.Z.Raw);
