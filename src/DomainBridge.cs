@@ -352,7 +352,7 @@ public partial class DomainBridge : RefCounted
     /// <summary>
     /// Violations surface as exceptions, so "errors" is always empty on success.
     /// </summary>
-    static JsonObject Limits(ContentCatalog c, JsonObject a) { AssemblyRules.ValidateModuleLimits(c, JsonData.A(a, "builds").OfType<JsonObject>()); return new JsonObject { ["ok"] = true, ["errors"] = new JsonArray() }; }
+    static JsonObject Limits(ContentCatalog c, JsonObject a) { AssemblyRules.ValidateModuleLimits(c, JsonData.A(a, "builds").OfType<JsonObject>(), null); return new JsonObject { ["ok"] = true, ["errors"] = new JsonArray() }; }
     static JsonObject Quote(ContentCatalog c, JsonObject a) {
         // Quotes depend on the current UTC time. "craft" resolves its definition from recipes;
         // every other kind resolves it from offers.

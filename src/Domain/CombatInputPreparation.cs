@@ -202,7 +202,7 @@ public static class CombatInputPreparation
         var difference = angularDifference <= 2_147_483_648u ? angularDifference : 0u - angularDifference;
         // The cone widens by the angle the margin subtends at distance sqrt(d² - m²). This value
         // stays positive because the margin case has already returned.
-        var angularDistance = new Fix((UInt128)Fix.IntegerSqrt((BigInteger)(distanceRaw - marginRaw))); var tolerance = (ulong)PreparationGeometry.Phase(width) + FixTrig.Atan2(margin, angularDistance);
+        var angularDistance = FixedGeometry.RawDistance(distanceRaw - marginRaw); var tolerance = (ulong)PreparationGeometry.Phase(width) + FixTrig.Atan2(margin, angularDistance);
         return difference <= Math.Min(2_147_483_648ul, tolerance);
     }
     /// <summary>

@@ -1,6 +1,5 @@
 namespace Protocol1401.Domain;
 using System.Text.Json.Nodes;
-using Protocol1401.Infrastructure;
 
 public static class Economy
 {

@@ -2,7 +2,6 @@ namespace Protocol1401.Domain;
 using System.Text.Json.Nodes;
 using System.Text;
 using Protocol1401.Combat;
-using Protocol1401.Infrastructure;
 
 /// <summary>
 /// Variants are cached per instance, keyed by the promoted definition's JSON. Record hands out the

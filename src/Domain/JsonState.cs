@@ -2,6 +2,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using Protocol1401.Combat;
 using static Protocol1401.Domain.JsonData;
+using static Protocol1401.Domain.JsonFields;
 
 namespace Protocol1401.Domain;
 

@@ -90,6 +90,23 @@ namespace Protocol1401.Domain
         public static void Require(bool ok, string code, string message) { if (!ok) throw new RuleException(code, message); }
         public static string Hash(string value) => Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(value)));
     }
+    /// <summary>
+    /// The JsonData readers as plain static methods, so files can name them after
+    /// <c>using static</c>; C# imports extension methods only for member-style calls.
+    /// </summary>
+    public static class JsonFields
+    {
+        public static string S(JsonNode? n, string key, string fallback = "") => JsonData.S(n, key, fallback);
+        public static int I(JsonNode? n, string key, int fallback = 0) => JsonData.I(n, key, fallback);
+        public static double N(JsonNode? n, string key, double fallback = 0) => JsonData.N(n, key, fallback);
+        public static bool B(JsonNode? n, string key, bool fallback = false) => JsonData.B(n, key, fallback);
+        public static JsonArray A(JsonNode? n, string key) => JsonData.A(n, key);
+        public static JsonObject O(JsonNode? n, string key) => JsonData.O(n, key);
+        public static IEnumerable<string> Strings(JsonArray a) => JsonData.Strings(a);
+        public static JsonObject Copy(JsonObject o) => JsonData.Copy(o);
+        public static int RequiredI(JsonNode? n, string key) => JsonData.RequiredI(n, key);
+        public static double RequiredN(JsonNode? n, string key) => JsonData.RequiredN(n, key);
+    }
 
     public sealed class ContentCatalog
     {

@@ -130,7 +130,7 @@ public static class RoomComposition
                     if (!JsonData.B(added.Room, "allow_rotation", true) && rotation != 0) continue;
                     // Facing ports have direction vectors that cancel. The sum must be within a
                     // raw tolerance of 4 on each axis, which absorbs fixed-point rounding.
-                    if (Fix.Abs(outgoing.Direction + Pr.Rotate(incoming.Direction, rotation)).X > new Fix(4) || Fix.Abs(outgoing.Direction + Pr.Rotate(incoming.Direction, rotation)).Z > new Fix(4)) continue;
+                    if (Fix.Abs((outgoing.Direction + Pr.Rotate(incoming.Direction, rotation)).X) > new Fix(4) || Fix.Abs((outgoing.Direction + Pr.Rotate(incoming.Direction, rotation)).Z) > new Fix(4)) continue;
                     // The work limit covers the whole growth. Exceeding it fails the attempt
                     // rather than the call.
                     if (++work > 16000) return false;

@@ -5,8 +5,8 @@ public sealed class RoomPlacementRules
 {
  private readonly V2d half;private readonly Fix clearance,passage,spacing;
  private readonly List<ShapeDefinition> shapes=new();private readonly List<V2d> entrances=new();
- private static V2d Point(JsonArray values)=>new(FixedNode.Number(values[0]),FixedNode.Number(values[1]));
- private static ShapeDefinition Shape(JsonObject raw)=>new(){Kind=raw["polygon"] is JsonArray?ShapeKind.Polygon:ShapeKind.Box,Center=Point(JsonData.A(raw,"p")),Size=Point(JsonData.A(raw,"size")),Rotation=FixedNode.Fixed(raw,"rotation")*FixMath.PI/180,Vertices=JsonData.A(raw,"polygon").OfType<JsonArray>().Select(Point).ToArray()};
+ private static V2d Point(JsonArray values)=>PreparationGeometry.Point(values);
+ private static ShapeDefinition Shape(JsonObject raw)=>new(){Kind=raw["polygon"] is JsonArray?ShapeKind.Convex:ShapeKind.Box,Center=Point(JsonData.A(raw,"p")),Size=Point(JsonData.A(raw,"size")),Rotation=FixedNode.Fixed(raw,"rotation")*FixMath.PI/180,Vertices=JsonData.A(raw,"polygon").OfType<JsonArray>().Select(Point).ToArray()};
  public RoomPlacementRules(JsonObject room,JsonObject definitions,JsonObject policy)
  {
   half=Point(JsonData.A(room,"size"))*new Fix(32768L)-new V2d(FixedNode.RequiredFixed(policy,"edge"),FixedNode.RequiredFixed(policy,"edge"));clearance=FixedNode.RequiredFixed(policy,"clearance");passage=FixedNode.RequiredFixed(policy,"passage_clearance");spacing=FixedNode.RequiredFixed(policy,"spacing");
@@ -20,23 +20,8 @@ public sealed class RoomPlacementRules
    // The collision offset is scaled like the object and then turned by the object's rotation.
    shapes.Add(source with{Center=source.Center+Numeric.Rotate(new(offset.X*scale.X,offset.Z*scale.Z),source.Rotation),Size=new(size.X*scale.X,size.Z*scale.Z)});
   }
-  var roomSize=Point(JsonData.A(room,"size"))*new Fix(32768L);
-  foreach(JsonObject portal in JsonData.A(room,"portals").OfType<JsonObject>())
-  {
-   // Edge is wrapped into 0..3, so 5 becomes 1 and -1 becomes 3. An unknown side name gives
-   // IndexOf -1, which wraps to 3 (west).
-   int edge=portal["edge"] is not null?JsonData.I(portal,"edge",0):Array.IndexOf(new[]{"north","east","south","west"},JsonData.S(portal,"side","north"));edge=((edge%4)+4)%4;
-   V2d outward=edge switch{0=>new(0,-1),1=>new(1,0),2=>new(0,1),_=>new(-1,0)};Fix limit=edge%2==0?roomSize.X:roomSize.Z;
-   Fix angle=FixedNode.Fixed(portal,"angle",FixMath.Atan2(outward.Z,outward.X)*180/FixMath.PI)*FixMath.PI/180;V2d edgeDirection=new(FixMath.Cos(angle),FixMath.Sin(angle));
-   Fix fit=edgeDirection.Dot(outward);
-   Fix width=portal["width_ratio"] is not null?FixedNode.Fixed(portal,"width_ratio")*(limit*2-Fix.One)*FixMath.Max(fit,Fix.Zero):FixedNode.Fixed(portal,"width");
-   // The divisor is floored at one raw step so a zero or negative fit cannot divide by zero.
-   Fix available=limit-new Fix(32768L)-width/FixMath.Max(fit,new Fix(1L))*new Fix(32768L);
-   // Available is clamped at zero so a doorway too wide for its edge cannot push position past the
-   // corner.
-   Fix value=portal["position"] is not null?FixedNode.Fixed(portal,"position")*FixMath.Max(Fix.Zero,available):FixedNode.Fixed(portal,"offset");
-   entrances.Add(edge%2==0?new(value,outward.Z*roomSize.Z):new(outward.X*roomSize.X,value));
-  }
+  // Each entrance is the portal's point on its edge, in the room's own frame.
+  foreach(JsonObject portal in JsonData.A(room,"portals").OfType<JsonObject>())entrances.Add(PreparationGeometry.Portal(room,portal,new(),Fix.Zero).Position);
  }
  public bool Safe(V2d point)
  {

@@ -74,3 +74,13 @@ public sealed record Settlement(
    int Objectives,
    List<AssetAmount> Grants
 );
+
+/// <summary>
+/// The profile fields a settlement changed. A field stays null when the settlement left it as it
+/// was, so only changed fields are sent on.
+/// </summary>
+public sealed class ProfileProgressPatch
+{
+   public List<BossEncounter>? BossEncounters { get; set; }
+   public Dictionary<string, int>? Checkpoints { get; set; }
+}

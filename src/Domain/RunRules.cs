@@ -5,6 +5,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using Protocol1401.Combat;
 using static Protocol1401.Domain.JsonData;
+using static Protocol1401.Domain.JsonFields;
 namespace Protocol1401.Domain;
 public static class RunRules
 {
@@ -187,13 +188,13 @@ public static class RunRules
                 roster[slot]=(S(marker,"enemy_id"),"objective");
             }
         }
-        foreach(var e in roster.GroupBy(e=>(e.EnemyId,e.Role)))zone.EnemyGroups.Add(new EnemyGroup(e.Key.EnemyId,p.EnemyTables.GetValueOrDefault(e.Key.EnemyId,""),e.Count(),e.Key.Role));
+        foreach(var e in roster.GroupBy(e=>(e.Id,e.Role)))zone.EnemyGroups.Add(new EnemyGroup(e.Key.Id,p.EnemyTables.GetValueOrDefault(e.Key.Id,""),e.Count(),e.Key.Role));
         // Splits total_limit evenly over the distinct regular enemies, giving the remainder to the
         // first ones. A total of 7 over 3 ids gives 3, 2 and 2.
         bool dynamicMinions=B(pr,"enabled") && S(objective,"kind") is "defend" or "destroy";
         if(dynamicMinions)
         {
-            int total=I(O(pr,"periodic"),"total_limit");var regularIds=roster.Where(r=>r.Role!="objective" && regularPool.Contains(r.EnemyId)).Select(r=>r.EnemyId).Distinct().ToArray();
+            int total=I(O(pr,"periodic"),"total_limit");var regularIds=roster.Where(r=>r.Role!="objective" && regularPool.Contains(r.Id)).Select(r=>r.Id).Distinct().ToArray();
             for(int i=0;i<regularIds.Length;i++)
             {
                 int count=total/regularIds.Length+(i<total%regularIds.Length?1:0);

@@ -155,9 +155,7 @@ public partial class CombatWireCompiler : RefCounted
     /// </summary>
     public long PhaseVector(string json) { using var document=JsonDocument.Parse(json); var vector=document.RootElement; return Protocol1401.Combat.FixTrig.Atan2(Protocol1401.Combat.Fix.FromJson(vector[1]),Protocol1401.Combat.Fix.FromJson(vector[0])); }
     /// <summary>
-    /// Assuming Raw holds 16 fractional bits, as the divisor does, this maps a full turn onto 2^32:
-    /// 90 degrees gives 2^30 = 1073741824. Int128 keeps the 32-bit shift from overflowing. The uint
-    /// cast wraps, so 360 gives 0 and -90 gives 3221225472.
+    /// The degree phase of PreparationGeometry.Phase: 90 gives 2^30, -90 gives 3221225472.
     /// </summary>
-    public long PhaseDegrees(string json) => (uint)(((System.Int128)Protocol1401.Combat.Fix.Parse(json).Raw << 32) / (System.Int128)(360L<<16));
+    public long PhaseDegrees(string json) => Protocol1401.Domain.PreparationGeometry.Phase(Protocol1401.Combat.Fix.Parse(json));
 }
