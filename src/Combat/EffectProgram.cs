@@ -225,7 +225,7 @@ public sealed class EffectProgram
 				if (value < Fix.Zero && !AuthoringSyntax.Contains(AuthoringSyntax.Grammar("effect").GetProperty("signed_numbers"), key)) throw new CombatInputException("Negative effect number: " + key, ResultCode.InvalidInput);
 			}
 			int count = (int)A("count", x, ref a, context, Fix.One); var op = E<EffectOp>(x, "op", "damage");
-			if (op is EffectOp.Spawn or EffectOp.Ability && S(x, "id").Length == 0 && !x.TryGetProperty("definition_id", out _)) throw new CombatInputException("Actor definition id required", ResultCode.InvalidInput);
+			if (op is EffectOp.Summon or EffectOp.Ability && S(x, "id").Length == 0 && !x.TryGetProperty("definition_id", out _)) throw new CombatInputException("Actor definition id required", ResultCode.InvalidInput);
 			if (op == EffectOp.Ability && S(x, "ability").Length == 0) throw new CombatInputException("Referenced ability required", ResultCode.InvalidInput);
 			if (count < 1 || count > AuthoringSyntax.Limit("effect", "max_count")) throw new CombatInputException("Effect count outside 1..32", ResultCode.InvalidInput);
 			// Duration wins when both duration and seconds are authored. Seconds is only the
@@ -235,7 +235,7 @@ public sealed class EffectProgram
 			// time.
 			if (B(x, "surveillance_disruption") && (op != EffectOp.Status || S(x, "shape") != "circle" || A("radius", x, ref a, context) <= Fix.Zero || seconds <= Fix.Zero)) throw new CombatInputException("Surveillance disruption requires a circular timed status", ResultCode.InvalidInput);
 			// Spawned objects, effects, abilities and dashes must have a positive duration.
-			if (op is EffectOp.Spawn or EffectOp.Effect or EffectOp.Ability or EffectOp.Dash && seconds <= Fix.Zero) throw new CombatInputException("Effect object duration must be positive", ResultCode.InvalidInput);
+			if (op is EffectOp.Summon or EffectOp.Area or EffectOp.Ability or EffectOp.Dash && seconds <= Fix.Zero) throw new CombatInputException("Effect object duration must be positive", ResultCode.InvalidInput);
 			// An installation with a negative definition_id must author a positive length. Without
 			// a length, Length stays zero.
 			if (op == EffectOp.Installation && x.TryGetProperty("definition_id", out var definition_id) && definition_id.GetInt32() < 0 && (!x.TryGetProperty("length", out _) || A("length", x, ref a, context) <= Fix.Zero)) throw new CombatInputException("Explicit positive wall height required", ResultCode.InvalidInput);

@@ -304,7 +304,7 @@ internal sealed class ProgressRules
   }
   }
   finally{_pending.Clear();_dispatching=false;}
-  foreach(var instance in _instances.Values)EvaluateObjective(instance);
+  foreach(var other in _instances.Values)EvaluateObjective(other);
  }
  private void EvaluateObjective(Instance instance)
  {
