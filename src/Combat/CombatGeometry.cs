@@ -812,6 +812,30 @@ public sealed partial class CombatGeometry : IDisposable
     }
     private static Fix TerrainPointDistance(V3d point, TerrainBody body) =>
         body.SolidBoundary ? FixedGeometry.SignedDistance(body.Shape, point.XZ) : PointShapeDistance(point, body.Shape);
+    /// <summary>
+    /// Outward unit gradient of PointShapeDistance. The planar part points away from the nearest
+    /// outline point, or toward it from inside; the vertical part points down below the base and up
+    /// above the top. Outside both, the two excesses combine; otherwise the larger term's face
+    /// wins. On the outline a central difference of the signed distance is used, then +X.
+    /// </summary>
+    internal static V3d ShapeNormal(ShapeDefinition s, V3d p)
+    {
+        Fix radial = FixedGeometry.SignedDistance(s, p.XZ);
+        Fix below = s.BaseHeight - p.Y, above = p.Y - s.BaseHeight - s.Height;
+        Fix vertical = Fix.Max(below, above), up = below > above ? -1 : 1;
+        if (vertical > radial && radial <= 0) return new V3d(0, up, 0);
+        V2d nearest = ClosestBoundary(s, p.XZ);
+        V2d planar = radial < 0 ? nearest - p.XZ : p.XZ - nearest;
+        if (planar == default)
+            planar = new(
+                FixedGeometry.SignedDistance(s, new(p.X + Epsilon, p.Z)) -
+                FixedGeometry.SignedDistance(s, new(p.X - Epsilon, p.Z)),
+                FixedGeometry.SignedDistance(s, new(p.X, p.Z + Epsilon)) -
+                FixedGeometry.SignedDistance(s, new(p.X, p.Z - Epsilon)));
+        V3d flat = planar == default ? new V3d(1, 0, 0) : new V3d(planar.X, 0, planar.Z).Normalized;
+        return radial > 0 && vertical > 0
+            ? new V3d(flat.X * radial, up * vertical, flat.Z * radial).Normalized : flat;
+    }
     private static V3d TerrainNormal(TerrainBody body, V3d point)
     {
         if (!body.SolidBoundary) return ShapeNormal(body.Shape, point);
@@ -991,6 +1015,29 @@ public sealed partial class CombatGeometry : IDisposable
         }
         return false;
     }
+    /// <summary>
+    /// Earliest terrain contact along from→to: an exact ray for radius 0, a swept sphere otherwise.
+    /// Sight traces test BlocksSight bodies and shots BlocksShots. Bodies come in id order, so ties
+    /// keep the lower id; anyHit returns at the first contact. A miss has Fraction 1, the end
+    /// position, an Up normal and TerrainId 0.
+    /// </summary>
+    private ShotTrace TraceTerrain(V3d from, V3d to, Fix radius, bool sight, bool anyHit)
+    {
+        Fix best = 1, length = 0;
+        TerrainBody hit = null;
+        foreach (var body in TerrainNear(ShapeQueryBounds(from, to, radius)))
+        {
+            if (sight ? !body.BlocksSight : !body.BlocksShots) continue;
+            Fix fraction = radius == 0 ? RayTerrain(from, to, body, ref length)
+                : SweepDistance(from, to, new TerrainClearance(body, radius));
+            if (fraction >= best) continue;
+            best = fraction; hit = body;
+            if (anyHit) break;
+        }
+        V3d position = Numeric.Lerp(from, to, best);
+        return new ShotTrace(hit != null, best, position,
+            hit == null ? V3d.Up : TerrainNormal(hit, position), 0, hit?.Id ?? 0);
+    }
     public bool LineOfSight(V3d from, V3d to) => !TraceTerrain(from, to, 0, true, true).Hit;
     public bool EdgeOpen(V3d from, V3d to, MovementProfile profile, bool airborne = false) => SweepBody(from, to, profile, airborne).Open;
     // A padded segment and two endpoint disks form the only closed travel proof.
@@ -1007,6 +1054,86 @@ public sealed partial class CombatGeometry : IDisposable
         return new V2d[] { new(-b.X, -b.Z), new(b.X, -b.Z), new(b.X, b.Z), new(-b.X, b.Z) }.Select(p => s.Center + s.Rotate(p, false)).ToArray();
     }
     public static bool Contains(ShapeDefinition s, V2d p) => FixedGeometry.SignedDistance(s, p) <= Epsilon;
+    /// <summary>
+    /// Planar bounding box: the disc, the wall segment grown by its radius, or the extremes of the
+    /// rotated box corners or convex vertices.
+    /// </summary>
+    internal static Bounds2d ShapeBounds(ShapeDefinition s)
+    {
+        if (s.Kind == ShapeKind.Circle) return Bounds2d.Segment(s.Center, s.Center).Grow(s.Radius);
+        if (s.Kind == ShapeKind.Wall) return Bounds2d.Segment(s.Center, s.End).Grow(s.Radius);
+        V2d[] points = Polygon(s);
+        Bounds2d result = Bounds2d.Segment(points[0], points[0]);
+        foreach (V2d p in points)
+            result = new(FixMath.Min(result.MinX, p.X), FixMath.Min(result.MinZ, p.Z),
+                FixMath.Max(result.MaxX, p.X), FixMath.Max(result.MaxZ, p.Z));
+        return result;
+    }
+    /// <summary>
+    /// The part of [0, 1] along a→b where the point lies inside the shape grown by radius, or
+    /// (2, −1) when it never does. A grown box or polygon adds a capsule around every edge, its
+    /// padded rectangle and end discs, which together make the exact Minkowski sum.
+    /// </summary>
+    internal static (Fix Low, Fix High) ShapeInterval(ShapeDefinition s, V2d a, V2d b, Fix radius = default)
+    {
+        if (s.Kind == ShapeKind.Circle) return CircleInterval(a, b, s.Center, s.Radius + radius);
+        if (s.Kind == ShapeKind.Wall) return CapsuleInterval(s.Center, s.End, s.Radius + radius, a, b);
+        V2d[] points = Polygon(s);
+        var result = ConvexInterval(points, a, b);
+        if (radius > 0)
+            for (int i = 0; i < points.Length; i++)
+                result = Union(result, CapsuleInterval(points[i], points[(i + 1) % points.Length], radius, a, b));
+        return result;
+    }
+    private static (Fix Low, Fix High) CapsuleInterval(V2d start, V2d end, Fix radius, V2d a, V2d b) =>
+        Union(Union(ConvexInterval(Polygon(new ShapeDefinition { Kind = ShapeKind.Wall, Center = start, End = end, Radius = radius }), a, b),
+            CircleInterval(a, b, start, radius)), CircleInterval(a, b, end, radius));
+    /// <summary>
+    /// The nearest point on the outline, from inside or outside, so its distance to p is
+    /// |SignedDistance|. A point on a circle's centre goes out along +X, and one on a wall's axis
+    /// out to the wall's side.
+    /// </summary>
+    private static V2d ClosestBoundary(ShapeDefinition s, V2d p)
+    {
+        if (s.Kind == ShapeKind.Circle) return PushOut(s.Center, p, s.Radius, new V2d(s.Radius, 0));
+        if (s.Kind == ShapeKind.Wall)
+            return PushOut(ClosestOnSegment(p, s.Center, s.End), p, s.Radius, Polygon(s)[3] - s.Center);
+        V2d[] points = Polygon(s);
+        V2d best = points[0];
+        Int128 bestDistance = Int128.MaxValue;
+        for (int i = 0; i < points.Length; i++)
+        {
+            V2d candidate = ClosestOnSegment(p, points[i], points[(i + 1) % points.Length]);
+            Int128 distance = FixedGeometry.SquaredRaw(p - candidate);
+            if (distance < bestDistance) { best = candidate; bestDistance = distance; }
+        }
+        return best;
+    }
+    /// <summary>
+    /// center + (p − center)·radius/|p − center|, rounded away from zero as in ProjectOutsideCircle;
+    /// center + fallback when p is on the center.
+    /// </summary>
+    private static V2d PushOut(V2d center, V2d p, Fix radius, V2d fallback)
+    {
+        V2d delta = p - center;
+        long length = checked((long)Fix.IntegerSqrt((UInt128)FixedGeometry.SquaredRaw(delta)));
+        if (length == 0) return center + fallback;
+        return center + new V2d(new Fix(FixedGeometry.amp(delta.X.Raw, radius.Raw, length)),
+            new Fix(FixedGeometry.amp(delta.Z.Raw, radius.Raw, length)));
+    }
+    /// <summary>
+    /// The projection of p on segment a→b, clamped to its ends, in exact raw arithmetic.
+    /// </summary>
+    private static V2d ClosestOnSegment(V2d p, V2d a, V2d b)
+    {
+        V2d edge = b - a, delta = p - a;
+        Int128 lengthSquared = FixedGeometry.SquaredRaw(edge);
+        Int128 projection = (Int128)delta.X.Raw * edge.X.Raw + (Int128)delta.Z.Raw * edge.Z.Raw;
+        if (lengthSquared == 0 || projection <= 0) return a;
+        if (projection >= lengthSquared) return b;
+        return a + new V2d(new Fix((long)(edge.X.Raw * projection / lengthSquared)),
+            new Fix((long)(edge.Z.Raw * projection / lengthSquared)));
+    }
     private static (Fix Low, Fix High) Union((Fix Low, Fix High) a, (Fix Low, Fix High) b) =>
         (FixMath.Min(a.Low, b.Low), FixMath.Max(a.High, b.High));
     /// <summary>
@@ -2673,6 +2800,83 @@ public sealed partial class CombatGeometry : IDisposable
             start += d;
         }
         return minimum;
+    }
+    /// <summary>
+    /// Bakes the per-edge tables NavStep reads for the eight slots of every node. Terrain room is
+    /// the distance-field minimum along the edge, redone for edges touching bounds. Region room,
+    /// edge slope and the boundary room LineCellOpen reads depend only on height regions, which
+    /// never change, so the first call allocates the tables and bakes them once. Each edge is cut
+    /// where it crosses region outlines; every piece is sampled at its start, middle and end as an
+    /// approach from the edge's start, and its slope is read at the middle.
+    /// </summary>
+    private void BakeWalkingEdges(Bounds2d bounds)
+    {
+        bool regionsChanged = _walkRoom.Length == 0;
+        if (regionsChanged)
+        {
+            _walkRoom = new Fix[_navCount * 8]; _walkTerrainRoom = new Fix[_navCount * 8];
+            _walkSlope = new Fix[_navCount * 8]; _groundBoundaryRoom = new Fix[_navCount];
+            _walkRegionRadius = FieldRange;
+            bounds = Bounds;
+        }
+        // Edges from the nodes just outside the area cross it too.
+        int minX = FixMath.Max(_navMinX, (int)FixMath.Floor(bounds.MinX * 2) - 1);
+        int maxX = FixMath.Min(_navMinX + _navWidth - 1, (int)FixMath.Ceiling(bounds.MaxX * 2) + 1);
+        int minZ = FixMath.Max(_navMinZ, (int)FixMath.Floor(bounds.MinZ * 2) - 1);
+        int maxZ = FixMath.Min(_navMinZ + _navHeight - 1, (int)FixMath.Ceiling(bounds.MaxZ * 2) + 1);
+        long[] ids = _queryIds.Rent(Math.Max(1, _regionIndex.Count));
+        Fix[] cuts = _queryCuts.Rent(2 + _init.Regions.Length * 2);
+        try
+        {
+            for (int z = minZ; z <= maxZ; z++)
+                for (int x = minX; x <= maxX; x++)
+                {
+                    int cell = NavIndex(x, z);
+                    V2d a = NavPlanar(cell);
+                    int count;
+                    if (regionsChanged)
+                    {
+                        count = _regionIndex.Query(Bounds2d.Segment(a, a).Grow(_walkRegionRadius), ids);
+                        _groundBoundaryRoom[cell] = FixMath.Min(FieldRange,
+                            ApproachRoom(a, a, HeightAt(a), ids.AsSpan(0, count), false));
+                    }
+                    for (int slot = 0; slot < 8; slot++)
+                    {
+                        int next = _navNeighbors[cell * 8 + slot];
+                        if (next < 0) continue;
+                        _walkTerrainRoom[cell * 8 + slot] = EdgeFieldMinimum(a, NavDirections[slot].X, NavDirections[slot].Z);
+                        if (!regionsChanged) continue;
+                        V2d b = NavPlanar(next);
+                        count = _regionIndex.Query(Bounds2d.Segment(a, b).Grow(_walkRegionRadius), ids);
+                        int cutCount = 2;
+                        cuts[0] = 0; cuts[1] = 1;
+                        for (int i = 0; i < count; i++)
+                        {
+                            var crossing = ShapeInterval(_init.Regions[(int)ids[i] - 1].Shape, a, b);
+                            if (crossing.Low > crossing.High) continue;
+                            cuts[cutCount++] = crossing.Low; cuts[cutCount++] = crossing.High;
+                        }
+                        cuts.AsSpan(0, cutCount).Sort();
+                        Fix room = Fix.MaxValue, slope = FixMath.Max(_navSlope[cell], _navSlope[next]), previous = 0;
+                        for (int i = 0; i < cutCount; i++)
+                        {
+                            Fix cut = cuts[i];
+                            for (int phase = 0; phase < 3; phase++)
+                            {
+                                V2d sample = a + (b - a) * (phase == 0 ? previous : phase == 1 ? (previous + cut) * Fix.Half : cut);
+                                room = FixMath.Min(room, ApproachRoom(a, sample, HeightAt(sample), ids.AsSpan(0, count), true));
+                            }
+                            var normal = SurfaceUp(a + (b - a) * ((previous + cut) * Fix.Half));
+                            slope = FixMath.Max(slope, FixMath.Sqrt(normal.X * normal.X + normal.Z * normal.Z) /
+                                FixMath.Max(normal.Y, Epsilon));
+                            previous = cut;
+                        }
+                        _walkRoom[cell * 8 + slot] = room;
+                        _walkSlope[cell * 8 + slot] = slope;
+                    }
+                }
+        }
+        finally { _queryIds.Return(ids); _queryCuts.Return(cuts); }
     }
     /// <summary>
     /// Only regions that rise more than new Fix(16384) above the current floor act as walls. Flat
