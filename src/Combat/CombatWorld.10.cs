@@ -170,7 +170,7 @@ public sealed partial class CombatWorld : IDisposable
                 CancelAllNavigation(); CancelAllCombatActions(ResultCode.Cancelled);
                 // A snapshot is needed because RemoveActor removes from _actors.
                 foreach (ActorState l in _actors.ToArray())
-                    if (l.Team == Team.Summons || (p.Finish == FinishKind.Failure && l.Team == Team.Enemies))
+                    if (l.Team == Team.Summons || (p.Finish == FinishKind.Defeat && l.Team == Team.Enemies))
                         RemoveActor(l, false, c.Seq);
                 foreach (ActorState l in _actors) CancelProgress(l.Id);
                 if (_progress is not null)
@@ -186,7 +186,7 @@ public sealed partial class CombatWorld : IDisposable
                     CancelInteraction(l, ResultCode.Cancelled);
                     // On Failure, players without a behaviour override are given an AI Stop so
                     // they stand still.
-                    if (p.Finish == FinishKind.Failure && l.Team == Team.Players && !PlayerBehaviorOverride(l))
+                    if (p.Finish == FinishKind.Defeat && l.Team == Team.Allies && !PlayerBehaviorOverride(l))
                         SetCommand(l, new Command { Kind = CommandKind.Stop, ActorId = l.Id,
                             Payload = new CommandPayload { Issuer = CommandIssuer.Ai } },
                             CommandGoalSpace.GroundDestination);
@@ -295,7 +295,7 @@ public sealed partial class CombatWorld : IDisposable
                 }
                 // Manual interactions report the hit as Pending and stay active, but they skip
                 // completion for this tick.
-                if (!a.InteractionAutomatic) { Emit(EventKind.InteractionCancelled, a.Id, a.InteractionTarget, a.InteractionCommandSeq, -1,
+                if (!a.InteractionAutomatic) { Emit(EventKind.InteractionResult, a.Id, a.InteractionTarget, a.InteractionCommandSeq, -1,
                     default, default, a.InteractionToken, a.HitRevision, ResultCode.Pending); continue; }
             }
             // Work counts down only while the interaction is not paused.
@@ -339,7 +339,7 @@ public sealed partial class CombatWorld : IDisposable
     {
         // Without a token there is nothing active to cancel.
         if (a.InteractionToken == 0) return;
-        Emit(EventKind.InteractionCancelled, a.Id, a.InteractionTarget, a.InteractionCommandSeq,
+        Emit(EventKind.InteractionResult, a.Id, a.InteractionTarget, a.InteractionCommandSeq,
             -1, a.Position, default, a.InteractionToken, a.Revision, code);
         // Only unsuccessful endings release the device and keep the remaining work.
         if (code != ResultCode.Ok && _progress?.ByActor(a.InteractionTarget) is ProgressRules.Device device)
@@ -386,7 +386,7 @@ public sealed partial class CombatWorld : IDisposable
             if (other.TargetId == a.Id) { SetTarget(other, 0); other.CommandRevision++; }
             if (other.OwnerId == a.Id) { other.OwnerId = 0; other.Revision++; }
         }
-        Emit(died ? EventKind.Died : EventKind.Despawned, attacker, a.Id, commandSeq, -1, a.Position, default, 0, a.Revision);
+        Emit(died ? EventKind.Died : EventKind.Removed, attacker, a.Id, commandSeq, -1, a.Position, default, 0, a.Revision);
     }
     /// <summary>
     /// The checked FacingPhase cast throws on negative values. Ground-relative positions are
@@ -420,12 +420,12 @@ public sealed partial class CombatWorld : IDisposable
             {
                 if (!other.Enabled || other.Team is not (Team.Allies or Team.Summons)) continue;
                 if ((other.Position - state.Position).Length < command.Payload.Range) return ResultCode.OutOfRange;
-                if (ObservePoint(other, state.Position, Aim(state), state.Layer)) return ResultCode.NotObserved;
+                if (ObservePoint(other, state.Position, Aim(state), state.Layer, 0)) return ResultCode.NotObserved;
             }
         }
         return ResultCode.Ok;
     }
-    private void AddActor(ActorInit init, long seq, bool initial)
+    private void AddActor(ActorInit init, long seq = 0, bool initial = false)
     {
         long id = _nextId;
         // An initial EntityId of 0 or less means unspecified. Any other value must equal its

@@ -64,7 +64,7 @@ public sealed partial class CombatWorld : IDisposable
                 payload.Effect is not (EffectKind.Damage or EffectKind.Area or EffectKind.Line)))
                 throw new CombatInputException("Invalid authored effect relations", ResultCode.InvalidInput);
             if (!Numeric.Finite(payload.ResumeGraceSeconds) || payload.ResumeGraceSeconds < Fix.Zero ||
-                (uint)payload.DamageType > (uint)DamageType.Void ||
+                (uint)payload.DamageType > (uint)DamageType.Impact ||
                 (payload.EffectLayers & unchecked((LayerMask)~(LayerMask)15)) != 0 ||
                 !Numeric.Finite(payload.EffectMinElevation) || !Numeric.Finite(payload.EffectMaxElevation) ||
                 payload.EffectMinElevation > payload.EffectMaxElevation ||
@@ -72,12 +72,12 @@ public sealed partial class CombatWorld : IDisposable
                 payload.Range < Fix.Zero || !Numeric.Finite(payload.Amount) || payload.Amount < Fix.Zero ||
                 !Numeric.Finite(payload.Radius) || payload.Radius < Fix.Zero || (payload.Teams & (~(TeamMask)31)) != 0 ||
                 payload.DurationTicks < 0 || payload.DurationTicks > long.MaxValue - c.ApplyTick ||
-                payload.Generation < 0 || (uint)payload.Effect > (uint)EffectKind.RemoveGroup ||
-                (uint)payload.Issuer > (uint)CommandIssuer.Player || (uint)payload.TerrainOperation > (uint)TerrainCommand.Replace ||
-                (uint)payload.Interaction > (uint)MechanismInteraction.Toggle ||
-                (uint)payload.DamagePolicy > (uint)CommandDamagePolicy.Kill ||
-                (uint)payload.Finish > (uint)ProgressFinishKind.GateGuarded ||
-                (uint)payload.EquipmentOperation > (uint)EquipmentCommand.Abandon)
+                payload.Generation < 0 || (uint)payload.Effect > (uint)EffectKind.SurveillanceDisruption ||
+                (uint)payload.Issuer > (uint)CommandIssuer.Player || (uint)payload.TerrainOperation > (uint)TerrainOperation.Remove ||
+                (uint)payload.Interaction > (uint)InteractionOperation.Complete ||
+                (uint)payload.DamagePolicy > (uint)DamagePolicy.PauseOnHit ||
+                (uint)payload.Finish > (uint)FinishKind.Cancel ||
+                (uint)payload.EquipmentOperation > (uint)EquipmentOperation.Cancel)
                 throw new CombatInputException("Invalid command payload", ResultCode.InvalidInput);
             last = c.Seq;
         }
@@ -86,12 +86,12 @@ public sealed partial class CombatWorld : IDisposable
         foreach (var r in input.GeometryRequests)
         {
             // Request ids must be positive and unique within the packet. Cancel carries no points,
-            // IntersectPolyline may carry any number, and every other kind needs at least two.
-            if (r is null || r.RequestId <= 0 || !requestIds.Add(r.RequestId) || (uint)r.Kind > (uint)GeometryKind.IntersectPolyline ||
+            // and every other kind needs at least two.
+            if (r is null || r.RequestId <= 0 || !requestIds.Add(r.RequestId) || (uint)r.Kind > (uint)GeometryKind.Cancel ||
                 r.Points is null || (uint)r.ProfileId >= (uint)_movementProfiles.Length ||
-                (r.Kind is not (GeometryKind.Cancel or GeometryKind.IntersectPolyline) && r.Points.Length < 2) ||
+                (r.Kind is not GeometryKind.Cancel && r.Points.Length < 2) ||
                 (r.Kind == GeometryKind.Cancel && r.Points.Length != 0) ||
-                (r.GroundRelativePoints && r.Kind is not (GeometryKind.LocomotionStatus or GeometryKind.NavigationStep)))
+                (r.GroundRelativePoints && r.Kind is not (GeometryKind.LinePreview or GeometryKind.MovePreview)))
                 throw new CombatInputException("Invalid geometry request", ResultCode.InvalidInput);
             foreach (var p in r.Points) if (!Numeric.Finite(p)) throw new CombatInputException("Invalid geometry request", ResultCode.InvalidInput);
         }
@@ -117,7 +117,7 @@ public sealed partial class CombatWorld : IDisposable
                 var sum = Fix.Zero;
                 foreach (var part in a.HitParts)
                 {
-                    if (!Numeric.Finite(part.Weight) || part.Weight < Fix.Zero || (uint)part.Class > (uint)DefenseClass.Void)
+                    if (!Numeric.Finite(part.Weight) || part.Weight < Fix.Zero || (uint)part.Class > (uint)DefenseClass.Structure)
                         throw new CombatInputException("Invalid part hit weight", ResultCode.InvalidInput);
                     sum += part.Weight;
                 }
@@ -288,7 +288,7 @@ public sealed partial class CombatWorld : IDisposable
         if (actor.CrossfeedTarget != 0 && actor.CrossfeedTarget != id) ResetCrossfeed(actor, false);
         actor.TargetId = id; actor.Revision++;
         TargetMemory(actor).CommittedTick = _tick; _fightTokens.Remove(actor.Id);
-        Emit(EventKind.Target, actor.Id, id, revision: actor.Revision);
+        Emit(EventKind.TargetChanged, actor.Id, id, revision: actor.Revision);
     }
 
     private ActorState? SelectNearest(ActorState actor, ActorState? previous, bool enemyPolicy)

@@ -102,7 +102,7 @@ public sealed partial class CombatWorld : IDisposable {
     readonly FrameBuffer<BattleActorView> _battleActorViews = new();
     readonly FrameBuffer<BattleGroupView> _battleGroupViews = new();
     string _battleKind = "", _phaseKind = "", _candidateSelection = "round_robin", _variantSelection = "random";
-    readonly List<(string Kind, ActorInit Init)> _reinforcementTemplates = new();
+    readonly List<(string Target, ActorInit Init)> _reinforcementTemplates = new();
     bool _autoSkills = true;
     Fix _pickupRange = new(117965), _pickupHeight = new(98304), _formationClump = new(13107),
         _formationClearance = new(9830), _heightDetectionScale = new(75366);
@@ -157,7 +157,7 @@ public sealed partial class CombatWorld : IDisposable {
     readonly FrameBuffer<FlightView> _flightViews = new();
     readonly List<long> _pathRequests = new();
     readonly StableMap<int, MovementProfile> _landedProfiles = new();
-    readonly StableMap<long, (V3d Goal, long Tick)> _blockedPaths = new();
+    readonly StableMap<long, (V3d Goal, long Revision)> _blockedPaths = new();
     readonly StableMap<string, int> _progressProfiles = new(StringComparer.Ordinal);
     readonly StableMap<V3d, ActorState> _progressAnchors = new();
     readonly List<CombatWorld.DeviceMotion> _deviceMotions = new();
@@ -279,8 +279,8 @@ public sealed partial class CombatWorld : IDisposable {
             _observations.Remove(new ObservationKey(actorId, actor.Id));
             _observations.Remove(new ObservationKey(actor.Id, actorId));
         }
-        // A missing or dead actor gets TargetLost. A live one is just Cancelled.
-        var reason = !TryActor(actorId, out var dead) || !dead.Alive ? ResultCode.TargetLost : ResultCode.Cancelled;
+        // A missing or dead actor gets Dead. A live one is just Cancelled.
+        var reason = !TryActor(actorId, out var dead) || !dead.Alive ? ResultCode.Dead : ResultCode.Cancelled;
         _fightTokens.Remove(actorId); CancelPrepared(actorId, reason);
         if (dead is not null) {
             dead.FlightUntilTick = dead.FlightReadyTick = 0;
@@ -339,7 +339,7 @@ public sealed partial class CombatWorld : IDisposable {
             var ground = _geometry.HeightAt(candidate.XZ);
             // Airborne actors keep their height above the ground under each spot. Everything else
             // is placed on the ground.
-            candidate.Y = (actor.Flags & ActorFlags.Airborne) != 0 ? ground + actor.RelativeElevation : ground;
+            candidate = candidate with { Y = (actor.Flags & ActorFlags.Airborne) != 0 ? ground + actor.RelativeElevation : ground };
             if (!AttackFiringPointOpen(candidate, actor, target, attack)) continue;
             plan.Goal = candidate; plan.Ready = true; goal = candidate; return true;
         }

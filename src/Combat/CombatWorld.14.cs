@@ -83,6 +83,7 @@ public sealed partial class CombatWorld : IDisposable
         Periodic,
         OwnerEvent,
         Dash,
+        Ability,
     }
 
     /// <summary>

@@ -159,7 +159,7 @@ public sealed partial class CombatWorld : IDisposable
         bool player = false, required = false, deleting = false;
         foreach (var actor in _actors)
         {
-            if (actor.Team == Team.Players && actor.Hp > (Fix)0) player = true;
+            if (actor.Team == Team.Allies && actor.Hp > (Fix)0) player = true;
             if (actor.Team == Team.Enemies && actor.Hp > (Fix)0 && !_cameras.ContainsKey(actor.Id))
             {
                 deleting = true;
@@ -182,7 +182,7 @@ public sealed partial class CombatWorld : IDisposable
         // The delegate is cached so the method group is not converted again on every check.
         // Notices are flushed before Finish runs.
         _progress?.Flush(_progressNoticeEmitter ??= EmitProgressNotice);
-        if (failed || completed) ExecuteCommand(new Command { Kind = CommandKind.Finish, Payload = new CommandPayload { Finish = failed ? FinishKind.Defeat : FinishKind.Victory } }, null);
+        if (failed || completed) ExecuteCommand(new Command { Kind = CommandKind.Finish, Payload = new CommandPayload { Finish = failed ? FinishKind.Defeat : FinishKind.Success } }, null);
     }
     public void SetPickupPoints(V3d[] points) { EnsureIdle(); UpdatePickupPoints(points); }
     void UpdatePickupPoints(V3d[] points)
@@ -192,11 +192,11 @@ public sealed partial class CombatWorld : IDisposable
         if (_pickupPoints.AsSpan().SequenceEqual(points)) return;
         _pickupPoints = points;
         // Player behaviors re-evaluate this tick so they can react to the new points.
-        foreach (var actor in _actors) if (actor.Enabled && actor.Team == Team.Players && _behaviors.TryGetValue(actor.Id, out var behavior)) behavior.NextTick = _tick;
+        foreach (var actor in _actors) if (actor.Enabled && actor.Team == Team.Allies && _behaviors.TryGetValue(actor.Id, out var behavior)) behavior.NextTick = _tick;
     }
     bool TryPickupGoal(ActorState actor, Fix radius, out V3d goal)
     {
-        goal = default; if (actor.Team != Team.Players || !AutonomousMovement(actor) || PlayerMovementPending(actor)) return false;
+        goal = default; if (actor.Team != Team.Allies || !AutonomousMovement(actor) || PlayerMovementPending(actor)) return false;
         // A radius of 0 or less means there is no distance limit.
         var maximum = radius > (Fix)0 ? radius * radius : Fix.MaxValue; bool found = false;
         foreach (var point in _pickupPoints)
@@ -225,7 +225,7 @@ public sealed partial class CombatWorld : IDisposable
         var state = Behavior(actor);
         bool eligible = _progressAuto && actor.Enabled && !PlayerBehaviorOverride(actor) && !CombatMovementHeld(actor) && actor.InteractionToken == 0
             && !_progressAssignments.ContainsKey(actor.Id) && actor.TargetId == 0 && !(actor.Issuer == CommandIssuer.Ai && actor.CommandGeneration > 0
-                && actor.CommandKind is CommandKind.Move or CommandKind.Force or CommandKind.Interact);
+                && actor.CommandKind is CommandKind.Move or CommandKind.Flight or CommandKind.Interact);
         // Objective moves happen only after every living non-camera enemy is gone.
         foreach (var other in _actors) if (other.Team == Team.Enemies && other.Alive && !_cameras.ContainsKey(other.Id)) eligible = false;
         var objective = Field(_battlePhase, "objective");
@@ -233,8 +233,8 @@ public sealed partial class CombatWorld : IDisposable
         bool destroy = _battleKind == "defend"; bool found = destroy; Fix distance = Fix.MaxValue;
         if (!destroy && _progress != null) foreach (var instance in _progress.Instances) foreach (var device in instance.Devices.Values)
         {
-            if (!ProgressAvailable(device)) continue; var candidate = (device.Position.XZ - actor.Position.XZ).LengthSquared;
-            if (candidate >= distance) continue; distance = candidate; center = device.Position; found = true;
+            if (!ProgressAvailable(device)) continue; var deviceDistance = (device.Position.XZ - actor.Position.XZ).LengthSquared;
+            if (deviceDistance >= distance) continue; distance = deviceDistance; center = device.Position; found = true;
         }
         // Stop is issued only if the current command is still the one this method gave.
         if (!eligible || !found) { if (state.ObjectiveActive && state.ObjectiveGeneration == actor.CommandGeneration) SetCommand(actor, new Command { Kind = CommandKind.Stop, ActorId = actor.Id, Payload = new CommandPayload { Issuer = CommandIssuer.Ai } }, CommandGoalSpace.GroundDestination); state.ObjectiveActive = false; return; }
@@ -273,8 +273,8 @@ public sealed partial class CombatWorld : IDisposable
         {
             // && binds tighter than ||, so only a Move or Force issued by the player skips
             // recovery.
-            if (!actor.Enabled || actor.Team != Team.Players || PlayerBehaviorOverride(actor) || actor.Issuer == CommandIssuer.Player
-                && actor.CommandKind is CommandKind.Move or CommandKind.Force) continue;
+            if (!actor.Enabled || actor.Team != Team.Allies || PlayerBehaviorOverride(actor) || actor.Issuer == CommandIssuer.Player
+                && actor.CommandKind is CommandKind.Move or CommandKind.Flight) continue;
             if (TryPickupGoal(actor, (Fix)0, out var goal)) ProgressMove(actor, goal, new Fix(19661), false);
         }
     }

@@ -43,11 +43,11 @@ namespace Protocol1401.Combat
                     _statuses.TryGetValue(actor.Id, out var status);
                     bool active = node.Status switch
                     {
-                        InternalStatus.StunFlag => EffectStatusScale(actor.Id, 0, DamageType.Piercing) < 1,
-                        InternalStatus.PushFlag => status is not null && status.PushUntil > _tick,
-                        InternalStatus.AcquisitionLossFlag => status is not null && status.AcquisitionUntil > _tick,
-                        InternalStatus.ShieldPresent => actor.Shield > 0,
-                        InternalStatus.DamageScale => HasDamageScale(actor),
+                        BehaviorStatus.Slow => EffectStatusScale(actor.Id, 0, DamageType.Piercing) < 1,
+                        BehaviorStatus.Pushed => status is not null && status.PushUntil > _tick,
+                        BehaviorStatus.AcquisitionBlocked => status is not null && status.AcquisitionUntil > _tick,
+                        BehaviorStatus.Shielded => actor.Shield > 0,
+                        BehaviorStatus.DamageScaled => HasDamageScale(actor),
                         _ => node.Status >= 0 && (actor.Flags & (ActorFlags)node.Status) != 0
                     };
                     current = active ? 1 : 0;
@@ -247,7 +247,7 @@ namespace Protocol1401.Combat
             if (target is null && program.Team == RelativeTeam.Opponent) return BehaviorResult.Failure;
             V3d aim = target is not null ? Aim(target) : actor.Position;
             if (program.Team == RelativeTeam.Opponent && AttackPermission(actor, target!, _attackProfiles[profileIndex]) != ResultCode.Ok) return BehaviorResult.Failure;
-            StartAttack(actor, target!, aim, profileIndex, true);
+            StartAttack(actor, target!, aim, profileIndex, true, 0);
             return BehaviorResult.Success;
         }
 
@@ -425,13 +425,13 @@ namespace Protocol1401.Combat
             // of the teardown must not touch it.
             if (serial != slot.Serial || slot.Kind == ObjectKind.Free) return;
             if (slot.Kind == ObjectKind.Installation && slot.Terrain != 0 && _geometry.Terrain(slot.Terrain) is { } terrain) PatchTerrain(terrain, TerrainOperation.Remove);
-            if (slot.Kind is ObjectKind.Trap or ObjectKind.Mine && TryActor(slot.Actor, out var hazard) && hazard.Alive) RemoveActor(hazard, false, 0);
+            if (slot.Kind is ObjectKind.Summon or ObjectKind.Installation && TryActor(slot.Actor, out var hazard) && hazard.Alive) RemoveActor(hazard, false, 0);
             if (slot.Kind == ObjectKind.Status && TryActor(slot.Actor, out var affected))
             {
                 if (slot.ShieldRemaining > 0) SetHealth(affected, affected.Hp, affected.Shield - slot.ShieldRemaining, false);
                 InvalidateSensor(affected);
             }
-            if (slot.Kind is ObjectKind.Area or ObjectKind.Installation or ObjectKind.Status) Emit(EventKind.SequenceFinished, slot.Context.Owner, 0, slot.Context.Seq, slot.Context.Profile, slot.Position, default, 0, slot.Serial, ResultCode.Ok);
+            if (slot.Kind is ObjectKind.Area or ObjectKind.Installation or ObjectKind.Status) Emit(EventKind.EffectEnded, slot.Context.Owner, 0, slot.Context.Seq, slot.Context.Profile, slot.Position, default, 0, slot.Serial, ResultCode.Ok);
             _abilities[slot.Context.Binding].Objects--;
             if (slot.Kind == ObjectKind.Status) _activeStatusObjects--;
             slot.Schedule.Remove(slot.ScheduleKey);

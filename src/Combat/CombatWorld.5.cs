@@ -144,7 +144,7 @@ public sealed partial class CombatWorld : IDisposable
     {
         var p = command.Payload;
         if (command.Flags != 0 || p.Token <= 0) return ResultCode.InvalidInput;
-        if (p.EquipmentOperation != EquipmentOperation.Deploy)
+        if (p.EquipmentOperation != EquipmentOperation.Start)
         {
             if (!_anchors.TryGetValue(source.Id,out var active)) return ResultCode.Cancelled;
             if (p.Token != active.Token || p.Generation != active.Generation) return ResultCode.StaleRevision;
@@ -197,7 +197,7 @@ public sealed partial class CombatWorld : IDisposable
         // Remove acts as a guard, so a second end for the same anchor does nothing.
         if (!_anchors.Remove(anchor.SourceId)) return;
         if (TryActor(anchor.SourceId,out var source)) { ReleaseAnchor(source,false); UpdateBasicReady(source); }
-        Emit(EventKind.EquipmentResult,anchor.SourceId,anchor.SourceId,anchor.CommandSeq,1,source?.Position ?? anchor.Origin,default,8796093022208,0,result);
+        Emit(EventKind.Presentation,anchor.SourceId,anchor.SourceId,anchor.CommandSeq,1,source?.Position ?? anchor.Origin,default,8796093022208,0,result);
         if (anchor.Deferred is { } command)
         {
             // The deferred command runs only if the anchor ended Ok. Its ExpectedRevision is
@@ -252,7 +252,7 @@ public sealed partial class CombatWorld : IDisposable
     {
         if(!_rescues.Remove(lease.SourceId))return; _rescueParticipants.Remove(lease.SourceId);_rescueParticipants.Remove(lease.RecipientId);
         if(TryActor(lease.SourceId,out var source))source.Revision++;if(TryActor(lease.RecipientId,out var recipient))recipient.Revision++;
-        Emit(EventKind.EquipmentResult,lease.SourceId,lease.RecipientId,lease.CommandSeq,2,recipient?.Position??lease.Goal,default,8796093022208,0,result);
+        Emit(EventKind.Presentation,lease.SourceId,lease.RecipientId,lease.CommandSeq,2,recipient?.Position??lease.Goal,default,8796093022208,0,result);
     }
 
     void CancelEquipmentFor(long actorId)
@@ -319,7 +319,7 @@ public sealed partial class CombatWorld : IDisposable
             var position=sweep.Position;
             SetPosition(target,position,elevated?target.SurfaceUp:_geometry.SurfaceUp(position.XZ));
             target.Velocity=(target.Position-p)*30;target.RelativeElevation=target.Position.Y-_geometry.HeightAt(target.Position.XZ);
-            if(target.Position!=p)Emit(EventKind.Position,target.Id,default,lease.CommandSeq,-1,target.Position,default,0,target.PoseRevision,ResultCode.Ok);
+            if(target.Position!=p)Emit(EventKind.Moved,target.Id,default,lease.CommandSeq,-1,target.Position,default,0,target.PoseRevision,ResultCode.Ok);
             // A closed sweep or a move below the minimum counts as stalled and ends the rescue as
             // Blocked.
             if(!sweep.Open||(target.Position-p).Length<new Fix(66)){EndRescue(lease,ResultCode.Blocked);continue;}

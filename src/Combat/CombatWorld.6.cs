@@ -55,9 +55,9 @@ if(profile.Kind==LocomotionKind.Spider&&TryBeginSurface(a,profile)){MoveOnSurfac
 bool usingRoute=a.RouteCursor<a.Route.Length;
 var endpoint=usingRoute?a.Route[a.RouteCursor]:a.Goal;
 bool flying=(a.Flags&ActorFlags.Airborne)!=0;
-if(!flying)endpoint.Y=SupportFloor(a,endpoint.XZ,profile);
-else if(profile.TerrainFollow&&!a.Landing&&!a.ChangingAltitude)endpoint.Y=_geometry.HeightAt(endpoint.XZ)+profile.Altitude;
-var to=endpoint-a.Position;if(!flying)to.Y=Fix.Zero;
+if(!flying)endpoint=endpoint with{Y=SupportFloor(a,endpoint.XZ,profile)};
+else if(profile.TerrainFollow&&!a.Landing&&!a.ChangingAltitude)endpoint=endpoint with{Y=_geometry.HeightAt(endpoint.XZ)+profile.Altitude};
+var to=endpoint-a.Position;if(!flying)to=to with{Y=Fix.Zero};
 var distance=to.Length;
 var arrival=usingRoute?Fix.Zero:a.GoalRange;
 // Reaching a waypoint advances the cursor and spends the leftover budget on the next one. Only the
@@ -69,7 +69,7 @@ var scale=flying?Fix.One:_geometry.SpeedAt(a.Position.XZ,profile.Kind)*profile.T
 var distanceBudget=FixMath.Min(distance-arrival,budget*scale);
 // distance is above arrival here, because the check above has already handled anything closer.
 var desiredBase=a.Position+to*(distanceBudget/distance);
-var desired=desiredBase;if(!flying)desired.Y=SupportFloor(a,desired.XZ,profile);
+var desired=desiredBase;if(!flying)desired=desired with{Y=SupportFloor(a,desired.XZ,profile)};
 var raw=_geometry.ProjectTerrain(a.Position,desired,profile,flying,a.SupportId);
 raw=SeparateBodies(a,a.Position,raw,0,out var contact);
 if(ArrivedGroupContact(a,contact)){CompleteMovement(a);break;}
@@ -87,7 +87,7 @@ budget=FixMath.Max(Fix.Zero,budget-distanceBudget/scale);
 // A clamped step means terrain or bodies are in the way, so the actor stops for this tick.
 if((raw-desired).LengthSquared>Fix.FromRaw(1))break;}
 // Velocity is this tick's displacement times 30. A 0.2 step gives 6 per second.
-a.Velocity=(a.Position-p)*Fix.FromInt(30);if(a.Position!=p)Emit(EventKind.ActorMoved,a.Id,0,0,-1,a.Position,Fix.Zero,0,a.PoseRevision);}}}
+a.Velocity=(a.Position-p)*Fix.FromInt(30);if(a.Position!=p)Emit(EventKind.Moved,a.Id,0,0,-1,a.Position,Fix.Zero,0,a.PoseRevision);}}}
 
 /// <summary>
 /// Over a live support the floor is its rounded crest plus climb clearance. The rounding must match
@@ -106,7 +106,7 @@ bool footing=support is {Active:true,Hp.Raw:>0};
 // needed.
 if(footing&&FixedGeometry.SignedDistance(support!.Shape,target.XZ)<=-profile.Radius)return false;
 var terrain=footing?support!:_geometry.Terrain(_geometry.SupportAt(target));
-if(terrain is not{Climbable:true,SolidBoundary:false}or{Shape.Kind:not TerrainKind.Circle})return false;
+if(terrain is not{Climbable:true,SolidBoundary:false}or{Shape.Kind:not ShapeKind.Circle})return false;
 var crest=FixMath.Round((terrain.Shape.BaseHeight+terrain.Shape.Height)*Fix.FromInt(4))
 *Fix.FromRaw(0x4000)+profile.ClimbClearance;
 var floor=_geometry.HeightAt(footing?target.XZ:a.Position.XZ);
@@ -117,8 +117,8 @@ var from=footing?target.XZ:a.Position.XZ;var to=footing?a.Position.XZ:target.XZ;
 var crossing=CombatGeometry.ShapeInterval(terrain.Shape,from,to);
 // The rim crossing must lie strictly inside this segment. Otherwise the contact point is behind
 // the actor or beyond the target.
-if(crossing.Enter<=Fix.Zero||crossing.Enter>=Fix.One)return false;
-var contact=from+(to-from)*crossing.Enter;
+if(crossing.Low<=Fix.Zero||crossing.Low>=Fix.One)return false;
+var contact=from+(to-from)*crossing.Low;
 var side=CombatGeometry.ShapeNormal(terrain.Shape,new V3d(contact.X,(floor+crest)*Fix.FromRaw(0x8000),contact.Z)).XZ;
 if(side.Length<Fix.FromRaw(0x8000))return false;
 // Nodes run from p0 (ground outside the rim) to p1 (crest outside) to p2 (top inside), each one
@@ -170,7 +170,7 @@ var body=_geometry.Terrain(a.SupportId);
 bool rim=a.Position.Y>=body.Shape.BaseHeight+body.Shape.Height;
 EndSurface(a,rim);}
 a.RelativeElevation=a.Position.Y-_geometry.HeightAt(a.Position.XZ);
-a.Velocity=(a.Position-from0)*Fix.FromInt(30);if(a.Position!=from0)Emit(EventKind.ActorMoved,a.Id,0,0,-1,a.Position,Fix.Zero,0,a.PoseRevision);}
+a.Velocity=(a.Position-from0)*Fix.FromInt(30);if(a.Position!=from0)Emit(EventKind.Moved,a.Id,0,0,-1,a.Position,Fix.Zero,0,a.PoseRevision);}
 
 void EndSurface(ActorState a,bool keepSupport){a.SurfaceNodes=Array.Empty<V3d>();a.SurfaceNormals=Array.Empty<V3d>();a.SurfaceCursor=0;if(!keepSupport)a.SupportId=0;SetPosition(a,a.Position,V3d.Up);}
 
@@ -182,7 +182,7 @@ a.SupportId=0;
 var floor=_geometry.HeightAt(a.Position.XZ);
 if(a.Position.Y<=floor+Fix.FromRaw(1))return;
 // The fall per tick is capped and never goes below the floor.
-var free=a.Position;free.Y=FixMath.Max(floor,a.Position.Y-Fix.FromRaw(642253)/Fix.FromInt(30));
+var free=a.Position with{Y=FixMath.Max(floor,a.Position.Y-Fix.FromRaw(642253)/Fix.FromInt(30))};
 var desired=free;
 var next=_geometry.ProjectTerrain(a.Position,desired,profile,true);
 next=SeparateBodies(a,a.Position,next,0);
@@ -193,7 +193,7 @@ FrameSlice<FlightView> GetFlightViews()
     foreach (var actor in _actors)
         switch (_movementProfiles[actor.MoveProfileId].Kind)
         {
-            case LocomotionKind.Fly:
+            case LocomotionKind.Flight:
             case LocomotionKind.Hover:
             _flightViews.Add(new(actor.Id, actor.FlightUntilTick, actor.FlightReadyTick,
                 actor.FlightAscending, actor.FlightReturning, actor.SafeLanding));break;
@@ -213,7 +213,7 @@ void TickFlightLifetime(ActorState actor)
 {
     if (!actor.Enabled) return;
     var profile = _movementProfiles[actor.MoveProfileId];
-    if (profile.Kind is not(LocomotionKind.Fly or LocomotionKind.Hover))return;
+    if (profile.Kind is not(LocomotionKind.Flight or LocomotionKind.Hover))return;
     // The cooldown clears once, and the revision bump tells observers the actor can take off
     // again.
     if(actor.FlightReadyTick!=0&&actor.FlightReadyTick<=_tick)
@@ -276,7 +276,7 @@ bool MoveFlightLifecycle(ActorState actor,MovementProfile profile)
     }
     actor.RelativeElevation=actor.Position.Y-_geometry.HeightAt(actor.Position.XZ);
     actor.Velocity=(actor.Position-from)*Fix.FromInt(30);
-    if(actor.Position!=from)Emit(EventKind.ActorMoved,actor.Id,0,0,-1,actor.Position,
+    if(actor.Position!=from)Emit(EventKind.Moved,actor.Id,0,0,-1,actor.Position,
         Fix.Zero,0,actor.PoseRevision);
     if((actor.Position-goal).Length>Fix.FromRaw(1))return true;
     if(actor.FlightReturning)
@@ -298,7 +298,7 @@ bool MoveFlightLifecycle(ActorState actor,MovementProfile profile)
 ResultCode ChangeFlight(ActorState a,Command c)
 {
     var profile=_movementProfiles[a.MoveProfileId];
-    if(profile.Kind is not(LocomotionKind.Fly or LocomotionKind.Hover))return ResultCode.InvalidInput;
+    if(profile.Kind is not(LocomotionKind.Flight or LocomotionKind.Hover))return ResultCode.InvalidInput;
     if(c.Payload.Airborne)
     {
         // Takeoff waits during cooldown, a return, a landing, or an expired hover that has not yet
@@ -389,7 +389,7 @@ MovementProfile NavigationProfile(ActorState actor)
 {
     var profile=_movementProfiles[actor.MoveProfileId];
     if((actor.Flags&ActorFlags.Airborne)!=0||
-        profile.Kind is not(LocomotionKind.Fly or LocomotionKind.Hover))return profile;
+        profile.Kind is not(LocomotionKind.Flight or LocomotionKind.Hover))return profile;
     if(!_landedProfiles.TryGetValue(actor.MoveProfileId,out var landed))
         _landedProfiles[actor.MoveProfileId]=landed=profile with{Kind=LocomotionKind.Ground};
     return landed;

@@ -144,20 +144,20 @@ public sealed partial class CombatWorld : IDisposable
         // against overflow.
         if (victim.Team == Team.Enemies)
             _hitScratch.Add(new(checked(++_hitSeq),sourceId,victim.Id,origin,victim.Position,Aim(victim),victim.Layer,true));
-        // DamageDealt carries the total. The hp and shield parts follow as separate HpChanged
+        // Hit carries the total. The hp and shield parts follow as separate Presentation
         // events, told apart by bit 44 or bit 45.
-        Emit(EventKind.DamageDealt,sourceId,victim.Id,commandSeq,-1,contactPosition??Aim(victim),actualDamage,critical ? 1L : 0L,victim.HitRevision);
+        Emit(EventKind.Hit,sourceId,victim.Id,commandSeq,-1,contactPosition??Aim(victim),actualDamage,critical ? 1L : 0L,victim.HitRevision);
         Fix hpLoss=previousHp-victim.Hp, shieldLoss=previousShield-victim.Shield;
         if (hpLoss > Fix.Zero)
-            Emit(EventKind.HpChanged, sourceId, victim.Id, commandSeq, -1, contactPosition ?? Aim(victim), hpLoss,
+            Emit(EventKind.Presentation, sourceId, victim.Id, commandSeq, -1, contactPosition ?? Aim(victim), hpLoss,
                 1L << 44,
                 victim.HealthRevision);
         if (shieldLoss > Fix.Zero)
-            Emit(EventKind.HpChanged, sourceId, victim.Id, commandSeq, -1, contactPosition ?? Aim(victim), shieldLoss,
+            Emit(EventKind.Presentation, sourceId, victim.Id, commandSeq, -1, contactPosition ?? Aim(victim), shieldLoss,
                 1L << 45,
                 victim.HealthRevision);
         var actualDamageType=damageType.GetValueOrDefault();
-        OwnerEvent(victim.Id,EffectEvent.Damaged,sourceId,victim.Position,damageType:actualDamageType);
+        OwnerEvent(victim.Id,EffectEvent.Damaged,sourceId,victim.Position,incoming:actualDamageType);
         // The value passed is the hp fraction before this hit.
         OwnerEvent(victim.Id,EffectEvent.HpBelow,sourceId,victim.Position,previousHp/victim.MaxHp);
         foreach(var effect in _effectPool)
@@ -258,7 +258,7 @@ public sealed partial class CombatWorld : IDisposable
                 var sensor=_sensorProfiles[actor.SensorProfileId];
                 if((actor.Position-victimPosition).LengthSquared>sensor.AssistRadius*sensor.AssistRadius)
                     continue;
-                var copy=hit; copy.Direct=false;
+                var copy=hit with{Direct=false};
                 MergeReaction(reactions,actor.Id,copy);
             }
         }
@@ -302,7 +302,7 @@ public sealed partial class CombatWorld : IDisposable
             // near-zero vector.
             if(!_definitions.Actors[responder.DefinitionId].Installation && delta.LengthSquared>new Fix(1L))
                 SetFacing(responder,FixMath.Atan2(delta.Z,delta.X));
-            Emit(EventKind.HpChanged,hit.SourceId,responder.Id,0L,-1,state.MemoryPosition,Fix.Zero,
+            Emit(EventKind.Noise,hit.SourceId,responder.Id,0L,-1,state.MemoryPosition,Fix.Zero,
                 hit.Direct ? 1L : 2L,responder.Revision);
         }
         _hitScratch.Clear();
@@ -314,7 +314,7 @@ public sealed partial class CombatWorld : IDisposable
         // on the order hits are merged. Direct is sticky once any merged hit was direct.
         var selected=(hit.Seq>existing.Seq || (hit.Seq==existing.Seq && hit.SourceId>existing.SourceId))?hit:existing;
         var merged=selected;
-        merged.Direct=existing.Direct||hit.Direct;
+        merged=merged with{Direct=existing.Direct||hit.Direct};
         responders[id]=merged;
     }
     private void BeginCombatTick()

@@ -85,8 +85,8 @@ public sealed partial class CombatWorld:IDisposable
   // Only allies, enemies and summons react. A player-issued attack, skill or interact command in
   // progress is never interrupted by noise.
   if(observer.Team is not (Team.Allies or Team.Enemies or Team.Summons)||
-   (observer.Issuer==Issuer.Player&&observer.CommandSeq>0&&
-    observer.CommandKind is CommandKind.Attack or CommandKind.Skill or CommandKind.Interact))return;
+   (observer.Issuer==CommandIssuer.Player&&observer.CommandSeq>0&&
+    observer.CommandKind is CommandKind.Attack or CommandKind.Cast or CommandKind.Interact))return;
   var memory=TargetMemory(observer);
   if(contact.HeardTick>memory.LastNoiseTick){WakeSenses(observer);memory.LastNoiseTick=contact.HeardTick;}
   if(observer.TargetId!=0)return;

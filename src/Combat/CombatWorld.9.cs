@@ -135,7 +135,7 @@ public sealed partial class CombatWorld : IDisposable
             }
         }
         // Death positions are snapped to the terrain height below them.
-        if (kind == EventKind.Died) { position.Y = _geometry.HeightAt(position.XZ); }
+        if (kind == EventKind.Died) { position = position with { Y = _geometry.HeightAt(position.XZ) }; }
         if (kind is EventKind.Shot or EventKind.Died) _lastContact = _tick;
         // The sequence number is never reset, so it keeps rising across frames.
         _events.Add(new CombatEvent(_tick, ++_eventSeq, kind, sourceId, targetId, commandSeq, definitionId, position, amount, flags, revision, resultCode));
@@ -302,8 +302,8 @@ public sealed partial class CombatWorld : IDisposable
         }
         if (subdue)
         {
-            SetFlags(a, (a.Flags | ActorFlags.Subdued) & ~ActorFlags.ReplicationReady);
-            Emit(EventKind.Incapacitated, targetId: a.Id, position: a.Position, revision: a.Revision);
+            SetFlags(a, (a.Flags | ActorFlags.Subdued) & ~ActorFlags.Targetable);
+            Emit(EventKind.Subdued, targetId: a.Id, position: a.Position, revision: a.Revision);
         }
     }
     internal void InvalidateSensor(ActorState a) { a.SensorRevision++; a.Revision++; }
@@ -319,8 +319,8 @@ public sealed partial class CombatWorld : IDisposable
         if ((old & ActorFlags.Anchored) != 0 && (flags & ActorFlags.Anchored) == 0) { a.AnchorToken = 0; a.AnchorUntilTick = 0; a.AnchorGeneration = a.CommandGeneration; }
         if ((old & ActorFlags.Anchored) == 0 && (flags & ActorFlags.Anchored) != 0) { CancelNavigation(a.Id); a.Route = Array.Empty<V3d>(); a.RouteCursor = 0; }
         if (!a.Enabled) { CancelNavigation(a.Id); CancelCombatActor(a.Id); }
-        // Installation activation reruns only when the Operational bit actually flips.
-        if (((old ^ flags) & ActorFlags.Operational) != 0) InstallationActivation(a, a.Enabled);
+        // Installation activation reruns only when the Enabled bit actually flips.
+        if (((old ^ flags) & ActorFlags.Enabled) != 0) InstallationActivation(a, a.Enabled);
     }
     void ReleaseAnchor(ActorState a, bool resetToken = false)
     {
@@ -334,7 +334,7 @@ public sealed partial class CombatWorld : IDisposable
     {
         var p = c.Payload;
         // Any mask bit outside this set rejects the whole command.
-        if ((p.FlagMask & ~(ActorFlags.Operational | ActorFlags.ReplicationReady | ActorFlags.Cloak | ActorFlags.Nonlethal | ActorFlags.Subdued | ActorFlags.Airborne | ActorFlags.Anchored)) != 0) return ResultCode.InvalidInput;
+        if ((p.FlagMask & ~(ActorFlags.Enabled | ActorFlags.Targetable | ActorFlags.Protected | ActorFlags.Nonlethal | ActorFlags.Subdued | ActorFlags.Airborne | ActorFlags.Anchored)) != 0) return ResultCode.InvalidInput;
         var anchor = (p.FlagMask & ActorFlags.Anchored) != 0;
         if (anchor)
         {
@@ -368,7 +368,7 @@ public sealed partial class CombatWorld : IDisposable
         SetFlags(a, a.Flags & ~p.FlagMask | p.FlagValue & p.FlagMask);
         // Incapacitated is emitted only on the transition into Subdued, never for an actor already
         // subdued.
-        if (!alreadyIncapacitated && (a.Flags & ActorFlags.Subdued) != 0) Emit(EventKind.Incapacitated, targetId: a.Id, position: a.Position, revision: a.Revision);
+        if (!alreadyIncapacitated && (a.Flags & ActorFlags.Subdued) != 0) Emit(EventKind.Subdued, targetId: a.Id, position: a.Position, revision: a.Revision);
         return ResultCode.Ok;
     }
 
@@ -406,7 +406,7 @@ public sealed partial class CombatWorld : IDisposable
         _expiredHearing.Clear();
         // Keys are collected first because the dictionary cannot be changed while it is
         // enumerated.
-        foreach (var key in _hearing.Keys) if (key.SensorId == a.Id) _expiredHearing.Add(key);
+        foreach (var key in _hearing.Keys) if (key.ObserverId == a.Id) _expiredHearing.Add(key);
         foreach (var key in _expiredHearing) _hearing.Remove(key);
         a.SensorProfileId = profileId;
         a.SensorRevision++;
@@ -493,7 +493,7 @@ public sealed partial class CombatWorld : IDisposable
         // After a win, movement-type commands stay queued. Any other finish cancels everything
         // left.
         foreach (var c in _commands.Where(c => _finishKind != FinishKind.Success || c.Kind is not
-                (CommandKind.Move or CommandKind.Stop or CommandKind.AttackMove or CommandKind.Interact or CommandKind.Squad)).ToArray())
+                (CommandKind.Move or CommandKind.Stop or CommandKind.Interact or CommandKind.Squad)).ToArray())
         {
             Emit(EventKind.CommandResult, c.ActorId, c.TargetId, c.Seq, c.DefinitionId, c.Payload.Goal, resultCode: ResultCode.Cancelled);
             if (c.Kind is CommandKind.Attack or CommandKind.Anchor) RejectCombatCommand(c, ResultCode.Cancelled);

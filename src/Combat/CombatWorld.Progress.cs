@@ -18,9 +18,9 @@ public sealed partial class CombatWorld
         var context = Context(_abilities[binding], 0, position, 0);
         context.Position = position;
         var hooks = _abilities[binding].Program;
-        // Skill maps to Use, Periodic to Periodic, and anything else to Press.
-        DispatchOwnerRule(_abilities[binding], hooks.Use == AbilityUse.Skill ? EffectEvent.Use
-            : hooks.Use == AbilityUse.Periodic ? EffectEvent.Periodic : EffectEvent.Press, context);
+        // Skill maps to Cast, Periodic to Period, and anything else to Attack.
+        DispatchOwnerRule(_abilities[binding], hooks.Use == AbilityUse.Skill ? EffectEvent.Cast
+            : hooks.Use == AbilityUse.Periodic ? EffectEvent.Period : EffectEvent.Attack, context);
     }
 
     void EmitProgressNotice(ProgressRules.Notice notice)
@@ -413,8 +413,8 @@ public sealed partial class CombatWorld
             // the actor ends within range. Remote interactions skip the approach.
             if (!remote && (actor.Position - destination).Length > range)
             { ProgressMove(actor, destination, FixMath.Max(new Fix(3277), range - new Fix(6554)), true); continue; }
-            var policy = interaction && ProgressSource.TextIs(action, "damage_policy", "pause"u8) ? DamagePolicy.Pause
-                : interaction && ProgressSource.TextIs(action, "damage_policy", "cancel"u8) ? DamagePolicy.Cancel : DamagePolicy.Ignore;
+            var policy = interaction && ProgressSource.TextIs(action, "damage_policy", "pause"u8) ? DamagePolicy.PauseOnHit
+                : interaction && ProgressSource.TextIs(action, "damage_policy", "cancel"u8) ? DamagePolicy.CancelOnHit : DamagePolicy.Ignore;
             // A non-negative WorkLeft resumes unfinished work. Pickups take a single tick, and
             // everything else takes at least one tick.
             long durationTicks = device.WorkLeft >= 0 ? device.WorkLeft : pickup ? 1 : FixMath.Max(1, Seconds(action, "seconds"));
@@ -499,7 +499,7 @@ public sealed partial class CombatWorld
         if (action.Team != RelativeTeam.Self) slot.Excluded.Add(slot.Context.Owner);
         for (int index = 0; index < slot.HitCount; index++) slot.Excluded.Add(slot.Hits[index]);
         TeamMask mask = action.Team != default ? TeamMask.All
-            : owner.Team == Team.Enemies ? TeamMask.Ally : TeamMask.Enemy;
+            : owner.Team == Team.Enemies ? TeamMask.Allies : TeamMask.Enemies;
         // Caps the traces per tick. Each rejected body is excluded and the same segment is traced
         // again.
         for (int guard = 0; guard < 65; guard++)
@@ -563,7 +563,7 @@ public sealed partial class CombatWorld
         Fix step = FixMath.Min(slot.Action.Speed / (Fix)30, slot.Action.Length - slot.Travelled);
         V3d start = actor.Position;
         SweepResult sweep = SweepBody(actor, start, start + slot.Direction * FixMath.Max((Fix)0, step),
-            action: true, projectileId: 0);
+            dynamicBodies: true, excludeActorId: 0);
         SetPosition(actor, sweep.Position, actor.SurfaceUp);
         // Velocity comes from the swept displacement at 30 ticks per second, so a blocked dash
         // reports the smaller speed.

@@ -65,14 +65,14 @@ namespace Protocol1401.Combat
             for (int i = 0; i < _effectPool.Length; i++)
             {
                 var binding = _effectPool[i];
-                if (binding.Kind == ObjectKind.Timer && binding.Context.Owner == actorId && (binding.Action.Op == EffectOp.MoveAction || binding.Action.Op == EffectOp.MoveExpression)) return true;
+                if (binding.Kind == ObjectKind.Timer && binding.Context.Owner == actorId && (binding.Action.Op == EffectOp.Prepare || binding.Action.Op == EffectOp.Recover)) return true;
             }
             return false;
         }
         private bool BodyAttackMovementHeld(long actorId) {
             // Body attacks on a moving-platform profile leave movement free.
             var attacks = AttacksFor(actorId); for (int i = 0; i < attacks.Count; i++) { var prepared = attacks[i]; if (prepared.ChannelId <= 0 && !_attackProfiles[prepared.ProfileId].MovingPlatform) return true; }
-            for (int i = 0; i < _effectPool.Length; i++) { var binding = _effectPool[i]; if (binding.Context.Owner == actorId && (binding.Kind == ObjectKind.Dash || (binding.Kind == ObjectKind.Timer && (binding.Action.Op == EffectOp.MoveAction || binding.Action.Op == EffectOp.MoveExpression) && !binding.Action.Moving))) return true; }
+            for (int i = 0; i < _effectPool.Length; i++) { var binding = _effectPool[i]; if (binding.Context.Owner == actorId && (binding.Kind == ObjectKind.Dash || (binding.Kind == ObjectKind.Timer && (binding.Action.Op == EffectOp.Prepare || binding.Action.Op == EffectOp.Recover) && !binding.Action.Moving))) return true; }
             return false;
         }
         private StatusState Status(long actorId) { if (!_statuses.TryGetValue(actorId, out var state)) _statuses.Add(actorId, state = new StatusState()); return state; }
@@ -122,7 +122,7 @@ namespace Protocol1401.Combat
         internal (long, long) TakeDeathAttribution(long actorId) { return _deathCredits.Remove(actorId, out var credit) ? (credit.SourceId, credit.CommandSeq) : (0, 0); }
         private void CancelPendingAttack(ActorState actor, ResultCode result)
         { if (!actor.PendingAttack.HasValue) return; var command = actor.PendingAttack.Value; actor.PendingAttack = null; actor.PendingAttackGeneration = 0;
-          Emit(EventKind.CombatRejected, actor.Id, command.TargetId, command.Seq, command.DefinitionId, actor.Position, default, 0, 0, result);
+          Emit(EventKind.CommandResult, actor.Id, command.TargetId, command.Seq, command.DefinitionId, actor.Position, default, 0, 0, result);
         }
         private void RetryTurningAttacks()
         { for (int i = 0; i < _actors.Count; i++) { var actor = _actors[i]; if (!actor.PendingAttack.HasValue) continue;
@@ -154,14 +154,14 @@ namespace Protocol1401.Combat
             {   if (!TryActor(command.TargetId, out target) || !target.Alive) return ResultCode.Dead;
                 // A player's plain attack on an opponent that is out of range or not visible
                 // becomes a move-to-target command and reports Ok, not a failure.
-                if (profile.Program.Team == RelativeTeam.Opponent) { var permission = AttackPermission(source, target, profile); if (!cast && channel == 0 && command.Payload.Issuer == CommandIssuer.Player && (permission == ResultCode.OutOfRange || permission == ResultCode.NotVisible)) { SetCommand(source, command, CombatWorld.CommandGoalSpace.GroundDestination); return ResultCode.Ok; } if (permission != ResultCode.Ok) return permission; }
+                if (profile.Program.Team == RelativeTeam.Opponent) { var permission = AttackPermission(source, target, profile); if (!cast && channel == 0 && command.Payload.Issuer == CommandIssuer.Player && (permission == ResultCode.OutOfRange || permission == ResultCode.NotObserved)) { SetCommand(source, command, CombatWorld.CommandGoalSpace.GroundDestination); return ResultCode.Ok; } if (permission != ResultCode.Ok) return permission; }
                 point = Aim(target);
             }
             var release = Muzzle(source, profile);
             // The range is measured from the release point, with a small tolerance.
             if ((point - release).Length > profile.Range + new Fix(1)) return ResultCode.OutOfRange;
             if (!ready) { SetCommand(source, command, CombatWorld.CommandGoalSpace.GroundDestination); return ResultCode.Ok; }
-            if (profile.Program.Team == RelativeTeam.Ally && channel == 0)
+            if (profile.Program.Team == RelativeTeam.Own && channel == 0)
             { var align = AimBody(source, point, profile);
               // While the body is still turning, the command is kept with the current generation
               // and RetryTurningAttacks reissues it every tick. The Seq check stops each retry
@@ -214,7 +214,7 @@ namespace Protocol1401.Combat
             list.Add(prepared);
             var context = Context(binding, target?.Id ?? 0, point, commandSeq);
             if (eventOrigin.HasValue) context.Position = eventOrigin.Value;
-            DispatchOwnerRule(binding, cast ? EffectEvent.Cast : EffectEvent.BasicAttack, context);
+            DispatchOwnerRule(binding, cast ? EffectEvent.Cast : EffectEvent.Attack, context);
             Emit(EventKind.Presentation, source.Id, target?.Id ?? 0, commandSeq, profileId, point, default, 1L << 36, 0, ResultCode.Ok);
         }
         private void Fire()
@@ -227,13 +227,13 @@ namespace Protocol1401.Combat
                 if (_tick >= prepared.End || !TryActor(prepared.ActorId, out var source) || !source.Enabled) FinishPrepared(prepared, ResultCode.Ok);
             }
             for (int i = 0, count = _actors.Count; i < count; i++) { var source = _actors[i];
-                if (_progressMotionActors.Contains(source.Id) || !source.Enabled || source.PendingAttack.HasValue || EquipmentMovementHeld(source.Id) || EffectStatusFlag(source.Id, 0) || (source.Team != Team.Ally && source.Team != Team.Opponent && source.Team != Team.Neutral) || HasBodyPreparation(source.Id) || _tick < source.AttackReadyTick) continue;
+                if (_progressMotionActors.Contains(source.Id) || !source.Enabled || source.PendingAttack.HasValue || EquipmentMovementHeld(source.Id) || EffectStatusFlag(source.Id, 0) || (source.Team != Team.Allies && source.Team != Team.Enemies && source.Team != Team.Summons) || HasBodyPreparation(source.Id) || _tick < source.AttackReadyTick) continue;
                 // Without a behaviour program, only AI actors under an Attack command auto-attack.
                 // With one, the program must be Basic or the player override must apply.
                 if (Behavior(source).Program == null ? source.Issuer != CommandIssuer.Ai || source.CommandKind != CommandKind.Attack : !PlayerBehaviorOverride(source) && !Behavior(source).Basic) continue;
                 if (!TryActor(source.TargetId, out var target)) continue; var profile = _attackProfiles[source.AttackProfileId];
                 // Only profiles whose use is Passive fire automatically.
-                if (!profile.Enabled || profile.Program?.Use != EffectUse.Passive) continue;
+                if (!profile.Enabled || profile.Program?.Use != AbilityUse.Passive) continue;
                 if (AimBody(source, Aim(target), profile) != ResultCode.Ok || AttackPermission(source, target, profile) != ResultCode.Ok) continue;
                 // A command sequence of 0 marks an automatic attack.
                 StartAttack(source, target, Aim(target), source.AttackProfileId, false, 0);
@@ -254,13 +254,13 @@ namespace Protocol1401.Combat
             for (int bindingIndex = 0; bindingIndex < enumeratedBindings.Count; bindingIndex++) { var binding = enumeratedBindings[bindingIndex]; if (binding.ChannelStarted < 0 || binding.ChannelUntil < _tick || !binding.OwnerState.Enabled) continue;
                 // Profile + 1 keeps channel ids above zero even for profile 0, because ids of zero
                 // or less mark body attacks. The release tick reads 0 until release is reached.
-                _attackStateViews.Add(new AttackStateView(binding.Owner, binding.ChannelTarget, 0, binding.Profile, binding.Profile + 1, binding.ChannelStarted, binding.ChannelRelease, _tick >= binding.ChannelRelease ? binding.ChannelRelease : 0, binding.ChannelUntil, _tick < binding.ChannelRelease ? AttackPhase.Preparation : AttackPhase.Active, binding.ChannelOrigin, binding.ChannelAim, (binding.ChannelAim - binding.ChannelOrigin).Normalized));
+                _attackStateViews.Add(new AttackStateView(binding.Owner, binding.ChannelTarget, 0, binding.Profile, binding.Profile + 1, binding.ChannelStarted, binding.ChannelRelease, _tick >= binding.ChannelRelease ? binding.ChannelRelease : 0, binding.ChannelUntil, _tick < binding.ChannelRelease ? AttackPhase.Preparing : AttackPhase.Active, binding.ChannelOrigin, binding.ChannelAim, (binding.ChannelAim - binding.ChannelOrigin).Normalized));
             }
             return _attackStateViews.View;
         }
         private bool StartPush(ActorState target, V3d origin, Fix distance, Fix seconds, Fix immunity)
         {
-            if (!target.Enabled || target.Team == Team.Objective || target.Team == Team.Secret || (target.Layer & LayerMask.Surface) != 0) return false;
+            if (!target.Enabled || target.Team == Team.Devices || target.Team == Team.Terrain || (target.Layer & LayerMask.Surface) != 0) return false;
             var scale = _definitions.Actors[target.DefinitionId].KnockbackMultiplier * EffectStatusScale(target.Id, 4, DamageType.Piercing);
             distance *= scale; seconds *= scale;
             // Scaling happens first, so a zero multiplier cancels the push. Only a zero distance

@@ -5,7 +5,7 @@ public sealed partial class CombatWorld {
         if (!_definitions.Actors[actor.DefinitionId].Installation) return;
         if (!enabled) {
             // Deactivation frees only effects bound to the activation lifetime.
-            foreach (EffectObject effect in _effectPool) if (effect.Kind != ObjectKind.None && effect.Context.Owner == actor.Id && effect.Context.ActivationLifetime) FreeEffect(effect, false);
+            foreach (EffectObject effect in _effectPool) if (effect.Kind != ObjectKind.Free && effect.Context.Owner == actor.Id && effect.Context.ActivationLifetime) FreeEffect(effect, false);
         }
         // No event is raised before effects have started.
         if (_effectsStarted) OwnerEvent(actor.Id, enabled ? EffectEvent.Activated : EffectEvent.Deactivated, 0, actor.Position);
@@ -72,7 +72,7 @@ public sealed partial class CombatWorld {
             if (!target.Alive || target.Hp <= 0 || !RelativeMatch(a.Team, owner, target) || (a.Layers & target.Layer) == 0 || a.ExcludePrevious && (target.Id == context.Previous || target.Id == context.Target)) continue;
             // A Self shape hits only the owner when the team filter is Self, and otherwise only
             // the current target.
-            if (a.Shape == EffectShape.Self && target.Id != (a.Team == RelativeTeam.Self ? owner.Id : context.Target)) continue;
+            if (a.Shape == EffectShape.Single && target.Id != (a.Team == RelativeTeam.Self ? owner.Id : context.Target)) continue;
             V3d delta = Aim(target) - center; Fix elevation = target.Position.Y - owner.Position.Y;
             // Elevation is measured from the owner, not from the shape centre.
             if (elevation < a.MinElevation || elevation > a.MaxElevation) continue;
@@ -182,8 +182,8 @@ public sealed partial class CombatWorld {
             // Summons join Enemies only when the spawner is an enemy. Every other spawner's
             // summons join Allies.
             var init = new ActorInit { DefinitionId = a.DefinitionId, Team = spawner.Team == Team.Enemies ? Team.Enemies : Team.Allies, RosterOrdinal = (int)effect.Serial, OwnerId = spawner.Id, Position = preferred with { Y = _geometry.HeightAt(preferred.XZ) }, Hp = FixMath.Max(1, EffectAmount(a.Amount, context)), MaxHp = FixMath.Max(1, EffectAmount(a.Amount, context)), MoveProfileId = def.MoveProfileId, SensorProfileId = def.SensorProfileId, AttackProfileId = def.AttackProfileId };
-            if (def.Installation && !def.Destructible) init = init with { Flags = (init.Flags | ActorFlags.Invulnerable) & ~ActorFlags.CapturePoint };
-            if (!def.BlocksMovement) init = init with { Flags = init.Flags & ~ActorFlags.Solid };
+            if (def.Installation && !def.Destructible) init = init with { Flags = (init.Flags | ActorFlags.Invulnerable) & ~ActorFlags.Targetable };
+            if (!def.BlocksMovement) init = init with { Flags = init.Flags & ~ActorFlags.BlocksMovement };
             // The spawn preview is used only to find a separated position before the real add.
             ActorState spawned = SpawnState(init, _nextId); V3d accepted = def.BlocksMovement ? SeparateBodies(spawned, spawned.Position, spawned.Position, 0) : spawned.Position;
             init = init with { Position = accepted with { Y = _geometry.HeightAt(accepted.XZ) } };

@@ -25,18 +25,18 @@ public sealed partial class CombatWorld : System.IDisposable
     }
 
     /// <summary>
-    /// Non-player actors always move on their own. Player actors do so only in Free mode, and never
+    /// Non-player actors always move on their own. Player actors do so only in Auto mode, and never
     /// the selected one.
     /// </summary>
     private bool AutonomousMovement(ActorState actor)
-        => actor.Team != TeamId.Player
-           || (_movementMode == SquadMovementMode.Free && actor.Id != _selectedActorId);
+        => actor.Team != Team.Allies
+           || (_movementMode == SquadMovementMode.Auto && actor.Id != _selectedActorId);
 
     private void ReleaseFormation()
     {
         foreach (var actor in _actors)
         {
-            if (actor.Team != TeamId.Player || actor.MoveGroup == 0)
+            if (actor.Team != Team.Allies || actor.MoveGroup == 0)
                 continue;
             actor.MoveGroup = 0;
             actor.GroupArrived = false;
@@ -58,7 +58,7 @@ public sealed partial class CombatWorld : System.IDisposable
         ActorState selected = null;
         if (command.TargetId != 0
             && (!TryActor(command.TargetId, out selected)
-                || selected.Team != TeamId.Player
+                || selected.Team != Team.Allies
                 || !selected.Enabled))
             return ResultCode.InvalidInput;
         var mode = (SquadMovementMode)command.Flags;
@@ -73,7 +73,7 @@ public sealed partial class CombatWorld : System.IDisposable
         _formationLeaderId = mode == SquadMovementMode.Follow ? _selectedActorId : 0;
         foreach (var actor in _actors)
         {
-            if (actor.Team != TeamId.Player)
+            if (actor.Team != Team.Allies)
                 continue;
             actor.DirectControl = actor.Id == _selectedActorId;
             // A player actor with no pending player order is stopped if it is now directly
@@ -233,9 +233,9 @@ public sealed partial class CombatWorld : System.IDisposable
                         center.Z + z * new Fix(32768L)), profile);
                     if ((actor.Flags & ActorFlags.Airborne) != 0)
                     {
-                        candidate.Y = profile.TerrainFollow
+                        candidate = candidate with { Y = profile.TerrainFollow
                             ? _geometry.HeightAt(candidate.XZ) + profile.Altitude
-                            : actor.Position.Y;
+                            : actor.Position.Y };
                     }
                     // _formationSlots[0] is always the leader's goal, because UpdateFormation adds
                     // it first. Candidates farther from it than the formation radius are rejected.
@@ -287,7 +287,7 @@ public sealed partial class CombatWorld : System.IDisposable
     {
         // An autonomous player move is rewritten as an AI Stop on arrival. This prevents
         // PlayerMovementPending from still treating it as a player order.
-        if (actor.Team == TeamId.Player
+        if (actor.Team == Team.Allies
             && AutonomousMovement(actor)
             && actor.CommandKind == CommandKind.Move)
         {
@@ -733,7 +733,7 @@ public sealed partial class CombatWorld : System.IDisposable
         if (request.Kind == GeometryKind.MovePreview && TryActor(request.ActorId, out var actor))
         {
             var sweep = SweepBody(actor, request.Points[0], request.Points[1]);
-            return new(request.RequestId, sweep.Open ? ResultCode.Ok : ResultCode.TerrainBlocked,
+            return new(request.RequestId, sweep.Open ? ResultCode.Ok : ResultCode.Blocked,
                 sweep.Open, sweep.Position, [request.Points[0], sweep.Position]);
         }
         return _geometry.EvaluateStaticGeometry(request);
@@ -769,9 +769,9 @@ public sealed partial class CombatWorld : System.IDisposable
                 _geometryResults.Add(EvaluateGeometry(request));
                 continue;
             }
-            // Reach is cancelled after a non-complete finish, or when the given actor is disabled
+            // Reach is cancelled after a finish other than Success, or when the given actor is disabled
             // or the given target is dead.
-            var code = _finished && _finishKind != FinishKind.Complete
+            var code = _finished && _finishKind != FinishKind.Success
                   || (request.ActorId != 0
                       && (!TryActor(request.ActorId, out var reachActor) || !reachActor.Enabled))
                   || request.TargetId != 0
