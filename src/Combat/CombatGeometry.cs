@@ -2807,7 +2807,8 @@ public sealed partial class CombatGeometry : IDisposable
     /// edge slope and the boundary room LineCellOpen reads depend only on height regions, which
     /// never change, so the first call allocates the tables and bakes them once. Each edge is cut
     /// where it crosses region outlines; every piece is sampled at its start, middle and end as an
-    /// approach from the edge's start, and its slope is read at the middle.
+    /// approach from the edge's start, and its slope is read at the middle. Rooms are capped at
+    /// FieldRange, as the distance field is.
     /// </summary>
     private void BakeWalkingEdges(Bounds2d bounds)
     {
@@ -2857,7 +2858,7 @@ public sealed partial class CombatGeometry : IDisposable
                             cuts[cutCount++] = crossing.Low; cuts[cutCount++] = crossing.High;
                         }
                         cuts.AsSpan(0, cutCount).Sort();
-                        Fix room = Fix.MaxValue, slope = FixMath.Max(_navSlope[cell], _navSlope[next]), previous = 0;
+                        Fix room = FieldRange, slope = FixMath.Max(_navSlope[cell], _navSlope[next]), previous = 0;
                         for (int i = 0; i < cutCount; i++)
                         {
                             Fix cut = cuts[i];

@@ -296,6 +296,11 @@ public readonly record struct V3d(Fix X, Fix Y, Fix Z) : IComparable<V3d>
         // A zero-length vector yields Up instead of dividing by zero.
         get { var length = Length; return length.Raw > 0L ? this * ((Fix)1 / length) : Up; }
     }
+    /// <summary>
+    /// Prints the coordinates only: the derived Normalized is itself a V3d, so printing every
+    /// property would recurse without end.
+    /// </summary>
+    private bool PrintMembers(System.Text.StringBuilder builder) { builder.Append($"X = {X}, Y = {Y}, Z = {Z}"); return true; }
     public static readonly V3d Zero = default;
     public static readonly V3d Up = new((Fix)0, (Fix)1, (Fix)0);
 }
