@@ -42,14 +42,18 @@ public class CombatBridgeTests
         switch (value.ValueKind)
         {
             case JsonValueKind.Object:
-                var property = value.EnumerateObject().FirstOrDefault();
-                switch (property.Name)
+                foreach (var property in value.EnumerateObject())
                 {
-                    case "$i64": return property.Value.EnumerateArray().Select(x => x.GetInt64()).ToArray();
-                    case "$bytes": return System.Convert.FromBase64String(property.Value.GetString()!);
-                    case "$strings": return property.Value.EnumerateArray().Select(x => x.GetString()!).ToArray();
-                    case "$v2": return new Vector2(property.Value[0].GetSingle(), property.Value[1].GetSingle());
-                    case "$v3": return new Vector3(property.Value[0].GetSingle(), property.Value[1].GetSingle(), property.Value[2].GetSingle());
+                    var v = property.Value;
+                    switch (property.Name)
+                    {
+                        case "$i64": return v.EnumerateArray().Select(x => x.GetInt64()).ToArray();
+                        case "$bytes": return System.Convert.FromBase64String(v.GetString()!);
+                        case "$strings": return v.EnumerateArray().Select(x => x.GetString()!).ToArray();
+                        case "$v2": return new Vector2(v[0].GetSingle(), v[1].GetSingle());
+                        case "$v3": return new Vector3(v[0].GetSingle(), v[1].GetSingle(), v[2].GetSingle());
+                    }
+                    break;
                 }
                 var dictionary = new GDDictionary();
                 foreach (var field in value.EnumerateObject()) dictionary[field.Name] = Convert(field.Value);
@@ -58,7 +62,7 @@ public class CombatBridgeTests
                 var array = new GDArray();
                 foreach (var item in value.EnumerateArray()) array.Add(Convert(item));
                 return array;
-            case JsonValueKind.Number: return value.TryGetInt64(out var integer) ? integer : value.GetDouble();
+            case JsonValueKind.Number: return value.TryGetInt64(out var integer) ? (Variant)integer : value.GetDouble();
             case JsonValueKind.String:
                 var text = value.GetString()!;
                 if (!text.StartsWith('$')) return text;
@@ -137,12 +141,14 @@ public class CombatBridgeTests
         bridge.ConfigureDrops(Text(Args("bridge.ConfigureDrops")[0]));
         var frames = new List<(Dictionary<long, (double, double, double)>, List<(EventKind, long, long, long, long)>)>();
         var frame = bridge.Step(Packet(Args("bridge.Step", "orders")[0]));
+        Assert.True(frame["ok"].AsBool(), frame.ToString());
         Assert.Equal(1, frame["tick"].AsInt64());
         frames.Add((Actors(frame), Events(frame).ToList()));
         for (long tick = 2; tick <= 300 && !frames[^1].Item2.Any(e => e.Item1 == EventKind.Finished); tick++)
         {
             Assert.True(bridge.SubmitStep(TickPacket(tick))["ok"].AsBool());
             frame = bridge.PollStep(true);
+            Assert.True(frame["ok"].AsBool(), frame.ToString());
             Assert.Equal(tick, frame["tick"].AsInt64());
             frames.Add((Actors(frame), Events(frame).ToList()));
         }
@@ -185,7 +191,7 @@ public class CombatBridgeTests
         var input = CombatBridge.ReadInit(init);
         Assert.Equal(epoch, input.WorldEpoch);
         Assert.Equal(new[] { "00:00000000", "01:00000000" }, input.Definitions.Actors.Select(a => a.Id));
-        Assert.Equal(new[] { 0, 2 }, input.Definitions.Actors[0].Abilities);
+        Assert.Equal(new[] { 1 }, input.Definitions.Actors[1].Abilities);
         Assert.Equal((Fix)6, input.Definitions.Attacks[2].Range);
         Assert.Equal(new long[] { 1, 2, 3, 4 }, input.Actors.Select(a => a.EntityId));
         Assert.Equal(Team.Enemies, input.Actors[2].Team);
@@ -254,6 +260,7 @@ public class CombatBridgeTests
     public void Job11_WallPreviewIsAnsweredInTheNextFrame()
     {
         var wall = Args("bridge.RequestWallPlacement");
+        Keep(1);
         var early = new CombatBridge().RequestWallPlacement(wall[0].GetInt64(), Packet(wall[1]));
         Assert.Equal("Combat is not initialized", early["detail"].AsString());
         var bridge = Start();
