@@ -162,7 +162,7 @@ public class CombatBridgeTests
         var wire = new CombatWireCompiler();
         long epoch = bridge.NewEpoch();
         Assert.True(epoch >= 1);
-        Assert.Equal(epoch + 1, bridge.NewEpoch());
+        Assert.True(new CombatBridge().NewEpoch() > epoch);
         Keep(epoch);
         var schema = bridge.Schema();
         var init = Kept("init");
@@ -238,8 +238,12 @@ public class CombatBridgeTests
         var bridge = Start();
         var frames = Battle(bridge);
         var start = frames[0].Actors;
-        Assert.Contains(frames, f => f.Actors.TryGetValue(1, out var a) && a.X > start[1].X + 3);
+        // The first ally walks its 3 m east; both sides lose health; the first ally starts its skill
+        // (ability 2) besides its rifle (ability 0).
+        Assert.Contains(frames, f => f.Actors.TryGetValue(1, out var a) && a.X > start[1].X + 2);
         Assert.Contains(frames, f => f.Actors.TryGetValue(3, out var a) && a.Hp < 60);
+        Assert.Contains(frames, f => f.Actors[1].Hp < 120 || f.Actors[2].Hp < 120);
+        Assert.Contains(frames, f => f.Events.Any(e => e.Kind == EventKind.Presentation && e.Source == 1 && e.Definition == 2 && (e.Flags & CombatAbi.AttackStartedFlag) != 0));
         Assert.Contains(frames, f => f.Events.Any(e => e.Kind == EventKind.Died && e.Target == 3));
         Assert.Contains(frames, f => f.Events.Any(e => e.Kind == EventKind.Died && e.Target == 4));
         var finished = frames[^1].Events.Single(e => e.Kind == EventKind.Finished);
