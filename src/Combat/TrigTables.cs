@@ -3,9 +3,9 @@ namespace Protocol1401.Combat;
 /// <summary>
 /// Lookup tables behind FixTrig, 4097 entries each so index 4096 holds the exact endpoint.
 /// SinQuarter[i] is round(65536·sin(i/4096 of a quarter turn)) as raw Fix; AtanOctant[i] is
-/// round(atan(i/4096)/2π·2^32) in phase units. Every exact value lies at least 6e-5 raw units from
-/// a rounding midpoint, far beyond the error of Math.Sin/Math.Atan, so the rounded tables come out
-/// the same on every machine.
+/// round(atan(i/4096)/2π·2^32) in phase units. Every exact value lies at least 6e-5 of a unit from
+/// a rounding midpoint, far beyond the few-ulp error of Math.Sin/Math.Atan, so the rounded tables
+/// come out the same on every machine.
 /// </summary>
 internal static class TrigTables
 {
