@@ -12,7 +12,9 @@ namespace Protocol1401.Tests;
 /// <summary>Jobs 1-8, 23 and 26 through DomainBridge, ManifestBridge and CombatWireCompiler as the host calls them.</summary>
 public class DomainTests
 {
-    static readonly string CatalogText = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Data", "catalog.json"));
+    /// <summary>The test catalog: the rows that the host script Data/domain.json passes to Configure.</summary>
+    static readonly string CatalogText = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Data", "domain.json")), documentOptions: new() { CommentHandling = System.Text.Json.JsonCommentHandling.Skip })!
+        .AsArray().Single(step => (string?)step!["call"] == "domain.Configure")!["args"]![0]!.ToJsonString();
     static JsonArray Rows => JsonNode.Parse(CatalogText)!.AsArray();
     static JsonObject Row(string type, string id) => (JsonObject)Rows.OfType<JsonObject>().Single(r => (string)r["type"]! == type && (string)r["id"]! == id).DeepClone();
     static JsonObject Json(string text) => JsonNode.Parse(text)!.AsObject();
@@ -38,7 +40,7 @@ public class DomainTests
         Assert.Equal(90, bridge.CombatDefinition("enemies", "brute")["max_hp"].AsInt64());
         Assert.Equal("catalog", Code(bridge.Extend("[{\"type\":\"enemies\",\"id\":\"brute\",\"max_hp\":91}]")));
         // Documents carry raw scalars as {"$q16": n}; only the requested categories are kept.
-        var document = "{\"schema_version\":3,\"definitions\":" + CatalogText.Replace("\"max_hp\": 40", "\"max_hp\": {\"$q16\": 98304}") + "}";
+        var document = "{\"schema_version\":3,\"definitions\":" + CatalogText.Replace("\"max_hp\":40", "\"max_hp\":{\"$q16\":98304}") + "}";
         Assert.Equal("{\"ok\":true}", bridge.ConfigureDocuments([document], ["rules", "currencies", "enemies"], false));
         Assert.Equal(98304, bridge.CombatDefinition("enemies", "grunt")["max_hp"].AsGodotDictionary()["$raw"].AsInt64());
         Assert.Empty(bridge.CombatDefinition("parts", "head_a"));
