@@ -85,7 +85,7 @@ public static class PreparationGeometry
         V2d facing = portal["angle"] is not null ? Rotate(new V2d(Fix.One, Fix.Zero), FixedNode.Fixed(portal, "angle")) : outward;
         Fix projection = facing.Dot(outward);
         Fix width = portal["width_ratio"] is not null ? FixedNode.Fixed(portal, "width_ratio") * (limit * 2 - Fix.One) * Fix.Max(projection, Fix.Zero) : FixedNode.Fixed(portal, "width");
-        // The divisor is floored at one raw step so a zero or negative fit cannot divide by zero.
+        // The divisor is floored at one raw step so a zero or negative projection cannot divide by zero.
         Fix opening = width / Fix.Max(projection, new Fix(1L));
         Fix available = limit - Half - opening * Half;
         // Available is clamped at zero so a doorway too wide for its edge cannot push position past
