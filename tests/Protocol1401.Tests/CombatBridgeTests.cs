@@ -230,6 +230,13 @@ public class CombatBridgeTests
         Assert.False(released["ok"].AsBool());
         Assert.Equal("StaleEpoch", released["code"].AsString());
         Assert.Equal("StaleEpoch", geometry.GeometryBatch(handle, Packet(Args("geometry.GeometryBatch")[1]))["code"].AsString());
+        // A battle on the same arena takes over a prepared geometry and its lease.
+        var battle = new CombatBridge();
+        battle.UsePreparedGeometry(geometry, geometry.PrepareGeometry(Kept("init")));
+        Assert.True(battle.Initialize(Kept("init"))["ok"].AsBool());
+        Assert.True(battle.PreparedGeometryReused());
+        Assert.Equal(0, geometry.GeometryLeaseCount());
+        battle.Dispose();
     }
 
     [Fact]
