@@ -50,6 +50,17 @@ public class DomainTests
         Assert.Equal("catalog", (string)failure["code"]!);
         Assert.False((bool)failure["ok"]!);
         Assert.Equal("콘텐츠 정의를 불러오지 못했습니다. 콘텐츠 데이터를 확인해 주세요.", (string)failure["message"]!);
+        Assert.True(bridge.IsFailureMessage((string)failure["message"]!));
+        Assert.Contains("room_profiles", bridge.CatalogCategories("candidate_diagnostics"));
+    }
+
+    [Fact]
+    public void EveryErrorCodeHasItsOwnFeedback()
+    {
+        var bridge = new DomainBridge(); var fallback = bridge.FailureMessage("no_such_code");
+        var codes = typeof(ErrorCodes).GetFields().Select(f => (string)f.GetRawConstantValue()!).ToArray();
+        Assert.Equal(133, codes.Length);
+        Assert.All(codes, code => Assert.NotEqual(fallback, bridge.FailureMessage(code)));
     }
 
     [Fact]
