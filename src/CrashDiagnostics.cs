@@ -8,6 +8,11 @@ using System.Threading.Tasks;
 public partial class CrashDiagnostics : Node
 {
     [Signal] public delegate void DomainErrorEventHandler(string message);
+    /// <summary>Signal names, as Godot's source generator would write them for the [Signal] delegates above.</summary>
+    public new class SignalName : Node.SignalName
+    {
+        public static readonly StringName DomainError = "DomainError";
+    }
     private static readonly object Gate = new();
     private static string logPath = "";
     private static bool registered;
@@ -67,7 +72,7 @@ public partial class CrashDiagnostics : Node
             try
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(logPath)!);
-                using var f = new FileStream(logPath, FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
+                using var f = new FileStream(logPath, FileMode.Append, System.IO.FileAccess.Write, FileShare.ReadWrite);
                 f.Write(Encoding.UTF8.GetBytes(text));
                 // Flushing to disk keeps the entry if the process dies right after.
                 f.Flush(true);

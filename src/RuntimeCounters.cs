@@ -75,7 +75,7 @@ public partial class RuntimeCounters : RefCounted
   private static long ShaderOperations(int link)
   {
     // The -1 result is returned off Linux or without the trace variable, before any native lookup.
-    if (!OperatingSystem.IsLinux() || Environment.GetEnvironmentVariable("P1401_DRIVER_TRACE") == null) return -1;
+    if (!OperatingSystem.IsLinux() || System.Environment.GetEnvironmentVariable("P1401_DRIVER_TRACE") == null) return -1;
     if (shaderCounter == null)
     {
       IntPtr symbol = LookupSymbol(IntPtr.Zero, "p1401_shader_count");

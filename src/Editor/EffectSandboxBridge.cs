@@ -37,7 +37,7 @@ public partial class EffectSandboxBridge : RefCounted {
       var ready=(_skill?player.SkillSecondsLeft:player.AttackSecondsLeft)<=0;
       // "fire" triggers skills and attacks, while "basic" triggers only attacks. Commands apply on
       // the next tick, and Seq keeps rising until Close resets it.
-      if((fire||(basic&&!_skill))&&ready) _commands.Add(new(){Seq=++_sequence,ApplyTick=_world.Tick+1,Kind=_skill?CommandKind.Skill:CommandKind.Attack,ActorId=1,TargetId=target,DefinitionId=_selected,Payload=new(){Goal=cursor,Issuer=CommandIssuer.Player}});
+      if((fire||(basic&&!_skill))&&ready) _commands.Add(new(){Seq=++_sequence,ApplyTick=_world.Tick+1,Kind=_skill?CommandKind.Cast:CommandKind.Attack,ActorId=1,TargetId=target,DefinitionId=_selected,Payload=new(){Goal=cursor,Issuer=CommandIssuer.Player}});
       // Living, off-cooldown dummies on other teams aim at where the player stands now. Dummies
       // only act while the player is alive.
       if(_dummyAttacks&&player.Hp>0)foreach(var dummy in _frame.Value.Actors)if(dummy.Id!=1&&dummy.Team!=player.Team&&dummy.Hp>0&&dummy.AttackSecondsLeft<=0)_commands.Add(new(){Seq=++_sequence,ApplyTick=_world.Tick+1,Kind=CommandKind.Attack,ActorId=dummy.Id,TargetId=1,DefinitionId=_dummyProfile,Payload=new(){Goal=player.Position,Issuer=CommandIssuer.Player}});
@@ -49,12 +49,12 @@ public partial class EffectSandboxBridge : RefCounted {
   /// Nested action lists and referenced ability programs are searched recursively. A plain action
   /// counts only if its op is at most 5, it has no shape and it does not aim at Self.
   /// </summary>
-  private bool Visit(IEnumerable<EffectAction> actions,HashSet<EffectProgram> visited)=>actions.Any(action=>action.Op is EffectOp.AddAction or EffectOp.RemoveAction or EffectOp.CancelAction or EffectOp.InterruptAction ? Visit(action.Actions,visited) : action.Op==EffectOp.Ability ? _profiles.Any(profile=>profile.Program!=null&&profile.Program.Id==action.Reference&&VisitCandidate(profile.Program,visited)) : (int)action.Op<=5&&action.Shape==default&&action.Team!=RelativeTeam.Self);
+  private bool Visit(IEnumerable<EffectAction> actions,HashSet<EffectProgram> visited)=>actions.Any(action=>action.Op is EffectOp.Delay or EffectOp.Repeat or EffectOp.Prepare or EffectOp.Recover ? Visit(action.Actions,visited) : action.Op==EffectOp.Ability ? _profiles.Any(profile=>profile.Program!=null&&profile.Program.Id==action.Reference&&VisitCandidate(profile.Program,visited)) : (int)action.Op<=5&&action.Shape==default&&action.Team!=RelativeTeam.Self);
   /// <summary>
   /// visited.Add is false for a repeat program, so each program is checked once and reference
   /// cycles end.
   /// </summary>
-  private bool VisitCandidate(EffectProgram candidate,HashSet<EffectProgram> visited)=>visited.Add(candidate) && candidate.Events.SelectMany(rules=>rules).Where(rule=>rule.Event is EffectEvent.Struck or EffectEvent.TargetIntersect).Any(rule=>Visit(rule.Actions,visited));
+  private bool VisitCandidate(EffectProgram candidate,HashSet<EffectProgram> visited)=>visited.Add(candidate) && candidate.Events.SelectMany(rules=>rules).Where(rule=>rule.Event is EffectEvent.Attack or EffectEvent.Cast).Any(rule=>Visit(rule.Actions,visited));
   private Godot.Collections.Dictionary Snapshot() {
     Godot.Collections.Array actors=new(), effects=new(), events=new(), statuses=new();
     if(!_frame.HasValue||_world==null) return new();

@@ -72,7 +72,7 @@ public partial class CombatEventConsumer : RefCounted
 		_arguments[0]=PresentationKeys.Value(kind);_arguments[1]=value;_arguments[2]=from;_arguments[3]=to;_arguments[4]=duration;_arguments[5]=color;_arguments[6]=radius;try{using Variant result=sim.Call(PresentationKeys.Name("presentation_spatial"),_arguments.AsSpan(0,7));return result.AsGodotDictionary();}finally{_arguments[1]=default;}
 	}
 	/// <summary>Binds the spawn events of the packet's frame to the host.</summary>
-	public void BindSpawns(GodotObject sim,Godot.Collections.Dictionary packet){RequireHost(sim);using(packet)using(Variant v=packet[PresentationKeys.Value("presentation")]){FrameOutput frame=((CombatBridge)v.AsGodotObject()).Presentation.Frame;foreach(CombatEvent e in frame.Events){if(e.Kind!=EventKind.Spawn)continue;bool enemy=false;foreach(ActorView a in frame.Actors)if(a.Id==e.TargetId){enemy=a.Team==Team.Enemies;break;}
+	public void BindSpawns(GodotObject sim,Godot.Collections.Dictionary packet){RequireHost(sim);using(packet)using(Variant v=packet[PresentationKeys.Value("presentation")]){FrameOutput frame=((CombatBridge)v.AsGodotObject()).Presentation.Frame;foreach(CombatEvent e in frame.Events){if(e.Kind!=EventKind.Spawned)continue;bool enemy=false;foreach(ActorView a in frame.Actors)if(a.Id==e.TargetId){enemy=a.Team==Team.Enemies;break;}
 	// A target missing from the frame's actors binds as not enemy.
 	_arguments[0]=e.CommandSeq;_arguments[1]=e.DefinitionId;_arguments[2]=e.TargetId;_arguments[3]=enemy;using Variant ack=sim.Call(PresentationKeys.Name("presentation_bind_spawn"),_arguments.AsSpan(0,4));}}}
 	/// <summary>Consumes the frame's events that are newer than the last consumed sequence.</summary>
@@ -120,7 +120,7 @@ public partial class CombatEventConsumer : RefCounted
 				EffectVisualCode code=EffectVisualCode.Unpack(e.Revision);Godot.Collections.Dictionary caster=Actor(sim,e.SourceId);
 				// Only visuals with a shape and an op ordered at or below Equipment mark their
 				// command as resolved.
-				if(code.Shape!=EffectShape.None&&code.Op<=EffectOp.Equipment)_resolved.Add(e.CommandSeq);
+				if(code.Shape!=EffectShape.Single&&code.Op<=EffectOp.Equipment)_resolved.Add(e.CommandSeq);
 				AreaVisual(sim,caster,ability,code,point,(double)e.Amount);
 				// Reveal and Mark produce no authored impact.
 				if(code.Op is not (EffectOp.Reveal or EffectOp.Mark))Authored(sim,"impact",e.DefinitionId,ability,caster,point,Actor(sim,e.TargetId));

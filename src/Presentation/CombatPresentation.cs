@@ -208,14 +208,14 @@ public partial class CombatPresentation : RefCounted
         // seeded with the current values so the first frame has no movement segment.
         if (!actor.ContainsKey(PresentationKeys.Value("command")))
         {
-            Godot.Collections.Dictionary command = new()
+            Godot.Collections.Dictionary initial = new()
             {
                 [PresentationKeys.Value("kind")] = "auto",
                 [PresentationKeys.Value("target")] = Godot.Vector2.Zero,
                 [PresentationKeys.Value("path")] = new Godot.Collections.Array(),
             };
-            _commands[id] = command;
-            using (Variant value = command) actor[PresentationKeys.Value("command")] = value;
+            _commands[id] = initial;
+            using (Variant value = initial) actor[PresentationKeys.Value("command")] = value;
             actor[PresentationKeys.Value("previous_position3")] = Vector(a.Position);
             actor[PresentationKeys.Value("previous_facing")] = Godot.Vector2.FromAngle((float)a.Facing);
         }
@@ -249,7 +249,7 @@ public partial class CombatPresentation : RefCounted
         if (first || a.SurfaceUp != old.SurfaceUp) actor[PresentationKeys.Value("surface_up")] = Vector(a.SurfaceUp);
         // Both derive from one angle on the XZ plane. For example, facing 0 gives facing (1, 0)
         // and aim_direction (1, 0, 0).
-        if (first || a.Facing != old.Facing) { actor[PresentationKeys.Value("facing")] = Godot.Vector2.FromAngle((float)a.Facing); actor[PresentationKeys.Value("aim_direction")] = new Vector3((float)Math.Cos(a.Facing), 0.0f, (float)Math.Sin(a.Facing)); }
+        if (first || a.Facing != old.Facing) { actor[PresentationKeys.Value("facing")] = Godot.Vector2.FromAngle((float)a.Facing); actor[PresentationKeys.Value("aim_direction")] = new Vector3((float)Math.Cos((double)a.Facing), 0.0f, (float)Math.Sin((double)a.Facing)); }
         if (first || a.Hp != old.Hp) actor[PresentationKeys.Value("hp")] = a.Hp;
         if (first || a.MaxHp != old.MaxHp) actor[PresentationKeys.Value("max_hp")] = a.MaxHp;
         if (first || a.Shield != old.Shield) actor[PresentationKeys.Value("shield")] = a.Shield;
