@@ -439,7 +439,8 @@ public partial class CombatBridge : RefCounted
         return WriteFrame(frame);
     });
     /// <summary>
-    /// Queues a wall preview on the worker. The packet is decoded here, on the calling thread, and
+    /// Queues a wall preview on the worker. The packet holds world_epoch, actor, range (raw) and
+    /// tables whose first terrain row is the wall. It is decoded here, on the calling thread, and
     /// the answer arrives as a geometry_results row of the next frame.
     /// </summary>
     public Godot.Collections.Dictionary RequestWallPlacement(long requestId, Godot.Collections.Dictionary packet) => Boundary(() =>
