@@ -267,6 +267,30 @@ public class CombatBridgeTests
         bridge.Dispose();
     }
 
+    [Theory]
+    [InlineData("abi_version", "Unsupported ABI")]
+    [InlineData("roster_digest", "Missing digest roster_digest")]
+    [InlineData("content_digest", "Invalid initialization header")]
+    [InlineData("actor_init", "Invalid table stride")]
+    public void Job11_InitializeRefusesABrokenPacket(string key, string detail)
+    {
+        var bridge = new CombatBridge();
+        Keep(bridge.NewEpoch());
+        var packet = Kept("init");
+        var actors = packet["tables"].AsGodotDictionary()["actor_init"].AsGodotDictionary();
+        switch (key)
+        {
+            case "abi_version": packet[key] = 3; break;
+            case "roster_digest": packet.Remove(key); break;
+            case "content_digest": packet[key] = new byte[31]; break;
+            case "actor_init": actors["i"] = actors["i"].AsInt64Array()[..^1]; break;
+        }
+        var result = bridge.Initialize(packet);
+        Assert.Equal("InvalidInput", result["code"].AsString());
+        Assert.Equal(detail, result["detail"].AsString());
+        bridge.Dispose();
+    }
+
     [Fact]
     public void Job11_WallPreviewIsAnsweredInTheNextFrame()
     {
