@@ -845,7 +845,7 @@ public sealed partial class CombatGeometry : IDisposable
         // vanishes, +X.
         V2d normal = FixedGeometry.SignedDistance(body.Shape, point.XZ) < 0
             ? nearest - point.XZ : point.XZ - nearest;
-        if (normal.LengthSquared < Epsilon)
+        if (normal == default)
         {
             Fix epsilon = Epsilon;
             normal = new(
@@ -854,7 +854,7 @@ public sealed partial class CombatGeometry : IDisposable
                 FixedGeometry.SignedDistance(body.Shape, new(point.X, point.Z + epsilon)) -
                 FixedGeometry.SignedDistance(body.Shape, new(point.X, point.Z - epsilon)));
         }
-        return normal.LengthSquared > Epsilon
+        return normal != default
             ? new V3d(normal.X, 0, normal.Z).Normalized : new V3d(1, 0, 0);
     }
     internal static Fix PointShapeDistance(V3d p, ShapeDefinition shape)

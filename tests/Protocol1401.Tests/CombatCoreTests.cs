@@ -183,6 +183,16 @@ public class CombatCoreTests
     }
 
     [Fact]
+    public void SolidBoundariesStopTracesAtAnyHeight()
+    {
+        using var geometry = World([Block(2) with { SolidBoundary = true }]);
+        var hit = geometry.TraceShot(new V3d(-3, 1, R(1, 2)), new V3d(3, 1, R(1, 2)));
+        // A hit lands a few raw units short of the face; its normal still points back out of it.
+        Assert.Equal(new V3d(-1, 0, 0), hit.Normal);
+        Assert.False(geometry.LineOfSight(new V3d(-3, 3, 0), new V3d(3, 3, 0)));
+    }
+
+    [Fact]
     public void VectorsPrintTheirCoordinates() =>
         Assert.Equal("V3d { X = 1, Y = 2.5, Z = -3 }", new V3d(1, R(5, 2), -3).ToString());
 
