@@ -54,7 +54,7 @@ public sealed partial class CombatWorld : IDisposable
         var last = _lastCommandSeq;
         foreach (var c in input.Commands)
         {
-            if (c.Seq <= last || c.ApplyTick < input.ExpectedTick || c.ActorId < 0 || c.TargetId < 0 || c.ExpectedRevision < 0 || (uint)c.Kind > (uint)CommandKind.ApplyEffect)
+            if (c.Seq <= last || c.ApplyTick < input.ExpectedTick || c.ActorId < 0 || c.TargetId < 0 || c.ExpectedRevision < 0 || (uint)c.Kind > (uint)CommandKind.CameraHack)
                 throw new CombatInputException("Invalid command envelope", ResultCode.InvalidInput);
             var payload = c.Payload;
             // Non-neutral relations are only accepted on ApplyEffect commands with Damage, Area or

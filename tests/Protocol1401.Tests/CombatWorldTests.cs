@@ -1,0 +1,127 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Protocol1401.Combat;
+using Xunit;
+
+namespace Protocol1401.Tests;
+
+/// <summary>
+/// The combat world as CombatBridge drives it: an initialization packet (what ReadInit decodes),
+/// then one TickInput per step. Behaviour programs, movement around terrain, progress rules and the
+/// command envelope.
+/// </summary>
+public class CombatWorldTests
+{
+    const long Epoch = 1;
+
+    /// <summary>A 32 m arena with one unit definition and default profiles.</summary>
+    static InitPacket Packet(ActorInit[] actors, TerrainBody[]? bodies = null, BehaviorProgram behavior = null) => new()
+    {
+        BattlePolicyJson = """{"alarm_active_ratio":0.5,"fog_cell_size":2,"formation":{"clump_distance":1,"radius":3},"shoot_reveal_seconds":1}""",
+        WorldEpoch = Epoch, Seed = 1401, Round = 1, ContentDigest = new byte[32], RosterDigest = new byte[32],
+        Definitions = new DefinitionTable
+        {
+            DamageMultipliers = Enumerable.Repeat(Fix.One, 16).ToArray(),
+            Actors = [new ActorDefinition { Id = "unit", Behavior = behavior }],
+            Movement = [new MovementProfile()], Sensors = [new SensorProfile()], Attacks = [new AttackProfile()],
+        },
+        Actors = actors,
+        Terrain = new GeometryInit { WorldEpoch = Epoch, Bounds = new((Fix)(-16), (Fix)(-16), (Fix)16, (Fix)16), Bodies = bodies ?? [] },
+    };
+
+    static ActorInit Unit(long id, Team team, Fix x, Fix z, int ordinal = 0) =>
+        new() { EntityId = id, Team = team, RosterOrdinal = ordinal, Position = new(x, Fix.Zero, z) };
+
+    /// <summary>A wall from (0, -3) to (0, 3), 0.25 m thick either side and 2 m high.</summary>
+    static TerrainBody Wall(long id) => new()
+    {
+        Id = id, Hp = (Fix)100,
+        Shape = new ShapeDefinition { Kind = ShapeKind.Wall, Center = new((Fix)0, (Fix)(-3)), End = new((Fix)0, (Fix)3), Radius = Fix.Ratio(1, 4), Height = (Fix)2 },
+    };
+
+    static FrameOutput Step(CombatWorld world, params Command[] commands) =>
+        world.Step(new TickInput { WorldEpoch = Epoch, ExpectedTick = world.Tick + 1, Commands = commands });
+
+    static GeometryRequest ThroughWall(long requestId, long actorId) => new()
+    {
+        RequestId = requestId, Kind = GeometryKind.MovePreview, ActorId = actorId,
+        Points = [new((Fix)(-4), Fix.Zero, Fix.Zero), new((Fix)4, Fix.Zero, Fix.Zero)],
+    };
+
+    static ResultCode Preview(CombatWorld world, long actorId)
+    {
+        var frame = world.Step(new TickInput { WorldEpoch = Epoch, ExpectedTick = world.Tick + 1, GeometryRequests = [ThroughWall(99, actorId)] });
+        return frame.GeometryResults.Single(r => r.RequestId == 99).ResultCode;
+    }
+
+    [Theory]
+    [InlineData(10, 1)]
+    [InlineData(0, 2)]
+    public void BehaviorProgramPlaysTheActionItsStatusTestSelects(int shield, int expectedAction)
+    {
+        // Selector: a shielded actor plays action 1, any other plays action 2.
+        var program = BehaviorProgram.Compile("""
+            {"tree":{"op":"Selector","children":[
+              {"op":"Condition","test":"Status","status":"Shielded","children":[{"op":"Action","action":"PlayAction","action_name":"brace","action_index":1}]},
+              {"op":"Action","action":"PlayAction","action_name":"wave","action_index":2}]}}
+            """);
+        using var world = new CombatWorld();
+        world.Initialize(Packet([Unit(1, Team.Enemies, (Fix)5, (Fix)5) with { Shield = (Fix)shield }], behavior: program));
+        var played = Enumerable.Range(0, 3).SelectMany(_ => Step(world).Events.ToArray())
+            .Where(e => e.Kind == EventKind.ActionPlayed).ToArray();
+        Assert.NotEmpty(played);
+        Assert.All(played, e => Assert.Equal((1L, expectedAction), (e.SourceId, e.DefinitionId)));
+    }
+
+    [Fact]
+    public void MoveOrderWalksAroundAWallItCannotCross()
+    {
+        using var world = new CombatWorld();
+        world.Initialize(Packet([Unit(1, Team.Allies, (Fix)(-4), Fix.Zero)], [Wall(10)]));
+        // The straight line is blocked, so only a path around the wall's ends reaches the goal.
+        Assert.Equal(ResultCode.Blocked, Preview(world, 1));
+        var goal = new V3d((Fix)4, Fix.Zero, Fix.Zero);
+        var frame = Step(world, new Command { Seq = 1, ApplyTick = world.Tick + 1, Kind = CommandKind.Move, ActorId = 1, Payload = new() { Goal = goal, Range = Fix.Ratio(1, 4), Issuer = CommandIssuer.Player } });
+        Assert.Equal(ResultCode.Ok, frame.Events.Single(e => e.Kind == EventKind.CommandResult).ResultCode);
+        var path = new List<V3d>();
+        for (int tick = 0; tick < 600 && (path.Count == 0 || (path[^1] - goal).Length > Fix.One); tick++)
+            path.Add(Step(world).Actors.Single(a => a.Id == 1).Position);
+        Assert.True((path[^1] - goal).Length <= Fix.One, $"stopped at {path[^1]}");
+        // Every step that crosses x = 0 does so beyond the wall's ends.
+        for (int i = 1; i < path.Count; i++)
+            if (path[i - 1].X < Fix.Zero != path[i].X < Fix.Zero)
+                Assert.True(Fix.Abs(path[i].Z) > (Fix)3, $"crossed the wall at {path[i]}");
+    }
+
+    [Fact]
+    public void ProgressRuleOnSpawnSignalOpensTheGate()
+    {
+        using var world = new CombatWorld();
+        world.Initialize(Packet([Unit(1, Team.Allies, (Fix)(-4), Fix.Zero)], [Wall(10)]));
+        world.ConfigureProgress("""
+            [{"id":"m","entities":[{"id":"gate","terrain_id":10,"definition":{},"binding":{}}],
+              "progress_rules":{"rules":[{"id":"open","event":"signal","once":true,
+                "when":{"op":"context","key":"signal","value":"reinforcements_arrived"},
+                "actions":[{"op":"call","module":"map.open","args":{"entity":"gate"}}]}]}}]
+            """);
+        Assert.Equal(ResultCode.Blocked, Preview(world, 1));
+        // A spawn raises the world's Spawned event, which every instance sees as this signal.
+        var spawn = new Command { Seq = 1, ApplyTick = world.Tick + 1, Kind = CommandKind.Spawn, Payload = new() { Spawn = Unit(0, Team.Enemies, (Fix)10, (Fix)10) } };
+        var frame = Step(world, spawn);
+        var progress = frame.Events.Where(e => e.Kind == EventKind.Progress).ToArray();
+        string Op(CombatEvent e) => ProgressRules.Operations[(int)(e.Flags >> 40)];
+        Assert.Contains(progress, e => Op(e) == "rule" && world.ProgressStrings[e.DefinitionId] == "open");
+        Assert.Contains(progress, e => Op(e) == "open" && world.ProgressStrings[e.TargetId] == "gate");
+        Assert.Equal(ResultCode.Ok, Preview(world, 1));
+    }
+
+    [Fact]
+    public void FinishCommandPastApplyEffectIsAcceptedAndEndsTheBattle()
+    {
+        using var world = new CombatWorld();
+        world.Initialize(Packet([Unit(1, Team.Allies, Fix.Zero, Fix.Zero)]));
+        var frame = Step(world, new Command { Seq = 1, ApplyTick = world.Tick + 1, Kind = CommandKind.Finish, Payload = new() { Finish = FinishKind.Defeat, Issuer = CommandIssuer.Player } });
+        Assert.Equal((long)FinishKind.Defeat, frame.Events.Single(e => e.Kind == EventKind.Finished).Flags);
+    }
+}
