@@ -109,6 +109,12 @@ public sealed partial class CombatWorld {
     /// for the next tick; an entry whose object has since moved or been freed is skipped.
     /// </summary>
     private void TickEffects() {
+        // The first run starts the effects of every actor there is (BattleStart rules and periodic
+        // timers); actors added later start as they are bound.
+        if (!_effectsStarted) {
+            _effectsStarted = true;
+            for (int i = 0, count = _actors.Count; i < count; i++) StartActorEffects(_actors[i]);
+        }
         int due = 0;
         foreach (KeyValuePair<(long Due, long Sequence), EffectObject> entry in _effectSchedule) {
             if (entry.Key.Due > _tick) break;
