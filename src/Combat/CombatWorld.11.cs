@@ -73,7 +73,7 @@ public sealed partial class CombatWorld : IDisposable
                 !Numeric.Finite(payload.Radius) || payload.Radius < Fix.Zero || (payload.Teams & (~(TeamMask)31)) != 0 ||
                 payload.DurationTicks < 0 || payload.DurationTicks > long.MaxValue - c.ApplyTick ||
                 payload.Generation < 0 || (uint)payload.Effect > (uint)EffectKind.SurveillanceDisruption ||
-                (uint)payload.Issuer > (uint)CommandIssuer.Player || (uint)payload.TerrainOperation > (uint)TerrainOperation.Remove ||
+                (uint)payload.Issuer > (uint)CommandIssuer.Ai || (uint)payload.TerrainOperation > (uint)TerrainOperation.Remove ||
                 (uint)payload.Interaction > (uint)InteractionOperation.Complete ||
                 (uint)payload.DamagePolicy > (uint)DamagePolicy.PauseOnHit ||
                 (uint)payload.Finish > (uint)FinishKind.Cancel ||

@@ -116,12 +116,15 @@ public class CombatWorldTests
         Assert.Equal(ResultCode.Ok, Preview(world, 1));
     }
 
-    [Fact]
-    public void FinishCommandPastApplyEffectIsAcceptedAndEndsTheBattle()
+    [Theory]
+    [InlineData(CommandKind.Finish, CommandIssuer.Player, 0L)] // a kind after ApplyEffect
+    [InlineData(CommandKind.Move, CommandIssuer.Ai, 1L)] // an ambient-AI soft move
+    public void CommandEnvelopeAcceptsWhatTheWorldExecutes(CommandKind kind, CommandIssuer issuer, long flags)
     {
         using var world = new CombatWorld();
         world.Initialize(Packet([Unit(1, Team.Allies, Fix.Zero, Fix.Zero)]));
-        var frame = Step(world, new Command { Seq = 1, ApplyTick = world.Tick + 1, Kind = CommandKind.Finish, Payload = new() { Finish = FinishKind.Defeat, Issuer = CommandIssuer.Player } });
-        Assert.Equal((long)FinishKind.Defeat, frame.Events.Single(e => e.Kind == EventKind.Finished).Flags);
+        var frame = Step(world, new Command { Seq = 1, ApplyTick = world.Tick + 1, Kind = kind, ActorId = 1, Flags = flags, Payload = new() { Goal = new((Fix)2, Fix.Zero, (Fix)2), Finish = FinishKind.Defeat, Issuer = issuer } });
+        Assert.Equal(ResultCode.Ok, frame.Events.Single(e => e.Kind == EventKind.CommandResult).ResultCode);
+        if (kind == CommandKind.Finish) Assert.Equal((long)FinishKind.Defeat, frame.Events.Single(e => e.Kind == EventKind.Finished).Flags);
     }
 }
