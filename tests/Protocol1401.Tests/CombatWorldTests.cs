@@ -16,7 +16,7 @@ public class CombatWorldTests
     const long Epoch = 1;
 
     /// <summary>A 32 m arena with one unit definition and default profiles.</summary>
-    static InitPacket Packet(ActorInit[] actors, TerrainBody[]? bodies = null, BehaviorProgram behavior = null) => new()
+    static InitPacket Packet(ActorInit[] actors, TerrainBody[]? bodies = null, BehaviorProgram behavior = null, AttackProfile attack = null) => new()
     {
         BattlePolicyJson = """{"alarm_active_ratio":0.5,"fog_cell_size":2,"formation":{"clump_distance":1,"radius":3},"shoot_reveal_seconds":1}""",
         WorldEpoch = Epoch, Seed = 1401, Round = 1, ContentDigest = new byte[32], RosterDigest = new byte[32],
@@ -24,7 +24,7 @@ public class CombatWorldTests
         {
             DamageMultipliers = Enumerable.Repeat(Fix.One, 16).ToArray(),
             Actors = [new ActorDefinition { Id = "unit", Behavior = behavior }],
-            Movement = [new MovementProfile()], Sensors = [new SensorProfile()], Attacks = [new AttackProfile()],
+            Movement = [new MovementProfile()], Sensors = [new SensorProfile()], Attacks = [attack ?? new AttackProfile()],
         },
         Actors = actors,
         Terrain = new GeometryInit { WorldEpoch = Epoch, Bounds = new((Fix)(-16), (Fix)(-16), (Fix)16, (Fix)16), Bodies = bodies ?? [] },
@@ -74,6 +74,22 @@ public class CombatWorldTests
         Assert.All(played, e => Assert.Equal((1L, expectedAction), (e.SourceId, e.DefinitionId)));
     }
 
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void AbilityBindingNeedsTheVariablesItsRulesSet(bool declared)
+    {
+        // The ability sets "charge"; only a behaviour program can declare it for the actor.
+        var attack = EffectProgram.ReadProfile("""{"id":"charger","range":5,"use":"basic","rules":[{"event":"attack","actions":[{"op":"set_variable","id":"charge","amount":1}]}]}""");
+        var program = BehaviorProgram.Compile(declared
+            ? """{"variables":{"charge":{"default":0,"min":0,"max":5}},"tree":{"op":"Action","action":"Guard"}}"""
+            : """{"tree":{"op":"Action","action":"Guard"}}""");
+        using var world = new CombatWorld();
+        var packet = Packet([Unit(1, Team.Enemies, Fix.Zero, Fix.Zero)], behavior: program, attack: attack);
+        if (declared) Assert.Equal(1L, world.Initialize(packet).Actors.Single().Id);
+        else Assert.Equal("Undeclared actor variable: charge", Assert.Throws<CombatInputException>(() => world.Initialize(packet)).Message);
+    }
+
     [Fact]
     public void MoveOrderWalksAroundAWallItCannotCross()
     {
@@ -114,6 +130,17 @@ public class CombatWorldTests
         Assert.Contains(progress, e => Op(e) == "rule" && world.ProgressStrings[e.DefinitionId] == "open");
         Assert.Contains(progress, e => Op(e) == "open" && world.ProgressStrings[e.TargetId] == "gate");
         Assert.Equal(ResultCode.Ok, Preview(world, 1));
+    }
+
+    [Fact]
+    public void ProgressBindingNamingAnUnknownAbilityIsRejected()
+    {
+        using var world = new CombatWorld();
+        world.Initialize(Packet([Unit(1, Team.Allies, Fix.Zero, Fix.Zero)]));
+        var error = Assert.Throws<CombatInputException>(() => world.ConfigureProgress("""
+            [{"id":"m","entities":[{"id":"mine","p":[2,2],"definition":{},"binding":{"trigger":{"ability_id":"nope"}}}],"progress_rules":{"rules":[]}}]
+            """));
+        Assert.Equal("Unknown progress ability: nope", error.Message);
     }
 
     [Theory]
