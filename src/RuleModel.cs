@@ -36,7 +36,7 @@ public enum BehaviorDirection{Away,Backward,Forward}
 /// </summary>
 public enum BehaviorOp{Selector,Sequence,Parallel,Condition,Invert,Cooldown,Timeout,Repeat,Check,Action}public enum BehaviorStatus:long{None=0,Enabled=1L<<0,Targetable=1L<<1,Protected=1L<<2,Subdued=1L<<3,Airborne=1L<<4,BlocksMovement=1L<<5,Invulnerable=1L<<6,PlayerControlled=1L<<7,Removed=1L<<8,PressureOnly=1L<<9,Activated=1L<<10,Nonlethal=1L<<11,Anchored=1L<<12,Slow=-1,Pushed=-2,AcquisitionBlocked=-3,Shielded=-4,DamageScaled=-5}
 public enum BehaviorTest{Target,Visible,Distance,Hp,Allies,Enemies,Alert,Ready,Status,Elapsed,Variable,Pickup,Exposed}
-public enum EffectOp{Damage,Heal,Shield,Push,Status,RemoveStatus,Projectile,Beam,Area,Installation,Summon,Delay,Repeat,Prepare,Recover,Dash,PlayAction,Signal,Ability,SetVariable,Equipment,Alarm}
+public enum EffectOp{Damage,Heal,Shield,Push,Status,RemoveStatus,Projectile,Beam,Area,Installation,Summon,Delay,Repeat,Prepare,Recover,Dash,PlayAction,Signal,Ability,SetVariable,Equipment,Alarm,Reveal,Mark}
 public enum EffectKind{Damage,Heal,Shield,Knockback,Area,AcquisitionBlock,Line,DamageTakenScale,Smoke,SurveillanceDisruption}
 public enum EffectShape{Single,Circle,Cone,Line}
 public enum EffectAnchor{Owner,Aim,Target,Event,Self}
