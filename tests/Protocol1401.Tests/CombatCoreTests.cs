@@ -5,9 +5,9 @@ using Xunit;
 namespace Protocol1401.Tests;
 
 /// <summary>
-/// The fixed-point and geometry core the battle jobs rest on: number parsing and rounding, the
-/// seeded random stream, trig tables, shape distances and bounds, segment clipping, terrain traces
-/// and the walking edges of the navigation graph.
+/// The fixed-point and geometry core the battle jobs rest on: trig tables, shape distances and
+/// bounds, segment clipping, terrain traces and the walking edges of the navigation graph (Fix
+/// parsing, rounding and Pcg32 are covered by FixTests).
 /// </summary>
 public class CombatCoreTests
 {
@@ -15,46 +15,6 @@ public class CombatCoreTests
 
     static void Near(Fix expected, Fix actual, long rawTolerance = 2) =>
         Assert.True(Math.Abs(expected.Raw - actual.Raw) <= rawTolerance, $"expected {expected}, got {actual}");
-
-    [Theory]
-    [InlineData("1.5", 98304L)]
-    [InlineData("-2.5", -163840L)]
-    [InlineData("1e2", 6553600L)]
-    [InlineData("0.00000762939453125", 0L)] // half a raw unit: ties to even, down to 0
-    [InlineData("0.00002288818359375", 2L)] // one and a half raw units: ties to even, up to 2
-    [InlineData("0.0000152587890625", 1L)]
-    public void FixParsesJsonNumbersRoundingHalfToEven(string text, long raw)
-    {
-        var value = Fix.Parse(text);
-        Assert.Equal(raw, value.Raw);
-        Assert.Equal(value, Fix.Parse(value.JsonNumber()));
-    }
-
-    [Theory]
-    [InlineData("\"1\"", typeof(FormatException))]
-    [InlineData("1e15", typeof(OverflowException))]
-    public void FixParseRejectsNonNumbersAndOutOfRange(string text, Type error) =>
-        Assert.Throws(error, () => Fix.Parse(text));
-
-    [Theory]
-    [InlineData(163840L, 131072L)]   // 2.5 -> 2
-    [InlineData(229376L, 262144L)]   // 3.5 -> 4
-    [InlineData(-163840L, -131072L)] // -2.5 -> -2
-    [InlineData(-98304L, -131072L)]  // -1.5 -> -2
-    [InlineData(98305L, 131072L)]    // just above 1.5 -> 2
-    public void FixRoundsHalfToEven(long raw, long rounded) =>
-        Assert.Equal(rounded, Fix.Round(new Fix(raw)).Raw);
-
-    [Fact]
-    public void Pcg32FollowsTheReferenceStream()
-    {
-        var random = new Pcg32(42, 54);
-        Assert.Equal(0xa15c02b7u, random.NextUInt());
-        Assert.Equal(0x7b47f409u, random.NextUInt());
-        Assert.Equal(0xba1d3330u, random.NextUInt());
-        // The fraction is the top 16 bits of the next output.
-        Assert.Equal(0x83d2L, random.NextFraction().Raw);
-    }
 
     [Theory]
     [InlineData(0u, 0L, 65536L)]
