@@ -499,7 +499,7 @@ public sealed partial class CombatWorld
         if (action.Team != RelativeTeam.Self) slot.Excluded.Add(slot.Context.Owner);
         for (int index = 0; index < slot.HitCount; index++) slot.Excluded.Add(slot.Hits[index]);
         TeamMask mask = action.Team != default ? TeamMask.All
-            : owner.Team == Team.Enemies ? TeamMask.Allies : TeamMask.Enemies;
+            : TargetTeams(owner);
         // Caps the traces per tick. Each rejected body is excluded and the same segment is traced
         // again.
         for (int guard = 0; guard < 65; guard++)

@@ -91,6 +91,21 @@ public class CombatWorldTests
     }
 
     [Fact]
+    public void EnemyProjectileStopsAtASummonInItsPath()
+    {
+        // An enemy shoots at an ally (x = 4) through a summon standing between them (x = 1).
+        var attack = EffectProgram.ReadProfile("""
+            {"id":"bolt","use":"skill","team":"all","range":10,"cooldown":1,"rules":[{"event":"cast","actions":[
+              {"op":"projectile","at":"owner","speed":30,"seconds":2,"rules":[{"event":"hit","actions":[{"op":"damage","amount":10}]}]}]}]}
+            """);
+        using var world = new CombatWorld();
+        world.Initialize(Packet([Unit(1, Team.Enemies, (Fix)(-2), Fix.Zero), Unit(2, Team.Summons, Fix.One, Fix.Zero), Unit(3, Team.Allies, (Fix)4, Fix.Zero)], attack: attack));
+        var events = Step(world, new Command { Seq = 1, ApplyTick = 1, Kind = CommandKind.Cast, ActorId = 1, TargetId = 3, DefinitionId = 0, Payload = new() { Issuer = CommandIssuer.Player } }).Events.ToList();
+        for (int i = 0; i < 10; i++) events.AddRange(Step(world).Events.ToArray());
+        Assert.Equal(2L, events.First(e => e.Kind == EventKind.Hit && e.DefinitionId == 0).TargetId);
+    }
+
+    [Fact]
     public void MoveOrderWalksAroundAWallItCannotCross()
     {
         using var world = new CombatWorld();
