@@ -10,7 +10,8 @@ namespace Protocol1401.Tests;
 /// </summary>
 public class CombatEffectTests
 {
-    static CombatWorld World(string program, Fix casterHp)
+    /// <summary>The caster holds programs[0]; the other programs are profiles it can chain to.</summary>
+    static CombatWorld World(Fix casterHp, params string[] programs)
     {
         var world = new CombatWorld();
         world.Initialize(new InitPacket
@@ -19,14 +20,14 @@ public class CombatEffectTests
             Definitions = new DefinitionTable
             {
                 DamageMultipliers = Enumerable.Repeat(Fix.One, 16).ToArray(),
-                Actors = [new ActorDefinition { Id = "caster" }, new ActorDefinition { Id = "dummy", AttackProfileId = 1 }],
+                Actors = [new ActorDefinition { Id = "caster" }, new ActorDefinition { Id = "dummy", AttackProfileId = programs.Length }],
                 Movement = [new MovementProfile()], Sensors = [new SensorProfile()],
-                Attacks = [EffectProgram.ReadProfile(program), EffectProgram.ReadProfile("""{"range":1}""")],
+                Attacks = [.. programs.Select(p => EffectProgram.ReadProfile(p)), EffectProgram.ReadProfile("""{"range":1}""")],
             },
             Actors =
             [
                 new ActorInit { EntityId = 1, Team = Team.Allies, Position = new V3d(-2, 0, 0), Hp = casterHp },
-                new ActorInit { EntityId = 2, DefinitionId = 1, Team = Team.Enemies, Position = new V3d(2, 0, 0), AttackProfileId = 1 },
+                new ActorInit { EntityId = 2, DefinitionId = 1, Team = Team.Enemies, Position = new V3d(2, 0, 0), AttackProfileId = programs.Length },
             ],
             Terrain = new GeometryInit { WorldEpoch = 1, Bounds = new Bounds2d(-16, -16, 16, 16) },
         });
@@ -36,21 +37,24 @@ public class CombatEffectTests
     static FrameOutput Step(CombatWorld world, params Command[] commands) =>
         world.Step(new TickInput { WorldEpoch = 1, ExpectedTick = world.Tick + 1, Commands = commands });
 
+    static readonly Command Cast = new() { Kind = CommandKind.Cast, Seq = 1, ApplyTick = 1, ActorId = 1, TargetId = 2, DefinitionId = 0, Payload = new CommandPayload { Issuer = CommandIssuer.Player } };
+
+    /// <summary>A skill of any team, so the cast needs no sight of the dummy.</summary>
+    static string Skill(string id, string rules) => $$"""{"id":"{{id}}","use":"skill","team":"all","range":10,"cooldown":1,"rules":{{rules}}}""";
+
     static Fix Hp(CombatWorld world, long id) => world.TryActor(id, out var actor) ? actor.Hp : Fix.Zero;
 
     [Fact]
     public void CastProgramDamagesSlowsHealsAndShootsTheTarget()
     {
-        const string program = """
-            {"id":"volley","use":"skill","team":"all","range":10,"cooldown":1,"rules":[{"event":"cast","actions":[
+        using var world = World(50, Skill("volley", """
+            [{"event":"cast","actions":[
               {"op":"damage","at":"target","amount":30},
               {"op":"status","at":"target","id":"slow","move_scale":0.5,"seconds":2},
               {"op":"heal","team":"self","amount":15},
-              {"op":"projectile","at":"owner","speed":30,"seconds":2,"rules":[{"event":"hit","actions":[{"op":"damage","amount":10}]}]}]}]}
-            """;
-        using var world = World(program, 50);
-        var cast = new Command { Kind = CommandKind.Cast, Seq = 1, ApplyTick = 1, ActorId = 1, TargetId = 2, DefinitionId = 0, Payload = new CommandPayload { Issuer = CommandIssuer.Player } };
-        List<CombatEvent> events = [.. Step(world, cast).Events];
+              {"op":"projectile","at":"owner","speed":30,"seconds":2,"rules":[{"event":"hit","actions":[{"op":"damage","amount":10}]}]}]}]
+            """));
+        List<CombatEvent> events = [.. Step(world, Cast).Events];
 
         Assert.Equal(ResultCode.Ok, events.Single(e => e.Kind == EventKind.CommandResult).ResultCode);
         Assert.Equal((Fix)70, Hp(world, 2));
@@ -84,7 +88,7 @@ public class CombatEffectTests
         const string program = """
             {"id":"pulse","use":"periodic","team":"self","interval":1,"first_delay":0.5,"rules":[{"event":"period","actions":[{"op":"heal","team":"self","amount":5}]}]}
             """;
-        using var world = World(program, 50);
+        using var world = World(50, program);
         var healed = new List<long>();
         while (world.Tick < 100)
         {
@@ -94,5 +98,53 @@ public class CombatEffectTests
         }
         Assert.Equal([16L, 46L, 76L], healed);
         Assert.Equal((Fix)65, Hp(world, 1));
+    }
+
+    /// <summary>
+    /// The caster (hp 50) casts on tick 1; each case heals it by 5 at the ticks its timers, chains
+    /// and queued owner events reach.
+    /// </summary>
+    [Theory]
+    // A Delay runs its actions after Seconds.
+    [InlineData("""[{"event":"cast","actions":[{"op":"delay","seconds":0.5,"actions":[{"op":"heal","team":"self","amount":5}]}]}]""", new long[] { 16 })]
+    // A Repeat runs at once, then Count - 1 more times Interval apart; "repeat" reads the run index.
+    [InlineData("""[{"event":"cast","actions":[{"op":"repeat","count":3,"interval":0.5,"actions":[{"op":"heal","team":"self","amount":5,"when":{"op":"repeat","compare":"ne","value":1}}]}]}]""", new long[] { 1, 31 })]
+    // Count runs the action that many times.
+    [InlineData("""[{"event":"cast","actions":[{"op":"heal","team":"self","amount":5,"count":2}]}]""", new long[] { 1, 1 })]
+    // An Ability link fires the referenced program after Seconds, one chain level deeper, until
+    // the chain reaches ChainLimit.
+    [InlineData("""[{"event":"cast","actions":[{"op":"heal","team":"self","amount":5},{"op":"ability","id":"next","ability":"chain","seconds":0.5,"chain_limit":2}]}]""", new long[] { 1, 16, 31 })]
+    // An owner event raised while actions run (the kill) is queued for the next tick.
+    [InlineData("""[{"event":"cast","actions":[{"op":"damage","at":"target","amount":100}]},{"event":"kill","actions":[{"op":"heal","team":"self","amount":5}]}]""", new long[] { 2 })]
+    // Removing a status raises StatusRemoved on its bearer (queued), as its expiry does (at once).
+    [InlineData("""[{"event":"cast","actions":[{"op":"status","team":"self","id":"mark","seconds":5},{"op":"remove_status","team":"self","id":"mark"}]},{"event":"status_removed","actions":[{"op":"heal","team":"self","amount":5}]}]""", new long[] { 2 })]
+    [InlineData("""[{"event":"cast","actions":[{"op":"status","team":"self","id":"mark","seconds":0.5}]},{"event":"status_removed","actions":[{"op":"heal","team":"self","amount":5}]}]""", new long[] { 16 })]
+    public void TimersChainsAndQueuedEventsRunOnTheirTicks(string rules, long[] heals)
+    {
+        using var world = World(50, Skill("chain", rules));
+        var healed = new List<long>();
+        Fix before = Hp(world, 1);
+        for (var commands = new[] { Cast }; world.Tick < 70; commands = [])
+        {
+            Step(world, commands);
+            for (Fix hp = Hp(world, 1); before < hp; before += 5) healed.Add(world.Tick);
+        }
+        Assert.Equal(heals, healed);
+        Assert.Empty(world.EffectStatuses());
+    }
+
+    [Fact]
+    public void AreaHitsWhoEntersOnceAndEveryIntervalUntilItEnds()
+    {
+        using var world = World(100, Skill("mine", """
+            [{"event":"cast","actions":[{"op":"area","at":"target","radius":1,"seconds":2,"interval":0.5,"rules":[
+              {"event":"enter","actions":[{"op":"damage","amount":7}]},
+              {"event":"interval","actions":[{"op":"damage","shape":"circle","radius":1,"amount":5}]}]}]}]
+            """));
+        var events = new List<CombatEvent>();
+        for (var commands = new[] { Cast }; world.Tick < 70; commands = []) events.AddRange(Step(world, commands).Events);
+        var damage = events.Where(e => e.Kind == EventKind.Hit && e.TargetId == 2).Select(e => (e.Tick, e.Amount));
+        Assert.Equal([(1L, (Fix)7), (16L, (Fix)5), (31L, (Fix)5), (46L, (Fix)5), (61L, (Fix)5)], damage);
+        Assert.Equal(61, events.Single(e => e.Kind == EventKind.EffectEnded).Tick);
     }
 }
