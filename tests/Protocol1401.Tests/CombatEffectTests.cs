@@ -147,4 +147,38 @@ public class CombatEffectTests
         Assert.Equal([(1L, (Fix)7), (16L, (Fix)5), (31L, (Fix)5), (46L, (Fix)5), (61L, (Fix)5)], damage);
         Assert.Equal(61, events.Single(e => e.Kind == EventKind.EffectEnded).Tick);
     }
+
+    /// <summary>One action per op, cast on tick 1; what it changed after the given ticks.</summary>
+    [Theory]
+    [InlineData("""{"op":"shield","team":"self","amount":20,"seconds":1}""", "caster shield", 1, 20)]
+    // 2 m away from the caster over 0.5 s.
+    [InlineData("""{"op":"push","at":"owner","shape":"circle","radius":6,"amount":2,"seconds":0.5}""", "dummy x", 30, 4)]
+    // The caster itself dashes 2 m along the aim at 10 m/s.
+    [InlineData("""{"op":"dash","speed":10,"length":2,"seconds":1}""", "caster x", 15, 0)]
+    // A beam of 0.5 s hitting every 0.1 s (3 ticks): ticks 1, 4, ..., 16.
+    [InlineData("""{"op":"beam","at":"owner","seconds":0.5,"interval":0.1,"rules":[{"event":"hit","actions":[{"op":"damage","amount":1}]}]}""", "dummy hits", 30, 6)]
+    [InlineData("""{"op":"summon","definition_id":1,"amount":10,"seconds":1}""", "summons", 1, 1)]
+    [InlineData("""{"op":"play_action","action_index":3,"seconds":1}""", "action", 1, 3)]
+    [InlineData("""{"op":"signal","signal":"door"}""", "signals", 1, 1)]
+    [InlineData("""{"op":"alarm"}""", "alarms", 1, 1)]
+    public void EachOpActsOnTheWorld(string action, string measure, int ticks, double expected)
+    {
+        using var world = World(50, Skill("op", "[{\"event\":\"cast\",\"actions\":[" + action + "]}]"));
+        var events = new List<CombatEvent>();
+        for (var commands = new[] { Cast }; world.Tick < ticks; commands = []) events.AddRange(Step(world, commands).Events);
+        world.TryActor(1, out var caster);
+        world.TryActor(2, out var dummy);
+        Fix value = measure switch
+        {
+            "caster shield" => caster.Shield,
+            "dummy x" => dummy.Position.X,
+            "caster x" => caster.Position.X,
+            "dummy hits" => events.Count(e => e.Kind == EventKind.Hit && e.TargetId == 2 && e.DefinitionId == -1),
+            "summons" => world._actors.Count(a => a.OwnerId == 1 && a.Alive && a.Hp == 10),
+            "action" => events.Single(e => e.Kind == EventKind.ActionPlayed && e.SourceId == 1).DefinitionId,
+            "signals" => events.Count(e => e.Kind == EventKind.ProgressSignal && e.Revision == ProgramSymbols.SignalIndex("door")),
+            _ => events.Count(e => e.Kind == EventKind.CameraAlarm && e.SourceId == 1),
+        };
+        Assert.Equal(expected, (double)value, 1);
+    }
 }
