@@ -232,8 +232,8 @@ namespace Protocol1401.Combat
                 // With one, the program must be Basic or the player override must apply.
                 if (Behavior(source).Program == null ? source.Issuer != CommandIssuer.Ai || source.CommandKind != CommandKind.Attack : !PlayerBehaviorOverride(source) && !Behavior(source).Basic) continue;
                 if (!TryActor(source.TargetId, out var target)) continue; var profile = _attackProfiles[source.AttackProfileId];
-                // Only profiles whose use is Passive fire automatically.
-                if (!profile.Enabled || profile.Program?.Use != AbilityUse.Passive) continue;
+                // Only profiles whose use is Basic fire automatically.
+                if (!profile.Enabled || profile.Program?.Use != AbilityUse.Basic) continue;
                 if (AimBody(source, Aim(target), profile) != ResultCode.Ok || AttackPermission(source, target, profile) != ResultCode.Ok) continue;
                 // A command sequence of 0 marks an automatic attack.
                 StartAttack(source, target, Aim(target), source.AttackProfileId, false, 0);

@@ -74,6 +74,21 @@ public class CombatWorldTests
         Assert.All(played, e => Assert.Equal((1L, expectedAction), (e.SourceId, e.DefinitionId)));
     }
 
+    [Fact]
+    public void BehaviorAbilityActionFiresTheBasicAttackAtTheSensedTarget()
+    {
+        // The enemy's program only asks for its basic ability; the attack pass then fires it.
+        var program = BehaviorProgram.Compile("""{"tree":{"op":"Action","action":"Ability","slot":"basic"}}""");
+        var rifle = EffectProgram.ReadProfile("""{"id":"rifle","use":"basic","range":6,"cooldown":0.5,"rules":[{"event":"attack","actions":[{"op":"damage","at":"target","amount":20}]}]}""");
+        using var world = new CombatWorld();
+        world.Initialize(Packet([Unit(1, Team.Enemies, Fix.Zero, Fix.Zero), Unit(2, Team.Allies, (Fix)3, Fix.Zero)], behavior: program, attack: rifle));
+        var events = new List<CombatEvent>();
+        for (int i = 0; i < 30; i++) events.AddRange(Step(world).Events.ToArray());
+        // Cooldown 0.5 s: hits on ticks 1 and 16, 20 each.
+        Assert.Equal([(Fix)20, (Fix)20], events.Where(e => e.Kind == EventKind.Hit && e.SourceId == 1 && e.TargetId == 2).Select(e => e.Amount));
+        Assert.True(world.TryActor(2, out var ally) && ally.Hp == (Fix)60, $"ally hp {ally?.Hp}");
+    }
+
     [Theory]
     [InlineData(true)]
     [InlineData(false)]
