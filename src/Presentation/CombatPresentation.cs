@@ -11,7 +11,7 @@ public partial class CombatPresentation : RefCounted
     private static readonly string[] Groups = ["allies","enemies","summons","objectives","telegraphs","cameras","projectiles","events"];
     private static readonly Variant[] Transient = ["attack_state", "attack_channels", "boss_action", "equipment_action", "core_traits", "crossfeed", "melee_release", "last_muzzle"];
     private static readonly Variant[] HostFields = ["action_request", "ability_animation", "ability_move", "attack_pose", "observation_memory", "boss_phase", "phase_title"];
-    private static readonly Variant[] Commands = ["spawn", "despawn", "move", "auto", "attack", "cast", "flight", "flags", "effect", "terrain", "interact", "finish", "look", "cancel_channel", "noise", "rescue", "anchor", "pose", "alert", "squad"];
+    private static readonly Variant[] Commands = ["spawn", "despawn", "move", "auto", "attack", "cast", "flight", "flags", "effect", "terrain", "interact", "finish", "look", "cancel_channel", "noise", "rescue", "anchor", "alert", "squad", "progress", "camera_hack"];
     private static readonly Variant[] EventNames = Enum.GetNames<EventKind>().Select(static name => (Variant)name).ToArray();
     private static readonly Variant[] ResultNames = Enum.GetNames<ResultCode>().Select(static name => (Variant)name).ToArray();
     private static readonly Godot.Collections.Dictionary Empty = [];
