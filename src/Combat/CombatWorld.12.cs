@@ -1,7 +1,5 @@
 using System.Buffers;
 using System.Text.Json;
-using Components;
-using Contracts;
 
 namespace Protocol1401.Combat;
 
@@ -31,19 +29,19 @@ public sealed partial class CombatWorld : IDisposable {
         return FixMath.Abs(delta.Dot(context.right)) < context.halfWidth &&
             FixMath.Abs(delta.Dot(context.depth) * FixMath.Sin(context.pitch)) < context.halfHeight;
     }
-    static void ValidateUiCondition(EffectCondition condition, ref EffectBinding binding) {
+    static void ValidateUiCondition(EffectCondition condition, ref AbilityBinding binding) {
         if (condition.Op == "variable")
             binding.Variables.GetValueOrDefault(condition.Key);
         foreach (var child in condition.Children)
             ValidateUiCondition(child, ref binding);
     }
-    static void ValidateUiRules(EffectRule[] rules, ref EffectBinding binding) {
+    static void ValidateUiRules(EffectRule[] rules, ref AbilityBinding binding) {
         foreach (var rule in rules) {
             ValidateUiCondition(rule.Condition, ref binding);
             ValidateUiActions(rule.Actions, ref binding);
         }
     }
-    static void ValidateUiActions(EffectAction[] actions, ref EffectBinding binding) {
+    static void ValidateUiActions(EffectAction[] actions, ref AbilityBinding binding) {
         foreach (var action in actions) {
             if (action.Op == EffectOp.SetVariable)
                 binding.Variables.GetValueOrDefault(action.Id);
@@ -52,19 +50,8 @@ public sealed partial class CombatWorld : IDisposable {
         }
     }
     static bool IntersectProgressAxis(Fix origin, Fix velocity, Fix min, Fix max,
-        ref ProgressIntersection intersection) {
-        // A velocity near zero would blow up the division. The ray then meets this slab only if it
-        // already starts inside it, and the interval is left as it is.
-        if (FixMath.Abs(velocity) < new Fix(1))
-            return origin >= min && origin <= max;
-        var left = (min - origin) / velocity;
-        var right = (max - origin) / velocity;
-        // Slab test: each axis narrows [low, high], and the ray hits the box only while low <=
-        // high.
-        intersection.low = FixMath.Max(intersection.low, FixMath.Min(left, right));
-        intersection.high = FixMath.Min(intersection.high, FixMath.Max(left, right));
-        return intersection.low <= intersection.high;
-    }
+        ref (Fix low, Fix high) intersection) =>
+        FixedGeometry.ClipBracketed(origin, velocity, min, max, ref intersection.low, ref intersection.high, default);
     internal static bool FiniteAt(Fix v, Fix lo, Fix hi) => Numeric.Finite(v) && v >= lo && v <= hi;
     void ValidateProgressValue(JsonElement node, ref ProgressActorContext actorContext) {
         if (node.ValueKind == JsonValueKind.Object) {
@@ -115,7 +102,7 @@ public sealed partial class CombatWorld : IDisposable {
     readonly FrameBuffer<BattleActorView> _battleActorViews = new();
     readonly FrameBuffer<BattleGroupView> _battleGroupViews = new();
     string _battleKind = "", _phaseKind = "", _candidateSelection = "round_robin", _variantSelection = "random";
-    readonly List<(string Kind, ActorInit Init)> _reinforcementTemplates = new();
+    readonly List<(string Target, ActorInit Init)> _reinforcementTemplates = new();
     bool _autoSkills = true;
     Fix _pickupRange = new(117965), _pickupHeight = new(98304), _formationClump = new(13107),
         _formationClearance = new(9830), _heightDetectionScale = new(75366);
@@ -166,11 +153,11 @@ public sealed partial class CombatWorld : IDisposable {
     readonly ArrayPool<long> _actorQueryIds = ArrayPool<long>.Create();
     readonly ArrayPool<ActorState> _actorQueryBuffers = ArrayPool<ActorState>.Create();
     CombatSpatialIndex _actorIndex = new((Fix)1);
-    readonly List<(long ActorId, long SeatIndex, long Lock, TerrainBody Body, Fix Radius)> _wallPreviews = new();
+    readonly List<(long Id, long Epoch, long Actor, TerrainBody Wall, Fix Range)> _wallPreviews = new();
     readonly FrameBuffer<FlightView> _flightViews = new();
     readonly List<long> _pathRequests = new();
     readonly StableMap<int, MovementProfile> _landedProfiles = new();
-    readonly StableMap<long, (V3d Goal, long Tick)> _blockedPaths = new();
+    readonly StableMap<long, (V3d Goal, long Revision)> _blockedPaths = new();
     readonly StableMap<string, int> _progressProfiles = new(StringComparer.Ordinal);
     readonly StableMap<V3d, ActorState> _progressAnchors = new();
     readonly List<CombatWorld.DeviceMotion> _deviceMotions = new();
@@ -292,8 +279,8 @@ public sealed partial class CombatWorld : IDisposable {
             _observations.Remove(new ObservationKey(actorId, actor.Id));
             _observations.Remove(new ObservationKey(actor.Id, actorId));
         }
-        // A missing or dead actor gets TargetLost. A live one is just Cancelled.
-        var reason = !TryActor(actorId, out var dead) || !dead.Alive ? ResultCode.TargetLost : ResultCode.Cancelled;
+        // A missing or dead actor gets Dead. A live one is just Cancelled.
+        var reason = !TryActor(actorId, out var dead) || !dead.Alive ? ResultCode.Dead : ResultCode.Cancelled;
         _fightTokens.Remove(actorId); CancelPrepared(actorId, reason);
         if (dead is not null) {
             dead.FlightUntilTick = dead.FlightReadyTick = 0;
@@ -352,7 +339,7 @@ public sealed partial class CombatWorld : IDisposable {
             var ground = _geometry.HeightAt(candidate.XZ);
             // Airborne actors keep their height above the ground under each spot. Everything else
             // is placed on the ground.
-            candidate.Y = (actor.Flags & ActorFlags.Airborne) != 0 ? ground + actor.RelativeElevation : ground;
+            candidate = candidate with { Y = (actor.Flags & ActorFlags.Airborne) != 0 ? ground + actor.RelativeElevation : ground };
             if (!AttackFiringPointOpen(candidate, actor, target, attack)) continue;
             plan.Goal = candidate; plan.Ready = true; goal = candidate; return true;
         }
@@ -387,5 +374,13 @@ public sealed partial class CombatWorld : IDisposable {
         internal HashSet<long> AllowedTargets = new();
     }
     readonly record struct DamageScaleLease(long Until, Fix Factor);
+    struct DetectionVolumeContext {
+        internal V3d point;
+        internal V2d right, depth;
+        internal Fix pitch, halfWidth, halfHeight;
+    }
+    struct ProgressActorContext {
+        internal ActorState owner;
+    }
     readonly partial record struct DamageCredit(long SourceId, long CommandSeq);
 }
