@@ -15,19 +15,34 @@ public class SceneHost : Node3D
     readonly GArray _calls = new();
     readonly Dictionary<string, Variant> _answers = new(StringComparer.Ordinal);
 
-    /// <summary>Sets what every later call of <paramref name="method"/> returns (Nil until set).</summary>
+    /// <summary>
+    /// Sets what every later call of <paramref name="method"/> returns (Nil until set). Each call gets
+    /// its own copy of a Dictionary/Array answer, as GDScript would build a fresh one.
+    /// </summary>
     public void Answer(string method, Variant answer) => _answers[method] = answer;
 
-    /// <summary>The calls so far, in order, each as {"method": name, "args": [...]}.</summary>
+    /// <summary>
+    /// The calls so far, in order, each as {"method": name, "args": [...], "answer": returned}. The
+    /// arguments are copies taken at the call; the answer is the returned object, so later writes
+    /// into it by the caller show.
+    /// </summary>
     public GArray Calls() => _calls;
 
     Variant Record(Variant[] args, [CallerMemberName] string method = "")
     {
         var list = new GArray();
-        foreach (var arg in args) list.Add(arg);
-        _calls.Add(new GDictionary { ["method"] = method, ["args"] = list });
-        return _answers.TryGetValue(method, out var answer) ? answer : default;
+        foreach (var arg in args) list.Add(Copy(arg));
+        var answer = Copy(_answers.GetValueOrDefault(method));
+        _calls.Add(new GDictionary { ["method"] = method, ["args"] = list, ["answer"] = answer });
+        return answer;
     }
+
+    static Variant Copy(Variant v) => v.VariantType switch
+    {
+        Variant.Type.Dictionary => v.AsGodotDictionary().Duplicate(true),
+        Variant.Type.Array => v.AsGodotArray().Duplicate(true),
+        _ => v,
+    };
 
     public Variant presentation_context() => Record([]);
     public Variant presentation_metric(Variant actor, Variant field, Variant value) => Record([actor, field, value]);

@@ -67,6 +67,8 @@ static class Values
     static object? Coerce(object? v, Type t)
     {
         if (v is null) return !t.IsValueType || Nullable.GetUnderlyingType(t) is not null ? null : throw new ArgumentException($"null does not convert to {t.Name}");
+        // Each call gets its own wrapper over the same data, as Godot hands C# a new one per call.
+        if (v is GDictionary or GArray) v = VariantOf(v);
         if (t.IsInstanceOfType(v)) return v;
         if (t == typeof(Variant)) return VariantOf(v);
         if (v is Variant x)
