@@ -195,7 +195,7 @@ static class Values
         Vector2 v => new JsonArray(v.X, v.Y),
         Vector3 v => new JsonArray(v.X, v.Y, v.Z),
         Enum e => Convert.ToInt64(e),
-        float f => Number(f),
+        float f => float.IsFinite(f) ? f : f.ToString(CultureInfo.InvariantCulture),
         double d => Number(d),
         ulong u => u,
         long or int or short or sbyte or byte or ushort or uint => Convert.ToInt64(o),
@@ -203,9 +203,11 @@ static class Values
         _ => Implicit(o) is Variant v ? OutVariant(v) : o.ToString(),
     };
 
-    /// <summary>A Float stays a float in print (1.0, not 1); NaN and infinities print as strings.</summary>
-    static JsonNode Number(double d) =>
-        !double.IsFinite(d) ? d.ToString(CultureInfo.InvariantCulture) : d == Math.Floor(d) && Math.Abs(d) < 1e15 ? JsonNode.Parse(d.ToString("0.0", CultureInfo.InvariantCulture))! : d;
+    /// <summary>
+    /// An integral Float prints as an integer (3, as System.Text.Json writes it), so it reads back
+    /// into an integer field of a JSON-string argument; NaN and infinities print as strings.
+    /// </summary>
+    static JsonNode Number(double d) => double.IsFinite(d) ? d : d.ToString(CultureInfo.InvariantCulture);
 
     static JsonNode? OutVariant(Variant v) => v.VariantType switch
     {
