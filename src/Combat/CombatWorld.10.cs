@@ -184,7 +184,7 @@ public sealed partial class CombatWorld : IDisposable
                 {
                     ReleaseAnchor(l, true);
                     CancelInteraction(l, ResultCode.Cancelled);
-                    // On Failure, players without a behaviour override are given an AI Stop so
+                    // On Defeat, players without a behaviour override are given an AI Stop so
                     // they stand still.
                     if (p.Finish == FinishKind.Defeat && l.Team == Team.Allies && !PlayerBehaviorOverride(l))
                         SetCommand(l, new Command { Kind = CommandKind.Stop, ActorId = l.Id,
@@ -254,7 +254,7 @@ public sealed partial class CombatWorld : IDisposable
             // later command carrying the same token.
             a.InteractionAutomatic = p.DurationTicks > 0; a.InteractionPauseTicks = Numeric.Ticks(p.Amount);
             a.InteractionResumeGraceSeconds = p.ResumeGraceSeconds; a.InteractionPauseUntil = a.InteractionGraceUntil = 0;
-            // Pending, because the outcome is reported later by an InteractionCancelled event.
+            // Pending, because the outcome is reported later by an InteractionResult event.
             return ResultCode.Pending;
         }
         // A newer command generation or another token invalidates the completion.

@@ -366,7 +366,7 @@ public sealed partial class CombatWorld : IDisposable
         // Only masked bits change: new = (old & ~mask) | (value & mask). Bits outside the mask
         // keep their old value.
         SetFlags(a, a.Flags & ~p.FlagMask | p.FlagValue & p.FlagMask);
-        // Incapacitated is emitted only on the transition into Subdued, never for an actor already
+        // Subdued is emitted only on the transition into Subdued, never for an actor already
         // subdued.
         if (!alreadyIncapacitated && (a.Flags & ActorFlags.Subdued) != 0) Emit(EventKind.Subdued, targetId: a.Id, position: a.Position, revision: a.Revision);
         return ResultCode.Ok;
