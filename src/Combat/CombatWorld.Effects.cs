@@ -44,6 +44,10 @@ public sealed partial class CombatWorld {
                 case EffectOp.SetVariable: _abilities[ctx.Binding].Variables.Set(a.Id, EffectAmount(a.Amount, ctx)); break;
                 case EffectOp.Equipment: ExecuteEffectEquipment(a, ctx, point); break;
                 case EffectOp.Alarm: BattleAlarm(ctx.Owner, point); break;
+                // Visual only: the presentation draws them and makes no impact of them.
+                case EffectOp.Reveal: case EffectOp.Mark:
+                    if (EffectOwner(ctx, out ActorState marker)) EmitEffectVisual(marker, ctx, a, point, a.Radius, a.Shape, a.HalfAnglePhase);
+                    break;
             }
         }
     }
