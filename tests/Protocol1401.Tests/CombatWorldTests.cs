@@ -162,6 +162,24 @@ public class CombatWorldTests
         Assert.Equal(ResultCode.Ok, Preview(world, 1));
     }
 
+    [Theory]
+    [InlineData(14, 2)] // outside every battle camera view: the reinforcement arrives
+    [InlineData(3, 1)] // inside the view around the ally: nobody spawns in sight
+    public void ReinforcementsEnterOnlyOutsideTheBattleCamera(int entryX, int actors)
+    {
+        using var world = new CombatWorld();
+        world.Initialize(Packet([Unit(1, Team.Allies, Fix.Zero, Fix.Zero)]));
+        world.ConfigureBattle("""
+            {"rules":{"pickup_distance":1.8,"pickup_height":1.5,"formation_clump_clearance":0.2,"formation_slot_clearance":0.15,"height_detection_scale":1.15,
+               "height_detection_threshold":1.5,"movement_reveal_speed":1.5,"movement_reveal_seconds":0.8,"alarm_memory_seconds":8,"alarm_cooldown_seconds":4},
+             "world":{"objective_kind":"destroy","alarm_groups":[{"id":"north"}],
+               "reinforcement_entries":[{"p":[ENTRY,0],"group_id":"north"}],"reinforcement_pool":["grunt"],
+               "reinforcement_pressure":{"enabled":true,"periodic":{"wave_size":1,"active_limit":5,"interval_seconds":1,"total_limit":5,"live_limit":5,"variant_selection":"first","view_max_aspect":1}}},
+             "center":[0,0],"limit":60,"actors":[],"templates":[{"enemy":"grunt","init":{"Hp":50,"MaxHp":50,"Flags":35}}]}
+            """.Replace("ENTRY", entryX.ToString()));
+        Assert.Equal(actors, Step(world).Actors.Count(a => a.Id != 0));
+    }
+
     [Fact]
     public void ProgressBindingNamingAnUnknownAbilityIsRejected()
     {
