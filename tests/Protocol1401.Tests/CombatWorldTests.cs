@@ -8,8 +8,9 @@ namespace Protocol1401.Tests;
 
 /// <summary>
 /// The combat world as CombatBridge drives it: an initialization packet (what ReadInit decodes),
-/// then one TickInput per step. Behaviour programs, movement around terrain, progress rules and the
-/// command envelope.
+/// then one TickInput per step. Behaviour programs and the attacks they ask for, ability binding,
+/// projectile teams, movement around terrain, reinforcements and the battle camera, progress rules
+/// and the command envelope.
 /// </summary>
 public class CombatWorldTests
 {
