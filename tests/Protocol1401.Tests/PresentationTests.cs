@@ -225,4 +225,259 @@ public class PresentationTests
         var error = Assert.Throws<InvalidOperationException>(() => consumer.Consume(new RecordingHost(), new GDDictionary(), new(), new(), projection));
         Assert.Equal("COMBAT_HOST_CONTRACT_NOT_VALIDATED", error.Message);
     }
+
+    /// <summary>A leg of two 0.5 m bones: hip at (0, 1, 0), knee and ankle straight below; poses at rest.</summary>
+    static Skeleton3D Leg()
+    {
+        var rig = new Skeleton3D();
+        foreach (var (name, parent, y) in new[] { ("hip", -1, 1f), ("knee", 0, -0.5f), ("ankle", 1, -0.5f) })
+        {
+            int bone = rig.AddBone(name);
+            rig.SetBoneParent(bone, parent);
+            rig.SetBoneRest(bone, new Transform3D(Basis.Identity, new Vector3(0, y, 0)));
+        }
+        rig.ResetBonePoses();
+        return rig;
+    }
+
+    static void Near(Vector3 expected, Vector3 actual, float tolerance = 1e-4f) => Assert.True(expected.DistanceTo(actual) < tolerance, $"{expected} != {actual}");
+
+    [Fact]
+    public void Job18_BlendGraphMixesAuthoredClipsIntoBonesAndMorphs()
+    {
+        var rig = Leg();
+        var shapes = new ArrayMesh();
+        shapes.AddBlendShape("smile");
+        var face = new MeshInstance3D { Mesh = shapes };
+        var sampler = new AuthoredPoseSampler();
+        // idle holds the rest pose; walk lifts the hip 0.2 m and opens the smile over its second.
+        static GDArray Pose(float y) => new() { 0, y, 0, 0, 0, 0, 1 };
+        sampler.Install(rig, new GDDictionary
+        {
+            ["clips"] = new GDDictionary
+            {
+                ["idle"] = new GDDictionary { ["duration"] = 1.0, ["samples"] = new GDArray { new GDDictionary { ["hip"] = Pose(0) }, new GDDictionary { ["hip"] = Pose(0) } } },
+                ["walk"] = new GDDictionary
+                {
+                    ["duration"] = 1.0, ["samples"] = new GDArray { new GDDictionary { ["hip"] = Pose(0) }, new GDDictionary { ["hip"] = Pose(0.2f) } },
+                    ["morphs"] = new GDDictionary { ["smile"] = new GDDictionary { ["face"] = new GDArray { 0.0, 1.0 } } },
+                },
+            },
+        }, new GDDictionary { ["smile"] = new GDDictionary { ["face"] = new GDDictionary { ["mesh"] = face, ["index"] = 0, ["rest"] = 0.0 } } });
+        static GDDictionary Clip(AuthoredPoseSampler sampler, string name, double threshold) => new()
+        {
+            ["kind"] = "clip", ["value"] = threshold,
+            ["item"] = new GDDictionary { ["duration"] = 1.0, ["native"] = false, ["sampler"] = sampler, ["clip"] = name },
+        };
+        var evaluator = new BlendPoseEvaluator();
+        evaluator.Install(rig, new GDDictionary
+        {
+            ["kind"] = "blend1d", ["parameter"] = "speed", ["mask"] = new byte[] { 1, 1, 1 },
+            ["children"] = new GDArray { Clip(sampler, "idle", 0), Clip(sampler, "walk", 2) },
+        }, new GDArray { new GDDictionary { ["mesh"] = face, ["index"] = 0, ["rest"] = 0.0 } }, "body");
+        // Speed 1 lies halfway between the thresholds 0 and 2: half of walk at its midpoint (0.1 m, smile 0.5).
+        evaluator.Sample(0.5, true, 1, 0, 0, 0, -1);
+        Near(new Vector3(0, 1.05f, 0), rig.GetBonePosePosition(0));
+        Near(new Vector3(0, 0.55f, 0), rig.GetBoneGlobalPose(1).Origin);
+        Assert.Equal(0.25f, face.GetBlendShapeValue(0), 4);
+        // At speed 2 walk alone plays; time 1.5 wraps to 0.5.
+        evaluator.Sample(1.5, true, 2, 0, 0, 0, -1);
+        Near(new Vector3(0, 1.1f, 0), rig.GetBonePosePosition(0));
+        Assert.Equal(0.5f, face.GetBlendShapeValue(0), 4);
+        // A clip name the document does not hold samples nothing.
+        sampler.Sample("run", 0.5, 1, new GDArray());
+        Near(new Vector3(0, 1.1f, 0), rig.GetBonePosePosition(0));
+    }
+
+    [Fact]
+    public void Job18_NativeClipSamplerSeeksThePlayersClip()
+    {
+        var model = new Node3D();
+        var rig = Leg();
+        rig.Name = "Skeleton";
+        model.AddChild(rig);
+        var player = new AnimationPlayer();
+        model.AddChild(player);
+        var walk = new Animation { Length = 1 };
+        int track = walk.AddTrack(Animation.TrackType.Position3D);
+        walk.TrackSetPath(track, new NodePath("Skeleton:hip"));
+        walk.PositionTrackInsertKey(track, 0, new Vector3(0, 1, 0));
+        walk.PositionTrackInsertKey(track, 1, new Vector3(0, 2, 0));
+        var library = new AnimationLibrary();
+        library.AddAnimation("walk", walk);
+        player.AddAnimationLibrary("", library);
+        var sampler = new NativeClipSampler();
+        sampler.Install(rig, player);
+        Assert.Equal(AnimationMixer.AnimationCallbackModeProcess.Manual, player.CallbackModeProcess);
+        Assert.True(sampler.Sample("walk", 1.25, true));
+        Near(new Vector3(0, 1.25f, 0), rig.GetBonePosePosition(0));
+        // Half of the clip at phase 0.5 (hip at 1.5) over the current pose (1.25).
+        Assert.Equal(0.5, sampler.Blend("walk", 0.5, 0.5));
+        Near(new Vector3(0, 1.375f, 0), rig.GetBonePosePosition(0));
+        // A clip the player lacks: false, and the rig is back at rest.
+        Assert.False(sampler.Sample("run", 0.5, false));
+        Near(new Vector3(0, 1, 0), rig.GetBonePosePosition(0));
+    }
+
+    [Fact]
+    public void Job18_PoseCadenceThinsSmallRigsOnScreen()
+    {
+        var tree = new SceneTree();
+        var camera = new Camera3D();
+        // An actor of 2 m at 10 m spans about 84 px (every 3rd frame); at 4 m about 211 px (every frame).
+        var far = new PoseCadence();
+        var near = new PoseCadence();
+        Assert.True(far.ShouldUpdate(camera, new Vector3(0, -1, -10), 2, false, false));
+        tree.Root.AddChild(camera);
+        int farUpdates = 0, nearUpdates = 0;
+        for (int frame = 0; frame < 7; frame++)
+        {
+            if (far.ShouldUpdate(camera, new Vector3(0, -1, -10), 2, false, false) && frame > 0) farUpdates++;
+            if (near.ShouldUpdate(camera, new Vector3(0, -1, -4), 2, false, false) && frame > 0) nearUpdates++;
+            tree._Process(1 / 60.0);
+        }
+        Assert.Equal((2, 6), (farUpdates, nearUpdates));
+        // Behind the camera only an immediate update is taken.
+        Assert.False(far.ShouldUpdate(camera, new Vector3(0, -1, 10), 2, false, false));
+        Assert.True(far.ShouldUpdate(camera, new Vector3(0, -1, 10), 2, true, false));
+    }
+
+    [Fact]
+    public void Job19_TwoBoneIkReachesTheTargetAndGroundLiftsTheFoot()
+    {
+        var contacts = new RigContacts();
+        var rig = Leg();
+        var solved = contacts.Solve(rig, new GDArray { 0, 1, 2 }, new Vector3(0.3f, 0.2f, 0.2f), new Vector3(0, 1, 1), Basis.Identity, 1);
+        var wrist = solved["wrist"].AsVector3();
+        var elbow = solved["elbow"].AsVector3();
+        Near(new Vector3(0.3f, 0.2f, 0.2f), wrist, 1e-3f);
+        Assert.Equal(0.5f, elbow.DistanceTo(new Vector3(0, 1, 0)), 3);
+        Assert.Equal(0.5f, elbow.DistanceTo(wrist), 3);
+        Assert.True(elbow.Z > 0.2f, elbow.ToString());
+        Assert.False(solved["clamped"].AsBool());
+        // Two metres below the hip is out of reach: the leg stretches straight toward it.
+        var stretched = new RigContacts().Solve(Leg(), new GDArray { 0, 1, 2 }, new Vector3(0, -1, 0), new Vector3(0, 1, 1), Basis.Identity, 1);
+        Assert.True(stretched["clamped"].AsBool());
+        Near(new Vector3(0, 0, 0), stretched["wrist"].AsVector3(), 1e-3f);
+        // A chain whose bones are not parent and child is refused.
+        Assert.Empty(contacts.Solve(Leg(), new GDArray { 0, 2, 1 }, Vector3.Zero, Vector3.Back, Basis.Identity, 1));
+
+        // Ground: the host reports terrain 0.3 m above the actor, so the foot is lifted onto it.
+        var actor = new RecordingHost { Height = 0.3 };
+        var leg = Leg();
+        Assert.Equal("GROUND_CONTACTS_NOT_INSTALLED", Assert.Throws<InvalidOperationException>(() => contacts.Ground(actor, leg, true)).Message);
+        var observations = contacts.InstallGround(leg, new GDArray { new GDDictionary { ["id"] = "left", ["chain"] = new GDArray { 0, 1, 2 }, ["pole"] = new Vector3(0, 0, 1), ["observation"] = new GDDictionary() } });
+        contacts.Ground(actor, leg, true);
+        Assert.Equal(new[] { Vector2.Zero }, actor.Queries);
+        var foot = observations["left"].AsGodotDictionary();
+        Near(new Vector3(0, 0.3f, 0), foot["target"].AsVector3());
+        Near(new Vector3(0, 0.3f, 0), foot["actual"].AsVector3(), 1e-3f);
+        Near(new Vector3(0, 0.3f, 0), leg.GetBoneGlobalPose(2).Origin, 1e-3f);
+        contacts.Ground(actor, leg, false);
+        Assert.Empty(observations);
+    }
+
+    [Fact]
+    public void Job20_RigidMeshesAreBatchedPerAppearanceAndCell()
+    {
+        var tree = new SceneTree();
+        var batch = new RigidMeshBatch();
+        tree.Root.AddChild(batch);
+        var model = new Node3D();
+        tree.Root.AddChild(model);
+        var box = new BoxMesh { Material = new ShaderMaterial { Shader = new Shader { Code = "uniform vec4 tint;" } } };
+        MeshInstance3D Part(float x, float z) { var part = new MeshInstance3D { Mesh = box, Position = new Vector3(x, 0, z) }; model.AddChild(part); return part; }
+        Part(1, 1); Part(2, 3);
+        var far = Part(30, 0);
+        Part(1, 2).Transparency = 0.5f;
+        model.AddChild(new MeshInstance3D { Mesh = box, Skin = new Skin() });
+        batch.Register(model);
+        batch.Register(model);
+        batch.Sync();
+        static List<(int Visible, Vector3[] Origins)> Buckets(Node batch) => batch.GetChildren().Cast<MultiMeshInstance3D>()
+            .Select(node => (node.Multimesh!.VisibleInstanceCount, Enumerable.Range(0, node.Multimesh.VisibleInstanceCount).Select(i => node.Multimesh.GetInstanceTransform(i).Origin).ToArray())).ToList();
+        // Cell (0, 0) draws the two near parts, cell (2, 0) the far one; the transparent and skinned parts stay out.
+        var buckets = Buckets(batch);
+        Assert.Equal(2, buckets.Count);
+        Assert.Equal(new[] { new Vector3(1, 0, 1), new Vector3(2, 0, 3) }, buckets[0].Origins);
+        Assert.Equal(new[] { new Vector3(30, 0, 0) }, buckets[1].Origins);
+        // Moved into the first cell, the far part joins that batch.
+        far.Position = new Vector3(5, 0, 5);
+        batch.Sync();
+        buckets = Buckets(batch);
+        Assert.Equal((3, 0), (buckets[0].Visible, buckets[1].Visible));
+        Assert.Equal(new Vector3(5, 0, 5), buckets[0].Origins[2]);
+        batch.Clear();
+        Assert.Equal(0, batch.GetChildCount());
+    }
+
+    [Fact]
+    public void Job21_DropsAreDrawnBobbingAndFlyingToThePicker()
+    {
+        var drops = new DropBatch();
+        var material = new ShaderMaterial();
+        drops.Install(new BoxMesh(), new BoxMesh(), material, material);
+        drops.SetItems(new GDArray
+        {
+            new GDDictionary { ["p"] = new Vector2(1, 2), ["height"] = 0.5, ["drop_event_id"] = "drone:1:item:scrap" },
+            new GDDictionary { ["p"] = Vector2.Zero, ["drop_event_id"] = "drone:2:blueprint:rifle", ["blueprint_recipe_id"] = "rifle", ["fly_to"] = new Vector3(4, 0, 0), ["flight_age"] = 0.15 },
+        });
+        drops.Advance(0);
+        // Children: supply box, supply ring, drawing box, drawing ring.
+        var meshes = drops.GetChildren().Cast<MultiMeshInstance3D>().Select(node => node.Multimesh!).ToArray();
+        Assert.Equal(new[] { 1, 1, 1, 1 }, meshes.Select(m => m.VisibleInstanceCount));
+        // The supply box bobs 0.36 m over its drop point at time 0.
+        Near(new Vector3(1, 0.86f, 2), meshes[0].GetInstanceTransform(0).Origin);
+        // Halfway through its 0.3 s flight the drawing has covered a quarter of the way to 0.8 m above the
+        // picker, at 60 % scale; its ring sits 0.04 m above that point.
+        var ring = meshes[3].GetInstanceTransform(0);
+        Near(new Vector3(1, 0.24f, 0), ring.Origin);
+        Near(new Vector3(0.6f, 0.6f, 0.6f), ring.Basis.Scale);
+        // A row without its position is refused.
+        Assert.Throws<KeyNotFoundException>(() => drops.SetItems(new GDArray { new GDDictionary { ["drop_event_id"] = "x" } }));
+    }
+
+    [Theory]
+    [InlineData(true, true, 3f)]
+    [InlineData(false, true, 2f)]
+    [InlineData(false, false, 1f)]
+    public void Job22_CameraTargetsFocusThenSelectionThenCentroid(bool hasFocus, bool hasSelection, float x)
+    {
+        Assert.Equal(new Vector3(x, 0, 0), new CameraTracking().Target(new Vector3(1, 0, 0), new Vector3(2, 0, 0), hasSelection, new Vector3(3, 0, 0), hasFocus));
+    }
+
+    [Fact]
+    public void Job25_CountersAndCrashLog()
+    {
+        var counters = new RuntimeCounters();
+        var read = counters.Read();
+        Assert.Equal(new[] { "allocated_bytes", "gc0", "gc1", "gc2" }, read.Keys.Select(k => k.AsString()));
+        _ = new byte[100_000];
+        Assert.True(counters.Read()["allocated_bytes"].AsInt64() >= read["allocated_bytes"].AsInt64() + 100_000);
+        var clock = counters.ReadClock();
+        Assert.True(clock["godot_usec_before"].AsInt64() <= clock["godot_usec_after"].AsInt64());
+        long scenes = counters.ReadPreparation()["scene_build"].AsInt64();
+        counters.IncrementPreparation("scene_build");
+        var preparation = counters.ReadPreparation();
+        Assert.Equal(scenes + 1, preparation["scene_build"].AsInt64());
+        Assert.Equal(-1, preparation["shader_compiles"].AsInt64());
+        Assert.Throws<ArgumentException>(() => counters.IncrementPreparation("scene"));
+        Assert.Contains(counters.ReadManagedReferences(false), line => line.StartsWith($"{counters.GetInstanceId()}:RuntimeCounters:1:"));
+
+        // The crash log: a domain failure is written to user://logs/managed-crash.log at once and signalled
+        // once at the next frame.
+        var tree = new SceneTree();
+        var diagnostics = new CrashDiagnostics();
+        tree.Root.AddChild(diagnostics);
+        var listener = new RecordingHost();
+        diagnostics.Connect(CrashDiagnostics.SignalName.DomainError, new Callable(listener, "presentation_finish"));
+        string boundary = "presentation-test-" + Guid.NewGuid();
+        CrashDiagnostics.DomainFailure(boundary, new InvalidOperationException("broken row"));
+        var log = File.ReadAllText(ProjectSettings.GlobalizePath("user://logs/managed-crash.log"));
+        Assert.Contains($"P1401_MANAGED_EXCEPTION {boundary}\nSystem.InvalidOperationException: broken row", log);
+        tree._Process(0.016);
+        tree._Process(0.016);
+        Assert.Single(listener.Calls);
+        Assert.StartsWith("finish ", listener.Calls[0]);
+    }
 }
