@@ -122,8 +122,8 @@ public partial class CombatEventConsumer : RefCounted
 				// command as resolved.
 				if(code.Shape!=EffectShape.Single&&code.Op<=EffectOp.Equipment)_resolved.Add(e.CommandSeq);
 				AreaVisual(sim,caster,ability,code,point,(double)e.Amount);
-				// Alarm and Signal visuals produce no authored impact.
-				if(code.Op is not (EffectOp.Alarm or EffectOp.Signal))Authored(sim,"impact",e.DefinitionId,ability,caster,point,Actor(sim,e.TargetId));
+				// Reveal and Mark produce no authored impact.
+				if(code.Op is not (EffectOp.Reveal or EffectOp.Mark))Authored(sim,"impact",e.DefinitionId,ability,caster,point,Actor(sim,e.TargetId));
 			}
 			// Hp damage excludes shield damage for the same event. The total goes to "damage"
 			// unless the target has a role, a summon id or a nonzero core owner, in which case it
@@ -163,9 +163,9 @@ public partial class CombatEventConsumer : RefCounted
 		Godot.Collections.Dictionary timing=Map(ability,"visual");return timing.TryGetValue(PresentationKeys.Value("duration"),out Variant value)?value.AsDouble():fallback.Duration;
 	}
 	void AreaVisual(GodotObject sim,Godot.Collections.Dictionary source,Godot.Collections.Dictionary ability,EffectVisualCode code,Vector3 center,double reach){
-		// The order of checks matters: Alarm and Signal always give a pulse whatever the shape, and
+		// The order of checks matters: Reveal and Mark always give a pulse whatever the shape, and
 		// cone or line wins over Equipment. Unmatched combinations fall back to a pulse.
-		string kind=code.Op is EffectOp.Alarm or EffectOp.Signal?"pulse" : code.Shape==EffectShape.Cone?"cone" : code.Shape==EffectShape.Line?"beam" : code.Op==EffectOp.Equipment?"equipment_signal" : code.Shape==EffectShape.Circle&&code.Op==EffectOp.Damage&&code.DamageType==DamageType.Explosive?"explosion" : code.Shape==EffectShape.Circle&&code.Op==EffectOp.Heal?"heal": code.Shape==EffectShape.Circle&&code.Op==EffectOp.Shield?"shield":"pulse";
+		string kind=code.Op is EffectOp.Reveal or EffectOp.Mark?"pulse" : code.Shape==EffectShape.Cone?"cone" : code.Shape==EffectShape.Line?"beam" : code.Op==EffectOp.Equipment?"equipment_signal" : code.Shape==EffectShape.Circle&&code.Op==EffectOp.Damage&&code.DamageType==DamageType.Explosive?"explosion" : code.Shape==EffectShape.Circle&&code.Op==EffectOp.Heal?"heal": code.Shape==EffectShape.Circle&&code.Op==EffectOp.Shield?"shield":"pulse";
 		// A nonpositive reach falls back to the area style size.
 		EventStyle fallback=Area;double size=reach>0?reach:fallback.Size;Vector2 from=new(center.X,center.Z),to=from;
 		// Heading is a fraction of a full turn over 2^32. For example, 1_073_741_824 gives π/2, so
