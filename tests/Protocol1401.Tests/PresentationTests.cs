@@ -464,8 +464,8 @@ public class PresentationTests
         Assert.Throws<ArgumentException>(() => counters.IncrementPreparation("scene"));
         Assert.Contains(counters.ReadManagedReferences(false), line => line.StartsWith($"{counters.GetInstanceId()}:RuntimeCounters:1:"));
 
-        // The crash log: a domain failure is written to user://logs/managed-crash.log at once and signalled
-        // once at the next frame.
+        // The crash log: each domain failure is written to user://logs/managed-crash.log at once; the failures
+        // of one frame are signalled once, at the next frame.
         var tree = new SceneTree();
         var diagnostics = new CrashDiagnostics();
         tree.Root.AddChild(diagnostics);
@@ -473,9 +473,11 @@ public class PresentationTests
         diagnostics.Connect(CrashDiagnostics.SignalName.DomainError, new Callable(listener, "presentation_finish"));
         string boundary = "presentation-test-" + Guid.NewGuid();
         CrashDiagnostics.DomainFailure(boundary, new InvalidOperationException("broken row"));
+        CrashDiagnostics.DomainFailure(boundary, new InvalidOperationException("broken column"));
         var log = File.ReadAllText(ProjectSettings.GlobalizePath("user://logs/managed-crash.log"));
         Assert.Contains($"P1401_MANAGED_EXCEPTION {boundary}\nSystem.InvalidOperationException: broken row", log);
-        tree._Process(0.016);
+        Assert.Contains($"P1401_MANAGED_EXCEPTION {boundary}\nSystem.InvalidOperationException: broken column", log);
+        Assert.Empty(listener.Calls);
         tree._Process(0.016);
         Assert.Single(listener.Calls);
         Assert.StartsWith("finish ", listener.Calls[0]);
