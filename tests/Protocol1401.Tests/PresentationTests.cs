@@ -317,6 +317,15 @@ public class PresentationTests
         // A clip the player lacks: false, and the rig is back at rest.
         Assert.False(sampler.Sample("run", 0.5, false));
         Near(new Vector3(0, 1, 0), rig.GetBonePosePosition(0));
+        // A blend graph leaf on the same clip reads its keys directly; once the clip is edited it falls back to
+        // the player.
+        var evaluator = new BlendPoseEvaluator();
+        evaluator.Install(rig, new GDDictionary { ["kind"] = "clip", ["item"] = new GDDictionary { ["duration"] = 1.0, ["native"] = true, ["player"] = player, ["qualified_clip"] = "walk" } }, new GDArray(), "body");
+        evaluator.Sample(0.25, false, 0, 0, 0, 0, -1);
+        Near(new Vector3(0, 1.25f, 0), rig.GetBonePosePosition(0));
+        walk.PositionTrackInsertKey(track, 1, new Vector3(0, 3, 0));
+        evaluator.Sample(0.25, false, 0, 0, 0, 0, -1);
+        Near(new Vector3(0, 1.5f, 0), rig.GetBonePosePosition(0));
     }
 
     [Fact]
