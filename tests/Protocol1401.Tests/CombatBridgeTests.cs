@@ -30,12 +30,12 @@ public class CombatBridgeTests
     }
 
     /// <summary>The arguments of the first call of that name (and kept name, when given).</summary>
-    static JsonElement[] Args(string call, string? name = null) => Steps.First(step =>
+    internal static JsonElement[] Args(string call, string? name = null) => Steps.First(step =>
         step.TryGetProperty("call", out var c) && c.GetString() == call &&
         (name is null || step.TryGetProperty("as", out var a) && a.GetString() == name)).GetProperty("args").EnumerateArray().ToArray();
 
     /// <summary>A string parameter takes a JSON string as it is and any other value as its JSON text.</summary>
-    static string Text(JsonElement value) => value.ValueKind == JsonValueKind.String ? value.GetString()! : value.GetRawText();
+    internal static string Text(JsonElement value) => value.ValueKind == JsonValueKind.String ? value.GetString()! : value.GetRawText();
 
     Variant Convert(JsonElement value)
     {
@@ -77,10 +77,10 @@ public class CombatBridgeTests
         }
     }
 
-    GDDictionary Packet(JsonElement value) => Convert(value).AsGodotDictionary();
+    internal GDDictionary Packet(JsonElement value) => Convert(value).AsGodotDictionary();
 
     /// <summary>Keeps the epoch and the packets the script keeps with keep.Add.</summary>
-    void Keep(long epoch)
+    internal void Keep(long epoch)
     {
         _kept["epoch"] = epoch;
         var keep = new GDDictionary();
@@ -92,10 +92,10 @@ public class CombatBridgeTests
         _kept["keep"] = keep;
     }
 
-    GDDictionary Kept(string name) => _kept["keep"].AsGodotDictionary()[name].AsGodotDictionary();
+    internal GDDictionary Kept(string name) => _kept["keep"].AsGodotDictionary()[name].AsGodotDictionary();
 
     /// <summary>The packet of the script's tick loop for tick t.</summary>
-    GDDictionary TickPacket(long t)
+    internal GDDictionary TickPacket(long t)
     {
         _kept["i"] = t;
         return Packet(Steps.First(step => step.TryGetProperty("repeat", out _)).GetProperty("do")[0].GetProperty("args")[0]);

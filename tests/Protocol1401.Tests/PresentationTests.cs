@@ -1,4 +1,3 @@
-using System.Reflection;
 using System.Text.Json;
 using Godot;
 using Protocol1401.Combat;
@@ -20,13 +19,10 @@ public class PresentationTests
     sealed class Scenario
     {
         readonly CombatBridgeTests _script = new();
-        static object? Invoke(object? target, string name, params object?[] args) =>
-            typeof(CombatBridgeTests).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static)!.Invoke(target, args);
-        static JsonElement Arg(string call, string? name = null) => ((JsonElement[])Invoke(null, "Args", call, name)!)[0];
-        public GDDictionary Init(long epoch) { Invoke(_script, "Keep", epoch); return (GDDictionary)Invoke(_script, "Kept", "init")!; }
-        public string Battle => (string)Invoke(null, "Text", Arg("bridge.ConfigureBattle"))!;
-        public GDDictionary Orders => (GDDictionary)Invoke(_script, "Packet", Arg("bridge.Step", "orders"))!;
-        public GDDictionary Tick(long tick) => (GDDictionary)Invoke(_script, "TickPacket", tick)!;
+        public GDDictionary Init(long epoch) { _script.Keep(epoch); return _script.Kept("init"); }
+        public string Battle => CombatBridgeTests.Text(CombatBridgeTests.Args("bridge.ConfigureBattle")[0]);
+        public GDDictionary Orders => _script.Packet(CombatBridgeTests.Args("bridge.Step", "orders")[0]);
+        public GDDictionary Tick(long tick) => _script.TickPacket(tick);
     }
 
     /// <summary>
