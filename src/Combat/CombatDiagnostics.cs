@@ -22,8 +22,8 @@ public readonly record struct TickInput
 public static class CombatDiagnosticClock
 {
     private static long _requestId;
-    public static long Timestamp => 0;
-    public static long Frequency => 0;
+    public static long Timestamp => System.Diagnostics.Stopwatch.GetTimestamp();
+    public static long Frequency => System.Diagnostics.Stopwatch.Frequency;
     /// <summary>
     /// Interlocked keeps ids unique across threads, and the first id is 1.
     /// </summary>

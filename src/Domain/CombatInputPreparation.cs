@@ -196,7 +196,7 @@ public static class CombatInputPreparation
         // Inside the margin the point is visible whatever the camera faces.
         var marginRaw = FixedGeometry.RadiusSquaredRaw(margin); if (distanceRaw <= marginRaw) return true;
         // A half-angle of 180 or more covers the full circle.
-        var width = Value(camera, "vision_angle_deg") / 2; if (width >= new Fix(180)) return true;
+        var width = Value(camera, "vision_angle_deg") / 2; if (width >= Fix.FromInt(180)) return true;
         var facing = PreparationGeometry.Point(camera["facing"]); var angularDifference = FixTrig.Atan2(delta.Z, delta.X) - FixTrig.Atan2(facing.Z, facing.X);
         // Phases wrap around uint, so folding at 2^31 gives the shorter way round.
         var difference = angularDifference <= 2_147_483_648u ? angularDifference : 0u - angularDifference;

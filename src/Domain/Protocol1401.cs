@@ -174,7 +174,7 @@ namespace Protocol1401.Domain
             JsonData.Require(!string.IsNullOrWhiteSpace(version), "catalog", "An explicit content version is required.");
             return new(rows, version);
         }
-        public IEnumerable<JsonObject> All(string type) => definitions.TryGetValue(type, out var g) ? g.Values : [];
+        public IEnumerable<JsonObject> All(string type) => definitions.TryGetValue(type, out var g) ? g.Values : Enumerable.Empty<JsonObject>();
         public JsonObject? Find(string type, string id) => definitions.TryGetValue(type, out var g) ? g.GetValueOrDefault(id) : null;
         public JsonObject Get(string type, string id) => Find(type, id) ?? throw new RuleException("not_found", "Unknown " + type + ": " + id);
         /// <summary>

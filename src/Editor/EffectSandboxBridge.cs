@@ -41,7 +41,7 @@ public partial class EffectSandboxBridge : RefCounted {
       // Living, off-cooldown dummies on other teams aim at where the player stands now. Dummies
       // only act while the player is alive.
       if(_dummyAttacks&&player.Hp>0)foreach(var dummy in _frame.Value.Actors)if(dummy.Id!=1&&dummy.Team!=player.Team&&dummy.Hp>0&&dummy.AttackSecondsLeft<=0)_commands.Add(new(){Seq=++_sequence,ApplyTick=_world.Tick+1,Kind=CommandKind.Attack,ActorId=dummy.Id,TargetId=1,DefinitionId=_dummyProfile,Payload=new(){Goal=player.Position,Issuer=CommandIssuer.Player}});
-      _frame=_world.Step(new(){WorldEpoch=1,ExpectedTick=_world.Tick+1,Commands=_commands.ToArray()});_commands.Clear();return Snapshot();
+      _frame=_world.Step(new(){WorldEpoch=_world.WorldEpoch,ExpectedTick=_world.Tick+1,Commands=_commands.ToArray()});_commands.Clear();return Snapshot();
     }catch(Exception error){return new(){["error"]=error.Message};}
   }
   private bool NeedsTarget(EffectProgram program)=>VisitCandidate(program,new());

@@ -55,6 +55,10 @@ public class DomainTests
     }
 
     [Fact]
+    public void CatalogWithoutRulesIsRefusedByItsOwnCheck()
+        => Assert.Equal("catalog", Code(new DomainBridge().Configure("[{\"type\":\"enemies\",\"id\":\"a\"},{\"type\":\"enemies\",\"id\":\"b\"}]")));
+
+    [Fact]
     public void EveryErrorCodeHasItsOwnFeedback()
     {
         var bridge = new DomainBridge(); var fallback = bridge.FailureMessage("no_such_code");
@@ -86,6 +90,20 @@ public class DomainTests
         Assert.Equal("[\"candidate: Configure candidate references first\"]", bridge.ValidateCandidate(Row("parts", "pack").ToJsonString(), ""));
         Assert.Equal("[]", Configured().ValidateCandidate(Row("parts", "pack").ToJsonString(), ""));
     }
+
+    [Fact]
+    public void ValidationKnowsOnlyTheCrossfeedTrait()
+    {
+        var rows = Rows; var part = rows.OfType<JsonObject>().Single(r => (string)r["id"]! == "rifle");
+        part["combat_traits"] = JsonNode.Parse("{\"crossfeed\":{}}");
+        Assert.Equal("[]", new DomainBridge().ValidateCatalog(rows.ToJsonString()));
+        part["combat_traits"] = JsonNode.Parse("{\"overdrive\":{}}");
+        Assert.Contains("unknown equipment trait overdrive", new DomainBridge().ValidateCatalog(rows.ToJsonString()));
+    }
+
+    [Fact]
+    public void EffectValidationAcceptsMarkAndReveal()
+        => Assert.Equal("[]", new DomainBridge().ValidateEffect("{\"id\":\"x\",\"rules\":[{\"event\":\"cast\",\"actions\":[{\"op\":\"mark\",\"radius\":2},{\"op\":\"reveal\",\"radius\":6},{\"op\":\"damage\",\"amount\":4}]}]}", "{}"));
 
     [Fact]
     public void AccountIsAcceptedThenReadWithoutCatalog()
@@ -261,6 +279,16 @@ public class DomainTests
         Assert.False(compiler.InsideArena("{\"point\":[4,0],\"radius\":1,\"arena\":{\"p\":[0,0],\"size\":[4,10],\"rotation\":0}}"));
         // Mistake: a room profile the catalog does not know.
         Assert.Equal("not_found", Code(bridge.Invoke("prepare_catalog_rooms", "{\"source\":{},\"profile_id\":\"caves\",\"seed\":1}")));
+    }
+
+    [Theory]
+    [InlineData(60, -4, 1.5, false)]
+    [InlineData(60, 6, 2, true)]
+    [InlineData(360, -4, 1.5, true)]
+    public void CameraWatchesInsideItsViewCone(int angle, double x, double z, bool watched)
+    {
+        var input = new JsonObject { ["camera"] = new JsonObject { ["p"] = new JsonArray(1, 1), ["facing"] = new JsonArray(1, 0), ["vision_angle_deg"] = angle, ["vision_range"] = 9 }, ["point"] = new JsonArray(x, z), ["margin"] = 0.25 };
+        Assert.Equal(watched, new CombatWireCompiler().CameraWatches(input.ToJsonString()));
     }
 
     [Fact]

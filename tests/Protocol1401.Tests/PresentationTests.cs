@@ -130,6 +130,14 @@ public class PresentationTests
     }
 
     [Fact]
+    public void Job15_SandboxStepsThePacketsOwnEpoch()
+    {
+        var sandbox = new EffectSandboxBridge();
+        sandbox.OpenPrepared(new Scenario().Init(2), 0, 1, false);
+        Assert.False(sandbox.Advance(new Vector2(0, 0), false, false).ContainsKey("error"));
+    }
+
+    [Fact]
     public void Job16_DecodeProjectsFramesIntoPresentationRows()
     {
         var projection = new CombatPresentation();
@@ -461,6 +469,7 @@ public class PresentationTests
         Assert.True(counters.Read()["allocated_bytes"].AsInt64() >= read["allocated_bytes"].AsInt64() + 100_000);
         var clock = counters.ReadClock();
         Assert.True(clock["godot_usec_before"].AsInt64() <= clock["godot_usec_after"].AsInt64());
+        Assert.True(clock["frequency"].AsInt64() > 0 && counters.ReadClock()["timestamp"].AsInt64() >= clock["timestamp"].AsInt64());
         long scenes = counters.ReadPreparation()["scene_build"].AsInt64();
         counters.IncrementPreparation("scene_build");
         var preparation = counters.ReadPreparation();
