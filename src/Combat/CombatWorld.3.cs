@@ -53,8 +53,8 @@ public sealed partial class CombatWorld : IDisposable
             for (int opening = 0; opening < entries.GetArrayLength() && count > 0; opening++)
             {
                 if ((Fix)_reinforcementSerial >= Number(_periodic, "total_limit") || _actors.Count >= _init.Limits.MaxActors) break;
-                // Counts every enemy actor except cameras, whether or not it is still alive.
-                int live = 0; foreach (var actor in _actors) if (actor.Team == Team.Enemies && !_cameras.ContainsKey(actor.Id)) live++;
+                // Counts every living enemy actor except cameras.
+                int live = 0; foreach (var actor in _actors) if (actor.Team == Team.Enemies && actor.Alive && !_cameras.ContainsKey(actor.Id)) live++;
                 if ((Fix)live >= Number(_periodic, "live_limit")) break;
                 if (schedule.ValueKind == JsonValueKind.Array && _reinforcementSerial >= schedule.GetArrayLength()) break;
                 // Entry points rotate by wave count, so successive waves start at different
@@ -151,7 +151,7 @@ public sealed partial class CombatWorld : IDisposable
     {
         // Every battle field goes back to its default here. A field that is not reset carries into
         // the next battle. PublishDrops runs last, after the drop collections are emptied.
-        _battleActors.Clear(); _battleGroups.Clear(); _reinforcementTemplates.Clear(); _collectedDrops.Clear(); _flyingDrops.Clear(); _dropKills.Clear(); _dropSchedule.Clear(); _battleConfigured = false; _battleWorld = default; _periodic = default; _battlePhase = default; _dropKillCount = 0; _pickupPoints = []; _wallPreviews.Clear(); _pressureNext = _lastContact = 0L; _autoSkills = true; _progressAuto = false; _battleKind = _phaseKind = ""; _objectiveCenter = default; _formationRadius = _formationClumpDistance = _alarmActiveRatio = _fogCellSize = (Fix)0; _pickupRange = new Fix(117965); _pickupHeight = new Fix(98304); _formationClump = new Fix(13107); _formationClearance = new Fix(9830); _heightDetectionScale = new Fix(75366); _heightDetectionThreshold = new Fix(98304); _movementRevealSpeed = new Fix(98304); _movementRevealTicks = 24; _shootRevealTicks = 0; PublishDrops();
+        _battleActors.Clear(); _battleGroups.Clear(); _reinforcementTemplates.Clear(); _collectedDrops.Clear(); _flyingDrops.Clear(); _dropKills.Clear(); _dropSchedule.Clear(); _battleConfigured = false; _battleWorld = default; _periodic = default; _battlePhase = default; _dropKillCount = 0; _pickupPoints = []; _wallPreviews.Clear(); _pressureNext = _lastContact = 0L; _reinforcementSerial = 0; _reinforcementNext = 0; _reinforcementWaves = 0; _reinforcementDeferred = 0; _autoSkills = true; _progressAuto = false; _battleKind = _phaseKind = ""; _objectiveCenter = default; _formationRadius = _formationClumpDistance = _alarmActiveRatio = _fogCellSize = (Fix)0; _pickupRange = new Fix(117965); _pickupHeight = new Fix(98304); _formationClump = new Fix(13107); _formationClearance = new Fix(9830); _heightDetectionScale = new Fix(75366); _heightDetectionThreshold = new Fix(98304); _movementRevealSpeed = new Fix(98304); _movementRevealTicks = 24; _shootRevealTicks = 0; PublishDrops();
     }
     void CheckBattleResult()
     {
