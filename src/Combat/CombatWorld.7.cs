@@ -78,7 +78,8 @@ public sealed partial class CombatWorld : IDisposable
         (other._deathCredits,_deathCredits)=(_deathCredits,other._deathCredits);
         (other._channelReady,_channelReady)=(_channelReady,other._channelReady);
         (other._combatScratchTick,_combatScratchTick)=(_combatScratchTick,other._combatScratchTick);
-        (other._hitSeq,_hitSeq)=(_hitSeq,other._hitSeq); }
+        (other._hitSeq,_hitSeq)=(_hitSeq,other._hitSeq);
+        (other._statuses,_statuses)=(_statuses,other._statuses); }
     private void ApplyDamage(ActorState? source, ActorState victim, Fix amount, V3d origin, AttackProfile? attack = null, long commandSeq = 0, bool critical = false, long creditSourceId = 0, V3d? contactPosition = null,
         CommandPayload? relations = null, long traitGroupId = 0, DamageType? damageType = null)
     {
@@ -115,7 +116,7 @@ public sealed partial class CombatWorld : IDisposable
                 : (victim.Layer & LayerMask.Surface)!=0 ? attack.SurfaceDamageScale
                 : attack.GroundDamageScale;
         }
-        amount *= EffectStatusScale(victim.Id,3,damageType.GetValueOrDefault())*DamageTakenScale(victim)
+        amount *= EffectStatusScale(victim.Id,3,damageType ?? relations?.DamageType ?? attack?.DamageType ?? DamageType.Piercing)*DamageTakenScale(victim)
             *(Fix.One-DefenseRules.Rate(armor,_definitions.ArmorConstant));
         // Shield absorbs first. With shield 10 and amount 25, the shield drops to 0 and hp loses
         // 15.
@@ -156,7 +157,7 @@ public sealed partial class CombatWorld : IDisposable
             Emit(EventKind.Presentation, sourceId, victim.Id, commandSeq, -1, contactPosition ?? Aim(victim), shieldLoss,
                 1L << 45,
                 victim.HealthRevision);
-        var actualDamageType=damageType.GetValueOrDefault();
+        var actualDamageType=damageType ?? relations?.DamageType ?? attack?.DamageType ?? DamageType.Piercing;
         OwnerEvent(victim.Id,EffectEvent.Damaged,sourceId,victim.Position,incoming:actualDamageType);
         // The value passed is the hp fraction before this hit.
         OwnerEvent(victim.Id,EffectEvent.HpBelow,sourceId,victim.Position,previousHp/victim.MaxHp);
