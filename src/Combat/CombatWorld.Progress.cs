@@ -111,7 +111,7 @@ public sealed partial class CombatWorld
     {
         if (device.ActorId != 0 && TryActor(device.ActorId, out ActorState actor))
         {
-            ActorFlags flags = actor.Flags & ~(ActorFlags.Enabled | ActorFlags.Protected | ActorFlags.Invulnerable);
+            ActorFlags flags = actor.Flags & ~(ActorFlags.Enabled | ActorFlags.Protected | ActorFlags.Invulnerable | ActorFlags.Targetable);
             if (device.Enabled) flags |= ActorFlags.Enabled;
             if (device.Protected) flags |= ActorFlags.Protected;
             if (!device.Attackable) flags |= ActorFlags.Invulnerable;
@@ -351,7 +351,7 @@ public sealed partial class CombatWorld
             // Carried cargo is exempt here because ProgressAvailable is false for the "carried"
             // state.
             if (device != null && (device.Removed || device.Instance.Removed || (device.State != "carried" && !ProgressAvailable(device))))
-            { _progressAssignments.Remove(actor.Id); device.Owner = 0; _progress.Notify(device, "unassigned"); device = null; }
+            { _progressAssignments.Remove(actor.Id); CancelInteraction(actor, ResultCode.Cancelled); device.Owner = 0; _progress.Notify(device, "unassigned"); device = null; }
             if (device == null && _progressAuto
                 && (actor.Issuer != 0 || actor.CommandGeneration == 0)
                 && _progressCandidates.GetValueOrDefault(actor.Id, -1) != _progress.Revision)
