@@ -120,7 +120,7 @@ public sealed partial class CombatWorld {
         // other mode leaves the existing instance unchanged.
         if (action.Stack != "stack") foreach (EffectObject existing in _effectPool) {
             if (existing.Kind != ObjectKind.Status || existing.Actor != target.Id || existing.Action.Id != action.Id) continue;
-            if (action.Stack == "refresh") existing.End = checked(_tick + Numeric.Ticks(action.Seconds));
+            if (action.Stack == "refresh") existing.End = action.Seconds == 0 ? long.MaxValue : checked(_tick + Numeric.Ticks(action.Seconds));
             return;
         }
         EffectObject? effect = RentEffect(context, ObjectKind.Status); if (effect is null) return;

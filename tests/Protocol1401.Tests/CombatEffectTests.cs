@@ -161,6 +161,8 @@ public class CombatEffectTests
     [InlineData("""{"op":"play_action","action_index":3,"seconds":1}""", "action", 1, 3)]
     [InlineData("""{"op":"signal","signal":"door"}""", "signals", 1, 1)]
     [InlineData("""{"op":"alarm"}""", "alarms", 1, 1)]
+    // A permanent status applied again with refresh stacking stays permanent.
+    [InlineData("""{"op":"status","team":"self","id":"mark","seconds":0,"stack":"refresh"},{"op":"status","team":"self","id":"mark","seconds":0,"stack":"refresh"}""", "statuses", 30, 1)]
     public void EachOpActsOnTheWorld(string action, string measure, int ticks, double expected)
     {
         using var world = World(50, Skill("op", "[{\"event\":\"cast\",\"actions\":[" + action + "]}]"));
@@ -176,6 +178,7 @@ public class CombatEffectTests
             "dummy hits" => events.Count(e => e.Kind == EventKind.Hit && e.TargetId == 2 && e.DefinitionId == -1),
             "summons" => world._actors.Count(a => a.OwnerId == 1 && a.Alive && a.Hp == 10),
             "action" => events.Single(e => e.Kind == EventKind.ActionPlayed && e.SourceId == 1).DefinitionId,
+            "statuses" => world.EffectStatuses().Length,
             "signals" => events.Count(e => e.Kind == EventKind.ProgressSignal && e.Revision == ProgramSymbols.SignalIndex("door")),
             _ => events.Count(e => e.Kind == EventKind.CameraAlarm && e.SourceId == 1),
         };
