@@ -136,11 +136,14 @@ public static class AssemblyRules
     static bool Adjacent(ContentCatalog c, JsonObject left, JsonObject right)
     {
         JsonArray a = JsonData.A(c.Get("modules", JsonData.S(left, "kind")), "shape"), b = JsonData.A(c.Get("modules", JsonData.S(right, "kind")), "shape");
+        int ax = a.Select(n => JsonData.Integer(n![0])).DefaultIfEmpty().Min(), ay = a.Select(n => JsonData.Integer(n![1])).DefaultIfEmpty().Min();
+        int bx = b.Select(n => JsonData.Integer(n![0])).DefaultIfEmpty().Min(), by = b.Select(n => JsonData.Integer(n![1])).DefaultIfEmpty().Min();
         // Two modules touch when some cell of one sits exactly one step up, down, left or right of
-        // a cell of the other, using raw shape offsets plus each module's x and y. Diagonal
+        // a cell of the other, using shape offsets shifted so each shape's smallest x and y land on
+        // the module's x and y, as in placement. Diagonal
         // contact (distance 2) and shared cells (distance 0) do not count. Example: cell [0,0] at
         // (2,3) and cell [0,0] at (3,3) give |2-3| + |3-3| = 1, so they touch.
-        return a.Any(l => b.Any(r => FixMath.Abs((Fix)JsonData.I(left, "x") + FixedNode.Number(l![0]) - (Fix)JsonData.I(right, "x") - FixedNode.Number(r![0])) + FixMath.Abs((Fix)JsonData.I(left, "y") + FixedNode.Number(l[1]) - (Fix)JsonData.I(right, "y") - FixedNode.Number(r[1])) == (Fix)1));
+        return a.Any(l => b.Any(r => FixMath.Abs((Fix)(JsonData.I(left, "x") - ax) + FixedNode.Number(l![0]) - (Fix)(JsonData.I(right, "x") - bx) - FixedNode.Number(r![0])) + FixMath.Abs((Fix)(JsonData.I(left, "y") - ay) + FixedNode.Number(l[1]) - (Fix)(JsonData.I(right, "y") - by) - FixedNode.Number(r[1])) == (Fix)1));
     }
     static IEnumerable<string> ModuleTags(ContentCatalog c, JsonObject other) => JsonData.Strings(JsonData.A(c.Get("modules", JsonData.S(other, "kind")), "tags"));
     internal static JsonObject Flow(JsonObject raw, string scope = "actor", string prefix = "")
