@@ -132,6 +132,7 @@ public static class CatalogValidation
             {
                 // The appended actions are wrapped in a synthetic cast rule, so they are parsed
                 // with each target skill's parameters.
+                if(extra["actions"]==null){errors.Add(path+".append_actions."+JsonData.S(skill,"id","")+": actions required");continue;}
                 var upgrade=new JsonObject{["id"]="upgrade",["use"]="skill",["rules"]=new JsonArray(new JsonObject{["event"]="cast",["actions"]=extra["actions"].DeepClone()})};
                 Program(upgrade,JsonData.O(skill,"parameters"),path+".append_actions."+JsonData.S(skill,"id",""),errors);
             }

@@ -75,9 +75,11 @@ public class DomainTests
         var rows = Rows;
         rows.Add(new JsonObject { ["type"] = "modules", ["id"] = "bent", ["shape"] = new JsonArray(new JsonArray(1, 1)), ["growth"] = new JsonObject() });
         rows.Add(new JsonObject { ["type"] = "recipes", ["id"] = "craft_head_b" });
+        rows.OfType<JsonObject>().Single(r => (string)r["id"]! == "focus")["append_actions"] = JsonNode.Parse("[{\"skill_id\":\"overcharge\"}]");
         var errors = JsonNode.Parse(bridge.ValidateCatalog(rows.ToJsonString()))!.AsArray().Select(e => (string)e!).ToArray();
         Assert.Contains("modules/bent.shape: unique cells normalized to the top-left origin required", errors);
         Assert.Contains("recipes/craft_head_b: duplicate definition", errors);
+        Assert.Contains("upgrades/focus.append_actions.overcharge: actions required", errors);
         Assert.True(bridge.ValidContentId("attack.damage", true));
         Assert.False(bridge.ValidContentId("attack.damage", false));
         Assert.True(bridge.ValidModulePosition("{\"kind\":\"plate\",\"x\":1,\"y\":0}"));
