@@ -73,8 +73,9 @@ public static class ProfileCommands
                 var unit=new Unit{CoreId=core.CoreId,DisplayName=core.DisplayName,Build=build,ModuleDraft=new JsonObject{["modules"]=JsonData.A(core.Draft,"modules").DeepClone(),["overflow"]=JsonData.A(core.Draft,"overflow").DeepClone()}};
                 // The lots are taken only after every check has passed, so a rejected assembly
                 // leaves the inventory unchanged. equipment_choices is then rewritten to hold the
-                // lot id actually bound to each slot.
-                var equipment=new JsonObject(); foreach(var kv in JsonData.O(build,"parts")){var item=kv.Value!.GetValue<string>();if(item=="")continue;var lotId=JsonData.S(JsonData.O(build,"equipment_choices"),kv.Key);var lot=inventory.TakeOne("parts",item,lotId);lot.BoundUnit=unit.UnitId;equipment[kv.Key]=lot.LotId;} build["equipment_choices"]=equipment; core.UnitId=unit.UnitId; p.Units.Add(unit); d["unit"]=JsonData.Node(unit); d["core"]=JsonData.Node(core); break;
+                // lot id actually bound to each slot, and the level and craft score of that lot
+                // are stored for the slot.
+                var equipment=new JsonObject(); foreach(var kv in JsonData.O(build,"parts")){var item=kv.Value!.GetValue<string>();if(item=="")continue;var lotId=JsonData.S(JsonData.O(build,"equipment_choices"),kv.Key);var lot=inventory.TakeOne("parts",item,lotId);lot.BoundUnit=unit.UnitId;equipment[kv.Key]=lot.LotId;JsonData.O(build,"part_levels")[kv.Key]=lot.Level;JsonData.O(build,"part_craft_scores")[kv.Key]=lot.CraftScore;} build["equipment_choices"]=equipment; core.UnitId=unit.UnitId; p.Units.Add(unit); d["unit"]=JsonData.Node(unit); d["core"]=JsonData.Node(core); break;
             }
             case "rename_unit": {var unit=FindUnit(p,JsonData.S(a,"unit_id")); var core=FindCore(p,unit.CoreId); var name=Name(JsonData.S(a,"name")); unit.DisplayName=name; unit.Build["display_name"]=name; core.DisplayName=name; core.Draft["display_name"]=name; d["unit"]=JsonData.Node(unit); d["core"]=JsonData.Node(core);break;}
             case "scrap_unit":
