@@ -384,7 +384,7 @@ public partial class BlendPoseEvaluator : RefCounted
 					}
 					for (int m = 0; m < _morphs.Length; m++)
 					{
-						if (node.Kind == "additive") node.Morphs[m] += child.Morphs[m] * blend;
+						if (node.Kind == "additive") node.Morphs[m] += (child.Morphs[m] - _morphs[m].Rest) * blend;
 						else if (node.Kind != "mask" || node.PartMask) node.Morphs[m] = Mathf.Lerp(node.Morphs[m], child.Morphs[m], blend);
 					}
 				}
