@@ -78,7 +78,7 @@ public partial class CombatEventConsumer : RefCounted
 	/// <summary>Consumes the frame's events that are newer than the last consumed sequence.</summary>
 	public void Consume(GodotObject sim, Godot.Collections.Dictionary packet, Godot.Collections.Dictionary previous, Godot.Collections.Dictionary previousProjectiles, CombatPresentation projection)
 	{RequireHost(sim);using(packet)using(previous)using(previousProjectiles)using(Variant v=packet[PresentationKeys.Value("presentation")]){_projection=projection;FrameOutput frame=((CombatBridge)v.AsGodotObject()).Presentation.Frame;using Variant schema=sim.Call(PresentationKeys.Name("presentation_context"));using Godot.Collections.Dictionary context=schema.AsGodotDictionary();
-	using Godot.Collections.Dictionary metadata=Map(context,"metadata");using Godot.Collections.Dictionary eventSchema=Map(context,"schema");
+	Godot.Collections.Dictionary metadata=Map(context,"metadata");using Godot.Collections.Dictionary metadataOwned=ReferenceEquals(metadata,Empty)?null:metadata;Godot.Collections.Dictionary eventSchema=Map(context,"schema");using Godot.Collections.Dictionary eventSchemaOwned=ReferenceEquals(eventSchema,Empty)?null:eventSchema;
 	// The death-effect count starts from the host's value and caps at 8 for this call. The local
 	// count is never written back.
 	Variant countValue=context[PresentationKeys.Value("death_effect_count")];int count=countValue.AsInt32();countValue=context[PresentationKeys.Value("abilities")];using Godot.Collections.Array abilities=countValue.AsGodotArray();
