@@ -13,13 +13,14 @@ namespace Protocol1401.Presentation;
 public partial class RigidMeshBatch : Node3D
 {
     /// <summary>
-    /// One registered rigid mesh. The cached Material, Geometry, Shadows and Layers are compared
-    /// with the live node on each sync to detect an appearance change.
+    /// One registered rigid mesh. The cached Material, Surfaces, Geometry, Shadows and Layers are
+    /// compared with the live node on each sync to detect an appearance change.
     /// </summary>
     sealed class Source
     {
         public MeshInstance3D Mesh;
         public Material Material;
+        public Material[] Surfaces;
         public Mesh Geometry;
         public Bucket Bucket;
         public bool Active;
@@ -159,6 +160,9 @@ public partial class RigidMeshBatch : Node3D
                 _appearances.Add(key, appearance = _appearances.Count + 1);
             source.Appearance = appearance;
             source.Material = mesh.MaterialOverride;
+            source.Surfaces = new Material[mesh.GetSurfaceOverrideMaterialCount()];
+            for (var i = 0; i < source.Surfaces.Length; i++)
+                source.Surfaces[i] = mesh.GetSurfaceOverrideMaterial(i);
             source.Geometry = mesh.Mesh;
             source.Shadows = mesh.CastShadow;
             source.Layers = mesh.Layers;
@@ -201,7 +205,18 @@ public partial class RigidMeshBatch : Node3D
     static bool AppearanceChanged(Source source)
         => source.Appearance == 0 || source.Material != source.Mesh.MaterialOverride ||
             source.Geometry != source.Mesh.Mesh || source.Shadows != source.Mesh.CastShadow ||
-            source.Layers != source.Mesh.Layers;
+            source.Layers != source.Mesh.Layers || SurfacesChanged(source);
+
+    static bool SurfacesChanged(Source source)
+    {
+        var surfaces = source.Surfaces;
+        if (surfaces == null || surfaces.Length != source.Mesh.GetSurfaceOverrideMaterialCount())
+            return true;
+        for (var i = 0; i < surfaces.Length; i++)
+            if (surfaces[i] != source.Mesh.GetSurfaceOverrideMaterial(i))
+                return true;
+        return false;
+    }
 
     /// <summary>
     /// The first pass counts active sources per bucket and grows the buffers. Transforms are

@@ -168,6 +168,7 @@ public class MeshInstance3D : GeometryInstance3D
 
     public void SetSurfaceOverrideMaterial(int surface, Material? material) => _surfaceOverrides[surface] = material;
     public Material? GetSurfaceOverrideMaterial(int surface) => _surfaceOverrides.GetValueOrDefault(surface);
+    public int GetSurfaceOverrideMaterialCount() => _mesh?.GetSurfaceCount() ?? 0;
     /// <summary>MaterialOverride, else the surface override, else the mesh's surface material.</summary>
     public Material? GetActiveMaterial(int surface) => MaterialOverride ?? GetSurfaceOverrideMaterial(surface) ?? _mesh?.SurfaceGetMaterial(surface);
 

@@ -400,7 +400,7 @@ public class PresentationTests
         tree.Root.AddChild(model);
         var box = new BoxMesh { Material = new ShaderMaterial { Shader = new Shader { Code = "uniform vec4 tint;" } } };
         MeshInstance3D Part(float x, float z) { var part = new MeshInstance3D { Mesh = box, Position = new Vector3(x, 0, z) }; model.AddChild(part); return part; }
-        Part(1, 1); Part(2, 3);
+        var near = Part(1, 1); Part(2, 3);
         var far = Part(30, 0);
         Part(1, 2).Transparency = 0.5f;
         model.AddChild(new MeshInstance3D { Mesh = box, Skin = new Skin() });
@@ -420,6 +420,10 @@ public class PresentationTests
         buckets = Buckets(batch);
         Assert.Equal((3, 0), (buckets[0].Visible, buckets[1].Visible));
         Assert.Equal(new Vector3(5, 0, 5), buckets[0].Origins[2]);
+        // A new surface material moves a part into a batch of its own.
+        near.SetSurfaceOverrideMaterial(0, new ShaderMaterial { Shader = new Shader { Code = "uniform vec4 glow;" } });
+        batch.Sync();
+        Assert.Equal(3, Buckets(batch).Count);
         batch.Clear();
         Assert.Equal(0, batch.GetChildCount());
     }
