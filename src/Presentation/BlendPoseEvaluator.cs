@@ -193,7 +193,7 @@ public partial class BlendPoseEvaluator : RefCounted
 			}
 			node.Mask = data[PresentationKeys.Value("mask")].AsByteArray();
 			// PartMask is true only when this component appears in the node's parts list.
-			if (data.TryGetValue(PresentationKeys.Value("parts"), out Variant partsValue)) { using Variant parts = partsValue; using GodotArray pa = partsValue.AsGodotArray(); using Variant pc = (Variant)component; node.PartMask = pa.Contains(pc); }
+			if (data.TryGetValue(PresentationKeys.Value("parts"), out Variant partsValue)) { using Variant parts = partsValue; using GodotArray partNames = partsValue.AsGodotArray(); using Variant componentValue = (Variant)component; node.PartMask = partNames.Contains(componentValue); }
 		}
 		return node;
 	}

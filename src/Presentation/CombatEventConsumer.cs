@@ -81,7 +81,7 @@ public partial class CombatEventConsumer : RefCounted
 	Godot.Collections.Dictionary metadata=Map(context,"metadata");using Godot.Collections.Dictionary metadataOwned=ReferenceEquals(metadata,Empty)?null:metadata;Godot.Collections.Dictionary eventSchema=Map(context,"schema");using Godot.Collections.Dictionary eventSchemaOwned=ReferenceEquals(eventSchema,Empty)?null:eventSchema;
 	// The death-effect count starts from the host's value and caps at 8 for this call. The local
 	// count is never written back.
-	Variant countValue=context[PresentationKeys.Value("death_effect_count")];int count=countValue.AsInt32();countValue=context[PresentationKeys.Value("abilities")];using Godot.Collections.Array abilities=countValue.AsGodotArray();
+	Variant countValue=context[PresentationKeys.Value("death_effect_count")];int count=countValue.AsInt32();Variant abilitiesValue=context[PresentationKeys.Value("abilities")];using Godot.Collections.Array abilities=abilitiesValue.AsGodotArray();
 	// _resolved is only valid within one frame. Within one event, the attack-start branch runs
 	// before the visual branch, so only a visual from an earlier event in this frame can suppress
 	// a cast signature.
@@ -98,7 +98,7 @@ public partial class CombatEventConsumer : RefCounted
 		if(e.Seq<=sequence)continue;sequence=e.Seq;_sequence=sequence;
 		// Command-linked events are forwarded before any kind-specific handling.
 		if(e.CommandSeq>0)sim.Call(PresentationKeys.Name("presentation_command_event"),e.CommandSeq,frameEvent);
-		Vector3 point=Vector(e.Position);Vector2 point2=Plane(e.Position);Godot.Collections.Dictionary target=Actor(sim,e.TargetId);
+		Vector3 point=Vector(e.Position);Vector2 groundPoint=Plane(e.Position);Godot.Collections.Dictionary target=Actor(sim,e.TargetId);
 		bool Flag(string name)=>(e.Flags&(long)eventSchema[PresentationKeys.Value(name)])!=0;
 		// The request is written to both the program and the actor dictionary. An out-of-range
 		// definition or an unknown source writes nothing.
@@ -114,7 +114,7 @@ public partial class CombatEventConsumer : RefCounted
 			if(Flag("AttackStartedFlag")){Godot.Collections.Dictionary caster=Actor(sim,e.SourceId);if(caster.ContainsKey(PresentationKeys.Value("role"))&&(long)Get(Program(caster),"skill_profile",-1L)==e.DefinitionId){TotalMetric(sim,"casts",1);Metric(sim,e.SourceId,"casts",1);if(!_resolved.Contains(e.CommandSeq))CastSignature(sim,caster,ability,point);}
 			Authored(sim,"cast",e.DefinitionId,ability,caster,point,Empty);}
 			if(Flag("EffectAppliedFlag")){
-				if(e.DefinitionId==8){EventStyle style=_styles["smoke"];using Godot.Collections.Dictionary vfx=Effect(sim,"smoke",point2,point2,(double)e.Amount,style.Color,sim.Call(PresentationKeys.Name("presentation_smoke_radius"),e.CommandSeq,style.Size).AsDouble(),Actor(sim,e.SourceId));vfx[PresentationKeys.Value("from3")]=point;vfx[PresentationKeys.Value("to3")]=point;}
+				if(e.DefinitionId==8){EventStyle style=_styles["smoke"];using Godot.Collections.Dictionary vfx=Effect(sim,"smoke",groundPoint,groundPoint,(double)e.Amount,style.Color,sim.Call(PresentationKeys.Name("presentation_smoke_radius"),e.CommandSeq,style.Size).AsDouble(),Actor(sim,e.SourceId));vfx[PresentationKeys.Value("from3")]=point;vfx[PresentationKeys.Value("to3")]=point;}
 			}
 			if(Flag("EffectVisualFlag")){
 				EffectVisualCode code=EffectVisualCode.Unpack(e.Revision);Godot.Collections.Dictionary caster=Actor(sim,e.SourceId);
@@ -134,7 +134,7 @@ public partial class CombatEventConsumer : RefCounted
 			// Melee abilities and an empty vfx produce no muzzle flash. The heal branch that
 			// follows runs only when no muzzle release is flagged.
 			if(Flag("MuzzleReleasedFlag")){Godot.Collections.Dictionary actor=Actor(sim,e.SourceId);if(actor.Count!=0){Godot.Collections.Dictionary program=Program(actor);program[PresentationKeys.Value("last_muzzle")]=new Godot.Collections.Dictionary{{PresentationKeys.Value("seq"),e.CommandSeq},{PresentationKeys.Value("tick"),frame.Tick},{PresentationKeys.Value("profile"),e.DefinitionId},{PresentationKeys.Value("position3"),point}};if(e.DefinitionId>=0&&Get(abilities[e.DefinitionId].AsGodotDictionary(),"kind","").AsString()!="melee")using(Variant vfxValue=sim.Call(PresentationKeys.Name("presentation_attack_vfx"),actor,e.DefinitionId))using(Godot.Collections.Dictionary vfx=vfxValue.AsGodotDictionary()){if(vfx.Count!=0)using(Godot.Collections.Dictionary muzzle=Spatial(sim,"muzzle",actor,point,point,vfx[PresentationKeys.Value("muzzle_seconds")].AsDouble(),new Color(vfx[PresentationKeys.Value("color")].AsString()),vfx[PresentationKeys.Value("muzzle_size")].AsDouble()))muzzle[PresentationKeys.Value("vfx")]=vfx;}}
-			}else if(Flag("EffectAppliedFlag")&&e.DefinitionId==1){Godot.Collections.Dictionary healer=Actor(sim,e.SourceId);if(e.Amount.Raw>0){TotalMetric(sim,"healed",e.Amount.Raw);Metric(sim,e.SourceId,"healed",e.Amount.Raw);}if(healer.Count!=0&&e.Amount.Raw>0){EventStyle h=_styles["heal_link"];Spatial(sim,"heal_link",healer,healer[PresentationKeys.Value("position3")].AsVector3(),point,h.Duration,h.Color,h.Size);}
+			}else if(Flag("EffectAppliedFlag")&&e.DefinitionId==1){Godot.Collections.Dictionary healer=Actor(sim,e.SourceId);if(e.Amount.Raw>0){TotalMetric(sim,"healed",e.Amount.Raw);Metric(sim,e.SourceId,"healed",e.Amount.Raw);}if(healer.Count!=0&&e.Amount.Raw>0){EventStyle healLink=_styles["heal_link"];Spatial(sim,"heal_link",healer,healer[PresentationKeys.Value("position3")].AsVector3(),point,healLink.Duration,healLink.Color,healLink.Size);}
 			}
 			break;}
 		case EventKind.ProjectileContact:sim.Call(PresentationKeys.Name("presentation_projectile_contact"),frameEvent,previousProjectiles);Godot.Collections.Dictionary projectileProfile=e.DefinitionId>=0&&e.DefinitionId<abilities.Count?abilities[e.DefinitionId].AsGodotDictionary():Empty;Authored(sim,"impact",e.DefinitionId,projectileProfile,Actor(sim,e.SourceId),point,target);break;
@@ -142,11 +142,11 @@ public partial class CombatEventConsumer : RefCounted
 				// Prefers the previous frame's snapshot, then metadata, then Empty. The shallow
 				// copy keeps the edits below out of those sources.
 				Godot.Collections.Dictionary dead=Get(previous,e.TargetId,Get(metadata,e.TargetId,Empty)).AsGodotDictionary().Duplicate(false);
-				if(dead.ContainsKey(PresentationKeys.Value("enemy_id"))){dead[PresentationKeys.Value("hp")]=0.0;dead[PresentationKeys.Value("p")]=point2;TotalMetric(sim,"kills",1);Metric(sim,e.SourceId,"kills",1);if((bool)Get(dead,"visible",false)&&count<8){EventStyle deathStyle=_styles["death"];Effect(sim,"death",point2,deathStyle.Duration,deathStyle.Color,deathStyle.Size);count++;}}
-				else if(dead.ContainsKey(PresentationKeys.Value("role"))){dead[PresentationKeys.Value("team")]="ally";dead[PresentationKeys.Value("hp")]=0.0;dead[PresentationKeys.Value("visible")]=true;dead[PresentationKeys.Value("p")]=point2;sim.Call(PresentationKeys.Name("presentation_corpse"),dead,point,frame.Tick/30.0);}
+				if(dead.ContainsKey(PresentationKeys.Value("enemy_id"))){dead[PresentationKeys.Value("hp")]=0.0;dead[PresentationKeys.Value("p")]=groundPoint;TotalMetric(sim,"kills",1);Metric(sim,e.SourceId,"kills",1);if((bool)Get(dead,"visible",false)&&count<8){EventStyle deathStyle=_styles["death"];Effect(sim,"death",groundPoint,deathStyle.Duration,deathStyle.Color,deathStyle.Size);count++;}}
+				else if(dead.ContainsKey(PresentationKeys.Value("role"))){dead[PresentationKeys.Value("team")]="ally";dead[PresentationKeys.Value("hp")]=0.0;dead[PresentationKeys.Value("visible")]=true;dead[PresentationKeys.Value("p")]=groundPoint;sim.Call(PresentationKeys.Name("presentation_corpse"),dead,point,frame.Tick/30.0);}
 				else if(dead.ContainsKey(PresentationKeys.Value("camera_id"))){EventStyle deviceDeath=_styles["device_death"];Spatial(sim,"explosion",dead,point,point,deviceDeath.Duration,deviceDeath.Color,deviceDeath.Size);}
 				break;
-		case EventKind.Hit:EventStyle hit=_styles["hit"];Effect(sim,"hit",point2,hit.Duration,hit.Color,hit.Size);break;
+		case EventKind.Hit:EventStyle hit=_styles["hit"];Effect(sim,"hit",groundPoint,hit.Duration,hit.Color,hit.Size);break;
 		// Zero flags mean a clear, and any other value means a defeat.
 		case EventKind.Finished:sim.Call(PresentationKeys.Name("presentation_finish"),e.Flags==0?"clear":"defeat");break;
 		case EventKind.CommandResult:sim.Call(PresentationKeys.Name("presentation_command_result"),frameEvent);break;
@@ -177,9 +177,9 @@ public partial class CombatEventConsumer : RefCounted
 		if(code.Shape==EffectShape.Cone)vfx[PresentationKeys.Value("arc_degrees")]=(double)code.HalfAngle/4_294_967_296.0*720d;
 	}
 	void CastSignature(GodotObject sim,Godot.Collections.Dictionary caster,Godot.Collections.Dictionary ability,Vector3 aim){
-		Godot.Collections.Dictionary richEffect=Map(ability,"visual");
+		Godot.Collections.Dictionary visual=Map(ability,"visual");
 		// An ability without a visual kind gets no cast signature.
-		if(!richEffect.TryGetValue(PresentationKeys.Value("kind"),out Variant kindValue))return;
+		if(!visual.TryGetValue(PresentationKeys.Value("kind"),out Variant kindValue))return;
 		string kind=kindValue.AsString();EventStyle fallback=Area;
 		// A beam's width has a floor of 0.05. Other kinds use display_radius, then the area style
 		// size.

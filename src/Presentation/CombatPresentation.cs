@@ -42,7 +42,7 @@ public partial class CombatPresentation : RefCounted
     private readonly Dictionary<(long Source, long Channel), Row<AttackStateView>> _attackRows = [];
     private readonly Dictionary<long, List<Row<AttackStateView>>> _activeAttacks = [];
     private readonly Dictionary<long, Row<TraitView>> _traitRows = [];
-    private readonly Dictionary<(long Action, long Token), Row<EquipmentView>> _equipmentRows = [];
+    private readonly Dictionary<(long Source, long Token), Row<EquipmentView>> _equipmentRows = [];
     private readonly Dictionary<long, Godot.Collections.Dictionary> _activeTraits = [];
     private readonly Dictionary<long, Godot.Collections.Dictionary> _activeEquipment = [];
     private readonly List<bool> _meleeProfiles = [];
@@ -357,11 +357,11 @@ public partial class CombatPresentation : RefCounted
             long id = a.Id;
             _live.Add(id);
             Godot.Collections.Dictionary actor = _actors[id];
-            Godot.Collections.Dictionary aim = Program(programs, id);
+            Godot.Collections.Dictionary program = Program(programs, id);
             // Transient keys are removed every frame so a decoration missing this frame does not
             // linger; Decorate re-adds only what is active now.
             foreach (Variant key in Transient) actor.Remove(key);
-            if ((bool)Get(aim, "mechanism_unbound", false)) actor.Remove(PresentationKeys.Value("mechanism_key"));
+            if ((bool)Get(program, "mechanism_unbound", false)) actor.Remove(PresentationKeys.Value("mechanism_key"));
             if (_flights.TryGetValue(id, out FlightView flight))
             {
                 // Tick differences are divided by 30.0 and clamped at zero. For example,
@@ -374,11 +374,11 @@ public partial class CombatPresentation : RefCounted
                 // airborne flag.
                 actor[PresentationKeys.Value("flight_state")] = flight.Returning ? PresentationKeys.Value("landing") : flight.Ascending ? PresentationKeys.Value("takeoff") : (a.Flags & ActorFlags.Airborne) != 0 ? PresentationKeys.Value("flight") : PresentationKeys.Value("ground");
             }
-            Decorate(actor, aim, id);
+            Decorate(actor, program, id);
             actor[PresentationKeys.Value("presentation_tick")] = frame.Tick;
             // Host fields mirror the program row exactly: a key the program lacks is removed from
             // the actor rather than left stale.
-            foreach (Variant key in HostFields) { if (aim.TryGetValue(key, out Variant value)) using (value) actor[key] = value; else actor.Remove(key); }
+            foreach (Variant key in HostFields) { if (program.TryGetValue(key, out Variant value)) using (value) actor[key] = value; else actor.Remove(key); }
             GroupActor(id, actor);
         }
         // Metadata entries absent from this frame stay listed as placeholders with zero hp and
@@ -442,11 +442,11 @@ public partial class CombatPresentation : RefCounted
         // Event rows are reused by index and never shrink. Rows past this frame's event count keep
         // stale values but are not added to the events group, so EventAt is only meaningful for
         // indexes below that count and only until the next Decode.
-        int row0 = 0;
+        int rowIndex = 0;
         foreach (CombatEvent e in frame.Events)
         {
-            if (row0 >= _events.Count) _events.Add([]);
-            Godot.Collections.Dictionary row = _events[row0++];
+            if (rowIndex >= _events.Count) _events.Add([]);
+            Godot.Collections.Dictionary row = _events[rowIndex++];
             row[PresentationKeys.Value("tick")] = e.Tick;
             row[PresentationKeys.Value("seq")] = e.Seq;
             row[PresentationKeys.Value("kind_code")] = (int)e.Kind;
@@ -564,7 +564,7 @@ public partial class CombatPresentation : RefCounted
         d[PresentationKeys.Value("contact_tick")] = a.LastReleaseTick > 0 ? a.LastReleaseTick : a.NextReleaseTick; d[PresentationKeys.Value("recover_ticks")] = Math.Max(0, a.RecoveryUntilTick - a.StartedTick); d[PresentationKeys.Value("phase")] = (int)a.Phase;
         d[PresentationKeys.Value("origin3")] = Vector(a.Origin); d[PresentationKeys.Value("endpoint3")] = Vector(a.End); d[PresentationKeys.Value("direction3")] = Vector(a.Direction);
     }
-    private void Decorate(Godot.Collections.Dictionary actor, Godot.Collections.Dictionary state, long id)
+    private void Decorate(Godot.Collections.Dictionary actor, Godot.Collections.Dictionary program, long id)
     {
         if (_activeAttacks.TryGetValue(id, out List<Row<AttackStateView>> rows) && rows.Count > 0)
         {

@@ -29,9 +29,9 @@ public partial class NativeClipSampler : RefCounted
 	{
 		if (!_clips.TryGetValue(name, out var clip))
 		{
-			using var stable = new StringName(name);
-			clip = _player != null && _player.HasAnimation(stable)
-				? new ClipInfo(_player.GetAnimation(stable), new StringName(name))
+			using var lookupName = new StringName(name);
+			clip = _player != null && _player.HasAnimation(lookupName)
+				? new ClipInfo(_player.GetAnimation(lookupName), new StringName(name))
 				: null;
 			// Clips that don't exist are cached as null, so a missing name is looked up only once.
 			_clips.Add(name, clip);
@@ -43,28 +43,28 @@ public partial class NativeClipSampler : RefCounted
 	{
 		// The rig is reset to rest pose even when the clip is missing and false is returned.
 		_rig.ResetBonePoses();
-		var animation = Clip(name);
-		if (animation == null) return false;
-		NativePlayback.Sample(_player, animation.Name, name,
-			repeat ? Mathf.PosMod(time, animation.Animation.Length) : Math.Clamp(time, 0.0, animation.Animation.Length));
+		var clip = Clip(name);
+		if (clip == null) return false;
+		NativePlayback.Sample(_player, clip.Name, name,
+			repeat ? Mathf.PosMod(time, clip.Animation.Length) : Math.Clamp(time, 0.0, clip.Animation.Length));
 		return true;
 	}
 
 	public double Blend(string name, double phase, double weight)
 	{
-		var animation = Clip(name);
+		var clip = Clip(name);
 		// -1 means nothing was blended and the rig is untouched.
-		if (weight <= 0.0 || animation == null) return -1.0;
+		if (weight <= 0.0 || clip == null) return -1.0;
 		// The current pose must be saved first because Sample resets the rig.
 		for (var index = 0; index < _poses.Length; index++) _poses[index] = _rig.GetBonePose(index);
 		// Phase is a fraction of the clip, e.g. 0.25 of a 2.0 s clip gives 0.5 s.
-		var time = phase * animation.Animation.Length;
+		var time = phase * clip.Animation.Length;
 		Sample(name, time, true);
 		for (var index = 0; index < _poses.Length; index++)
 		{
-			var clip = _rig.GetBonePose(index);
-			var blended = _poses[index].InterpolateWith(clip, (float)weight);
-			if (blended != clip) _rig.SetBonePose(index, blended);
+			var sampledPose = _rig.GetBonePose(index);
+			var blended = _poses[index].InterpolateWith(sampledPose, (float)weight);
+			if (blended != sampledPose) _rig.SetBonePose(index, blended);
 		}
 		return time;
 	}

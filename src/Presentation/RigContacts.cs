@@ -65,18 +65,18 @@ namespace Protocol1401.Presentation
             // A target on the hip gives no direction to bend toward.
             if (requested.LengthSquared() < 0.00000001f) return observe ? new Dictionary() : null;
             Vector3 direction = requested.Normalized();
-            float hipTarget = Mathf.Clamp(requested.Length(), Math.Abs(upper - lower) + 0.00001f, upper + lower - 0.00001f);
-            Vector3 reachable = hip + direction * hipTarget;
+            float reachLength = Mathf.Clamp(requested.Length(), Math.Abs(upper - lower) + 0.00001f, upper + lower - 0.00001f);
+            Vector3 reachable = hip + direction * reachLength;
             // The pole is projected onto the plane perpendicular to the reach direction. If that
             // leaves nothing, the current knee bend is used, then any perpendicular. The 0.9 test
             // avoids crossing with a near-parallel axis.
-            Vector3 off = pole - hip - direction * (pole - hip).Dot(direction);
-            if (off.LengthSquared() < 0.00000001f) off = knee - hip - direction * (knee - hip).Dot(direction);
-            if (off.LengthSquared() < 0.00000001f) off = direction.Cross(Math.Abs(direction.X) < 0.9f ? Vector3.Right : Vector3.Up);
-            off = off.Normalized();
-            float hipProjection = (upper * upper + hipTarget * hipTarget - lower * lower) / (2 * hipTarget);
-            float elbow = Mathf.Sqrt(Math.Max(0, upper * upper - hipProjection * hipProjection));
-            Vector3 elbowTarget = hip + direction * hipProjection + off * elbow;
+            Vector3 bendDirection = pole - hip - direction * (pole - hip).Dot(direction);
+            if (bendDirection.LengthSquared() < 0.00000001f) bendDirection = knee - hip - direction * (knee - hip).Dot(direction);
+            if (bendDirection.LengthSquared() < 0.00000001f) bendDirection = direction.Cross(Math.Abs(direction.X) < 0.9f ? Vector3.Right : Vector3.Up);
+            bendDirection = bendDirection.Normalized();
+            float hipProjection = (upper * upper + reachLength * reachLength - lower * lower) / (2 * reachLength);
+            float bendOffset = Mathf.Sqrt(Math.Max(0, upper * upper - hipProjection * hipProjection));
+            Vector3 elbowTarget = hip + direction * hipProjection + bendDirection * bendOffset;
             var hipRotation = new Quaternion((knee - hip).Normalized(), (elbowTarget - hip).Normalized());
             // Rotating the hip moves the knee and ankle, so both are re-read before the knee is
             // aimed.
@@ -143,12 +143,12 @@ namespace Protocol1401.Presentation
             // Cleared every call, so a disabled frame reports no contacts.
             observations.Clear();
             if (!enabled) return;
-            var globalPose = rig.GlobalTransform;
-            var sourcePose = globalPose.AffineInverse();
+            var rigToWorld = rig.GlobalTransform;
+            var worldToRig = rigToWorld.AffineInverse();
             float actorY = actor.GlobalPosition.Y;
             foreach (var support in record.Supports) {
                 var footGlobal = rig.GetBoneGlobalPose(support.Tip);
-                var authored = globalPose * footGlobal.Origin;
+                var authored = rigToWorld * footGlobal.Origin;
                 _terrainArguments[0] = new Vector2(authored.X, authored.Z);
                 using var heightResult = actor.Call(PresentationKeys.Name("presentation_terrain_height"), _terrainArguments.AsSpan());
                 float height = (float)heightResult.AsDouble();
@@ -161,9 +161,9 @@ namespace Protocol1401.Presentation
                     var hip = rig.GetBoneGlobalPose(support.Hip).Origin;
                     // Bone poses live in skeleton space, so the target goes back there. Keeping
                     // the foot's own basis holds its orientation.
-                    SolveCore(rig, support.Chain, sourcePose * target, hip + support.Pole, footGlobal.Basis, 1d, false);
+                    SolveCore(rig, support.Chain, worldToRig * target, hip + support.Pole, footGlobal.Basis, 1d, false);
                 }
-                var actual = globalPose * rig.GetBoneGlobalPose(support.Tip).Origin;
+                var actual = rigToWorld * rig.GetBoneGlobalPose(support.Tip).Origin;
                 var observation = support.Observation;
                 observation[PresentationKeys.Value("authored")] = authored;
                 observation[PresentationKeys.Value("target")] = target;
@@ -277,12 +277,12 @@ namespace Protocol1401.Presentation
                 var minimum = new Vector3(center.X - radius.X, 0, center.Y - radius.Y);
                 var maximum = new Vector3(center.X + radius.X, (float)wallValue[PresentationKeys.Value("wall_height")].AsDouble(), center.Y + radius.Y);
                 var up = state.TryGetValue(PresentationKeys.Value("surface_up"), out var raw) ? raw.AsVector3() : Vector3.Up;
-                var globalPose = rig.GlobalTransform;
-                var sourcePose = globalPose.AffineInverse();
+                var rigToWorld = rig.GlobalTransform;
+                var worldToRig = rigToWorld.AffineInverse();
                 foreach (var foot in record.Feet) {
                     int upper = foot.Upper, lower = foot.Lower;
                     var tip = foot.Tip;
-                    var current = globalPose * (rig.GetBoneGlobalPose(lower) * tip);
+                    var current = rigToWorld * (rig.GetBoneGlobalPose(lower) * tip);
                     // The probe runs from 0.6 above the foot to 1.5 below it, along up, in the
                     // rig's world space.
                     var start = current + up * 0.6f;
@@ -294,27 +294,27 @@ namespace Protocol1401.Presentation
                     var root = rig.GetBoneGlobalPose(upper).Origin;
                     var knee = rig.GetBoneGlobalPose(lower).Origin;
                     var endEffector = rig.GetBoneGlobalPose(lower) * tip;
-                    var sourceTarget = sourcePose * target;
+                    var sourceTarget = worldToRig * target;
                     var requested = sourceTarget - root;
                     float upperLength = root.DistanceTo(knee);
                     float lowerLength = knee.DistanceTo(endEffector);
                     if (upperLength < 0.001f || lowerLength < 0.001f || requested.Length() < 0.001f) continue;
                     var direction = requested.Normalized();
-                    float hipTarget = Mathf.Clamp(requested.Length(),
+                    float reachLength = Mathf.Clamp(requested.Length(),
                         Math.Abs(upperLength - lowerLength) + 0.00001f,
                         upperLength + lowerLength - 0.00001f);
-                    var reachable = root + direction * hipTarget;
+                    var reachable = root + direction * reachLength;
                     var reference = rig.GetBoneGlobalRest(lower).Origin - root + Vector3.Up * 0.3f;
                     var pole = (reference - direction * reference.Dot(direction)).Normalized();
                     if (pole.LengthSquared() < 0.01f) pole = direction.Cross(Vector3.Back).Normalized();
-                    float projection = (upperLength * upperLength + hipTarget * hipTarget - lowerLength * lowerLength) / (2 * hipTarget);
+                    float projection = (upperLength * upperLength + reachLength * reachLength - lowerLength * lowerLength) / (2 * reachLength);
                     var elbowTarget = root + direction * projection +
                         pole * Mathf.Sqrt(Math.Max(0, upperLength * upperLength - projection * projection));
                     SetGlobalBasis(rig, upper, new Basis(new Quaternion((knee - root).Normalized(), (elbowTarget - root).Normalized())) * rig.GetBoneGlobalPose(upper).Basis);
                     knee = rig.GetBoneGlobalPose(lower).Origin;
                     endEffector = rig.GetBoneGlobalPose(lower) * tip;
                     SetGlobalBasis(rig, lower, new Basis(new Quaternion((endEffector - knee).Normalized(), (reachable - knee).Normalized())) * rig.GetBoneGlobalPose(lower).Basis);
-                    var actual = globalPose * (rig.GetBoneGlobalPose(lower) * tip);
+                    var actual = rigToWorld * (rig.GetBoneGlobalPose(lower) * tip);
                     var observation = foot.Observation;
                     observation[PresentationKeys.Value("role")] = foot.Role;
                     observation[PresentationKeys.Value("target")] = target;

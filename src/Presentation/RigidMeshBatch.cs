@@ -70,10 +70,10 @@ public partial class RigidMeshBatch : Node3D
             using var uniforms = sm.Shader.GetShaderUniformList();
             foreach (var item in uniforms)
             {
-                using var item0 = item;
-                using var uniform = item0.AsGodotDictionary();
-                using var uniform0 = uniform[PresentationKeys.Value("name")];
-                using var name = uniform0.AsStringName();
+                using var ownedItem = item;
+                using var uniform = ownedItem.AsGodotDictionary();
+                using var nameValue = uniform[PresentationKeys.Value("name")];
+                using var name = nameValue.AsStringName();
                 using var value = sm.GetShaderParameter(name);
                 builder.Append('|').Append((string)name).Append('=');
                 if (value.VariantType == Variant.Type.Object)
@@ -140,21 +140,21 @@ public partial class RigidMeshBatch : Node3D
                     builder.Append('/').Append(mesh.GetActiveMaterial(i)?.GetInstanceId() ?? 0);
                 surfaceIDs = builder.ToString();
             }
-            var materialKey = (geometryID, materialID, surfaceIDs);
-            if (!_meshMaterials.TryGetValue(materialKey, out var material))
+            var materialIds = (geometryID, materialID, surfaceIDs);
+            if (!_meshMaterials.TryGetValue(materialIds, out var materialKey))
             {
-                if (mesh.Mesh.GetSurfaceCount() == 1) material = MaterialKey(mesh.GetActiveMaterial(0));
+                if (mesh.Mesh.GetSurfaceCount() == 1) materialKey = MaterialKey(mesh.GetActiveMaterial(0));
                 else
                 {
                     var builder = new StringBuilder();
                     for (var i = 0; i < mesh.Mesh.GetSurfaceCount(); i++)
                         builder.Append('/').Append(MaterialKey(mesh.GetActiveMaterial(i)));
-                    material = builder.ToString();
+                    materialKey = builder.ToString();
                 }
-                _meshMaterials.Add(materialKey, material);
+                _meshMaterials.Add(materialIds, materialKey);
             }
             // Surface materials and RenderPriority cannot be represented by one MultiMesh.
-            var key = (geometryID, mesh.CastShadow, mesh.Layers, material);
+            var key = (geometryID, mesh.CastShadow, mesh.Layers, materialKey);
             // Appearance numbers start at 1, so 0 on a Source means none has been assigned yet.
             if (!_appearances.TryGetValue(key, out var appearance))
                 _appearances.Add(key, appearance = _appearances.Count + 1);
