@@ -374,8 +374,7 @@ public partial class BlendPoseEvaluator : RefCounted
 							// Additive children are deltas from rest: offset added, rotation
 							// rest⁻¹·next slerped from identity, scale ratio lerped from one.
 							current.Origin += (next.Origin - rest.Origin) * blend;
-							Quaternion quaternion = current.Basis.GetRotationQuaternion();
-							Quaternion rotation = quaternion * Quaternion.Identity.Slerp(rest.Basis.GetRotationQuaternion().Inverse() * next.Basis.GetRotationQuaternion(), blend);
+							Quaternion rotation = current.Basis.GetRotationQuaternion() * Quaternion.Identity.Slerp(rest.Basis.GetRotationQuaternion().Inverse() * next.Basis.GetRotationQuaternion(), blend);
 							Vector3 scale = current.Basis.Scale * Vector3.One.Lerp(next.Basis.Scale / rest.Basis.Scale, blend);
 							current.Basis = new Basis(rotation).Scaled(scale);
 							node.Poses[b] = current;

@@ -90,7 +90,7 @@ namespace Protocol1401.Presentation
             if (!observe) return null;
             // "requested" is the raw target, not the weighted one. "error" measures the ankle
             // against the clamped reachable point.
-            var result = new Dictionary {
+            return new Dictionary {
                 [PresentationKeys.Value("requested")] = target,
                 [PresentationKeys.Value("reachable")] = reachable,
                 [PresentationKeys.Value("wrist")] = rig.GetBoneGlobalPose(ankleBone).Origin,
@@ -99,7 +99,6 @@ namespace Protocol1401.Presentation
                 [PresentationKeys.Value("error")] = rig.GetBoneGlobalPose(ankleBone).Origin.DistanceTo(reachable),
                 [PresentationKeys.Value("weight")] = weightValue
             };
-            return result;
         }
         public void ValidateTerrainHost(Node3D actor) => CombatHostContract.ValidateActor(actor);
         public Dictionary InstallGround(Skeleton3D rig, Array supports)
