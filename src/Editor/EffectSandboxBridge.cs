@@ -30,7 +30,7 @@ public partial class EffectSandboxBridge : RefCounted {
       // Actor 1 is the player. If it is missing, First throws and the caller gets an error. best
       // starts at a squared distance of 1, so only actors less than one unit from the cursor can
       // become the target. Otherwise the target stays 0.
-      var player=_frame.Value.Actors.First(a=>a.Id==1);long target=0;var cursor=new V3d(FixedDisplayInput.Coordinate(aim.X),CombatAbi.TorsoHeight,FixedDisplayInput.Coordinate(aim.Y));Fix best=(Fix)1;
+      var player=_frame.Value.Actors.First(a=>a.Id==1);long target=0;var cursor=new V3d(FixedDisplayInput.Coordinate(aim.X),CombatAbi.TorsoHeight,FixedDisplayInput.Coordinate(aim.Y));Fix best=Fix.One;
       // The nearest living non-player actor wins. The search only runs for abilities whose hit
       // rules need a target.
       foreach(var actor in _frame.Value.Actors) if(_requiresTarget&&actor.Id!=1&&actor.Hp>0&&(actor.Position.XZ-new V2d(FixedDisplayInput.Coordinate(aim.X),FixedDisplayInput.Coordinate(aim.Y))).LengthSquared<best){best=(actor.Position.XZ-new V2d(FixedDisplayInput.Coordinate(aim.X),FixedDisplayInput.Coordinate(aim.Y))).LengthSquared;target=actor.Id;}
@@ -47,9 +47,9 @@ public partial class EffectSandboxBridge : RefCounted {
   private bool NeedsTarget(EffectProgram program)=>VisitCandidate(program,new());
   /// <summary>
   /// Nested action lists and referenced ability programs are searched recursively. A plain action
-  /// counts only if its op is at most 5, it has no shape and it does not aim at Self.
+  /// counts only if its op is at most RemoveStatus, it has no shape and it does not aim at Self.
   /// </summary>
-  private bool Visit(IEnumerable<EffectAction> actions,HashSet<EffectProgram> visited)=>actions.Any(action=>action.Op is EffectOp.Delay or EffectOp.Repeat or EffectOp.Prepare or EffectOp.Recover ? Visit(action.Actions,visited) : action.Op==EffectOp.Ability ? _profiles.Any(profile=>profile.Program!=null&&profile.Program.Id==action.Reference&&VisitCandidate(profile.Program,visited)) : (int)action.Op<=5&&action.Shape==default&&action.Team!=RelativeTeam.Self);
+  private bool Visit(IEnumerable<EffectAction> actions,HashSet<EffectProgram> visited)=>actions.Any(action=>action.Op is EffectOp.Delay or EffectOp.Repeat or EffectOp.Prepare or EffectOp.Recover ? Visit(action.Actions,visited) : action.Op==EffectOp.Ability ? _profiles.Any(profile=>profile.Program!=null&&profile.Program.Id==action.Reference&&VisitCandidate(profile.Program,visited)) : action.Op<=EffectOp.RemoveStatus&&action.Shape==default&&action.Team!=RelativeTeam.Self);
   /// <summary>
   /// visited.Add is false for a repeat program, so each program is checked once and reference
   /// cycles end.
@@ -63,8 +63,8 @@ public partial class EffectSandboxBridge : RefCounted {
     var visuals=_world.EffectVisuals();foreach(var p in _frame.Value.Projectiles){var visual=Array.Find(visuals,v=>v.Id==p.Id);effects.Add(new Godot.Collections.Dictionary{["family"]=visual.Family??"",["color"]=visual.Color??"",["size"]=(float)visual.Size,["id"]=p.Id,["p"]=Vector(p.Position),["v"]=Vector(p.Velocity),["radius"]=(float)p.Radius,["kind"]=p.Flags});}
     foreach(var item in _frame.Value.Events) events.Add(new Godot.Collections.Dictionary{["kind"]=item.Kind.ToString(),["target"]=item.TargetId,["p"]=Vector(item.Position),["amount"]=item.Amount,["result"]=item.ResultCode.ToString()});
     foreach(var item in _world.EffectStatuses()) statuses.Add(new Godot.Collections.Dictionary{["actor"]=item.Actor,["id"]=item.Id,["seconds"]=(float)item.Seconds});
-    // Ticks become seconds at 30 per tick-second, e.g. tick 45 gives 1.5.
-    return new(){["actors"]=actors,["effects"]=effects,["events"]=events,["statuses"]=statuses,["time"]=_world.Tick/30d};
+    // Ticks become seconds at CombatAbi.TickRate per second, e.g. tick 45 gives 1.5.
+    return new(){["actors"]=actors,["effects"]=effects,["events"]=events,["statuses"]=statuses,["time"]=_world.Tick/(double)CombatAbi.TickRate};
   }
   public void Close(){_world?.Dispose();_world=null;_frame=null;_commands.Clear();_sequence=0;}
   public void Release(){Close();Dispose();}

@@ -114,7 +114,7 @@ public partial class CombatEventConsumer : RefCounted
 			if(Flag("AttackStartedFlag")){Godot.Collections.Dictionary caster=Actor(sim,e.SourceId);if(caster.ContainsKey(PresentationKeys.Value("role"))&&(long)Get(Program(caster),"skill_profile",-1L)==e.DefinitionId){TotalMetric(sim,"casts",1);Metric(sim,e.SourceId,"casts",1);if(!_resolved.Contains(e.CommandSeq))CastSignature(sim,caster,ability,point);}
 			Authored(sim,"cast",e.DefinitionId,ability,caster,point,Empty);}
 			if(Flag("EffectAppliedFlag")){
-				if(e.DefinitionId==8){EventStyle style=_styles["smoke"];using Godot.Collections.Dictionary vfx=Effect(sim,"smoke",groundPoint,groundPoint,(double)e.Amount,style.Color,sim.Call(PresentationKeys.Name("presentation_smoke_radius"),e.CommandSeq,style.Size).AsDouble(),Actor(sim,e.SourceId));vfx[PresentationKeys.Value("from3")]=point;vfx[PresentationKeys.Value("to3")]=point;}
+				if(e.DefinitionId==(int)EffectKind.Smoke){EventStyle style=_styles["smoke"];using Godot.Collections.Dictionary vfx=Effect(sim,"smoke",groundPoint,groundPoint,(double)e.Amount,style.Color,sim.Call(PresentationKeys.Name("presentation_smoke_radius"),e.CommandSeq,style.Size).AsDouble(),Actor(sim,e.SourceId));vfx[PresentationKeys.Value("from3")]=point;vfx[PresentationKeys.Value("to3")]=point;}
 			}
 			if(Flag("EffectVisualFlag")){
 				EffectVisualCode code=EffectVisualCode.Unpack(e.Revision);Godot.Collections.Dictionary caster=Actor(sim,e.SourceId);
@@ -134,7 +134,7 @@ public partial class CombatEventConsumer : RefCounted
 			// Melee abilities and an empty vfx produce no muzzle flash. The heal branch that
 			// follows runs only when no muzzle release is flagged.
 			if(Flag("MuzzleReleasedFlag")){Godot.Collections.Dictionary actor=Actor(sim,e.SourceId);if(actor.Count!=0){Godot.Collections.Dictionary program=Program(actor);program[PresentationKeys.Value("last_muzzle")]=new Godot.Collections.Dictionary{{PresentationKeys.Value("seq"),e.CommandSeq},{PresentationKeys.Value("tick"),frame.Tick},{PresentationKeys.Value("profile"),e.DefinitionId},{PresentationKeys.Value("position3"),point}};if(e.DefinitionId>=0&&Get(abilities[e.DefinitionId].AsGodotDictionary(),"kind","").AsString()!="melee")using(Variant vfxValue=sim.Call(PresentationKeys.Name("presentation_attack_vfx"),actor,e.DefinitionId))using(Godot.Collections.Dictionary vfx=vfxValue.AsGodotDictionary()){if(vfx.Count!=0)using(Godot.Collections.Dictionary muzzle=Spatial(sim,"muzzle",actor,point,point,vfx[PresentationKeys.Value("muzzle_seconds")].AsDouble(),new Color(vfx[PresentationKeys.Value("color")].AsString()),vfx[PresentationKeys.Value("muzzle_size")].AsDouble()))muzzle[PresentationKeys.Value("vfx")]=vfx;}}
-			}else if(Flag("EffectAppliedFlag")&&e.DefinitionId==1){Godot.Collections.Dictionary healer=Actor(sim,e.SourceId);if(e.Amount.Raw>0){TotalMetric(sim,"healed",e.Amount.Raw);Metric(sim,e.SourceId,"healed",e.Amount.Raw);}if(healer.Count!=0&&e.Amount.Raw>0){EventStyle healLink=_styles["heal_link"];Spatial(sim,"heal_link",healer,healer[PresentationKeys.Value("position3")].AsVector3(),point,healLink.Duration,healLink.Color,healLink.Size);}
+			}else if(Flag("EffectAppliedFlag")&&e.DefinitionId==(int)EffectKind.Heal){Godot.Collections.Dictionary healer=Actor(sim,e.SourceId);if(e.Amount.Raw>0){TotalMetric(sim,"healed",e.Amount.Raw);Metric(sim,e.SourceId,"healed",e.Amount.Raw);}if(healer.Count!=0&&e.Amount.Raw>0){EventStyle healLink=_styles["heal_link"];Spatial(sim,"heal_link",healer,healer[PresentationKeys.Value("position3")].AsVector3(),point,healLink.Duration,healLink.Color,healLink.Size);}
 			}
 			break;}
 		case EventKind.ProjectileContact:sim.Call(PresentationKeys.Name("presentation_projectile_contact"),frameEvent,previousProjectiles);Godot.Collections.Dictionary projectileProfile=e.DefinitionId>=0&&e.DefinitionId<abilities.Count?abilities[e.DefinitionId].AsGodotDictionary():Empty;Authored(sim,"impact",e.DefinitionId,projectileProfile,Actor(sim,e.SourceId),point,target);break;
@@ -143,7 +143,7 @@ public partial class CombatEventConsumer : RefCounted
 				// copy keeps the edits below out of those sources.
 				Godot.Collections.Dictionary dead=Get(previous,e.TargetId,Get(metadata,e.TargetId,Empty)).AsGodotDictionary().Duplicate(false);
 				if(dead.ContainsKey(PresentationKeys.Value("enemy_id"))){dead[PresentationKeys.Value("hp")]=0.0;dead[PresentationKeys.Value("p")]=groundPoint;TotalMetric(sim,"kills",1);Metric(sim,e.SourceId,"kills",1);if((bool)Get(dead,"visible",false)&&count<8){EventStyle deathStyle=_styles["death"];Effect(sim,"death",groundPoint,deathStyle.Duration,deathStyle.Color,deathStyle.Size);count++;}}
-				else if(dead.ContainsKey(PresentationKeys.Value("role"))){dead[PresentationKeys.Value("team")]="ally";dead[PresentationKeys.Value("hp")]=0.0;dead[PresentationKeys.Value("visible")]=true;dead[PresentationKeys.Value("p")]=groundPoint;sim.Call(PresentationKeys.Name("presentation_corpse"),dead,point,frame.Tick/30.0);}
+				else if(dead.ContainsKey(PresentationKeys.Value("role"))){dead[PresentationKeys.Value("team")]="ally";dead[PresentationKeys.Value("hp")]=0.0;dead[PresentationKeys.Value("visible")]=true;dead[PresentationKeys.Value("p")]=groundPoint;sim.Call(PresentationKeys.Name("presentation_corpse"),dead,point,frame.Tick/(double)CombatAbi.TickRate);}
 				else if(dead.ContainsKey(PresentationKeys.Value("camera_id"))){EventStyle deviceDeath=_styles["device_death"];Spatial(sim,"explosion",dead,point,point,deviceDeath.Duration,deviceDeath.Color,deviceDeath.Size);}
 				break;
 		case EventKind.Hit:EventStyle hit=_styles["hit"];Effect(sim,"hit",groundPoint,hit.Duration,hit.Color,hit.Size);break;
@@ -171,10 +171,10 @@ public partial class CombatEventConsumer : RefCounted
 		// Heading is a fraction of a full turn over 2^32. For example, 1_073_741_824 gives π/2, so
 		// the end point lies reach units along +Z. A line's size is half its width with a floor of
 		// 0.05, so width 0.06 gives 0.05.
-		if(code.Shape is EffectShape.Cone or EffectShape.Line){double heading=code.Heading/4_294_967_296.0*Math.Tau;to=from+new Vector2((float)(Math.Cos(heading)*reach),(float)(Math.Sin(heading)*reach));size=code.Shape==EffectShape.Line?Math.Max((double)code.Width*0.5,0.05):reach;}
+		if(code.Shape is EffectShape.Cone or EffectShape.Line){double heading=code.Heading/(double)FixTrig.Full*Math.Tau;to=from+new Vector2((float)(Math.Cos(heading)*reach),(float)(Math.Sin(heading)*reach));size=code.Shape==EffectShape.Line?Math.Max((double)code.Width*0.5,0.05):reach;}
 		using Godot.Collections.Dictionary vfx=Effect(sim,kind,from,to,AbilitySeconds(ability,fallback),AbilityColor(ability,fallback),size,source);
 		// A cone's encoded angle is a per-side half-angle; the display arc is twice that angle.
-		if(code.Shape==EffectShape.Cone)vfx[PresentationKeys.Value("arc_degrees")]=(double)code.HalfAngle/4_294_967_296.0*720d;
+		if(code.Shape==EffectShape.Cone)vfx[PresentationKeys.Value("arc_degrees")]=(double)code.HalfAngle/(double)FixTrig.Full*720d;
 	}
 	void CastSignature(GodotObject sim,Godot.Collections.Dictionary caster,Godot.Collections.Dictionary ability,Vector3 aim){
 		Godot.Collections.Dictionary visual=Map(ability,"visual");

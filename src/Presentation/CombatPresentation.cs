@@ -364,10 +364,10 @@ public partial class CombatPresentation : RefCounted
             if ((bool)Get(program, "mechanism_unbound", false)) actor.Remove(PresentationKeys.Value("mechanism_key"));
             if (_flights.TryGetValue(id, out FlightView flight))
             {
-                // Tick differences are divided by 30.0 and clamped at zero. For example,
+                // Tick differences are divided by CombatAbi.TickRate and clamped at zero. For example,
                 // ExpiresTick 150 at tick 120 gives 1.0, and a tick already past gives 0.
-                actor[PresentationKeys.Value("air_left")] = Math.Max(0.0, (flight.ExpiresTick - frame.Tick) / 30.0);
-                actor[PresentationKeys.Value("air_cd")] = Math.Max(0.0, (flight.ReadyTick - frame.Tick) / 30.0);
+                actor[PresentationKeys.Value("air_left")] = Math.Max(0.0, (flight.ExpiresTick - frame.Tick) / (double)CombatAbi.TickRate);
+                actor[PresentationKeys.Value("air_cd")] = Math.Max(0.0, (flight.ReadyTick - frame.Tick) / (double)CombatAbi.TickRate);
                 actor[PresentationKeys.Value("safe_landing")] = Vector(flight.SafeLanding);
                 actor[PresentationKeys.Value("commanded_airborne")] = ((a.Flags & ActorFlags.Airborne) != 0 || flight.Ascending) && !flight.Returning;
                 // Returning takes precedence over ascending, which takes precedence over the
@@ -430,9 +430,9 @@ public partial class CombatPresentation : RefCounted
             if (p.Flags == 3)
             {
                 // The id is negated so a warning row never shares its projectile's id when the id
-                // is non-zero. For total, the stored first RemainingSeconds is divided by 65536.0;
+                // is non-zero. For total, the stored first RemainingSeconds is divided by Fix.Scale;
                 // for example, 131072 becomes 2.0.
-                Group("telegraphs").Add(new Godot.Collections.Dictionary { [PresentationKeys.Value("id")] = -p.Id, [PresentationKeys.Value("owner_id")] = p.SourceId, [PresentationKeys.Value("native_warning")] = true, [PresentationKeys.Value("p")] = Plane(p.Position), [PresentationKeys.Value("radius")] = (double)p.Radius, [PresentationKeys.Value("left")] = (double)p.RemainingSeconds, [PresentationKeys.Value("total")] = v[PresentationKeys.Value("total")].AsInt64() / 65536.0, [PresentationKeys.Value("kind")] = "shell", [PresentationKeys.Value("color")] = Get(v, "color"), [PresentationKeys.Value("vfx")] = Get(v, "vfx") });
+                Group("telegraphs").Add(new Godot.Collections.Dictionary { [PresentationKeys.Value("id")] = -p.Id, [PresentationKeys.Value("owner_id")] = p.SourceId, [PresentationKeys.Value("native_warning")] = true, [PresentationKeys.Value("p")] = Plane(p.Position), [PresentationKeys.Value("radius")] = (double)p.Radius, [PresentationKeys.Value("left")] = (double)p.RemainingSeconds, [PresentationKeys.Value("total")] = v[PresentationKeys.Value("total")].AsInt64() / (double)Fix.Scale, [PresentationKeys.Value("kind")] = "shell", [PresentationKeys.Value("color")] = Get(v, "color"), [PresentationKeys.Value("vfx")] = Get(v, "vfx") });
             }
             else Group("projectiles").Add(v);
         }
