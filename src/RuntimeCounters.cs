@@ -59,14 +59,14 @@ public partial class RuntimeCounters : RefCounted
         value = arguments[0];
       }
       else if (key is WeakReference weak) value = weak.Target;
-      if (value is not RefCounted script || !GodotObject.IsInstanceValid(script)
-          || (onlyZero && script.GetReferenceCount() != 0)) continue;
-      using var variant = script.GetScript();
-      Script exported = variant.VariantType == Variant.Type.Object ? variant.AsGodotObject() as Script : null;
-      string path = exported?.ResourcePath ?? "";
+      if (value is not RefCounted instance || !GodotObject.IsInstanceValid(instance)
+          || (onlyZero && instance.GetReferenceCount() != 0)) continue;
+      using var variant = instance.GetScript();
+      Script script = variant.VariantType == Variant.Type.Object ? variant.AsGodotObject() as Script : null;
+      string path = script?.ResourcePath ?? "";
       // The format is "id:type:refcount:path", and path is empty when no script resource is
       // attached.
-      lines.Add($"{script.GetInstanceId()}:{script.GetType().FullName}:{script.GetReferenceCount()}:{path}");
+      lines.Add($"{instance.GetInstanceId()}:{instance.GetType().FullName}:{instance.GetReferenceCount()}:{path}");
     }
     return lines.ToArray();
   }

@@ -67,9 +67,9 @@ public static class AssemblyRules
             // The part must be marked assembly and declare this same slot.
             if (part is null || !JsonData.B(part, "assembly") || JsonData.S(part, "slot") != pair.Key) return Field("part", pair.Key);
         }
-        foreach (var raw2 in JsonData.A(build, "modules"))
+        foreach (var entry in JsonData.A(build, "modules"))
         {
-            if (raw2 is not JsonObject module || !Text(module["kind"]) || c.Find("modules", JsonData.S(module, "kind")) == null) return Field("module");
+            if (entry is not JsonObject module || !Text(module["kind"]) || c.Find("modules", JsonData.S(module, "kind")) == null) return Field("module");
             if (!ModulePositionValid(module)) return Field("position");
         }
         // An empty string means nothing is selected. Any other value must exist in its catalog.
@@ -123,9 +123,9 @@ public static class AssemblyRules
             // The tags of every other module adjacent to this one feed the match below. Modifiers
             // that fail it are dropped, and kept ones have their condition overwritten with
             // "always".
-            string[] requiredTags = modules.Where((other, j) => j != i && Adjacent(c, m, other)).SelectMany(other => ModuleTags(c, other)).ToArray();
+            string[] adjacentTags = modules.Where((other, j) => j != i && Adjacent(c, m, other)).SelectMany(other => ModuleTags(c, other)).ToArray();
             result.AddRange(JsonData.A(d, "modifiers").OfType<JsonObject>().Concat(StatRegistry.Growth(c, d, JsonData.I(m, "level", 1), JsonData.I(m, "craft_score"))).Select(raw =>
-            { JsonObject f = Flow(raw); if (!StatRegistry.Matches(f, JsonData.S(f, "scope"), JsonData.Strings(JsonData.A(f, "target_tags")), caps, requiredTags)) return null; f["condition"] = "always"; return f; }).OfType<JsonObject>());
+            { JsonObject f = Flow(raw); if (!StatRegistry.Matches(f, JsonData.S(f, "scope"), JsonData.Strings(JsonData.A(f, "target_tags")), caps, adjacentTags)) return null; f["condition"] = "always"; return f; }).OfType<JsonObject>());
         }
         // Each unordered pair is visited once (j > i) and both directions are checked. Identical
         // modifier lists are compared by JSON text, so a bonus that both modules grant each other
@@ -148,13 +148,13 @@ public static class AssemblyRules
     static IEnumerable<string> ModuleTags(ContentCatalog c, JsonObject other) => JsonData.Strings(JsonData.A(c.Get("modules", JsonData.S(other, "kind")), "tags"));
     internal static JsonObject Flow(JsonObject raw, string scope = "actor", string prefix = "")
     {
-        JsonObject the_result = JsonData.Copy(raw);
+        JsonObject result = JsonData.Copy(raw);
         // A scope set in the content is kept. The default fills only an absent scope.
-        if (the_result["scope"] == null) the_result["scope"] = scope;
+        if (result["scope"] == null) result["scope"] = scope;
         // The prefix is added only when missing, so "damage" becomes "attack.damage" and
         // "attack.damage" stays as it is.
-        if (prefix != "" && !JsonData.S(the_result, "stat").StartsWith(prefix, StringComparison.Ordinal)) the_result["stat"] = prefix + JsonData.S(the_result, "stat");
-        return the_result;
+        if (prefix != "" && !JsonData.S(result, "stat").StartsWith(prefix, StringComparison.Ordinal)) result["stat"] = prefix + JsonData.S(result, "stat");
+        return result;
     }
     /// <summary>
     /// The totals are flat sums of each part's or module's own fields.
@@ -217,9 +217,9 @@ public static class AssemblyRules
     static void ValidatePartConditions(ContentCatalog c, StableMap<string, JsonObject> parts, bool allowMissing)
     {
         // Only when missing parts are allowed does the whole parts catalog go to the evaluation.
-        var the_issues = PartConditionRules.Evaluate(parts, allowMissing ? c.All("parts") : Array.Empty<JsonObject>(), allowMissing);
+        var issues = PartConditionRules.Evaluate(parts, allowMissing ? c.All("parts") : Array.Empty<JsonObject>(), allowMissing);
         // Only the first issue is thrown, with status 422.
-        if (the_issues.Count > 0) throw new RuleException(the_issues[0].Code, the_issues[0].Message, 422);
+        if (issues.Count > 0) throw new RuleException(issues[0].Code, issues[0].Message, 422);
     }
     public static void ValidateModuleLimits(ContentCatalog c, IEnumerable<JsonObject> builds, Inventory? inventory)
     {

@@ -1,25 +1,23 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using JN = System.Text.Json.Nodes.JsonNode;
-using JA = System.Text.Json.Nodes.JsonArray;
 using System;using System.Collections.Generic;using System.Linq;using Protocol1401.Combat;
 namespace Protocol1401.Domain;
 public static class ClientAssembly {
  static void Merge(JsonObject target,JsonObject values){foreach(var p in values)target[p.Key]=p.Value?.DeepClone();}
  public static JsonObject Budget(ContentCatalog c,JsonObject build)=>new AssemblyEvaluation(c,build).BudgetView();
- static JsonObject Scope(ContentCatalog c,JsonObject source,string scope,List<JsonObject> mods,IEnumerable<string> tags,IEnumerable<string> caps,string prefix=""){
+ static JsonObject Scope(ContentCatalog c,JsonObject source,string scope,List<JsonObject> modifiers,IEnumerable<string> tags,IEnumerable<string> caps,string prefix=""){
   var values=new StableMap<string,Fix>(source.Where(p=>p.Value is JsonValue v&&v.GetValueKind()==JsonValueKind.Number).ToDictionary(p=>prefix+p.Key,p=>FixedNode.Number(p.Value)));
-  var changed=StatRegistry.Apply(c,values,mods,scope,tags,caps);
+  var changed=StatRegistry.Apply(c,values,modifiers,scope,tags,caps);
   var r=JsonData.Copy(source);foreach(var p in changed)r[p.Key.StartsWith(prefix,StringComparison.Ordinal)?p.Key[prefix.Length..]:p.Key]=p.Value;return r;
  }
  static bool ProjectileStat(JsonObject modifier)=>JsonData.S(modifier,"stat")is "attack.projectile_speed"or "attack.spread_degrees";
- public static JsonObject Attack(ContentCatalog c,JsonObject source,List<JsonObject> mods,IEnumerable<string> tags,IEnumerable<string> caps){
+ public static JsonObject Attack(ContentCatalog c,JsonObject source,List<JsonObject> modifiers,IEnumerable<string> tags,IEnumerable<string> caps){
   // Projectile speed and spread modifiers are kept out of the top-level attack scope. They apply
   // only to nested "projectile" ops under "rules".
-  var projectile=mods.Where(ProjectileStat).ToArray();
-  var result=Scope(c,source,"attack",mods.Where(m=>!ProjectileStat(m)).ToList(),tags,caps,"attack.");
+  var projectile=modifiers.Where(ProjectileStat).ToArray();
+  var result=Scope(c,source,"attack",modifiers.Where(m=>!ProjectileStat(m)).ToList(),tags,caps,"attack.");
   if(projectile.Length==0)return result;
-  void Adjust(JN? node){switch(node){
+  void Adjust(JsonNode? node){switch(node){
    case JsonArray a:foreach(var n in a)Adjust(n);break;
    case JsonObject o:
     if(JsonData.S(o,"op")=="projectile"){
@@ -28,15 +26,15 @@ public static class ClientAssembly {
     }foreach(var p in o)Adjust(p.Value);break;}}
   Adjust(result["rules"]);return result;
  }
- public static JsonObject Effects(ContentCatalog c,JsonObject program,List<JsonObject> mods,IEnumerable<string> caps){
+ public static JsonObject Effects(ContentCatalog c,JsonObject program,List<JsonObject> modifiers,IEnumerable<string> caps){
   var result=JsonData.Copy(program);
-  void Adjust(JN? node){switch(node){
+  void Adjust(JsonNode? node){switch(node){
    case JsonArray a:foreach(var n in a)Adjust(n);break;
    case JsonObject o:
     var op=JsonData.S(o,"op");
     if(op!=""&&o["amount"]is JsonValue){
      // The op name is passed as the tag, so effect modifiers can target single ops.
-     var changed=StatRegistry.Apply(c,new(){["effect.amount"]=FixedNode.Fixed(o,"amount")},mods,"effect",[op],caps);
+     var changed=StatRegistry.Apply(c,new(){["effect.amount"]=FixedNode.Fixed(o,"amount")},modifiers,"effect",[op],caps);
      o["amount"]=changed["effect.amount"];
     }Adjust(o["rules"]);Adjust(o["actions"]);break;}}
   Adjust(result);return result;
@@ -80,7 +78,7 @@ public static class ClientAssembly {
   var weights=JsonData.O(JsonData.O(c.Rules,"combat"),"part_hit_weights");
   // Every slot needs a declared nonnegative weight, and the sum over all entries must be positive.
   JsonData.Require(AssemblyRules.Slots.All(s=>weights[s]is not null&&FixedNode.Fixed(weights,s)>=Fix.Zero)&&weights.Aggregate(Fix.Zero,(sum,p)=>sum+FixedNode.Number(p.Value))>Fix.Zero,"hit_weights","Declare nonnegative slot hit weights with a positive total.");
-  var hitParts=new JA();foreach(var s in AssemblyRules.Slots)if(evaluation.Parts.TryGetValue(s,out var p))hitParts.Add(new JsonObject{["weight"]=FixedNode.Fixed(weights,s),["defense_class"]=JsonData.S(p,"defense_class")});
+  var hitParts=new JsonArray();foreach(var s in AssemblyRules.Slots)if(evaluation.Parts.TryGetValue(s,out var p))hitParts.Add(new JsonObject{["weight"]=FixedNode.Fixed(weights,s),["defense_class"]=JsonData.S(p,"defense_class")});
   // Equipped parts can still all weigh zero, and that is rejected here.
   JsonData.Require(hitParts.Aggregate(Fix.Zero,(sum,p)=>sum+FixedNode.Fixed(p!.AsObject(),"weight"))>Fix.Zero,"hit_weights","Equipped parts require a positive hit weight.");
   actor["hit_parts"]=hitParts;actor["capabilities"]=JsonData.Node(caps);
@@ -96,7 +94,7 @@ public static class ClientAssembly {
  public static JsonObject Flight(ContentCatalog c,JsonObject build)=>new AssemblyEvaluation(c,build).Flight;
  internal static JsonObject Flight(AssemblyEvaluation evaluation){
   var budget=evaluation.Budget;
-  var errors=new JA();
+  var errors=new JsonArray();
   var profile=new JsonObject{["capable"]=false,["valid"]=true,["errors"]=errors,["power_reserved"]=0,["load_capacity"]=0,["altitude"]=0};
   foreach(var part in evaluation.Parts.Values){
    var flight=JsonData.O(JsonData.O(part,"movement_profile"),"persistent_flight");

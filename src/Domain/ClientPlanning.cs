@@ -61,7 +61,7 @@ public static class ClientReadModel {
     var fields=new JsonObject();
     // Deep copies keep the unit and squad edits below from touching the caller's profile.
     foreach(string key in new[]{"version","cores","units","squads","active_squad_id","daily_purchases","checkpoints","boss_encounters"})if(profile[key]!=null)fields[key]=profile[key].DeepClone();
-    foreach(string all in new[]{"currencies","materials","core_item_inventory","part_inventory","module_inventory","lobby_backgrounds","equipment_items","reservations"})fields[all]=new JsonObject();
+    foreach(string field in new[]{"currencies","materials","core_item_inventory","part_inventory","module_inventory","lobby_backgrounds","equipment_items","reservations"})fields[field]=new JsonObject();
     fields["credits"]=0;fields["part_blueprints"]=new JsonArray();fields["recipe_unlocks"]=new JsonArray();fields["equipment_lots"]=new JsonArray();fields["equipment_next_id"]=1;
     fields["economy_clock"]=new JsonObject{["last_unix"]=0,["day"]=0};
     // The given currency is folded into credits instead of the currencies map. Blueprints and

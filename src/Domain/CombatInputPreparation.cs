@@ -15,10 +15,10 @@ public static class CombatInputPreparation
         var encounter = JsonData.O(input, "encounter");
         var definition = JsonData.O(input, "definition");
         var distance = Value(input, "distance");
-        var half = new Fix(98_304);
-        // The three spawn points sit on the line x = -distance, at z = 0 and z = ±half, so the
+        var spawnOffset = new Fix(98_304);
+        // The three spawn points sit on the line x = -distance, at z = 0 and z = ±spawnOffset, so the
         // squad starts on the far side from the mechanism grid.
-        var world = new JsonObject { ["sim_version"] = "garden-0.6", ["field_revision"] = 2, ["boundary_model"] = "footprint_v1", ["tactical_model"] = "tactical_v1", ["bounds"] = new JsonArray(-18, -18, 36, 36), ["spawn"] = new JsonArray(PreparationGeometry.Json(new(-distance, new Fix(0))), PreparationGeometry.Json(new(-distance, half)), PreparationGeometry.Json(new(-distance, -half))), ["ground_regions"] = new JsonArray(), ["bushes"] = new JsonArray(), ["roster"] = new JsonArray(), ["installations"] = new JsonArray(), ["alarm_groups"] = new JsonArray(), ["objective_kind"] = "destroy", ["ceiling_height"] = FixedNode.Node(Value(input, "ceiling")) };
+        var world = new JsonObject { ["sim_version"] = "garden-0.6", ["field_revision"] = 2, ["boundary_model"] = "footprint_v1", ["tactical_model"] = "tactical_v1", ["bounds"] = new JsonArray(-18, -18, 36, 36), ["spawn"] = new JsonArray(PreparationGeometry.Json(new(-distance, new Fix(0))), PreparationGeometry.Json(new(-distance, spawnOffset)), PreparationGeometry.Json(new(-distance, -spawnOffset))), ["ground_regions"] = new JsonArray(), ["bushes"] = new JsonArray(), ["roster"] = new JsonArray(), ["installations"] = new JsonArray(), ["alarm_groups"] = new JsonArray(), ["objective_kind"] = "destroy", ["ceiling_height"] = FixedNode.Node(Value(input, "ceiling")) };
         encounter["world"] = world;
         encounter["seed"] = input["seed"]!.DeepClone();
         encounter["limit"] = 300;
@@ -92,9 +92,9 @@ public static class CombatInputPreparation
         var result = new JsonObject { ["Kind"] = 0, ["CenterX"] = Raw(center.X), ["CenterZ"] = Raw(center.Z), ["SizeX"] = Raw(size.X), ["SizeZ"] = Raw(size.Z), ["RotationPhase"] = (long)PreparationGeometry.Phase(Value(item, "rotation")), ["Radius"] = Raw(Value(item, "radius", new(32_768))), ["BaseHeight"] = Raw(Value(item, "base_height")), ["Height"] = Raw(Value(item, "height", new(117_965))), ["VerticesOffset"] = 0, ["VerticesCount"] = 0 };
         var vertices = new JsonArray();
         if (JsonData.S(item, "shape") == "circle") result["Kind"] = 2;
-        if (item["polygon"] is JsonArray crossings)
+        if (item["polygon"] is JsonArray polygon)
         {
-            result["Kind"] = 1; var declared = crossings.Select(PreparationGeometry.Point).ToArray();
+            result["Kind"] = 1; var declared = polygon.Select(PreparationGeometry.Point).ToArray();
             foreach (var declaredVertex in declared) { vertices.Add(declaredVertex.X.Raw); vertices.Add(declaredVertex.Z.Raw); }
             // VerticesCount counts raw longs, which is two per vertex.
             result["VerticesCount"] = vertices.Count;

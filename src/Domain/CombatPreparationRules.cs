@@ -64,13 +64,13 @@ public static class CombatPreparationRules
  }
  public static JsonObject TargetContext(ContentCatalog catalog,JsonObject stats)
  {
-	 var c=new JsonObject{["skill_id"]=JsonData.S(stats,"skill_id","")};
+	 var context=new JsonObject{["skill_id"]=JsonData.S(stats,"skill_id","")};
 	 // Part ids are ordered by slot key so the context is the same on every run.
-	 c["part_ids"]=JsonData.Node(JsonData.O(JsonData.O(stats,"frozen_build"),"parts").OrderBy(p=>p.Key,StringComparer.Ordinal).Select(p=>p.Value!.GetValue<string>()));
-	 c["attack_ids"]=new JsonArray((JsonNode)JsonData.S(stats,"attack_id",""));
-	 c["attack_tags"]=JsonData.A(catalog.Find("attacks",JsonData.S(stats,"attack_id","")) ?? new JsonObject(),"tags").DeepClone();
-	 c["capabilities"]=JsonData.A(stats,"capabilities").DeepClone();
-	 return c;
+	 context["part_ids"]=JsonData.Node(JsonData.O(JsonData.O(stats,"frozen_build"),"parts").OrderBy(p=>p.Key,StringComparer.Ordinal).Select(p=>p.Value!.GetValue<string>()));
+	 context["attack_ids"]=new JsonArray((JsonNode)JsonData.S(stats,"attack_id",""));
+	 context["attack_tags"]=JsonData.A(catalog.Find("attacks",JsonData.S(stats,"attack_id","")) ?? new JsonObject(),"tags").DeepClone();
+	 context["capabilities"]=JsonData.A(stats,"capabilities").DeepClone();
+	 return context;
  }
  public static bool MatchesContext(JsonObject definition,JsonObject context)
  {
@@ -137,9 +137,9 @@ public static class CombatPreparationRules
   // A cooldown in the build's stats replaces the skill's own. The parameter value is the fallback.
   var r=JsonData.Copy(definition);var parameters=JsonData.Copy(JsonData.O(r,"parameters"));parameters["cooldown"]=FixedNode.Fixed(stats,"cooldown",FixedNode.RequiredFixed(parameters,"cooldown"));
   var modifiers=new List<JsonObject>();var ability=JsonData.O(r,"ability");
-  foreach(var(definition2,level) in Upgrades(catalog,stats,levels)){foreach(var modifier in JsonData.A(definition2,"skill_modifiers").OfType<JsonObject>())if(JsonData.S(modifier,"skill_id","")=="*"||JsonData.S(modifier,"skill_id","")==JsonData.S(definition,"id",""))modifiers.Add(Leveled(modifier,level));
+  foreach(var(upgrade,level) in Upgrades(catalog,stats,levels)){foreach(var modifier in JsonData.A(upgrade,"skill_modifiers").OfType<JsonObject>())if(JsonData.S(modifier,"skill_id","")=="*"||JsonData.S(modifier,"skill_id","")==JsonData.S(definition,"id",""))modifiers.Add(Leveled(modifier,level));
    // Appended actions go into every cast rule of the ability, once per matching upgrade.
-   foreach(var action in JsonData.A(definition2,"append_actions").OfType<JsonObject>())if(JsonData.S(action,"skill_id","")=="*"||JsonData.S(action,"skill_id","")==JsonData.S(definition,"id",""))foreach(var rule in JsonData.A(ability,"rules").OfType<JsonObject>())if(JsonData.S(rule,"event","")=="cast")foreach(var node in JsonData.A(action,"actions"))JsonData.A(rule,"actions").Add(node!.DeepClone());}
+   foreach(var action in JsonData.A(upgrade,"append_actions").OfType<JsonObject>())if(JsonData.S(action,"skill_id","")=="*"||JsonData.S(action,"skill_id","")==JsonData.S(definition,"id",""))foreach(var rule in JsonData.A(ability,"rules").OfType<JsonObject>())if(JsonData.S(rule,"event","")=="cast")foreach(var node in JsonData.A(action,"actions"))JsonData.A(rule,"actions").Add(node!.DeepClone());}
   // Every parameter value is read as a number.
   var adjusted=new StableMap<string,Fix>();foreach(var pair in parameters)adjusted[pair.Key]=FixedNode.Number(pair.Value!);adjusted=StatRegistry.ApplyValues(adjusted,modifiers);
   // Stat scaling is applied after the upgrade modifiers, so it also multiplies their effect.
@@ -213,9 +213,9 @@ public static class CombatPreparationRules
   if(source.Count==0||grade.Length==0)return JsonData.Copy(source);
   var r=JsonData.Copy(source);r["rank_grade_id"]=grade;
   // Assembled enemies take the grade's part options. Their stats come later from assembly.
-  if(r["assembly"] is not null && JsonData.O(r,"loadout_profiles")[grade] is JsonObject recipe)
+  if(r["assembly"] is not null && JsonData.O(r,"loadout_profiles")[grade] is JsonObject loadout)
   {
-   JsonData.O(r,"assembly")["part_options"]=JsonData.O(recipe,"part_options").DeepClone();return r;
+   JsonData.O(r,"assembly")["part_options"]=JsonData.O(loadout,"part_options").DeepClone();return r;
   }
   if(r["assembly"] is null && JsonData.O(r,"rank_profiles")[grade] is JsonObject profile)
   {

@@ -55,14 +55,14 @@ public static class PartConditionRules
             // Each capacity rule on the same mount reports the shortfall separately.
             if(JsonData.S(rule,"mode")=="capacity"){var m=JsonData.S(rule,"mount");if(used.GetValueOrDefault(m)>provided.GetValueOrDefault(m))issues.Add(new Issue("capacity",$"{name} · 장착 공간 {m} 부족: 사용 {used.GetValueOrDefault(m):0} / 제공 {provided.GetValueOrDefault(m):0}."));continue;}
             // Only "assembly" includes the owner's own slot. "any" and a named slot exclude it.
-            var target=JsonData.S(rule,"slot");var targets=target is "any" or "assembly"?AssemblyRules.Slots:new[]{target};var slotted=targets.Where(s=>target=="assembly"||s!=owner.Key).ToArray();var sameSlot=slotted.Where(selected.ContainsKey).Select(s=>selected[s]).ToArray();
-            bool targetPresent=sameSlot.Any(p=>Matches(p,rule));bool anyOther=slotted.Any(s=>!selected.ContainsKey(s));
+            var target=JsonData.S(rule,"slot");var targets=target is "any" or "assembly"?AssemblyRules.Slots:new[]{target};var slotted=targets.Where(s=>target=="assembly"||s!=owner.Key).ToArray();var targetParts=slotted.Where(selected.ContainsKey).Select(s=>selected[s]).ToArray();
+            bool targetPresent=targetParts.Any(p=>Matches(p,rule));bool anyOther=slotted.Any(s=>!selected.ContainsKey(s));
             // For a partial assembly-wide "require", an empty slot only counts if some part for an
             // unselected slot actually matches.
             if(partial&&target=="assembly"&&JsonData.S(rule,"mode")=="require"&&!targetPresent)anyOther=available.Any(p=>JsonData.B(p,"assembly",true)&&!selected.ContainsKey(JsonData.S(p,"slot"))&&Matches(p,rule));
             // "allow" passes when no part sits in the target slots. An unrecognized mode always
             // fails.
-            bool ok=JsonData.S(rule,"mode") switch{"require"=>targetPresent||(partial&&anyOther),"allow"=>!sameSlot.Any(p=>!Matches(p,rule)),"deny"=>!sameSlot.Any(p=>Matches(p,rule)),_=>false};
+            bool ok=JsonData.S(rule,"mode") switch{"require"=>targetPresent||(partial&&anyOther),"allow"=>!targetParts.Any(p=>!Matches(p,rule)),"deny"=>!targetParts.Any(p=>Matches(p,rule)),_=>false};
             if(!ok){var names=JsonData.Strings(JsonData.A(rule,"part_ids")).Select(id=>available.FirstOrDefault(p=>JsonData.S(p,"id")==id) is {} found?JsonData.S(found,"name",id):id).Concat(JsonData.Strings(JsonData.A(rule,"tags")).Select(t=>"규격 "+t));
                 string mode=JsonData.S(rule,"mode") switch{"require"=>"중 하나가 필요합니다","allow"=>"만 허용합니다",_=>"와 함께 사용할 수 없습니다"};
                 string label=target switch{"any"=>"다른 파츠","assembly"=>"전체 조립","head"=>"머리","torso"=>"상체","lower_body"=>"하체","left_arm"=>"왼팔","right_arm"=>"오른팔","weapon"=>"무기","back"=>"등",_=>target};

@@ -29,7 +29,7 @@ public static class ProfileCommands
     /// An empty unit id is never busy. A unit is busy while any lot bound to it is reserved for a
     /// run.
     /// </summary>
-    public static bool Busy(Inventory i, string unit) => unit.Length > 0 && i.Lots.Any(l => l.BoundUnit == unit && l.ReservedRun != "");
+    public static bool Busy(Inventory inventory, string unit) => unit.Length > 0 && inventory.Lots.Any(l => l.BoundUnit == unit && l.ReservedRun != "");
     /// <summary>
     /// identity_id mirrors personality_id. The same reset draft is used when a core is activated
     /// and after its unit is scrapped.

@@ -7,8 +7,6 @@ using static Protocol1401.Domain.FixedNode;
 
 namespace Protocol1401.Domain;
 
-using Pr = PreparationGeometry;
-
 /// Composes complete generated preparation rooms from socketed content components. Rules decide
 /// legality and every route requirement; scenes and seeds only supply content pools and variety weights.
 public static class RoomComposition
@@ -17,11 +15,11 @@ public static class RoomComposition
     private const int MaxRooms = 12, MaxLinks = 14;
     private sealed record Node(string Id, string Role, JsonObject Room, V2d Position, Fix Rotation);
     private sealed record Link(int A, int B, string APort, string BPort, Fix Width);
-    private sealed record Candidate(Node Node, Pr.Port[] Ports, int Weight);
-    private static JsonObject Shape(Node node) => new() { ["p"] = Pr.Json(node.Position), ["size"] = node.Room["size"].DeepClone(), ["rotation"] = FixedNode.Node(node.Rotation) };
+    private sealed record Candidate(Node Node, PreparationGeometry.Port[] Ports, int Weight);
+    private static JsonObject Shape(Node node) => new() { ["p"] = PreparationGeometry.Json(node.Position), ["size"] = node.Room["size"].DeepClone(), ["rotation"] = FixedNode.Node(node.Rotation) };
 
-    private static Pr.Port[] Ports(Node node) => JsonData.A(node.Room, "portals")
-        .OfType<JsonObject>().Select(p => Pr.Portal(node.Room, p, node.Position, node.Rotation)).ToArray();
+    private static PreparationGeometry.Port[] Ports(Node node) => JsonData.A(node.Room, "portals")
+        .OfType<JsonObject>().Select(p => PreparationGeometry.Portal(node.Room, p, node.Position, node.Rotation)).ToArray();
 
     private static void Shuffle<T>(List<T> items, PreparationRandom rng)
     {
@@ -37,7 +35,7 @@ public static class RoomComposition
         foreach (var room in JsonData.A(profile, "rooms").OfType<JsonObject>()) catalog.Add(JsonData.S(room, "id"), room);
         var bounds = JsonData.A(profile, "bounds");
         var min = new V2d(FixedNode.Number(bounds[0]), FixedNode.Number(bounds[1]));
-        var area = new Pr.Box(min, min + new V2d(FixedNode.Number(bounds[2]), FixedNode.Number(bounds[3]))).Grow(-Pr.Half);
+        var area = new PreparationGeometry.Box(min, min + new V2d(FixedNode.Number(bounds[2]), FixedNode.Number(bounds[3]))).Grow(-PreparationGeometry.Half);
         var rng = new PreparationRandom(); rng.InitializeRandom(seed); var roles = JsonData.A(policy, "roles").OfType<JsonObject>().ToArray();
         for (var attempt = 0; attempt < 96; ++attempt)
         {
@@ -66,56 +64,56 @@ public static class RoomComposition
             // The objective goes into one of the area's four corners, inset by half its rotated
             // bounds so it stays inside. Example: a 40x40 area with a 10x10 room gives leeway 15,
             // and slot (1, -1) gives center + (15, -15).
-            var half = Pr.Bounds(Shape(objective), 0).Size * Pr.Half;
+            var half = PreparationGeometry.Bounds(Shape(objective), 0).Size * PreparationGeometry.Half;
             var slot = rng.RandiRange(0, 3) switch { 0 => new V2d(-1, -1), 1 => new V2d(1, -1), 2 => new V2d(1, 1), _ => new V2d(-1, 1) };
-            var leeway = area.Size * Pr.Half - half;
+            var leeway = area.Size * PreparationGeometry.Half - half;
             objective = objective with { Position = area.Center + new V2d(leeway.X * slot.X, leeway.Z * slot.Z) };
-            var required = new List<Node> { objective };
+            var placed = new List<Node> { objective };
             // Argument order matters: the first list is the placed layout and grows in place.
             // Nodes from the second list are attached one by one in list order.
-            if (!Grow(required, nodes, area, rng)) continue;
-            var edges = Choose(required.Count, Connections(required), policy, rng);
+            if (!Grow(placed, nodes, area, rng)) continue;
+            var edges = Choose(placed.Count, Connections(placed), policy, rng);
             // Connections can offer several links on one port. A chosen set that reuses a port is
             // rejected here.
             if (edges.Count == 0 || !Compatible(edges)) continue;
-            var adjacency = Adjacency(required.Count, edges); var assigned = new StableMap<string, int> { [objective.Id] = 0 }; var assignWork = 0;
-            if (!Assign(0, [.. roles.Where(r => JsonData.S(r, "role") != "objective")], required, adjacency, assigned, policy, ref assignWork))
+            var adjacency = Adjacency(placed.Count, edges); var assigned = new StableMap<string, int> { [objective.Id] = 0 }; var assignWork = 0;
+            if (!Assign(0, [.. roles.Where(r => JsonData.S(r, "role") != "objective")], placed, adjacency, assigned, policy, ref assignWork))
                 continue;
             var provided = new StableSet<string>(roles.Select(r => JsonData.S(r, "id")));
             // Every node is first renamed to generated_j as combat, with "x" appended while the
             // name clashes with a role id. Role identity comes only from the assignment below, not
             // from the node a role was built from in the role loop.
-            for (var j = 0; j < required.Count; j++) { var generated = "generated_" + j.ToString(System.Globalization.CultureInfo.InvariantCulture); while (provided.Contains(generated)) generated += "x"; required[j] = required[j] with { Id = generated, Role = "combat" }; }
+            for (var j = 0; j < placed.Count; j++) { var generated = "generated_" + j.ToString(System.Globalization.CultureInfo.InvariantCulture); while (provided.Contains(generated)) generated += "x"; placed[j] = placed[j] with { Id = generated, Role = "combat" }; }
             var startIndex = -1;
             // Overwrites only the assigned indices, so unassigned nodes keep their generated
             // names. startIndex stays -1 only if no start role is assigned, and Path treats -1 as
             // unreachable.
-            foreach (var role in roles) { var index = assigned[JsonData.S(role, "id")]; required[index] = required[index] with { Id = JsonData.S(role, "id"), Role = JsonData.S(role, "role") }; if (required[index].Role == "start") startIndex = index; }
+            foreach (var role in roles) { var index = assigned[JsonData.S(role, "id")]; placed[index] = placed[index] with { Id = JsonData.S(role, "id"), Role = JsonData.S(role, "role") }; if (placed[index].Role == "start") startIndex = index; }
             var routes = new JsonObject();
-            foreach (var route in JsonData.A(policy, "routes").OfType<JsonObject>()) routes[JsonData.S(route, "id")] = new JsonArray([.. Route(route, assigned, adjacency).Select(i => (JsonNode)JsonValue.Create(required[i].Id)!)]);
+            foreach (var route in JsonData.A(policy, "routes").OfType<JsonObject>()) routes[JsonData.S(route, "id")] = new JsonArray([.. Route(route, assigned, adjacency).Select(i => (JsonNode)JsonValue.Create(placed[i].Id)!)]);
             var result = (JsonObject)source.DeepClone();
             var nodesJson = new JsonArray(); var linksJson = new JsonArray();
             // room_pool holds just the chosen room id, which pins the node to that room.
-            foreach (var node in required) nodesJson.Add(new JsonObject { ["id"] = node.Id, ["role"] = node.Role, ["p"] = Pr.Json(node.Position), ["room_pool"] = new JsonArray((JsonNode)JsonData.S(node.Room, "id")!), ["rotation"] = FixedNode.Node(node.Rotation) });
-            foreach (var link in edges) linksJson.Add(new JsonObject { ["a"] = required[link.A].Id, ["b"] = required[link.B].Id, ["a_port"] = link.APort, ["b_port"] = link.BPort, ["width"] = FixedNode.Node(link.Width) });
+            foreach (var node in placed) nodesJson.Add(new JsonObject { ["id"] = node.Id, ["role"] = node.Role, ["p"] = PreparationGeometry.Json(node.Position), ["room_pool"] = new JsonArray((JsonNode)JsonData.S(node.Room, "id")!), ["rotation"] = FixedNode.Node(node.Rotation) });
+            foreach (var link in edges) linksJson.Add(new JsonObject { ["a"] = placed[link.A].Id, ["b"] = placed[link.B].Id, ["a_port"] = link.APort, ["b_port"] = link.BPort, ["width"] = FixedNode.Node(link.Width) });
             result["nodes"] = nodesJson; result["links"] = linksJson; result["generated_routes"] = routes;
             // extra_links counts links beyond the spanning tree's count - 1. goal_hops is the
             // start-to-objective distance.
-            result["generation_result"] = new JsonObject { ["version"] = Version, ["kind"] = "socket_growth_v3", ["seed"] = seed, ["search_attempt"] = attempt, ["room_count"] = required.Count, ["extra_links"] = edges.Count - required.Count + 1, ["goal_hops"] = Path(adjacency, startIndex, 0, new()).Count - 1 };
+            result["generation_result"] = new JsonObject { ["version"] = Version, ["kind"] = "socket_growth_v3", ["seed"] = seed, ["search_attempt"] = attempt, ["room_count"] = placed.Count, ["extra_links"] = edges.Count - placed.Count + 1, ["goal_hops"] = Path(adjacency, startIndex, 0, new()).Count - 1 };
             return result;
         }
         return new();
     }
 
-    private static bool Grow(List<Node> nodes, List<Node> required, Pr.Box bounds, PreparationRandom rng)
+    private static bool Grow(List<Node> placed, List<Node> pending, PreparationGeometry.Box bounds, PreparationRandom rng)
     {
-        var work = 0; var ports = nodes.Select(Ports).ToList();
-        foreach (var added in required)
+        var work = 0; var ports = placed.Select(Ports).ToList();
+        foreach (var added in pending)
         {
             var candidates = new List<Candidate>(); var seen = new StableSet<(long, long, long)>();
-            var edgesBeforeAddition = Connections(nodes, ports);
+            var edgesBeforeAddition = Connections(placed, ports);
             var addedPorts = Ports(added);
-            for (var parent = 0; parent < nodes.Count; ++parent) for (var attach = 0; attach < ports[parent].Length; ++attach)
+            for (var parent = 0; parent < placed.Count; ++parent) for (var attach = 0; attach < ports[parent].Length; ++attach)
             {
                 var outgoing = ports[parent][attach];
                 // A port already joined before this addition cannot take another room.
@@ -126,22 +124,22 @@ public static class RoomComposition
                     // 23592960 for a full turn. The "+ 2" turns the incoming port to face the
                     // outgoing one. The double modulo keeps negative sums in [0, 360). Example:
                     // parent at 0 with both ports on edge 0 gives (0 - 0 + 2) * 90 = 180 degrees.
-                    var rotation = new Fix(((nodes[parent].Rotation.Raw + (outgoing.Edge - incoming.Edge + 2) * 90L * 65536L) % 23592960L + 23592960L) % 23592960L);
+                    var rotation = new Fix(((placed[parent].Rotation.Raw + (outgoing.Edge - incoming.Edge + 2) * 90L * 65536L) % 23592960L + 23592960L) % 23592960L);
                     if (!JsonData.B(added.Room, "allow_rotation", true) && rotation != 0) continue;
                     // Facing ports have direction vectors that cancel. The sum must be within a
                     // raw tolerance of 4 on each axis, which absorbs fixed-point rounding.
-                    if (Fix.Abs((outgoing.Direction + Pr.Rotate(incoming.Direction, rotation)).X) > new Fix(4) || Fix.Abs((outgoing.Direction + Pr.Rotate(incoming.Direction, rotation)).Z) > new Fix(4)) continue;
+                    if (Fix.Abs((outgoing.Direction + PreparationGeometry.Rotate(incoming.Direction, rotation)).X) > new Fix(4) || Fix.Abs((outgoing.Direction + PreparationGeometry.Rotate(incoming.Direction, rotation)).Z) > new Fix(4)) continue;
                     // The work limit covers the whole growth. Exceeding it fails the attempt
                     // rather than the call.
                     if (++work > 16000) return false;
-                    var position = outgoing.Position - Pr.Rotate(incoming.Position, rotation);
+                    var position = outgoing.Position - PreparationGeometry.Rotate(incoming.Position, rotation);
                     // Different port pairs can produce the same pose, so duplicates are dropped to
                     // keep weights fair.
                     if (!seen.Add((position.X.Raw, position.Z.Raw, rotation.Raw))) continue;
                     var candidate = added with { Position = position, Rotation = rotation };
-                    var shape = Shape(candidate); if (!Pr.Enclosed(shape, bounds) || nodes.Any(other => Pr.Overlaps(shape, Shape(other)))) continue;
-                    var all = new List<Node>(nodes) { candidate }; var portsAll = new List<Pr.Port[]>(ports) { Ports(candidate) };
-                    var links = new List<Link>(); for (var existing = 0; existing < nodes.Count; ++existing) links.AddRange(Between(all, existing, all.Count - 1, portsAll));
+                    var shape = Shape(candidate); if (!PreparationGeometry.Enclosed(shape, bounds) || placed.Any(other => PreparationGeometry.Overlaps(shape, Shape(other)))) continue;
+                    var all = new List<Node>(placed) { candidate }; var portsAll = new List<PreparationGeometry.Port[]>(ports) { Ports(candidate) };
+                    var links = new List<Link>(); for (var existing = 0; existing < placed.Count; ++existing) links.AddRange(Between(all, existing, all.Count - 1, portsAll));
                     // Every join between the candidate and the layout must use ports not used by
                     // any other link.
                     if (links.Count == 0 || !Compatible(edgesBeforeAddition.Concat(links))) continue;
@@ -157,24 +155,24 @@ public static class RoomComposition
             foreach (var candidate in candidates)
             {
                 pick -= candidate.Weight;
-                if (pick < 0) { nodes.Add(candidate.Node); ports.Add(candidate.Ports); break; }
+                if (pick < 0) { placed.Add(candidate.Node); ports.Add(candidate.Ports); break; }
             }
         }
         return true;
     }
 
-    private static List<Link> Connections(List<Node> nodes, List<Pr.Port[]>? ports = null)
+    private static List<Link> Connections(List<Node> nodes, List<PreparationGeometry.Port[]>? ports = null)
     {
         ports ??= nodes.Select(Ports).ToList(); var result = new List<Link>();
         for (var a = 0; a < nodes.Count; ++a) for (var b = a + 1; b < nodes.Count; ++b) result.AddRange(Between(nodes, a, b, ports));
         return result;
     }
 
-    private static List<Link> Between(List<Node> nodes, int a, int b, List<Pr.Port[]> ports)
+    private static List<Link> Between(List<Node> nodes, int a, int b, List<PreparationGeometry.Port[]> ports)
     {
         // Overlapping rooms never link, even when their ports would meet.
-        var result = new List<Link>(); if (Pr.Overlaps(Shape(nodes[a]), Shape(nodes[b]))) return result;
-        foreach (var outer in ports[a]) foreach (var inner in ports[b]) if (Pr.Joins(outer, inner)) result.Add(new(a, b, outer.Id, inner.Id, outer.Width));
+        var result = new List<Link>(); if (PreparationGeometry.Overlaps(Shape(nodes[a]), Shape(nodes[b]))) return result;
+        foreach (var outer in ports[a]) foreach (var inner in ports[b]) if (PreparationGeometry.Joins(outer, inner)) result.Add(new(a, b, outer.Id, inner.Id, outer.Width));
         return result;
     }
 
@@ -203,7 +201,7 @@ public static class RoomComposition
         // The extra link count is capped by the policy maximum, the available extras and the
         // MaxLinks total.
         var target = Math.Min(JsonData.Integer(JsonData.A(policy, "extra_links")[1], "value"), Math.Min(extras.Count, MaxLinks - tree.Count)); if (target < min) return [];
-        var count2 = (int)rng.RandiRange(min, target); for (var i = 0; i < count2; ++i) tree.Add(extras[i]);
+        var extraCount = (int)rng.RandiRange(min, target); for (var i = 0; i < extraCount; ++i) tree.Add(extras[i]);
         return tree;
     }
 
@@ -275,7 +273,7 @@ public static class RoomComposition
             if (assigned.Values.Contains(candidate) || !pool.Contains(JsonData.S(nodes[candidate].Room, "id"), StringComparer.Ordinal)) continue;
             if (++work >= 12000) return false;
             // The start must be at least min_goal_hops from the objective, which is index 0
-            // because required begins with it.
+            // because placed begins with it.
             if (JsonData.S(role, "role") == "start" &&
                 Path(adjacency, candidate, 0, new()).Count - 1 < JsonData.I(policy, "min_goal_hops")) continue;
             assigned.Add(JsonData.S(role, "id"), candidate);
@@ -311,16 +309,16 @@ public static class RoomComposition
             if (JsonData.A(room, "size").Count != 2 || !JsonData.A(room, "size").All(n => Number(n, Fix.FromInt(8), Fix.FromInt(32))) ||
                 room["allow_rotation"] is JsonValue rotation && !rotation.TryGetValue<bool>(out _)) return false;
             var portals = JsonData.A(room, "portals"); if (portals.Count == 0 || portals.Count > 8) return false;
-            var portIds = new StableSet<string>(); var frames = new List<Pr.Port>();
+            var portIds = new StableSet<string>(); var frames = new List<PreparationGeometry.Port>();
             foreach (var next in portals)
             {
                 if (next is not JsonObject p || JsonData.S(p, "id") == "" || !portIds.Add(JsonData.S(p, "id")) || !Number(p["edge"], 0, Fix.FromInt(3), true) ||
                     !Number(p["position"], -1, Fix.One) || !Number(p["width_ratio"], new(6554), Fix.One) || !Number(p["angle"], Fix.FromInt(-360), Fix.FromInt(360))) return false;
-                var frame = Pr.Portal(room, p, default, default);
+                var frame = PreparationGeometry.Portal(room, p, default, default);
                 if (frame.Projection < new Fix(13107) || frame.Width < Fix.One || frame.Available < new Fix(-66)) return false;
                 // Portals on the same edge must not overlap, and must keep an extra raw gap of
                 // 6554 between their openings.
-                if (frames.Any(other => other.Edge == frame.Edge && Fix.Abs(other.Offset - frame.Offset) < (other.Opening + frame.Opening) * Pr.Half + new Fix(6554))) return false;
+                if (frames.Any(other => other.Edge == frame.Edge && Fix.Abs(other.Offset - frame.Offset) < (other.Opening + frame.Opening) * PreparationGeometry.Half + new Fix(6554))) return false;
                 frames.Add(frame);
             }
         }

@@ -75,7 +75,7 @@ public static class RoomLayoutPreparation{
     // The closure is scaled so its width matches the opening. Its center sits half its scaled
     // depth off the port along the edge normal. For example, an opening of 4 with closure size
     // (2,1) gives scale 2 and an offset of 1.
-    V2d parent=PreparationGeometry.Point(closure["size"]);Fix scale=port.Opening/parent.X;Fix post_angle=(Fix)(port.Edge*90);V2d post_center=port.Position+PreparationGeometry.Rotate(new V2d((Fix)0,(Fix)1),post_angle)*parent.Z*scale*PreparationGeometry.Half;
+    V2d closureSize=PreparationGeometry.Point(closure["size"]);Fix scale=port.Opening/closureSize.X;Fix post_angle=(Fix)(port.Edge*90);V2d post_center=port.Position+PreparationGeometry.Rotate(new V2d((Fix)0,(Fix)1),post_angle)*closureSize.Z*scale*PreparationGeometry.Half;
     foreach(var local_raw in JsonData.A(closure,"objects").OfType<JsonObject>()){var local=JsonData.Copy(local_raw);local["p"]=PreparationGeometry.Json(PreparationGeometry.Point(local_raw["p"])*scale);local["size"]=PreparationGeometry.Json(PreparationGeometry.Point(local_raw["size"])*scale);placements.Add(PreparationGeometry.Transformed(local,post_center,post_angle));}
    }
    // Closure placements come after the room's own objects, so they get the higher ids.
@@ -102,8 +102,8 @@ public static class RoomLayoutPreparation{
     // The collision offset is scaled per axis by placed size over model size. A model of (2,2)
     // placed at (4,2) gives (2,1), which turns an offset of (1,1) into (2,1) before the placement
     // rotation is applied.
-    V2d model_size=PreparationGeometry.Point(definition["size"]),placed_size=PreparationGeometry.Point(placed["size"]),scale2=new(placed_size.X/model_size.X,placed_size.Z/model_size.Z);V2d offset=PreparationGeometry.Point(collision["offset"]),shape_size=PreparationGeometry.Point(collision["size"]);V2d local=PreparationGeometry.Point(placed["p"])+PreparationGeometry.Rotate(new V2d(offset.X*scale2.X,offset.Z*scale2.Z),FixedNode.Fixed(placed,"rotation"));
-    var shape=new JsonObject{["p"]=PreparationGeometry.Json(local),["size"]=PreparationGeometry.Json(new V2d(shape_size.X*scale2.X,shape_size.Z*scale2.Z)),["rotation"]=FixedNode.Node(FixedNode.Fixed(placed,"rotation")),["height"]=FixedNode.Node(FixedNode.Fixed(collision,"height")*scale)};
+    V2d model_size=PreparationGeometry.Point(definition["size"]),placed_size=PreparationGeometry.Point(placed["size"]),sizeScale=new(placed_size.X/model_size.X,placed_size.Z/model_size.Z);V2d offset=PreparationGeometry.Point(collision["offset"]),shape_size=PreparationGeometry.Point(collision["size"]);V2d local=PreparationGeometry.Point(placed["p"])+PreparationGeometry.Rotate(new V2d(offset.X*sizeScale.X,offset.Z*sizeScale.Z),FixedNode.Fixed(placed,"rotation"));
+    var shape=new JsonObject{["p"]=PreparationGeometry.Json(local),["size"]=PreparationGeometry.Json(new V2d(shape_size.X*sizeScale.X,shape_size.Z*sizeScale.Z)),["rotation"]=FixedNode.Node(FixedNode.Fixed(placed,"rotation")),["height"]=FixedNode.Node(FixedNode.Fixed(collision,"height")*scale)};
     // The collision shape shares the object's id. Sight and projectile blocking follow the cover
     // flag, and movement blocking follows collision.enabled.
     var world=PreparationGeometry.Transformed(shape,center,angle);world["id"]=id;world["hp"]=collision["hp"]?.DeepClone();world["destructible"]=JsonData.B(collision,"destructible");world["kind"]=FixedNode.Fixed(world,"height")<=new Fix(91750L)?"low":"high";world["blocks_movement"]=JsonData.B(collision,"enabled");world["blocks_sight"]=JsonData.B(definition,"cover");world["blocks_projectiles"]=JsonData.B(definition,"cover");world["traversal"]="none";world["anchors"]=new JsonArray();world["custom_model"]=true;world["map_object_id"]=JsonData.S(definition,"id");Add(result,"terrain",world);

@@ -169,7 +169,7 @@ public static class RunRules
         Require(graphs.Length>0,"graph","No graph supports this objective.");
         JsonObject graph=graphs[Index(seed,"graph",graphs.Length)];
         var zone=new ZonePlan{Index=index,Depth=depth,Seed=Index(seed,"layout-seed",int.MaxValue),GraphId=S(graph,"id"),Objective=Copy(objective),EnemyHealthScale=DepthScale(p.ThreatCurve,depth,"health")};
-        JsonObject pr=O(objective,"reinforcement_pressure");
+        JsonObject pressure=O(objective,"reinforcement_pressure");
         var roster=CombatPopulation.Build(p.EnemyPopulation,biome,objective,seed,out List<string> regularPool);
         bool replacedByMechanism=false;
         // Only the first layout matching the objective's mechanism is selected; ambient layouts
@@ -191,10 +191,10 @@ public static class RunRules
         foreach(var e in roster.GroupBy(e=>(e.Id,e.Role)))zone.EnemyGroups.Add(new EnemyGroup(e.Key.Id,p.EnemyTables.GetValueOrDefault(e.Key.Id,""),e.Count(),e.Key.Role));
         // Splits total_limit evenly over the distinct regular enemies, giving the remainder to the
         // first ones. A total of 7 over 3 ids gives 3, 2 and 2.
-        bool dynamicMinions=B(pr,"enabled") && S(objective,"kind") is "defend" or "destroy";
+        bool dynamicMinions=B(pressure,"enabled") && S(objective,"kind") is "defend" or "destroy";
         if(dynamicMinions)
         {
-            int total=I(O(pr,"periodic"),"total_limit");var regularIds=roster.Where(r=>r.Role!="objective" && regularPool.Contains(r.Id)).Select(r=>r.Id).Distinct().ToArray();
+            int total=I(O(pressure,"periodic"),"total_limit");var regularIds=roster.Where(r=>r.Role!="objective" && regularPool.Contains(r.Id)).Select(r=>r.Id).Distinct().ToArray();
             for(int i=0;i<regularIds.Length;i++)
             {
                 int count=total/regularIds.Length+(i<total%regularIds.Length?1:0);
@@ -370,8 +370,8 @@ public static class RunRules
         foreach(JsonObject card in result.Where(c=>S(c,"kind")=="loot"))
         {
             string table=S(card,"reward_table_id");
-            Require(run.Policy.Tables.TryGetValue(table,out FrozenDropTable? item),"reward_table","Missing supply reward table.");
-            card["rewards"]=Node(RollRewards(item,depth,seed,"supply:"+S(card,"id")));
+            Require(run.Policy.Tables.TryGetValue(table,out FrozenDropTable? rewardTable),"reward_table","Missing supply reward table.");
+            card["rewards"]=Node(RollRewards(rewardTable,depth,seed,"supply:"+S(card,"id")));
         }
         return result;
     }
