@@ -31,8 +31,7 @@ public static class AssemblyRules
         if (!Whole(node["x"], 0, int.MaxValue) || !Whole(node["y"], 0, int.MaxValue)) return "position";
         // rot is optional. A placed module allows only 0, while a held overflow module allows 0 to
         // 3.
-        var field = !node.ContainsKey("rot") || Whole(node["rot"], 0, held ? 3 : 0) ? "" : "rotation";
-        return field;
+        return !node.ContainsKey("rot") || Whole(node["rot"], 0, held ? 3 : 0) ? "" : "rotation";
     }
     public static bool ModulePositionValid(JsonNode? raw) => ModulePositionError(raw).Length == 0;
     public static string DraftError(ContentCatalog c, JsonNode? raw, bool stored = true)

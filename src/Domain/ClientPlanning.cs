@@ -57,7 +57,6 @@ public static class ClientPlanning {
 public static class ClientReadModel {
   public static JsonObject Project(JsonObject state,string currencyId,Inventory acceptedInventory=null){Inventory inventory=acceptedInventory??System.Text.Json.JsonSerializer.Deserialize<Inventory>(JsonData.O(state,"inventory"),JsonData.Options);return ProjectAccount(JsonData.O(state,"profile"),inventory,currencyId);}
   public static JsonObject ProjectAccount(JsonObject profile,Inventory inventory,string currencyId){
-    string currency=currencyId;
     var fields=new JsonObject();
     // Deep copies keep the unit and squad edits below from touching the caller's profile.
     foreach(string key in new[]{"version","cores","units","squads","active_squad_id","daily_purchases","checkpoints","boss_encounters"})if(profile[key]!=null)fields[key]=profile[key].DeepClone();
@@ -66,7 +65,7 @@ public static class ClientReadModel {
     fields["economy_clock"]=new JsonObject{["last_unix"]=0,["day"]=0};
     // The given currency is folded into credits instead of the currencies map. Blueprints and
     // unlocks become id lists when quantity is positive. Unknown kinds throw.
-    void put(string type,string id,long quantity){JsonData.Require(quantity>=0,"inventory","Inventory quantity must be nonnegative.");if(type=="currencies"&&id==currency){fields["credits"]=(long)JsonData.Number(fields["credits"])+quantity;return;}if(type=="part_blueprints"||type=="recipe_unlocks"){if(quantity>0)JsonData.A(fields,type).Add(id);return;}string kind=type switch{"parts"=>"part_inventory","modules"=>"module_inventory","core_items"=>"core_item_inventory","currencies"=>"currencies","materials"=>"materials","lobby_backgrounds"=>"lobby_backgrounds",_=>throw new RuleException("inventory","Unknown inventory kind",422)};JsonData.O(fields,kind)[id]=JsonData.N(JsonData.O(fields,kind),id)+quantity;}
+    void put(string type,string id,long quantity){JsonData.Require(quantity>=0,"inventory","Inventory quantity must be nonnegative.");if(type=="currencies"&&id==currencyId){fields["credits"]=(long)JsonData.Number(fields["credits"])+quantity;return;}if(type=="part_blueprints"||type=="recipe_unlocks"){if(quantity>0)JsonData.A(fields,type).Add(id);return;}string kind=type switch{"parts"=>"part_inventory","modules"=>"module_inventory","core_items"=>"core_item_inventory","currencies"=>"currencies","materials"=>"materials","lobby_backgrounds"=>"lobby_backgrounds",_=>throw new RuleException("inventory","Unknown inventory kind",422)};JsonData.O(fields,kind)[id]=JsonData.N(JsonData.O(fields,kind),id)+quantity;}
     // Keys are "type:id", split at the first colon, so ids may contain colons. A key with no
     // colon, or one starting with a colon, is rejected.
     foreach(var pair in inventory.Stacks){int i=pair.Key.IndexOf(':');JsonData.Require(i>0,"inventory","Inventory kind is required");put(pair.Key[..i],pair.Key[(i+1)..],pair.Value);}

@@ -17,9 +17,8 @@ public static class CombatPreparationRules
   var scales=JsonData.A(curve,"round_scaling");
   if(scales.Count==0) return (Fix)1;
   var prior=scales[0];
-  foreach(JsonNode? raw in scales)
+  foreach(JsonNode? next in scales)
   {
-   var next=raw;
    if(depth<=JsonData.I(next,"round",0))
    {
     // The first entry is compared with itself, so width 0 forces t = 0 for depths at or before it.

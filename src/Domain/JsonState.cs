@@ -54,7 +54,7 @@ public static class FixedPackCodec
         {
             var document = JsonNode.Parse(text)!.AsObject();
             // Every input document must declare schema 3, not just the first.
-            Require((int)I(document, "schema_version") == Version, "catalog", "Expected numeric pack schema 3");
+            Require(I(document, "schema_version") == Version, "catalog", "Expected numeric pack schema 3");
             // Each definition is copied because a node still owned by the parsed document cannot
             // be added to the output array. Its "$q16" scalars stay encoded.
             foreach (var definition in A(document, "definitions").OfType<JsonObject>())
@@ -71,7 +71,7 @@ public static class FixedPackCodec
     public static JsonObject Decode(string text)
     {
         var document = JsonNode.Parse(text)!.AsObject();
-        Require((int)I(document, "schema_version") == Version && document["definitions"] is JsonArray,
+        Require(I(document, "schema_version") == Version && document["definitions"] is JsonArray,
             "catalog", "Expected numeric pack schema 3");
         // Decoding mutates the parsed document, so the returned object is the same instance.
         DecodeNode(document);

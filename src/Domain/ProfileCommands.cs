@@ -10,10 +10,10 @@ public static class ProfileCommands
         // The named-object form is returned as is, without checking its keys.
         if (args is JsonObject obj) return obj;
         var values = args as JsonArray; JsonData.Require(values != null && values.Count == Arguments[kind].Length, "arguments", "Invalid command argument count.");
-        var named = new JsonObject(); var source = (JsonArray)args!;
+        var named = new JsonObject();
         // Positional arguments are named in declared order. Each value is cloned because a
         // JsonNode that already has a parent cannot be attached to a second one.
-        for (int i = 0; i < source.Count; i++) named[Arguments[kind][i]] = source[i]?.DeepClone();
+        for (int i = 0; i < values.Count; i++) named[Arguments[kind][i]] = values[i]?.DeepClone();
         return named;
     }
     public static bool UsesLedger(string kind) => kind is "activate_core_item" or "discard_core_item" or "assemble_core" or "scrap_unit" or "upgrade_equipment" or "discard_equipment" or "discard_stored_item";

@@ -16,7 +16,7 @@ public sealed class RoomPlacementRules
    // disabled adds nothing more.
    shapes.Add(Shape(raw));JsonObject? definition=layer=="objects"?definitions[JsonData.S(raw,"map_object_id","")] as JsonObject:null;if(definition is null||!JsonData.B(JsonData.O(definition,"collision"),"enabled",false))continue;
    JsonObject collision=JsonData.O(definition,"collision");var definedSize=Point(JsonData.A(definition,"size"));var actualSize=Point(JsonData.A(raw,"size"));var scale=new V2d(actualSize.X/definedSize.X,actualSize.Z/definedSize.Z);
-   var offset=collision["offset"] as JsonArray is JsonArray point?Point(point):new V2d();var source=Shape(raw);var size=Point(JsonData.A(collision,"size"));
+   var offset=collision["offset"] is JsonArray point?Point(point):new V2d();var source=Shape(raw);var size=Point(JsonData.A(collision,"size"));
    // The collision offset is scaled like the object and then turned by the object's rotation.
    shapes.Add(source with{Center=source.Center+Numeric.Rotate(new(offset.X*scale.X,offset.Z*scale.Z),source.Rotation),Size=new(size.X*scale.X,size.Z*scale.Z)});
   }

@@ -96,7 +96,7 @@ public partial class CombatWireCompiler : RefCounted
         var values = new Godot.Collections.Dictionary();
         foreach (var entry in shape["values"]!.AsObject())
             values[entry.Key] = entry.Value is JsonObject ? new Godot.Collections.Dictionary { ["$raw"] = entry.Value!["$raw"]!.GetValue<long>() }
-                : entry.Value!.AsValue().TryGetValue<long>(out var integer) ? integer : (int)entry.Value.GetValue<int>();
+                : entry.Value!.AsValue().TryGetValue<long>(out var integer) ? integer : entry.Value.GetValue<int>();
         return new Godot.Collections.Dictionary {
             ["values"] = values,
             ["vertices"] = shape["vertices"]!.AsArray().Select(n=>n!.GetValue<long>()).ToArray(),
