@@ -38,9 +38,9 @@ public partial class DomainBridge : RefCounted
     public void BeginEditorCodePreparation() => CombatCodePreparation.BeginEditor();
     public void BeginCombatCodePreparation() => CombatCodePreparation.Begin();
     /// <summary>
-    /// 1L &lt;&lt; 16 = 65536.
+    /// Fix.Scale = 65536.
     /// </summary>
-    public long CombatScalarScale() => 1L << 16;
+    public long CombatScalarScale() => Fix.Scale;
     public long RawCombatNumber(string json) => Fix.Parse(json).Raw;
     public long LimitCarryHealth(long raw, string maximumJson) => CombatCarryRules.Limit(raw, Fix.Parse(maximumJson));
     public long[] RepairCarry(string json, bool apply) => CombatCarryRules.Repair(json, apply);
@@ -208,10 +208,10 @@ public partial class DomainBridge : RefCounted
         Interlocked.Increment(ref definitionPreparationCount);
         try {
             var allowed = new HashSet<string>(categories, StringComparer.Ordinal); var selected = new List<JsonObject>();
-            // Each document must declare schema_version 3. Definitions whose type is not in the
+            // Each document must declare schema_version FixedPackCodec.Version. Definitions whose type is not in the
             // requested categories are skipped silently. A missing property throws and is reported
             // as domain_error.
-            foreach (var rawDocument in documents) { using var document = JsonDocument.Parse(rawDocument); JsonData.Require(document.RootElement.GetProperty("schema_version").GetInt32() == 3, "catalog", "Unsupported numeric source pack"); foreach (var element in document.RootElement.GetProperty("definitions").EnumerateArray()) if (allowed.Contains(element.GetProperty("type").GetString()!)) selected.Add(FixedPackCodec.DecodeDefinition(element.GetRawText())); }
+            foreach (var rawDocument in documents) { using var document = JsonDocument.Parse(rawDocument); JsonData.Require(document.RootElement.GetProperty("schema_version").GetInt32() == FixedPackCodec.Version, "catalog", "Unsupported numeric source pack"); foreach (var element in document.RootElement.GetProperty("definitions").EnumerateArray()) if (allowed.Contains(element.GetProperty("type").GetString()!)) selected.Add(FixedPackCodec.DecodeDefinition(element.GetRawText())); }
             // A fresh catalog is assigned only after every document has decoded. Extending needs
             // an existing catalog. The cache is cleared in both paths.
             if (extend) (catalog ?? throw new RuleException("catalog", "Configure the catalog first", 422)).ExtendDefinitions(selected); else catalog = new ContentCatalog(selected, "installed"); ClearCombatDefinitions(); return new JsonObject { ["ok"] = true }.ToJsonString();
@@ -309,7 +309,7 @@ public partial class DomainBridge : RefCounted
                 "challenge" => PrecisionCrafting.Challenge(ConfiguredCatalog(), JsonData.S(request, "mode", ""), JsonData.S(request, "request_id", ""), JsonData.S(request, "recipe_id", "")),
                 "judge" => new JsonObject { ["ok"] = true, ["score"] = PrecisionCrafting.Judge(ConfiguredCatalog(), JsonData.O(request, "puzzle"), JsonData.A(request, "proof")) },
                 "quote" => Quote(ConfiguredCatalog(), request),
-                "equipment_limits" => new JsonObject { ["max_level"] = JsonData.I(JsonData.O(catalog.Rules, "equipment_growth"), "max_level"), ["xp_cap"] = 1000000L },
+                "equipment_limits" => new JsonObject { ["max_level"] = JsonData.I(JsonData.O(catalog.Rules, "equipment_growth"), "max_level"), ["xp_cap"] = AssemblyRules.EquipmentXpCap },
                 "enemy_variants" => _enemyAssemblyPreparation.Variants(ConfiguredCatalog(), JsonData.O(request, "definition")),
                 "draft_error" => new JsonObject { ["error"] = AssemblyRules.DraftError(ConfiguredCatalog(), request["build"], true) },
                 "prepare_stats" => CombatPreparationRules.UpgradeStats(ConfiguredCatalog(), JsonData.O(request, "stats"), JsonData.O(request, "levels")),

@@ -547,7 +547,7 @@ public static class CatalogValidation
                         // A slot has only mesh, surface and render_material_id. The mesh is a
                         // non-empty relative path with no leading "/" and no ".." segment, and
                         // surface is an integer from 0 to int.MaxValue.
-                        if(item is not JsonObject slot || slot.Any(p=>p.Key!="mesh"&&p.Key!="surface"&&p.Key!="render_material_id") || slot["mesh"] is not {} mesh || mesh.GetValueKind()!=System.Text.Json.JsonValueKind.String || JsonData.S(slot,"mesh","").Length==0 || JsonData.S(slot,"mesh","").StartsWith('/') || JsonData.S(slot,"mesh","").Split('/').Contains("..") || !ShaderNumber(slot["surface"],0,2147483647) || JsonData.Number(slot["surface"])%1!=0 || slot["render_material_id"] is not {} materialId || materialId.GetValueKind()!=System.Text.Json.JsonValueKind.String)
+                        if(item is not JsonObject slot || slot.Any(p=>p.Key!="mesh"&&p.Key!="surface"&&p.Key!="render_material_id") || slot["mesh"] is not {} mesh || mesh.GetValueKind()!=System.Text.Json.JsonValueKind.String || JsonData.S(slot,"mesh","").Length==0 || JsonData.S(slot,"mesh","").StartsWith('/') || JsonData.S(slot,"mesh","").Split('/').Contains("..") || !ShaderNumber(slot["surface"],0,int.MaxValue) || JsonData.Number(slot["surface"])%1!=0 || slot["render_material_id"] is not {} materialId || materialId.GetValueKind()!=System.Text.Json.JsonValueKind.String)
                             errors.Add(path+".material_slots: relative mesh path, integer surface and material reference required");
                         else if(!seen.Add(JsonData.S(slot,"mesh","")+":"+((int)JsonData.Number(slot["surface"])).ToString(System.Globalization.CultureInfo.InvariantCulture)))errors.Add(path+".material_slots: duplicate material surface "+JsonData.S(slot,"mesh","")+":"+((int)JsonData.Number(slot["surface"])).ToString(System.Globalization.CultureInfo.InvariantCulture));
                     }
@@ -565,7 +565,7 @@ public static class CatalogValidation
             "int"=>ShaderNumber(value,min,max)&&JsonData.Number(value)%1==0,
             "bool"=>value?.GetValueKind() is System.Text.Json.JsonValueKind.True or System.Text.Json.JsonValueKind.False,
             "color"=>value!=null && value.GetValueKind()==System.Text.Json.JsonValueKind.String && Regex.IsMatch(value.GetValue<string>(),"^#?(?:[0-9a-fA-F]{3}|[0-9a-fA-F]{4}|[0-9a-fA-F]{6}|[0-9a-fA-F]{8})$"),
-            "vec2" or "vec3" or "vec4"=>value is JsonArray a&&a.Count==kind[^1]-48&&a.All(v=>ShaderNumber(v,min,max)),
+            "vec2" or "vec3" or "vec4"=>value is JsonArray a&&a.Count==kind[^1]-'0'&&a.All(v=>ShaderNumber(v,min,max)),
             "texture"=>value is JsonObject o&&(o.Count==0||(o.Count==1&&o["asset_id"] is {} assetNode && assetNode.GetValueKind()==System.Text.Json.JsonValueKind.String && JsonData.S(o,"asset_id","").Length>0)),
             _=>false
         };

@@ -163,7 +163,7 @@ public static class CombatInputPreparation
     /// <summary>
     /// The range never drops below 2.
     /// </summary>
-    public static JsonObject MotionAttack(JsonObject input) { var motion = JsonData.O(input, "motion"); return new JsonObject { ["id"] = JsonData.S(input, "id"), ["use"] = "basic", ["damage"] = FixedNode.Node(Value(motion, "damage", 100)), ["range"] = FixedNode.Node(Fix.Max(Fix.FromInt(2), Value(motion, "arrival_range", new(78_643)) + new Fix(32_768))), ["cooldown"] = 1, ["rules"] = new JsonArray(new JsonObject { ["event"] = "attack", ["actions"] = new JsonArray(new JsonObject { ["op"] = "damage", ["amount"] = new JsonObject { ["stat"] = "attack" }, ["damage_type"] = "impact" }) }) }; }
+    public static JsonObject MotionAttack(JsonObject input) { var motion = JsonData.O(input, "motion"); return new JsonObject { ["id"] = JsonData.S(input, "id"), ["use"] = "basic", ["damage"] = FixedNode.Node(Value(motion, "damage", 100)), ["range"] = FixedNode.Node(Fix.Max(Fix.Two, Value(motion, "arrival_range", new(78_643)) + new Fix(32_768))), ["cooldown"] = 1, ["rules"] = new JsonArray(new JsonObject { ["event"] = "attack", ["actions"] = new JsonArray(new JsonObject { ["op"] = "damage", ["amount"] = new JsonObject { ["stat"] = "attack" }, ["damage_type"] = "impact" }) }) }; }
     /// <summary>
     /// Squared raw values are compared so no square root is taken. A distance exactly equal to the
     /// radius does not exceed it.

@@ -43,7 +43,7 @@ public static class PreparationGeometry
     /// 90 degrees gives 2^30 = 1073741824. Int128 keeps the 32-bit shift from overflowing. The uint
     /// cast wraps, so 360 gives 0 and -90 gives 3221225472.
     /// </summary>
-    public static uint Phase(Fix degrees) => (uint)(((Int128)degrees.Raw << 32) / (Int128)(360L << 16));
+    public static uint Phase(Fix degrees) => (uint)(((Int128)degrees.Raw << 32) / (Int128)(360L * Fix.Scale));
     /// <summary>
     /// Counter-clockwise in (x, z): 90 degrees turns (1, 0) into (0, 1). Quarter turns are exact.
     /// </summary>

@@ -69,9 +69,9 @@ namespace Protocol1401.Domain
         {
             if (n is JsonValue value)
             {
-                // A node holding a Fix is converted from its raw value over 65536, so raw 98304
+                // A node holding a Fix is converted from its raw value over Fix.Scale, so raw 98304
                 // gives 1.5.
-                if (value.TryGetValue<Protocol1401.Combat.Fix>(out var fix)) return fix.Raw / 65536.0;
+                if (value.TryGetValue<Protocol1401.Combat.Fix>(out var fix)) return (double)fix;
                 if (value.TryGetValue<int>(out var integer)) return integer;
                 if (value.TryGetValue<long>(out var whole)) return whole;
                 if (value.TryGetValue<double>(out var decimalValue)) return decimalValue;
@@ -164,7 +164,7 @@ namespace Protocol1401.Domain
             foreach (var file in Directory.EnumerateFiles(packs, "*.json", SearchOption.AllDirectories).Order(StringComparer.Ordinal))
             {
                 var pack = FixedPackCodec.Decode(File.ReadAllText(file));
-                JsonData.Require(pack.I("schema_version") == 3, "catalog", "Unsupported pack schema: " + file);
+                JsonData.Require(pack.I("schema_version") == FixedPackCodec.Version, "catalog", "Unsupported pack schema: " + file);
                 rows.AddRange(pack.A("definitions").Select(n => n as JsonObject ?? throw new RuleException("catalog", "Invalid definition.")));
             }
             // The manifest sits beside the packs directory, not inside it. An explicit version

@@ -120,11 +120,11 @@ public static class RoomComposition
                 if (edgesBeforeAddition.Any(e => e.A == parent && e.APort == outgoing.Id || e.B == parent && e.BPort == outgoing.Id)) continue;
                 foreach (var incoming in addedPorts)
                 {
-                    // Rotation is kept in raw fixed-point units: 90 * 65536 per quarter turn and
-                    // 23592960 for a full turn. The "+ 2" turns the incoming port to face the
+                    // Rotation is kept in raw fixed-point units: 90 * Fix.Scale per quarter turn and
+                    // 360 * Fix.Scale for a full turn. The "+ 2" turns the incoming port to face the
                     // outgoing one. The double modulo keeps negative sums in [0, 360). Example:
                     // parent at 0 with both ports on edge 0 gives (0 - 0 + 2) * 90 = 180 degrees.
-                    var rotation = new Fix(((placed[parent].Rotation.Raw + (outgoing.Edge - incoming.Edge + 2) * 90L * 65536L) % 23592960L + 23592960L) % 23592960L);
+                    var rotation = new Fix(((placed[parent].Rotation.Raw + (outgoing.Edge - incoming.Edge + 2) * 90L * Fix.Scale) % (360L * Fix.Scale) + 360L * Fix.Scale) % (360L * Fix.Scale));
                     if (!JsonData.B(added.Room, "allow_rotation", true) && rotation != 0) continue;
                     // Facing ports have direction vectors that cancel. The sum must be within a
                     // raw tolerance of 4 on each axis, which absorbs fixed-point rounding.

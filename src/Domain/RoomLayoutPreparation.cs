@@ -28,9 +28,9 @@ public static class RoomLayoutPreparation{
   // Start and target stay at the zero point when no node has that role.
   var result=new JsonObject{["nodes"]=new JsonObject(),["used"]=new JsonObject(),["quarter_turns"]=quarters,["rooms"]=new JsonArray(),["floors"]=new JsonArray(),["links"]=new JsonArray(),["closed"]=new JsonArray(),["terrain"]=new JsonArray(),["buildings"]=new JsonArray(),["regions"]=new JsonArray(),["bushes"]=new JsonArray(),["guards"]=new JsonArray(),["installations"]=new JsonArray(),["roads"]=new JsonArray(),["objects"]=new JsonArray(),["asset_paths"]=new JsonObject(),["start"]=PreparationGeometry.Json(default(V2d)),["target"]=PreparationGeometry.Json(default(V2d)),["arena_id"]="",["boss_room"]=new JsonObject()};
   foreach(var node in nodes){
-   // A raw multiple of 5898240 is a whole quarter turn, so dividing by it counts quarter turns,
+   // A raw multiple of 90*Fix.Scale is a whole quarter turn, so dividing by it counts quarter turns,
    // which are then folded into 0..3.
-   var room=lookup[JsonData.A(node,"room_pool")[0].GetValue<string>()];Fix rotation=FixedNode.Fixed(node,"rotation")+(Fix)(quarters*90);if(rotation.Raw%5898240L!=0)return new JsonObject();V2d p=PreparationGeometry.Quarter(PreparationGeometry.Point(node["p"]),quarters);int turns=(int)(((rotation.Raw/5898240L)%4+4)%4);
+   var room=lookup[JsonData.A(node,"room_pool")[0].GetValue<string>()];Fix rotation=FixedNode.Fixed(node,"rotation")+(Fix)(quarters*90);if(rotation.Raw%(90L*Fix.Scale)!=0)return new JsonObject();V2d p=PreparationGeometry.Quarter(PreparationGeometry.Point(node["p"]),quarters);int turns=(int)(((rotation.Raw/(90L*Fix.Scale))%4+4)%4);
    result["nodes"]![JsonData.S(node,"id")]=new JsonObject{["p"]=PreparationGeometry.Json(p),["rotation"]=FixedNode.Node(rotation),["room"]=room.DeepClone(),["role"]=JsonData.S(node,"role")};
    result["used"]![JsonData.S(node,"id")]=new JsonObject();
    Add(result,"rooms",new JsonObject{["node_id"]=JsonData.S(node,"id"),["room_id"]=JsonData.S(room,"id"),["name"]=JsonData.S(room,"name"),["role"]=JsonData.S(node,"role"),["p"]=PreparationGeometry.Json(p),["size"]=room["size"].DeepClone(),["rotation"]=FixedNode.Node(rotation),["quarter_turns"]=turns});
@@ -56,7 +56,7 @@ public static class RoomLayoutPreparation{
      var source_shape=PreparationGeometry.Transformed(original,center,angle);source_shape["id"]="room_"+id+"_"+kind+"_"+Serial(JsonData.A(result,"terrain").Count+JsonData.A(result,"regions").Count+JsonData.A(result,"bushes").Count);
      // The building entry is added before its terrain shape and refers to it by id. In the
      // objective room, blocks at least 2 high use the environment's focal model when one is set.
-     if(kind=="blocks"||kind=="cover"){source_shape["kind"]=kind=="blocks"?"high":"low";source_shape["traversal"]=kind=="blocks"?"none":"climb";source_shape["anchors"]=new JsonArray();if(kind=="blocks")Add(result,"buildings",new JsonObject{["terrain_id"]=JsonData.S(source_shape,"id"),["variant"]=JsonData.S(source,"role")=="objective"&&FixedNode.Fixed(source_shape,"height")>=new Fix(2*65536L)?JsonData.S(environment,"focal_model",JsonData.S(source_shape,"variant")):JsonData.S(source_shape,"variant"),["floors"]=1,["rotation"]=source_shape["rotation"].DeepClone()});Add(result,"terrain",source_shape);}
+     if(kind=="blocks"||kind=="cover"){source_shape["kind"]=kind=="blocks"?"high":"low";source_shape["traversal"]=kind=="blocks"?"none":"climb";source_shape["anchors"]=new JsonArray();if(kind=="blocks")Add(result,"buildings",new JsonObject{["terrain_id"]=JsonData.S(source_shape,"id"),["variant"]=JsonData.S(source,"role")=="objective"&&FixedNode.Fixed(source_shape,"height")>=Fix.Two?JsonData.S(environment,"focal_model",JsonData.S(source_shape,"variant")):JsonData.S(source_shape,"variant"),["floors"]=1,["rotation"]=source_shape["rotation"].DeepClone()});Add(result,"terrain",source_shape);}
      else Add(result,kind=="ground_regions"?"regions":"bushes",source_shape);
     }
    }
@@ -85,7 +85,7 @@ public static class RoomLayoutPreparation{
   // Bounds are read as x, z, width, depth.
   var bounds=JsonData.A(profile,"bounds");V2d origin=new(FixedNode.Number(bounds[0]),FixedNode.Number(bounds[1]));var extent=new PreparationGeometry.Box(origin,origin+new V2d(FixedNode.Number(bounds[2]),FixedNode.Number(bounds[3])));
   foreach(var shape in PreparationGeometry.Partition(JsonData.A(result,"floors").OfType<JsonObject>().ToList(),extent,true))
-   Boundary(result,shape,new Fix(12*65536L),"void",!open);
+   Boundary(result,shape,new Fix(12*Fix.Scale),"void",!open);
   // This runs after every boundary exists, so it reaches both the room shells and the outer void
   // shapes.
   if(JsonData.B(profile,"boundary_occlusion")){foreach(var shape in JsonData.A(result,"terrain").OfType<JsonObject>())if(JsonData.B(shape,"solid_boundary")){shape["blocks_projectiles"]=true;shape["sealed_boundary"]=true;}}

@@ -20,13 +20,13 @@ public static class SeededCombatSelection
     }
     /// <summary>
     /// Values at or below zero and at or above one return without drawing. Otherwise the test is
-    /// draw/2^53 &lt; chance.Raw/65536.
+    /// draw/2^53 &lt; chance.Raw/Fix.Scale.
     /// </summary>
     public static bool Chance(byte[] seed,string label,Fix chance){
         if(chance<=Fix.Zero)return false;
         if(chance>=Fix.One)return true;
         // Compare a 53-bit deterministic draw with the authored fixed-point value.
-        return (UInt128)Draw(seed,label)*(UInt128)65_536UL<(UInt128)chance.Raw*(UInt128)(1UL<<53);
+        return (UInt128)Draw(seed,label)*(UInt128)(ulong)Fix.Scale<(UInt128)chance.Raw*(UInt128)(1UL<<53);
     }
     public static T Weighted<T>(IReadOnlyList<T> rows,Func<T,Fix> weight,byte[] seed,string label){
         var values=new long[rows.Count];UInt128 total=0;
