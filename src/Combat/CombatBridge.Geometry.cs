@@ -215,15 +215,15 @@ public partial class CombatBridge : RefCounted {
     static T[] ReadRecords<T>(Rows rows, string integerColumns, string floatColumns) where T : new() =>
         ReadRecords<T>(rows, integerColumns.Split(' ', StringSplitOptions.RemoveEmptyEntries), floatColumns.Split(' ', StringSplitOptions.RemoveEmptyEntries));
 
-    static T[] ReadRecords<T>(Rows rows, string[] ic, string[] fc) where T : new() {
-        // Rows are flat: row i's integers start at i*ic.Length and its floats at i*fc.Length.
-        int count = rows.Count(ic.Length, fc.Length); if (count == 0) return []; var result = new T[count];
+    static T[] ReadRecords<T>(Rows rows, string[] integerColumns, string[] floatColumns) where T : new() {
+        // Rows are flat: row i's integers start at i*integerColumns.Length and its floats at i*floatColumns.Length.
+        int count = rows.Count(integerColumns.Length, floatColumns.Length); if (count == 0) return []; var result = new T[count];
         for (int i = 0; i < count; i++) {
             // The record is boxed so reflection writes land on this instance even when T is a
             // struct. A struct copy would be changed and then lost.
             object record = new T();
-            for (int c = 0; c < ic.Length; c++) SetScalar(record, ic[c], rows.I[i * ic.Length + c], true);
-            for (int c = 0; c < fc.Length; c++) SetScalar(record, fc[c], rows.F[i * fc.Length + c], false);
+            for (int c = 0; c < integerColumns.Length; c++) SetScalar(record, integerColumns[c], rows.I[i * integerColumns.Length + c], true);
+            for (int c = 0; c < floatColumns.Length; c++) SetScalar(record, floatColumns[c], rows.F[i * floatColumns.Length + c], false);
             result[i] = (T)record;
         }
         return result;
@@ -251,14 +251,14 @@ public partial class CombatBridge : RefCounted {
             property.SetValue(record, converted);
         } else if (!integer && column.Length > 1 && type.GetProperty(column[..^1])?.PropertyType == typeof(V3d)) {
             var point = (V3d)type.GetProperty(column[..^1])!.GetValue(record)!; Fix fixedValue = (Fix)value;
-            var property2 = type.GetProperty(column[..^1])!;
+            var vectorProperty = type.GetProperty(column[..^1])!;
             V3d updated = column[^1] switch {
                 'X' => point with { X = fixedValue },
                 'Y' => point with { Y = fixedValue },
                 'Z' => point with { Z = fixedValue },
                 _ => throw new CombatInputException("Invalid component")
             };
-            property2.SetValue(record, updated);
+            vectorProperty.SetValue(record, updated);
         } else throw new CombatInputException($"Unknown shared column {column}");
     }
     /// <summary>

@@ -171,12 +171,12 @@ public partial class CombatBridge : RefCounted
     private TickInput ReadTick(Dictionary packet)
     {
         using var tables = Tables(packet);
-        var cmds = new Rows(tables, "commands", this);
+        var commandRows = new Rows(tables, "commands", this);
         var commandPayload = new Rows(tables, "command_payload", this);
         // Each command row has 12 integers: seq, apply tick, kind, actor, target, definition,
         // expected revision and flags, then the offset and length into the integer payload, then
         // the offset and length into the float payload.
-        int count = cmds.Count(12, 0);
+        int count = commandRows.Count(12, 0);
         // The result is unused. The call applies the payload table's stride of 20 integers and 15
         // floats per payload.
         commandPayload.Count(20, 15);
@@ -194,23 +194,23 @@ public partial class CombatBridge : RefCounted
         {
             int row = command * 12;
             // Kind must be 0–20, and the uint cast rejects negatives in the same test.
-            if ((uint)cmds.Int(row + 2) > 20u) throw new CombatInputException("Invalid command kind", ResultCode.InvalidInput);
-            ClaimRange(integerRanges, cmds.I[row + 8], cmds.I[row + 9], commandPayload.I.Length);
-            ClaimRange(floatRanges, cmds.I[row + 10], cmds.I[row + 11], commandPayload.F.Length);
+            if ((uint)commandRows.Int(row + 2) > 20u) throw new CombatInputException("Invalid command kind", ResultCode.InvalidInput);
+            ClaimRange(integerRanges, commandRows.I[row + 8], commandRows.I[row + 9], commandPayload.I.Length);
+            ClaimRange(floatRanges, commandRows.I[row + 10], commandRows.I[row + 11], commandPayload.F.Length);
             // checked covers the long-to-int casts, so an offset or length outside int range
             // throws instead of truncating.
-            var i = checked(commandPayload.I.AsSpan((int)cmds.I[row + 8], (int)cmds.I[row + 9]));
-            var f = checked(commandPayload.F.AsSpan((int)cmds.I[row + 10], (int)cmds.I[row + 11]));
+            var i = checked(commandPayload.I.AsSpan((int)commandRows.I[row + 8], (int)commandRows.I[row + 9]));
+            var f = checked(commandPayload.F.AsSpan((int)commandRows.I[row + 10], (int)commandRows.I[row + 11]));
             // Each command must reference exactly one payload stride. If payloads are laid out in
             // order, the fourth command uses integers 60–79 and floats 45–59.
             if (i.Length != 20 || f.Length != 15) throw new CombatInputException("Invalid command payload stride", ResultCode.InvalidInput);
             CommandPayload payload = ReadCommandPayload(i, f, actors, terrain);
             _decodedCommands.Add(new Command
             {
-                Seq = cmds.I[row], ApplyTick = cmds.I[row + 1],
-                Kind = (CommandKind)cmds.Int(row + 2), ActorId = cmds.I[row + 3],
-                TargetId = cmds.I[row + 4], DefinitionId = cmds.Int(row + 5),
-                ExpectedRevision = cmds.I[row + 6], Flags = cmds.I[row + 7],
+                Seq = commandRows.I[row], ApplyTick = commandRows.I[row + 1],
+                Kind = (CommandKind)commandRows.Int(row + 2), ActorId = commandRows.I[row + 3],
+                TargetId = commandRows.I[row + 4], DefinitionId = commandRows.Int(row + 5),
+                ExpectedRevision = commandRows.I[row + 6], Flags = commandRows.I[row + 7],
                 Payload = payload,
             });
         }
@@ -289,10 +289,10 @@ public partial class CombatBridge : RefCounted
                 worst = ms; worstTick = tick + 1; worstDiagnostics = JsonSerializer.Serialize(output.Diagnostics, snapshotOptions);
             }
             samples[count++] = ms; total += ms; bytes += timing.AllocatedBytes; maxBytes = Math.Max(maxBytes, timing.AllocatedBytes);
-            var tickKills = output.Drops;
+            var drops = output.Drops;
             // kills holds the Drops count of the latest tick that reported one. It is not summed
             // across ticks.
-            if (tickKills is not null) kills = tickKills.Count;
+            if (drops is not null) kills = drops.Count;
             // A Finished event with zero flags counts as success. The loop stops after the tick
             // that produced it.
             foreach (var e in output.Events) if (e.Kind == EventKind.Finished) { finished = true; success = e.Flags == 0; }

@@ -24,12 +24,12 @@ public partial class CombatBridge : RefCounted
             _decodedCommands.Reserve(combatants * 2);
             _commandIntegerRanges.EnsureCapacity(combatants * 2);
             _commandFloatRanges.EnsureCapacity(combatants * 2);
-            Resize(ref _buffer_pi, 256 * 20);
-            Resize(ref _buffer_pf, 256 * 32);
-            Resize(ref _buffer_ei, projectileCapacity * 10);
-            Resize(ref _buffer_ef, projectileCapacity * 4);
-            Resize(ref _buffer_asi, combatants * 4 * 10);
-            Resize(ref _buffer_asf, combatants * 4 * 9);
+            Resize(ref _projectileIntegers, 256 * 20);
+            Resize(ref _projectileFloats, 256 * 32);
+            Resize(ref _eventIntegers, projectileCapacity * 10);
+            Resize(ref _eventFloats, projectileCapacity * 4);
+            Resize(ref _attackIntegers, combatants * 4 * 10);
+            Resize(ref _attackFloats, combatants * 4 * 9);
         }
         _liveActorIds.Clear();
         foreach (var actor in frame.Actors)
@@ -92,8 +92,8 @@ public partial class CombatBridge : RefCounted
             actorFloats[j + 14] = actor.RelativeElevation.Raw; actorFloats[j + 15] = actor.Goal.X.Raw; actorFloats[j + 16] = actor.Goal.Y.Raw; actorFloats[j + 17] = actor.Goal.Z.Raw; actorFloats[j + 18] = actor.MoveSpeed.Raw; actorFloats[j + 19] = actor.VisibleToAllies ? 1 : 0; actorFloats[j + 20] = actor.Exposure.Raw;
         }
 
-        var projectileIntegers = Resize(ref _buffer_pi, checked(frame.Projectiles.Length * 5));
-        var projectileFloats = Resize(ref _buffer_pf, checked(frame.Projectiles.Length * 8));
+        var projectileIntegers = Resize(ref _projectileIntegers, checked(frame.Projectiles.Length * 5));
+        var projectileFloats = Resize(ref _projectileFloats, checked(frame.Projectiles.Length * 8));
         for (int index = 0; index < frame.Projectiles.Length; index++)
         {
             var projectile = frame.Projectiles[index];
@@ -114,8 +114,8 @@ public partial class CombatBridge : RefCounted
             projectileFloats[j + 7] = projectile.RemainingSeconds.Raw;
         }
 
-        var eventIntegers = Resize(ref _buffer_ei, checked(frame.Events.Length * 10));
-        var eventFloats = Resize(ref _buffer_ef, checked(frame.Events.Length * 4));
+        var eventIntegers = Resize(ref _eventIntegers, checked(frame.Events.Length * 10));
+        var eventFloats = Resize(ref _eventFloats, checked(frame.Events.Length * 4));
         for (int index = 0; index < frame.Events.Length; index++)
         {
             CombatEvent native = frame.Events[index];
@@ -137,8 +137,8 @@ public partial class CombatBridge : RefCounted
             eventFloats[j + 3] = native.Amount.Raw;
         }
 
-        var hearingIntegers = Resize(ref _buffer_hi, checked(frame.Hearing.Length * 4));
-        var hearingFloats = Resize(ref _buffer_hf, checked(frame.Hearing.Length * 4));
+        var hearingIntegers = Resize(ref _hearingIntegers, checked(frame.Hearing.Length * 4));
+        var hearingFloats = Resize(ref _hearingFloats, checked(frame.Hearing.Length * 4));
         for (int index = 0; index < frame.Hearing.Length; index++)
         {
             var native = frame.Hearing[index];
@@ -154,8 +154,8 @@ public partial class CombatBridge : RefCounted
         var terrainFloats = _terrainProjectionFloats.AsSpan(0, _terrainProjectionCount * 11);
         var terrainVertices = _terrainProjectionVertices.AsSpan(0, _terrainVertexCount);
 
-        var flightIntegers = Resize(ref _buffer_fi, checked(frame.Flight.Length * 5));
-        var flightFloats = Resize(ref _buffer_ff, checked(frame.Flight.Length * 3));
+        var flightIntegers = Resize(ref _flightIntegers, checked(frame.Flight.Length * 5));
+        var flightFloats = Resize(ref _flightFloats, checked(frame.Flight.Length * 3));
         for (int index = 0; index < frame.Flight.Length; index++)
         {
             var state = frame.Flight[index];
@@ -164,8 +164,8 @@ public partial class CombatBridge : RefCounted
             flightFloats[j] = state.SafeLanding.X.Raw; flightFloats[j + 1] = state.SafeLanding.Y.Raw; flightFloats[j + 2] = state.SafeLanding.Z.Raw;
         }
 
-        var attackIntegers = Resize(ref _buffer_asi, checked(frame.AttackStates.Length * 10));
-        var attackFloats = Resize(ref _buffer_asf, checked(frame.AttackStates.Length * 9));
+        var attackIntegers = Resize(ref _attackIntegers, checked(frame.AttackStates.Length * 10));
+        var attackFloats = Resize(ref _attackFloats, checked(frame.AttackStates.Length * 9));
         for (int index = 0; index < frame.AttackStates.Length; index++)
         {
             var value = frame.AttackStates[index];
@@ -177,8 +177,8 @@ public partial class CombatBridge : RefCounted
             attackFloats[j + 6] = value.Direction.X.Raw; attackFloats[j + 7] = value.Direction.Y.Raw; attackFloats[j + 8] = value.Direction.Z.Raw;
         }
 
-        var traitIntegers = Resize(ref _buffer_tri, checked(frame.Traits.Length * 9));
-        var traitFloats = Resize(ref _buffer_trf, checked(frame.Traits.Length * 3));
+        var traitIntegers = Resize(ref _traitIntegers, checked(frame.Traits.Length * 9));
+        var traitFloats = Resize(ref _traitFloats, checked(frame.Traits.Length * 3));
         for (int index = 0; index < frame.Traits.Length; index++)
         {
             var state = frame.Traits[index];
@@ -198,8 +198,8 @@ public partial class CombatBridge : RefCounted
             traitFloats[index * 3 + 2] = state.DriveHeading.Z.Raw;
         }
 
-        var equipmentIntegers = Resize(ref _buffer_eqi, checked(frame.Equipment.Length * 10));
-        var equipmentFloats = Resize(ref _buffer_eqf, checked(frame.Equipment.Length * 6));
+        var equipmentIntegers = Resize(ref _equipmentIntegers, checked(frame.Equipment.Length * 10));
+        var equipmentFloats = Resize(ref _equipmentFloats, checked(frame.Equipment.Length * 6));
         for (int index = 0; index < frame.Equipment.Length; index++)
         {
             var state = frame.Equipment[index];
@@ -209,8 +209,8 @@ public partial class CombatBridge : RefCounted
             equipmentFloats[j] = state.Origin.X.Raw; equipmentFloats[j + 1] = state.Origin.Y.Raw; equipmentFloats[j + 2] = state.Origin.Z.Raw; equipmentFloats[j + 3] = state.Goal.X.Raw; equipmentFloats[j + 4] = state.Goal.Y.Raw; equipmentFloats[j + 5] = state.Goal.Z.Raw;
         }
 
-        var poseIntegers = Resize(ref _buffer_poi, checked(frame.Poses.Length * 6));
-        var poseFloats = Resize(ref _buffer_pof, checked(frame.Poses.Length * 3));
+        var poseIntegers = Resize(ref _poseIntegers, checked(frame.Poses.Length * 6));
+        var poseFloats = Resize(ref _poseFloats, checked(frame.Poses.Length * 3));
         for (int index = 0; index < frame.Poses.Length; index++)
         {
             var state = frame.Poses[index];
@@ -221,8 +221,8 @@ public partial class CombatBridge : RefCounted
             poseFloats[index * 3] = state.Muzzle.X.Raw; poseFloats[index * 3 + 1] = state.Muzzle.Y.Raw; poseFloats[index * 3 + 2] = state.Muzzle.Z.Raw;
         }
         Godot.Collections.Dictionary tables = _outputTables;
-        var cameraIntegers = Resize(ref _buffer_cameraI, frame.Cameras.Length * 2);
-        var cameraFloats = Resize(ref _buffer_cameraF, frame.Cameras.Length * 20);
+        var cameraIntegers = Resize(ref _cameraIntegers, frame.Cameras.Length * 2);
+        var cameraFloats = Resize(ref _cameraFloats, frame.Cameras.Length * 20);
         for (int index = 0; index < frame.Cameras.Length; index++)
         {
             var state = frame.Cameras[index];

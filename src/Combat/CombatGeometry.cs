@@ -1118,8 +1118,8 @@ public sealed partial class CombatGeometry : IDisposable
         V2d delta = p - center;
         long length = checked((long)Fix.IntegerSqrt((UInt128)FixedGeometry.SquaredRaw(delta)));
         if (length == 0) return center + fallback;
-        return center + new V2d(new Fix(FixedGeometry.amp(delta.X.Raw, radius.Raw, length)),
-            new Fix(FixedGeometry.amp(delta.Z.Raw, radius.Raw, length)));
+        return center + new V2d(new Fix(FixedGeometry.ScaleAwayFromZero(delta.X.Raw, radius.Raw, length)),
+            new Fix(FixedGeometry.ScaleAwayFromZero(delta.Z.Raw, radius.Raw, length)));
     }
     /// <summary>
     /// The projection of p on segment a→b, clamped to its ends, in exact raw arithmetic.
@@ -1393,8 +1393,8 @@ public sealed partial class CombatGeometry : IDisposable
         // regions never change after construction, so later terrain bakes keep them.
         bool floorChanged = terrainChanged && _walkRoom.Length == 0;
         long[] scratch = null;
-        // Despite its name this buffer holds terrain body ids from _index, not region ids.
-        Span<long> regions = _index.Count <= 256 ? stackalloc long[_index.Count]
+        // This buffer holds terrain body ids from _index, not region ids.
+        Span<long> bodyIds = _index.Count <= 256 ? stackalloc long[_index.Count]
             : scratch = ArrayPool<long>.Shared.Rent(_index.Count);
         try
         {
@@ -1405,7 +1405,7 @@ public sealed partial class CombatGeometry : IDisposable
             {
                 int lastX = FixMath.Min(maxX, blockX + 3), lastZ = FixMath.Min(maxZ, blockZ + 3);
                 int nearby = _index.Query(new Bounds2d(blockX * Fix.Half, blockZ * Fix.Half,
-                    lastX * Fix.Half, lastZ * Fix.Half).Grow(FieldRange), regions);
+                    lastX * Fix.Half, lastZ * Fix.Half).Grow(FieldRange), bodyIds);
         for (int z = blockZ; z <= lastZ; z++)
             for (int x = blockX; x <= lastX; x++)
         {
@@ -1418,11 +1418,11 @@ public sealed partial class CombatGeometry : IDisposable
                 var normal = SurfaceUp(xz);
                 _navSlope[index] = FixMath.Sqrt(normal.X * normal.X + normal.Z * normal.Z) /
                     FixMath.Max(normal.Y, Epsilon);
-                for (int radius = 0; radius < 4; radius++) _navCeiling[radius * _navCount + index] = _init.Ceiling;
+                for (int tier = 0; tier < 4; tier++) _navCeiling[tier * _navCount + index] = _init.Ceiling;
                 foreach (var region in _ceilingRegions)
                 {
                     Fix cellDistance = FixedGeometry.SignedDistance(region.Shape, xz);
-                    for (int radius = 0; radius < 4; radius++) if (cellDistance <= NavRadii[radius]) _navCeiling[radius * _navCount + index] = FixMath.Min(_navCeiling[radius * _navCount + index], region.Ceiling);
+                    for (int tier = 0; tier < 4; tier++) if (cellDistance <= NavRadii[tier]) _navCeiling[tier * _navCount + index] = FixMath.Min(_navCeiling[tier * _navCount + index], region.Ceiling);
                 }
             }
             // Supports are rebuilt from scratch on terrain bakes. Profile-only bakes keep them and
@@ -1432,7 +1432,7 @@ public sealed partial class CombatGeometry : IDisposable
             Fix floor = _navFloor[index];
             for (int terrain = 0; terrain < nearby; terrain++)
             {
-                var body = _bodies[regions[terrain]];
+                var body = _bodies[bodyIds[terrain]];
                 if (!body.Active || body.Hp <= 0) continue;
                 Fix distance = FixedGeometry.SignedDistance(body.Shape, xz);
                 Fix top = body.Shape.BaseHeight + body.Shape.Height;
@@ -1467,7 +1467,7 @@ public sealed partial class CombatGeometry : IDisposable
             if (_navSupport[index] == 0) continue;
             for (int terrain = 0; terrain < nearby; terrain++)
             {
-                var other = _bodies[regions[terrain]];
+                var other = _bodies[bodyIds[terrain]];
                 if (other.Id == _navSupport[index] || !other.Active || other.Hp <= 0 || !other.BlocksMovement && !other.SolidBoundary) continue;
                 // Other blockers reduce roof room only if they overlap the band from top plus
                 // climb clearance up to the spider plan's height. A blocker whose top is within
@@ -1952,9 +1952,9 @@ public sealed partial class CombatGeometry : IDisposable
         // of layer, such as a climb, always emits both its endpoints.
         for (int i = count - 1; i >= 0; i--)
         {
-            int node = _pathNodes[i]; int cell = node / _navCount;
+            int node = _pathNodes[i]; int layer = node / _navCount;
             V3d destination = NavPoint(node, p);
-            bool bridge = previous >= 0 && previous / _navCount != cell;
+            bool bridge = previous >= 0 && previous / _navCount != layer;
             if (bridge)
             {
                 V3d bridgeStart = NavPoint(previous, p);
@@ -1963,7 +1963,7 @@ public sealed partial class CombatGeometry : IDisposable
                 routePoint = destination;
             }
             else if (!GridLineOpen(routePoint, destination, p,
-                     cell == 1 ? _navSupport[node % _navCount] : 0))
+                     layer == 1 ? _navSupport[node % _navCount] : 0))
             {
                 if (previous >= 0) { routePoint = NavPoint(previous, p); _path.Add(routePoint); }
             }
@@ -2460,8 +2460,8 @@ public sealed partial class CombatGeometry : IDisposable
         // goal is proven outside the flood.
         if (requests.Length == 0) return true;
         var first = requests[0];
-        var start = _init.Profiles[first.ProfileId];
-        if (start.Kind != LocomotionKind.Ground) return true;
+        var profile = _init.Profiles[first.ProfileId];
+        if (profile.Kind != LocomotionKind.Ground) return true;
         foreach (var request in requests)
             if (request.ProfileId != first.ProfileId ||
                 request.Points[0].XZ != first.Points[0].XZ) return true;
@@ -2476,13 +2476,13 @@ public sealed partial class CombatGeometry : IDisposable
         if (count > _init.MaxCells) throw new CombatInputException("Navigation grid exceeds limit", ResultCode.InvalidInput);
         byte[] candidates = new byte[count];
         int[] stack = new int[count];
-        Fix reach = FixMath.Min(start.Radius, NavRadii[RadiusIndex(start.Radius)]);
+        Fix radius = FixMath.Min(profile.Radius, NavRadii[RadiusIndex(profile.Radius)]);
         for (int cell = 0; cell < count; cell++)
         {
             V2d xz = new((cell % width + minX) * Fix.Half, (cell / width + minZ) * Fix.Half);
             // Cells whose bilinear ground clearance covers the radius are candidates. The flood
             // then marks reached cells with 2, so 1 means open but not yet reached.
-            if (SampleField(_distance, xz) + Epsilon >= reach) candidates[cell] = 1;
+            if (SampleField(_distance, xz) + Epsilon >= radius) candidates[cell] = 1;
         }
         int used = 0;
         int startX = (int)FixMath.Round(first.Points[0].X * 2) - minX;
@@ -2509,7 +2509,7 @@ public sealed partial class CombatGeometry : IDisposable
                 V2d boundary = new((x + minX) * Fix.Half, (z + minZ) * Fix.Half);
                 // A 4-neighbour step is taken only if the field minimum along the shared edge also
                 // clears the radius, not just both endpoints.
-                if (EdgeFieldMinimum(boundary, step.X, step.Z) + Epsilon < reach) continue;
+                if (EdgeFieldMinimum(boundary, step.X, step.Z) + Epsilon < radius) continue;
                 candidates[nz * width + nx] = 2; stack[used++] = nz * width + nx;
             }
         }
@@ -2748,16 +2748,16 @@ public sealed partial class CombatGeometry : IDisposable
             {
                 for (int j = 0; j < points.Length; j++)
                 {
-                    var edge = points[j] - origin.XZ;
+                    var offset = points[j] - origin.XZ;
                     var delta = points[(j + 1) % points.Length] - points[j];
                     Fix low = 0, high = 1;
-                    if (!ClipCameraEdge(planes[i * 2], edge, delta, ref low, ref high) ||
-                        !ClipCameraEdge(planes[i * 2 + 1], edge, delta, ref low, ref high)) continue;
+                    if (!ClipCameraEdge(planes[i * 2], offset, delta, ref low, ref high) ||
+                        !ClipCameraEdge(planes[i * 2 + 1], offset, delta, ref low, ref high)) continue;
                     // Distance to the nearest point of the edge segment that lies inside the
                     // wedge.
                     Fix closest = delta.LengthSquared > 0
-                        ? FixMath.Clamp(-edge.Dot(delta) / delta.LengthSquared, low, high) : low;
-                    distances[i] = FixMath.Min(distances[i], (edge + delta * closest).Length);
+                        ? FixMath.Clamp(-offset.Dot(delta) / delta.LengthSquared, low, high) : low;
+                    distances[i] = FixMath.Min(distances[i], (offset + delta * closest).Length);
                 }
             }
         }
@@ -2931,7 +2931,7 @@ public sealed partial class CombatGeometry : IDisposable
         int low = FixMath.Clamp((int)FixMath.Floor((area.MinZ - _origin.Z) / Cell), 0, _height - 1);
         int high = FixMath.Clamp((int)FixMath.Ceiling((area.MaxZ - _origin.Z) / Cell), 0, _height - 1);
         long[] scratch = null;
-        Span<long> regions = _index.Count <= 256 ? stackalloc long[_index.Count] : (scratch = ArrayPool<long>.Shared.Rent(_index.Count));
+        Span<long> bodyIds = _index.Count <= 256 ? stackalloc long[_index.Count] : (scratch = ArrayPool<long>.Shared.Rent(_index.Count));
         try
         {
             for (int blockZ = low; blockZ <= high; blockZ += 8)
@@ -2939,7 +2939,7 @@ public sealed partial class CombatGeometry : IDisposable
                 {
         int lastX = FixMath.Min(right, blockX + 7), lastZ = FixMath.Min(high, blockZ + 7);
         int nearby = _index.Query(new Bounds2d(_origin.X + blockX * Cell, _origin.Z + blockZ * Cell,
-            _origin.X + lastX * Cell, _origin.Z + lastZ * Cell).Grow(FieldRange), regions);
+            _origin.X + lastX * Cell, _origin.Z + lastZ * Cell).Grow(FieldRange), bodyIds);
         for (int z = blockZ; z <= lastZ; z++)
             for (int x = blockX; x <= lastX; x++)
             {
@@ -2978,7 +2978,7 @@ public sealed partial class CombatGeometry : IDisposable
                 Fix aerial = clearance;
                 for (int slot = 0; slot < nearby; slot++)
                 {
-                    var body = _bodies[regions[slot]];
+                    var body = _bodies[bodyIds[slot]];
                     if (!body.Active || body.Hp <= 0 || !body.BlocksMovement && !body.SolidBoundary) continue;
                     Fix distance = FixedGeometry.SignedDistance(body.Shape, point);
                     Fix bodyTop = body.Shape.BaseHeight + body.Shape.Height;

@@ -109,7 +109,7 @@ public static class CombatCarryRules
         if (card.TryGetProperty("kind", out var kind) && kind.GetString() == "repair")
         {
             // A missing repair_mode falls back to living_fraction.
-            var mode = card.TryGetProperty("repair_mode", out var family) ? family.GetString() : "living_fraction";
+            var mode = card.TryGetProperty("repair_mode", out var repairMode) ? repairMode.GetString() : "living_fraction";
             // Only indexes present in both arrays are considered; extra hp entries are returned
             // untouched.
             for (var index = 0; index < Math.Min(health.Length, maximumElement.GetArrayLength()); index += 1)

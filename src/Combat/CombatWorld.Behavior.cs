@@ -59,7 +59,7 @@ public sealed partial class CombatWorld : IDisposable
                 if (schedule.ValueKind == JsonValueKind.Array && _reinforcementSerial >= schedule.GetArrayLength()) break;
                 // Entry points rotate by wave count, so successive waves start at different
                 // openings.
-                var opening0 = entries[(_reinforcementWaves + opening) % entries.GetArrayLength()];
+                var entryPoint = entries[(_reinforcementWaves + opening) % entries.GetArrayLength()];
                 // When there is a schedule, it picks the enemy by serial. Otherwise the pool is
                 // indexed from the serial at wave start plus the opening, or at random, which
                 // advances the RNG.
@@ -69,7 +69,7 @@ public sealed partial class CombatWorld : IDisposable
                 ActorInit template = null; foreach (var item in _reinforcementTemplates) if (item.Target == enemy && selected-- == 0) { template = item.Init; break; }
                 if (template == null) continue;
                 // Only X and Z come from the entry point. The template keeps its own height.
-                var aim = Point(Field(opening0, "p")); template = template with { Position = new V3d(aim.X, template.Position.Y, aim.Z) };
+                var aim = Point(Field(entryPoint, "p")); template = template with { Position = new V3d(aim.X, template.Position.Y, aim.Z) };
                 var entry = template.GroundRelativePosition ? _geometry.GroundPosition(template.Position) : template.Position;
                 if (!OutsideBattleCamera(aim) || _geometry.Reach(entry, _geometry.MovementDestination(focus, _movementProfiles[template.MoveProfileId]), template.MoveProfileId, false) != ResultCode.Ok) continue;
                 var command = new Command { Kind = CommandKind.Spawn, Flags = 1, Payload = new CommandPayload { Spawn = template, Range = Number(_periodic, "safe_distance") } };
@@ -78,7 +78,7 @@ public sealed partial class CombatWorld : IDisposable
                 // copied from the first existing actor of the same enemy, or left empty if there
                 // is none.
                 var actorId = _nextId; AddActor(template); string table = ""; foreach (var item in _battleActors.Values) if (item.Enemy == enemy) { table = item.Table; break; }
-                _battleActors[actorId] = new BattleActor { Enemy = enemy, Table = table, Group = Text(opening0, "group_id"), Duty = "reserve", Pressure = true }; OrderPressure(_byId[actorId], focus, true);
+                _battleActors[actorId] = new BattleActor { Enemy = enemy, Table = table, Group = Text(entryPoint, "group_id"), Duty = "reserve", Pressure = true }; OrderPressure(_byId[actorId], focus, true);
                 _reinforcementSerial++; count--; assigned++; EmitProgressSignal("reinforcements_arrived", (Fix)1);
             }
         }
@@ -156,24 +156,24 @@ public sealed partial class CombatWorld : IDisposable
     void CheckBattleResult()
     {
         if (!_battleConfigured || _battlePhase.ValueKind != JsonValueKind.Object || _finished) return;
-        bool player = false, required = false, deleting = false;
+        bool alliesAlive = false, required = false, enemiesAlive = false;
         foreach (var actor in _actors)
         {
-            if (actor.Team == Team.Allies && actor.Hp > (Fix)0) player = true;
+            if (actor.Team == Team.Allies && actor.Hp > (Fix)0) alliesAlive = true;
             if (actor.Team == Team.Enemies && actor.Hp > (Fix)0 && !_cameras.ContainsKey(actor.Id))
             {
-                deleting = true;
+                enemiesAlive = true;
                 if (_battleActors.TryGetValue(actor.Id, out var state) && state.Required) required = true;
             }
         }
         // A failure wins over a completion in the same tick.
-        bool completed = false, failed = !player || _tick >= _battleLimit;
+        bool completed = false, failed = !alliesAlive || _tick >= _battleLimit;
         bool staged = false;
         if (_progress != null) foreach (var instance in _progress.Instances)
         {
             if (instance.Objective == null) continue; staged = true; failed |= instance.Result == "failed"; completed |= instance.Result == "success";
             if (instance.Objective.SurviveSeconds > (Fix)0 && instance.Result != "failed"
-                && (_tick >= Numeric.Ticks(instance.Objective.SurviveSeconds) || instance.Objective.FinishWhenAttackersCleared && !deleting))
+                && (_tick >= Numeric.Ticks(instance.Objective.SurviveSeconds) || instance.Objective.FinishWhenAttackersCleared && !enemiesAlive))
             { _progress.CompleteSurvival(instance); completed = true; }
         }
         // With no staged objectives, and outside defend or destroy phases, the battle is won once
@@ -230,8 +230,8 @@ public sealed partial class CombatWorld : IDisposable
         foreach (var other in _actors) if (other.Team == Team.Enemies && other.Alive && !_cameras.ContainsKey(other.Id)) eligible = false;
         var objective = Field(_battlePhase, "objective");
         var center = Field(objective, "p").ValueKind == JsonValueKind.Array ? Point(Field(objective, "p")) : _objectiveCenter;
-        bool destroy = _battleKind == "defend"; bool found = destroy; Fix distance = Fix.MaxValue;
-        if (!destroy && _progress != null) foreach (var instance in _progress.Instances) foreach (var device in instance.Devices.Values)
+        bool defend = _battleKind == "defend"; bool found = defend; Fix distance = Fix.MaxValue;
+        if (!defend && _progress != null) foreach (var instance in _progress.Instances) foreach (var device in instance.Devices.Values)
         {
             if (!ProgressAvailable(device)) continue; var deviceDistance = (device.Position.XZ - actor.Position.XZ).LengthSquared;
             if (deviceDistance >= distance) continue; distance = deviceDistance; center = device.Position; found = true;
@@ -239,24 +239,24 @@ public sealed partial class CombatWorld : IDisposable
         // Stop is issued only if the current command is still the one this method gave.
         if (!eligible || !found) { if (state.ObjectiveActive && state.ObjectiveGeneration == actor.CommandGeneration) SetCommand(actor, new Command { Kind = CommandKind.Stop, ActorId = actor.Id, Payload = new CommandPayload { Issuer = CommandIssuer.Ai } }, CommandGoalSpace.GroundDestination); state.ObjectiveActive = false; return; }
         // A new center, mode or terrain revision restarts the attempts.
-        if (!state.ObjectiveActive || state.ObjectiveCenter != center || state.ObjectiveDefend != destroy || state.ObjectiveTerrain != _terrainRevision)
-        { state.ObjectiveCenter = center; state.ObjectiveDefend = destroy; state.ObjectiveCursor = 0; state.ObjectiveRetry = _tick; state.ObjectiveActive = true; state.ObjectiveGeneration = -1; state.ObjectiveTerrain = _terrainRevision; }
+        if (!state.ObjectiveActive || state.ObjectiveCenter != center || state.ObjectiveDefend != defend || state.ObjectiveTerrain != _terrainRevision)
+        { state.ObjectiveCenter = center; state.ObjectiveDefend = defend; state.ObjectiveCursor = 0; state.ObjectiveRetry = _tick; state.ObjectiveActive = true; state.ObjectiveGeneration = -1; state.ObjectiveTerrain = _terrainRevision; }
         if (state.ObjectiveGeneration == actor.CommandGeneration || _tick < state.ObjectiveRetry) return;
         // Defend tries 9 ring spots. Otherwise attempt 0 is the center itself, followed by 9 ring
         // spots. After all attempts fail, the next round waits 30 ticks.
-        int attempt = state.ObjectiveCursor++; int attempts = destroy ? 9 : 10;
+        int attempt = state.ObjectiveCursor++; int attempts = defend ? 9 : 10;
         if (attempt >= attempts) { state.ObjectiveCursor = 0; state.ObjectiveRetry = checked(_tick + 30); return; }
         V3d candidate = center;
-        if (destroy || attempt > 0)
+        if (defend || attempt > 0)
         {
-            int ring = attempt - (destroy ? 0 : 1);
-            var minimum = FixMath.Max(new Fix(104858), _movementProfiles[actor.MoveProfileId].Radius * (Fix)2 + new Fix(32768))
+            int ring = attempt - (defend ? 0 : 1);
+            var radius = FixMath.Max(new Fix(104858), _movementProfiles[actor.MoveProfileId].Radius * (Fix)2 + new Fix(32768))
                 * ((Fix)1 + (Fix)(ring / 3) * new Fix(16384));
             // The base angle is set by actor id modulo 3, 120 degrees apart. Ring positions 1 and
             // 2 are offset by +35 and -35 degrees. Every three rings the radius steps outward.
             var angle = FixMath.PI + (Fix)(actor.Id % 3) * FixMath.Tau / (Fix)3
                 + (Fix)(ring % 3 == 1 ? 35 : ring % 3 == 2 ? -35 : 0) * FixMath.PI / (Fix)180;
-            candidate = center + new V3d(FixMath.Cos(angle) * minimum, (Fix)0, FixMath.Sin(angle) * minimum);
+            candidate = center + new V3d(FixMath.Cos(angle) * radius, (Fix)0, FixMath.Sin(angle) * radius);
         }
         var profile = NavigationProfile(actor);
         candidate = _geometry.MovementDestination(candidate, profile);
@@ -309,8 +309,8 @@ public sealed partial class CombatWorld : IDisposable
     }
     BehaviorResult EvaluateBehavior(ActorState actor, BehaviorState state, int index)
     {
-        var node = state.Program.Nodes[index]; ref var value = ref state.Nodes[index];
-        value.Visit = state.Evaluation;
+        var node = state.Program.Nodes[index]; ref var nodeState = ref state.Nodes[index];
+        nodeState.Visit = state.Evaluation;
         var parameter = node.Value.Read(state.Variables);
         BehaviorResult result;
         switch (node.Op)
@@ -324,7 +324,7 @@ public sealed partial class CombatWorld : IDisposable
                 // A Cursor of 0 means "start from the first child". That works because a child's
                 // index is always greater than its parent's, so no child sits at index 0. The
                 // sequence resumes at the child that last failed or was still running.
-                for (int child = value.Cursor > 0 ? value.Cursor : node.Child; child < node.End; child = state.Program.Nodes[child].End) { result = EvaluateBehavior(actor, state, child); if (result != BehaviorResult.Success) { value.Cursor = child; break; } }
+                for (int child = nodeState.Cursor > 0 ? nodeState.Cursor : node.Child; child < node.End; child = state.Program.Nodes[child].End) { result = EvaluateBehavior(actor, state, child); if (result != BehaviorResult.Success) { nodeState.Cursor = child; break; } }
                 break;
             case BehaviorOp.Parallel:
                 result = BehaviorResult.Success;
@@ -345,28 +345,28 @@ public sealed partial class CombatWorld : IDisposable
             case BehaviorOp.Cooldown:
                 // This returns before the bookkeeping at the end, so a node that is cooling down
                 // is not marked Active. Ready is only pushed forward when the child succeeds.
-                if (_tick < value.Ready) return BehaviorResult.Failure;
+                if (_tick < nodeState.Ready) return BehaviorResult.Failure;
                 result = EvaluateBehavior(actor, state, node.Child);
-                if (result == BehaviorResult.Success) value.Ready = checked(_tick + Numeric.Ticks(parameter));
+                if (result == BehaviorResult.Success) nodeState.Ready = checked(_tick + Numeric.Ticks(parameter));
                 break;
             case BehaviorOp.Timeout:
                 // Started is set only when the node becomes active. Because the node goes inactive
                 // whenever its branch finishes, each new run gets a fresh timer.
-                if (!value.Active) value.Started = _tick;
-                result = _tick - value.Started >= Numeric.Ticks(parameter) ? BehaviorResult.Failure : EvaluateBehavior(actor, state, node.Child);
+                if (!nodeState.Active) nodeState.Started = _tick;
+                result = _tick - nodeState.Started >= Numeric.Ticks(parameter) ? BehaviorResult.Failure : EvaluateBehavior(actor, state, node.Child);
                 break;
             case BehaviorOp.Repeat:
                 result = EvaluateBehavior(actor, state, node.Child);
                 // Reports Running until the child has succeeded "parameter" times. With a
                 // parameter of 1 or less, the first success ends the node.
-                if (result == BehaviorResult.Success && ++value.Count < (int)parameter) result = BehaviorResult.Running;
+                if (result == BehaviorResult.Success && ++nodeState.Count < (int)parameter) result = BehaviorResult.Running;
                 break;
             default: throw new InvalidOperationException();
         }
         // Finishing a node resets its whole subtree, keeping only Ready and Visit, so Cursor,
         // Count, Started and Active start fresh next time. Result is written again afterwards
         // because the reset also cleared it.
-        value.Active = true; value.Result = result; if (result != BehaviorResult.Running) { ResetBehaviorBranch(state, index); value.Result = result; } return result;
+        nodeState.Active = true; nodeState.Result = result; if (result != BehaviorResult.Running) { ResetBehaviorBranch(state, index); nodeState.Result = result; } return result;
     }
 }
 }

@@ -120,7 +120,7 @@ public sealed partial class CombatWorld {
             for (int i = 0, count = _actors.Count; i < count; i++) StartActorEffects(_actors[i]);
         }
         int due = 0;
-        foreach (KeyValuePair<(long Due, long Sequence), EffectObject> entry in _effectSchedule) {
+        foreach (KeyValuePair<(long Due, long Serial), EffectObject> entry in _effectSchedule) {
             if (entry.Key.Due > _tick) break;
             if (due == _effectIteration.Length) System.Array.Resize(ref _effectIteration, due * 2);
             _effectIteration[due++] = (entry.Value, entry.Key.Due);

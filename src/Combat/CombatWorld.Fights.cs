@@ -127,9 +127,9 @@ public sealed partial class CombatWorld : IDisposable {
     StableMap<long, CombatWorld.BehaviorState> _behaviors = new();
     CombatWorld.EffectObject[] _effectPool = Array.Empty<CombatWorld.EffectObject>();
     /// <summary>
-    /// Sequence breaks ties between effects due on the same tick.
+    /// Serial breaks ties between effects due on the same tick.
     /// </summary>
-    StableMap<(long Due, long Sequence), CombatWorld.EffectObject> _effectSchedule = new(1024);
+    StableMap<(long Due, long Serial), CombatWorld.EffectObject> _effectSchedule = new(1024);
     (CombatWorld.EffectObject Record, long Due)[] _effectIteration = new (CombatWorld.EffectObject, long)[1024];
     List<CombatWorld.AbilityBinding> _abilities = new();
     StableMap<(long ActorId, int Ability), int> _abilityIndex = new();
@@ -206,25 +206,25 @@ public sealed partial class CombatWorld : IDisposable {
             ? target : null;
         // A remembered position under active investigation comes first, except for a player-issued
         // attack command.
-        if (_targetStates.TryGetValue(actor.Id, out var target_state) &&
-            target_state.MemoryUntil > _tick && target_state.InvestigationUntil > _tick &&
+        if (_targetStates.TryGetValue(actor.Id, out var targetState) &&
+            targetState.MemoryUntil > _tick && targetState.InvestigationUntil > _tick &&
             (actor.Issuer != CommandIssuer.Player || actor.CommandKind != CommandKind.Attack)) {
-            goal = target_state.MemoryPosition;
+            goal = targetState.MemoryPosition;
             range = new(19661);
             return true;
         }
         // Allies, summons and activated actors chase a live target they can see, or else whatever
         // PursuitTarget gives.
         if ((actor.Team is Team.Allies or Team.Summons || (actor.Flags & ActorFlags.Activated) != 0) &&
-            (visible ?? PursuitTarget(actor)) is ActorState visible_target) {
-            goal = visible_target.Position;
+            (visible ?? PursuitTarget(actor)) is ActorState visibleTarget) {
+            goal = visibleTarget.Position;
             range = new(19661);
             return true;
         }
         // Any memory that has not expired still beats patrolling, even when it is no longer being
         // investigated.
-        if (target_state is not null && target_state.MemoryUntil > _tick) {
-            goal = target_state.MemoryPosition;
+        if (targetState is not null && targetState.MemoryUntil > _tick) {
+            goal = targetState.MemoryPosition;
             range = new(19661);
             return true;
         }
@@ -261,7 +261,7 @@ public sealed partial class CombatWorld : IDisposable {
     }
     internal void CancelCombatActor(long actorId) {
         CancelEquipmentFor(actorId);
-        if (TryActor(actorId, out var crossfeed_actor)) ResetCrossfeed(crossfeed_actor, true);
+        if (TryActor(actorId, out var crossfeedActor)) ResetCrossfeed(crossfeedActor, true);
         _expiredHearing.Clear();
         // Keys are gathered first and removed afterwards, so the map is not changed while its keys
         // are being enumerated. The same applies to channel keys below.
@@ -354,8 +354,8 @@ public sealed partial class CombatWorld : IDisposable {
     bool AttackFiringPointOpen(V3d point, ActorState actor, ActorState target, AttackProfile attack) {
         // The body must fit at the spot before aim and permission are tested.
         if (!SweepBody(actor, point, point, true, 0L).Open) return false;
-        return TryAimFacing(actor, attack, Aim(target), point, out var aim_facing) &&
-            AttackPermissionAt(actor, target, attack, point, aim_facing, false) == ResultCode.Ok;
+        return TryAimFacing(actor, attack, Aim(target), point, out var aimFacing) &&
+            AttackPermissionAt(actor, target, attack, point, aimFacing, false) == ResultCode.Ok;
     }
 
     #endregion

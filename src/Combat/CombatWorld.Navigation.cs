@@ -123,10 +123,10 @@ var side=CombatGeometry.ShapeNormal(terrain.Shape,new V3d(contact.X,(floor+crest
 if(side.Length<Fix.FromRaw(0x8000))return false;
 // Nodes run from p0 (ground outside the rim) to p1 (crest outside) to p2 (top inside), each one
 // radius plus a margin from the contact.
-var entry2=contact+side*(profile.Radius+Fix.FromRaw(655));
+var outside=contact+side*(profile.Radius+Fix.FromRaw(655));
 var top=contact-side*(profile.Radius+Fix.FromRaw(655));
-var p0=new V3d(entry2.X,_geometry.HeightAt(entry2),entry2.Z);
-var p1=new V3d(entry2.X,crest,entry2.Z);
+var p0=new V3d(outside.X,_geometry.HeightAt(outside),outside.Z);
+var p1=new V3d(outside.X,crest,outside.Z);
 var p2=new V3d(top.X,crest,top.Z);
 var entry=footing?p2:p0;
 // The climb may only start within about one tick's travel of its first node, so it never jumps the
@@ -144,7 +144,7 @@ a.SupportId=terrain.Id;a.SurfaceCursor=0;
 return true;}
 
 void MoveOnSurface(ActorState a,MovementProfile profile){
-var from0=a.Position;
+var start=a.Position;
 // Surgical removal can leave validated navigation behind a body without bypassing it.
 // Resume ground locomotion immediately instead of forcing the terminal vertical knot.
 if(_geometry.Terrain(a.SupportId) is not {Active:true,Hp.Raw:>0}){EndSurface(a,false);SettleSupport(a,profile);return;}
@@ -170,7 +170,7 @@ var body=_geometry.Terrain(a.SupportId);
 bool rim=a.Position.Y>=body.Shape.BaseHeight+body.Shape.Height;
 EndSurface(a,rim);}
 a.RelativeElevation=a.Position.Y-_geometry.HeightAt(a.Position.XZ);
-a.Velocity=(a.Position-from0)*Fix.FromInt(30);if(a.Position!=from0)Emit(EventKind.Moved,a.Id,0,0,-1,a.Position,Fix.Zero,0,a.PoseRevision);}
+a.Velocity=(a.Position-start)*Fix.FromInt(30);if(a.Position!=start)Emit(EventKind.Moved,a.Id,0,0,-1,a.Position,Fix.Zero,0,a.PoseRevision);}
 
 void EndSurface(ActorState a,bool keepSupport){a.SurfaceNodes=Array.Empty<V3d>();a.SurfaceNormals=Array.Empty<V3d>();a.SurfaceCursor=0;if(!keepSupport)a.SupportId=0;SetPosition(a,a.Position,V3d.Up);}
 

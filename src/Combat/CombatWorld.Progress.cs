@@ -146,7 +146,7 @@ public sealed partial class CombatWorld
             _progressMotionActors.Add(device.ActorId);
             _deviceMotions.Add(new DeviceMotion { Device = device, Route = route.ToArray(),
                 Profile = (int)ProgressSource.Number(device.Binding, "attack_profile"),
-                Starts = checked(_tick + Seconds(motion, "activation_delay")),
+                Starts = checked(_tick + ReadTicks(motion, "activation_delay")),
                 Target = ProgressSource.Text(motion, "target", "") });
         }
     }
@@ -180,18 +180,18 @@ public sealed partial class CombatWorld
             if (!motion.Begun)
             {
                 motion.Begun = true;
-                motion.Starts = checked(_tick + Seconds(definition, "warning_seconds"));
+                motion.Starts = checked(_tick + ReadTicks(definition, "warning_seconds"));
                 EmitActorNoise(actor, ProgressSource.Number(definition, "warning_noise_radius"));
-                _progress.Notify(device, "motion_warning", Numeric.Seconds(Seconds(definition, "warning_seconds")));
+                _progress.Notify(device, "motion_warning", Numeric.Seconds(ReadTicks(definition, "warning_seconds")));
             }
             if (_tick < motion.Starts || motion.Route.Length == 0) continue;
             bool final = motion.Index == motion.Route.Length - 1;
-            Fix target = final && ProgressSource.TextIs(definition, "kind", "assault"u8)
+            Fix arrivalRange = final && ProgressSource.TextIs(definition, "kind", "assault"u8)
                 ? ProgressSource.Number(definition, "arrival_range") : new Fix(19661);
             var destination = motion.Route[motion.Index];
             // The arrival test allows extra slack beyond the Move's own Range, so an actor that
             // stops at the edge of that range counts as arrived instead of getting a fresh Move.
-            if ((actor.Position.XZ - destination.XZ).Length > target + new Fix(3277))
+            if ((actor.Position.XZ - destination.XZ).Length > arrivalRange + new Fix(3277))
             {
                 // A new Move is sent only when none is issued yet or the actor lost its goal. This
                 // avoids resetting the command every tick.
@@ -199,7 +199,7 @@ public sealed partial class CombatWorld
                 {
                     SetCommand(actor, new Command { Kind = CommandKind.Move, ActorId = actor.Id,
                         Flags = 2, Payload = new CommandPayload {
-                        Goal = destination, Range = target, Amount = ProgressSource.Number(definition, "speed"),
+                        Goal = destination, Range = arrivalRange, Amount = ProgressSource.Number(definition, "speed"),
                         Issuer = CommandIssuer.Ai } }, CommandGoalSpace.GroundDestination);
                     motion.Issued = true;
                 }
@@ -212,12 +212,12 @@ public sealed partial class CombatWorld
                 RemoveActor(actor, false, 0);
                 continue;
             }
-            if (!device.Instance.Devices.TryGetValue(motion.Target, out ProgressRules.Device target2)
-                || !TryActor(target2.ActorId, out ActorState enemy) || !enemy.Alive) continue;
+            if (!device.Instance.Devices.TryGetValue(motion.Target, out ProgressRules.Device targetDevice)
+                || !TryActor(targetDevice.ActorId, out ActorState enemy) || !enemy.Alive) continue;
             // A negative Windup marks a windup not yet started. The warning is sent once, when the
             // windup is scheduled.
             if (motion.Windup < 0)
-            { motion.Windup = checked(_tick + Seconds(definition, "windup_seconds")); _progress.Notify(device, "windup_warning", Numeric.Seconds(Seconds(definition, "windup_seconds"))); }
+            { motion.Windup = checked(_tick + ReadTicks(definition, "windup_seconds")); _progress.Notify(device, "windup_warning", Numeric.Seconds(ReadTicks(definition, "windup_seconds"))); }
             if (_tick < motion.Windup || motion.Attacked) continue;
             // Attacked is set before the command so that a Hit from this actor counts as
             // detonation when events are consumed. It is cleared again when the attack is
@@ -264,8 +264,8 @@ public sealed partial class CombatWorld
             // Explicit assignments survive a subdue. Only automatic owners are released.
             if (e.Kind == EventKind.Subdued) { var owner = _progress.ByActor(e.TargetId); if (owner != null && !owner.ExplicitAssignment) CancelProgress(owner.Owner); }
             // A missing terrain counts as inactive, so its linked device also becomes "opened".
-            if (e.Kind == EventKind.TerrainChanged && _progress.ByTerrain(e.TargetId) is { } cargo && _geometry.Terrain(e.TargetId)?.Active != true)
-                _progress.Change(cargo.Instance, cargo, "opened");
+            if (e.Kind == EventKind.TerrainChanged && _progress.ByTerrain(e.TargetId) is { } device && _geometry.Terrain(e.TargetId)?.Active != true)
+                _progress.Change(device.Instance, device, "opened");
             if (e.Kind == EventKind.Moved && _progress.ByActor(e.SourceId) is { } progress)
                 progress.Position = e.Position;
             if (e.Kind == EventKind.Moved && TryActor(e.SourceId, out ActorState mover)
@@ -285,7 +285,7 @@ public sealed partial class CombatWorld
     /// <summary>
     /// Returns ticks, not seconds.
     /// </summary>
-    static long Seconds(JsonElement element, string field) => Numeric.Ticks(ProgressSource.Number(element, field));
+    static long ReadTicks(JsonElement element, string field) => Numeric.Ticks(ProgressSource.Number(element, field));
 
     public bool AssignProgress(long actorId, string key)
     {
@@ -402,12 +402,12 @@ public sealed partial class CombatWorld
             var range = pickup ? new Fix(78643) : ProgressSource.Number(action, "range");
             bool remote = interaction && action.TryGetProperty("remote", out var remoteValue) && remoteValue.GetBoolean();
             V3d destination = device.Position;
-            if (TryActor(device.ActorId, out ActorState target2))
+            if (TryActor(device.ActorId, out ActorState deviceActor))
             {
                 // Cargo is snapped to the ground under its device position before the approach is
                 // measured.
-                if (pickup) SetPosition(target2, _geometry.GroundPosition(device.Position), V3d.Up);
-                destination = target2.Position;
+                if (pickup) SetPosition(deviceActor, _geometry.GroundPosition(device.Position), V3d.Up);
+                destination = deviceActor.Position;
             }
             // Moves to somewhat inside the interaction range, never closer than a fixed floor, so
             // the actor ends within range. Remote interactions skip the approach.
@@ -417,7 +417,7 @@ public sealed partial class CombatWorld
                 : interaction && ProgressSource.TextIs(action, "damage_policy", "cancel"u8) ? DamagePolicy.CancelOnHit : DamagePolicy.Ignore;
             // A non-negative WorkLeft resumes unfinished work. Pickups take a single tick, and
             // everything else takes at least one tick.
-            long durationTicks = device.WorkLeft >= 0 ? device.WorkLeft : pickup ? 1 : FixMath.Max(1, Seconds(action, "seconds"));
+            long durationTicks = device.WorkLeft >= 0 ? device.WorkLeft : pickup ? 1 : FixMath.Max(1, ReadTicks(action, "seconds"));
             var command = new Command { Kind = CommandKind.Interact, ActorId = actor.Id, TargetId = device.ActorId,
                 Payload = new CommandPayload { Interaction = InteractionOperation.Start, Token = actor.Id * 100_000 + checked(_tick + 1),
                     Range = range, Remote = remote, DurationTicks = FixMath.Max(1, durationTicks),

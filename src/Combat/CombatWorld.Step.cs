@@ -185,9 +185,9 @@ public sealed partial class CombatWorld : IDisposable
         // The per-tick turn budget is TurnSpeedRadians / 30, shared by every call in the same tick
         // through TurnSpent. With a speed of 3 the budget is 0.1; if SetFacing already turned 0.04
         // this tick, TickPoses can turn only 0.06 more.
-        var tick = FixMath.Max(Fix.Zero, _definitions.Actors[a.DefinitionId].TurnSpeedRadians / (Fix)30 - a.TurnSpent);
+        var turnBudget = FixMath.Max(Fix.Zero, _definitions.Actors[a.DefinitionId].TurnSpeedRadians / (Fix)30 - a.TurnSpent);
         var delta = Numeric.AngleDelta(a.Facing, a.DesiredFacing);
-        var step = FixMath.Min(FixMath.Abs(delta), tick);
+        var step = FixMath.Min(FixMath.Abs(delta), turnBudget);
         var next = Numeric.AngleDelta(Fix.Zero, a.Facing + (Fix)FixMath.Sign(delta) * step);
         if (a.Facing == next) return;
         a.TurnSpent += FixMath.Abs(Numeric.AngleDelta(a.Facing, next));
@@ -229,13 +229,13 @@ public sealed partial class CombatWorld : IDisposable
         var sockets = profile.MuzzlePivots.Length != 0 ? profile.MuzzlePivots.Length / 2 : FixMath.Max(1, profile.MuzzleOffsets.Length);
         for (var socket = 0; socket < sockets; socket++)
         {
-            var associatedMuzzle = bearing;
+            var bodyFacing = bearing;
             for (var iteration = 0; iteration < 16; iteration++)
             {
-                var iterationOffset = AttackSocketOffset(source, profile, point, (point - position).Normalized, socket, position, associatedMuzzle);
-                var iterationMuzzle = MuzzleAt(source, iterationOffset, position, associatedMuzzle);
+                var iterationOffset = AttackSocketOffset(source, profile, point, (point - position).Normalized, socket, position, bodyFacing);
+                var iterationMuzzle = MuzzleAt(source, iterationOffset, position, bodyFacing);
                 var local = iterationMuzzle.XZ - position.XZ;
-                var heading = new V2d(FixMath.Cos(associatedMuzzle), FixMath.Sin(associatedMuzzle));
+                var heading = new V2d(FixMath.Cos(bodyFacing), FixMath.Sin(bodyFacing));
                 var left = new V2d(-heading.Z, heading.X);
                 var cross = local.Dot(left);
                 var along = local.Dot(heading);
@@ -246,17 +246,17 @@ public sealed partial class CombatWorld : IDisposable
                 var bodyBearing = Numeric.AngleDelta(Fix.Zero, bearing - FixMath.Asin(cross / distance));
                 // The search has converged once the correction is one raw unit or less. Otherwise
                 // it retries, at most 16 times per socket.
-                if (FixMath.Abs(Numeric.AngleDelta(associatedMuzzle, bodyBearing)) <= new Fix(1L)) { associatedMuzzle = bodyBearing; break; }
-                associatedMuzzle = bodyBearing;
+                if (FixMath.Abs(Numeric.AngleDelta(bodyFacing, bodyBearing)) <= new Fix(1L)) { bodyFacing = bodyBearing; break; }
+                bodyFacing = bodyBearing;
             }
-            var sourceOffset = AttackSocketOffset(source, profile, point, (point - position).Normalized, socket, position, associatedMuzzle);
-            var target = point - MuzzleAt(source, sourceOffset, position, associatedMuzzle);
+            var sourceOffset = AttackSocketOffset(source, profile, point, (point - position).Normalized, socket, position, bodyFacing);
+            var target = point - MuzzleAt(source, sourceOffset, position, bodyFacing);
             // The first socket that passes alignment, min/max range and elevation wins, so socket
             // order decides which solution is used.
-            if (!BodyShotAligned(source, sourceOffset, point, position, associatedMuzzle)
+            if (!BodyShotAligned(source, sourceOffset, point, position, bodyFacing)
                 || target.Length < profile.MinRange || target.Length > profile.Range
                 || FixMath.Abs(FixMath.Atan2(target.Y, target.XZ.Length)) > profile.MaxAimRadians) continue;
-            facing = associatedMuzzle; return true;
+            facing = bodyFacing; return true;
         }
         return false;
     }
@@ -378,12 +378,12 @@ public sealed partial class CombatWorld : IDisposable
         var device = _progress?.ByTerrain(id);
         // Protected devices absorb terrain damage while they and their instance still exist.
         if (device is not null && device.Protected && !device.Removed && !device.Instance.Removed) return false;
-        var before = _geometry.Terrain(id);
-        var before2 = before?.Hp ?? Fix.Zero;
+        var terrainBefore = _geometry.Terrain(id);
+        var hpBefore = terrainBefore?.Hp ?? Fix.Zero;
         if (!_geometry.DamageTerrain(id, amount, out var connectivity)) return false;
         // Terrain that no longer exists counts as 0 hp, so destroying a body reports its whole
         // remaining hp as dealt.
-        var dealt = before2 - (_geometry.Terrain(id)?.Hp ?? Fix.Zero);
+        var dealt = hpBefore - (_geometry.Terrain(id)?.Hp ?? Fix.Zero);
         if (dealt <= Fix.Zero) return false;
         // The Hit event carries the terrain revision from before any connectivity change below.
         Emit(EventKind.Hit, sourceId, id, commandSeq, position: contactPosition ?? default, amount: dealt, revision: _terrainRevision);
@@ -391,7 +391,7 @@ public sealed partial class CombatWorld : IDisposable
         {
             _terrainRevision = _geometry.Revision;
             CancelAllNavigation();
-            if (before is not null) InvalidateCameraTerrain(before.Shape);
+            if (terrainBefore is not null) InvalidateCameraTerrain(terrainBefore.Shape);
             foreach (var actor in _actors) { actor.Route = Array.Empty<V3d>(); actor.RouteCursor = 0; }
             Emit(EventKind.TerrainChanged, sourceId, id, commandSeq, position: contactPosition ?? default, revision: _terrainRevision);
         }

@@ -426,8 +426,8 @@ public sealed partial class CombatWorld : IDisposable
             // A recorded hit overrides proximity: the nearest still-valid attacker wins over the
             // nearest sensed enemy. LastHitTick is reset afterwards so the override applies once
             // per hit.
-            var last = s.LastHitTick >= 0 ? NearestAttacker(actor) : null;
-            SetTarget(actor, last?.Id ?? best?.Id ?? 0);
+            var attacker = s.LastHitTick >= 0 ? NearestAttacker(actor) : null;
+            SetTarget(actor, attacker?.Id ?? best?.Id ?? 0);
             s.LastHitTick = -1;
             if (enemy)
             {

@@ -294,10 +294,10 @@ public sealed partial class CombatWorld {
         V2d axis = area.Direction.XZ; axis *= Fix.One / FixMath.Max(new Fix(1), axis.Length); V2d offset = from.XZ - area.Position.XZ, delta = to.XZ - from.XZ;
         (Fix low, Fix high) interval = (0, Fix.One);
         Fix reach = area.Action.Length > 0 ? area.Action.Length : _attackProfiles[area.Context.Profile].Range;
-        bool deep(Fix start, Fix velocity, Fix minimum, Fix maximum, ref (Fix low, Fix high) field) {
-            return FixedGeometry.ClipBracketed(start, velocity, minimum, maximum, ref field.low, ref field.high, default);
+        bool ClipAxis(Fix start, Fix velocity, Fix minimum, Fix maximum, ref (Fix low, Fix high) interval) {
+            return FixedGeometry.ClipBracketed(start, velocity, minimum, maximum, ref interval.low, ref interval.high, default);
         }
-        return deep(offset.Dot(axis), delta.Dot(axis), 0, reach, ref interval) && deep(offset.Cross(axis), delta.Cross(axis), -area.Action.Width * new Fix(32768), area.Action.Width * new Fix(32768), ref interval) && deep(from.Y, to.Y - from.Y, area.Position.Y, area.Position.Y + area.Action.Height, ref interval);
+        return ClipAxis(offset.Dot(axis), delta.Dot(axis), 0, reach, ref interval) && ClipAxis(offset.Cross(axis), delta.Cross(axis), -area.Action.Width * new Fix(32768), area.Action.Width * new Fix(32768), ref interval) && ClipAxis(from.Y, to.Y - from.Y, area.Position.Y, area.Position.Y + area.Action.Height, ref interval);
     }
 
     private void ExecuteEffectEquipment(EffectAction action, EffectContext context, V3d point) {

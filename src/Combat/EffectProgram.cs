@@ -30,9 +30,9 @@ public sealed class EffectProgram
 		// A caller-supplied attack overrides the authored damage, which defaults to 10. The same
 		// value scales every stat-referenced number in the rules.
 		var rules = Rules(e, 0, attack ?? AuthoringSyntax.Number("effect.root", "damage", e, (Fix)10));
-		int actors = 0; foreach (var r in rules) actors += CountObjects(r.Actions);
+		int objectCount = 0; foreach (var r in rules) objectCount += CountObjects(r.Actions);
 		// Parse sums across all rules. CountObjects already bounds each rule on its own.
-		if (actors > AuthoringSyntax.Limit("effect", "max_objects")) throw new CombatInputException("Effect object bound exceeded", ResultCode.InvalidInput);
+		if (objectCount > AuthoringSyntax.Limit("effect", "max_objects")) throw new CombatInputException("Effect object bound exceeded", ResultCode.InvalidInput);
 		var grouped = new EffectRule[System.Enum.GetValues<EffectEvent>().Length][];
 		// One slot per EffectEvent member, indexed by the member's integer value. An event with no
 		// rules gets an empty array, never null.
@@ -217,11 +217,11 @@ public sealed class EffectProgram
 			foreach (var number in AuthoringSyntax.Grammar("effect").GetProperty("integers").EnumerateArray()) { string key = number.GetString(); if (x.TryGetProperty(key, out var candidate) && (candidate.ValueKind != JsonValueKind.Number || FixedJson.ReadFix(candidate) % Fix.One != Fix.Zero)) throw new CombatInputException("Expected integer: " + key, ResultCode.InvalidInput); }
 			foreach (var number in AuthoringSyntax.Grammar("effect").GetProperty("numbers").EnumerateArray()) {
 				string key = number.GetString();
-				if (!x.TryGetProperty(key, out var raw_value)) continue;
+				if (!x.TryGetProperty(key, out var rawValue)) continue;
 				// An object-valued amount is a stat expression read later by Number, so it skips
 				// the sign check. Other keys go through A, so attack-scaled values are
 				// sign-checked after scaling.
-				Fix value = key == "amount" && raw_value.ValueKind == JsonValueKind.Object ? Fix.Zero : A(key, x, ref a, context);
+				Fix value = key == "amount" && rawValue.ValueKind == JsonValueKind.Object ? Fix.Zero : A(key, x, ref a, context);
 				if (value < Fix.Zero && !AuthoringSyntax.Contains(AuthoringSyntax.Grammar("effect").GetProperty("signed_numbers"), key)) throw new CombatInputException("Negative effect number: " + key, ResultCode.InvalidInput);
 			}
 			int count = (int)A("count", x, ref a, context, Fix.One); var op = E<EffectOp>(x, "op", "damage");
@@ -238,7 +238,7 @@ public sealed class EffectProgram
 			if (op is EffectOp.Summon or EffectOp.Area or EffectOp.Ability or EffectOp.Dash && seconds <= Fix.Zero) throw new CombatInputException("Effect object duration must be positive", ResultCode.InvalidInput);
 			// An installation with a negative definition_id must author a positive length. Without
 			// a length, Length stays zero.
-			if (op == EffectOp.Installation && x.TryGetProperty("definition_id", out var definition_id) && definition_id.GetInt32() < 0 && (!x.TryGetProperty("length", out _) || A("length", x, ref a, context) <= Fix.Zero)) throw new CombatInputException("Explicit positive wall height required", ResultCode.InvalidInput);
+			if (op == EffectOp.Installation && x.TryGetProperty("definition_id", out var definitionId) && definitionId.GetInt32() < 0 && (!x.TryGetProperty("length", out _) || A("length", x, ref a, context) <= Fix.Zero)) throw new CombatInputException("Explicit positive wall height required", ResultCode.InvalidInput);
 			if (seconds < Fix.Zero || interval < Fix.Zero) throw new CombatInputException("Negative effect time", ResultCode.InvalidInput);
 			// Chained abilities need at least min_chain_seconds of delay and a chain_limit within
 			// 1..max_count.

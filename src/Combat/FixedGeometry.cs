@@ -127,8 +127,8 @@ public static class FixedGeometry
         if (distance == 0) return center + new V2d(radius, Fix.Zero);
         // center + delta * radius / distance, rounded away from zero.
         return center + new V2d(
-            new Fix(amp(delta.X.Raw, radius.Raw, distance)),
-            new Fix(amp(delta.Z.Raw, radius.Raw, distance)));
+            new Fix(ScaleAwayFromZero(delta.X.Raw, radius.Raw, distance)),
+            new Fix(ScaleAwayFromZero(delta.Z.Raw, radius.Raw, distance)));
     }
 
     /// <summary>
@@ -225,7 +225,7 @@ public static class FixedGeometry
     /// Computes value·radius/length, stepping one unit away from zero on any remainder. Example:
     /// 10·3/4 = 7 r2 gives 8, and -10·3/4 gives -8. A zero lengthRaw throws DivideByZeroException.
     /// </summary>
-    internal static long amp(long value, long radiusRaw, long lengthRaw)
+    internal static long ScaleAwayFromZero(long value, long radiusRaw, long lengthRaw)
     {
         var scaled = checked((Int128)value * radiusRaw);
         var quotient = scaled / lengthRaw;
@@ -245,7 +245,7 @@ public static class FixedGeometry
         /// <summary>
         /// True only while the interval is non-empty, with lower strictly below upper.
         /// </summary>
-        internal readonly bool Positive => checked(LowerNumerator * UpperDenominator) < checked(UpperNumerator * LowerDenominator);
+        internal readonly bool NonEmpty => checked(LowerNumerator * UpperDenominator) < checked(UpperNumerator * LowerDenominator);
 
         /// <summary>
         /// Keeps the t where distance + speed·t ≥ 0. Positive speed raises the lower bound and
@@ -254,7 +254,7 @@ public static class FixedGeometry
         /// </summary>
         internal bool Clip(Int128 distance, Int128 speed)
         {
-            if (speed == 0) return distance > 0 && Positive;
+            if (speed == 0) return distance > 0 && NonEmpty;
             var numerator = -distance;
             var denominator = speed;
             // Keeps the denominator positive so the cross-multiplied comparisons keep their
@@ -265,7 +265,7 @@ public static class FixedGeometry
                 if (checked(numerator * LowerDenominator) > checked(LowerNumerator * denominator)) { LowerNumerator = numerator; LowerDenominator = denominator; }
             }
             else if (checked(numerator * UpperDenominator) < checked(UpperNumerator * denominator)) { UpperNumerator = numerator; UpperDenominator = denominator; }
-            return Positive;
+            return NonEmpty;
         }
 
         /// <summary>
@@ -280,7 +280,7 @@ public static class FixedGeometry
         /// </summary>
         internal readonly bool CircleInterior(V2d origin, V2d delta, Fix radius)
         {
-            if (radius <= 0 || !Positive) return false;
+            if (radius <= 0 || !NonEmpty) return false;
             var a = SquaredRaw(delta);
             var b = checked((Int128)origin.X.Raw * delta.X.Raw + (Int128)origin.Z.Raw * delta.Z.Raw);
             var c = checked(SquaredRaw(origin) - RadiusSquaredRaw(radius));

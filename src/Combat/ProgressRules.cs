@@ -86,7 +86,7 @@ internal sealed class ProgressRules
   // follows the order of the root array.
   foreach(var value in document.RootElement.EnumerateArray())programs.Add(ProgressSyntax.Prepare(value.GetProperty("progress_rules")));
   PrepareStrings(document.RootElement,programs);
-  int program_index=0;
+  int programIndex=0;
   foreach(var value in document.RootElement.EnumerateArray())
   {
   var instance=new Instance{Id=ProgressSource.Text(value,"id","")};
@@ -126,7 +126,7 @@ internal sealed class ProgressRules
    if(!_tags.TryGetValue(actor,out var assigned))_tags[actor]=assigned=[];
    assigned.Add((instance,ProgressSource.Text(item,"tag","")));
   }
-  var prepared=programs[program_index++];
+  var prepared=programs[programIndex++];
   foreach(var item in prepared.GetProperty("rules").EnumerateArray())
   {
    var rule=new Rule

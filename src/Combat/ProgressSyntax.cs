@@ -28,7 +28,7 @@ internal static class ProgressSyntax
  /// Only missing args are filled, so authored values win. The children of a call object are not
  /// searched further.
  /// </summary>
- internal static void Defaults(JsonNode value) { if(value is JsonArray values) foreach(var item in values) Defaults(item); else if(value is JsonObject o) { if(o["op"]?.GetValue<string>()=="call") { var module=o["module"].GetValue<string>(); var args=o["args"] as JsonObject??new JsonObject(); if(o["args"]==null) o["args"]=args; foreach(var fixed_param in AuthoringContract.Data.GetProperty("progress_modules").GetProperty(module).GetProperty("args").EnumerateObject()) if(!args.ContainsKey(fixed_param.Name)) args[fixed_param.Name]=JsonNode.Parse(fixed_param.Value.GetRawText()); } else foreach(var item in o) Defaults(item.Value); } }
+ internal static void Defaults(JsonNode value) { if(value is JsonArray values) foreach(var item in values) Defaults(item); else if(value is JsonObject o) { if(o["op"]?.GetValue<string>()=="call") { var module=o["module"].GetValue<string>(); var args=o["args"] as JsonObject??new JsonObject(); if(o["args"]==null) o["args"]=args; foreach(var defaultArg in AuthoringContract.Data.GetProperty("progress_modules").GetProperty(module).GetProperty("args").EnumerateObject()) if(!args.ContainsKey(defaultArg.Name)) args[defaultArg.Name]=JsonNode.Parse(defaultArg.Value.GetRawText()); } else foreach(var item in o) Defaults(item.Value); } }
  /// <summary>
  /// This walks the same way as Defaults: the children of a call object are not visited.
  /// </summary>

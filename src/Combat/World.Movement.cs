@@ -101,7 +101,7 @@ public sealed partial class CombatWorld : System.IDisposable
         leader.MoveGroup = command.Seq != 0 ? command.Seq : -leader.CommandGeneration;
         V2d center = default;
         int count = 0;
-        Fix outer = 0;
+        Fix spread = 0;
         foreach (var actor in _actors)
             if (actor.Team == leader.Team && actor.Enabled)
             {
@@ -113,11 +113,11 @@ public sealed partial class CombatWorld : System.IDisposable
         center *= new Fix(65536L) / (Fix)FixMath.Max(1, count);
         foreach (var actor in _actors)
             if (actor.Team == leader.Team && actor.Enabled)
-                outer = FixMath.Max(outer, (actor.Position.XZ - center).Length);
+                spread = FixMath.Max(spread, (actor.Position.XZ - center).Length);
         // Followers clump only for a Move whose goal lies within the larger of the clump distance
         // and the team's current spread. Otherwise they keep their previous FormationOffset.
         bool clump = command.Kind == CommandKind.Move
-            && (command.Payload.Goal.XZ - center).Length <= FixMath.Max(_formationClumpDistance, outer);
+            && (command.Payload.Goal.XZ - center).Length <= FixMath.Max(_formationClumpDistance, spread);
         int follower = 0;
         foreach (var actor in _actors)
         {
@@ -360,10 +360,10 @@ public sealed partial class CombatWorld : System.IDisposable
             return geometry;
         if (actor is not null)
         {
-            var center = (wall.Shape.Center - actor.Position.XZ).Length;
-            var end = (wall.Shape.End - actor.Position.XZ).Length;
+            var centerDistance = (wall.Shape.Center - actor.Position.XZ).Length;
+            var endDistance = (wall.Shape.End - actor.Position.XZ).Length;
             // The farther of the wall's centre and end, plus its radius, must lie within range.
-            if (FixMath.Max(center, end) + wall.Shape.Radius > range)
+            if (FixMath.Max(centerDistance, endDistance) + wall.Shape.Radius > range)
                 return ResultCode.OutOfRange;
         }
         foreach (var other in QueryActors(CombatGeometry.ShapeBounds(wall.Shape)))
@@ -567,10 +567,10 @@ public sealed partial class CombatWorld : System.IDisposable
             {
                 int found = _actorIndex.Query(new Bounds2d(result.X, result.Z,
                     result.X, result.Z).Grow(profile.Radius), ids);
-                for (int found_index = 0; found_index < found; ++found_index)
+                for (int foundIndex = 0; foundIndex < found; ++foundIndex)
                 {
-                    if (ids[found_index] == actor.Id || ids[found_index] == excludeId
-                        || !TryActor(ids[found_index], out var other)
+                    if (ids[foundIndex] == actor.Id || ids[foundIndex] == excludeId
+                        || !TryActor(ids[foundIndex], out var other)
                         || !other.Alive
                         || (other.Flags & ActorFlags.BlocksMovement) == 0)
                         continue;
@@ -628,19 +628,19 @@ public sealed partial class CombatWorld : System.IDisposable
                             tangential = new(-inward.Z, inward.X);
                         tangential *= motion.Length / FixMath.Max(tangential.Length, new Fix(1L));
                         var safe = profile.Radius + otherRadius + new Fix(13L);
-                        var before = ProjectPeerTangent(actor, from, result,
+                        var slid = ProjectPeerTangent(actor, from, result,
                             tangential, otherCenter, safe, profile);
-                        var beforeDistance = (before.XZ - otherCenter).LengthSquared;
+                        var slidDistance = (slid.XZ - otherCenter).LengthSquared;
                         // If the first side still ends inside the safe radius, the opposite side
                         // is tried. Whichever ends farther from the peer is kept.
-                        if (beforeDistance < safe * safe - new Fix(1L))
+                        if (slidDistance < safe * safe - new Fix(1L))
                         {
                             var alternate = ProjectPeerTangent(actor, from, result,
                                 tangential * -1, otherCenter, safe, profile);
-                            if ((alternate.XZ - otherCenter).LengthSquared > beforeDistance + new Fix(1L))
-                                before = alternate;
+                            if ((alternate.XZ - otherCenter).LengthSquared > slidDistance + new Fix(1L))
+                                slid = alternate;
                         }
-                        result = before;
+                        result = slid;
                     }
                     else
                     {
@@ -665,14 +665,14 @@ public sealed partial class CombatWorld : System.IDisposable
     private V3d ProjectPeerTangent(ActorState actor, V3d from, V3d at,
         V2d tangent, V2d peer, Fix radius, MovementProfile profile)
     {
-        var beforeXZ = from.XZ + tangent;
-        var delta = beforeXZ - peer;
+        var slidXZ = from.XZ + tangent;
+        var delta = slidXZ - peer;
         var distance = delta.Length;
         // The distance check skips projection when the point sits on the peer's centre, where no
         // outward direction exists.
         if (distance < radius && distance > new Fix(1L))
-            beforeXZ = FixedGeometry.ProjectOutsideCircle(peer, beforeXZ, radius);
-        return _geometry.ProjectTerrain(from, at with { X = beforeXZ.X, Z = beforeXZ.Z },
+            slidXZ = FixedGeometry.ProjectOutsideCircle(peer, slidXZ, radius);
+        return _geometry.ProjectTerrain(from, at with { X = slidXZ.X, Z = slidXZ.Z },
             profile, (actor.Flags & ActorFlags.Airborne) != 0, actor.SupportId);
     }
 
