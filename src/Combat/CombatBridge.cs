@@ -331,7 +331,7 @@ public partial class CombatBridge : RefCounted
         finally { array.Dispose(); }
     }
 
-    /// <summary>Decode a private Packed64 raw-coordinate column into Core's ABI integer representation.</summary>
+    /// <summary>Decode a private PackedInt64Array raw-coordinate column into Core's ABI integer representation.</summary>
     private Fix[] ReadRawColumn(string name, in Variant value)
     {
         // The "raw:" prefix keeps this integer cache apart from a plain integer column with the

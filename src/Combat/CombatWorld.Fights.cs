@@ -197,7 +197,7 @@ public sealed partial class CombatWorld : IDisposable {
     StableMap<long, CombatWorld.TargetState> _targetStates = new();
     StableMap<long, CombatWorld.FightToken> _fightTokens = new();
     StableMap<long, CombatWorld.AttackPositionPlan> _attackPositions = new();
-    #region Logic F: pursuit across temporarily unobservable target
+    #region pursuit across temporarily unobservable target
     bool TryPursuitGoal(ActorState actor, out V3d goal, out Fix range) {
         goal = default;
         range = new(19661);
@@ -231,7 +231,7 @@ public sealed partial class CombatWorld : IDisposable {
         return TryPatrolGoal(actor, out goal, out range);
     }
     #endregion
-    #region Logic E: authoritative target shape and cancellation
+    #region authoritative target shape and cancellation
 
     void ValidateTargets() {
         foreach (var actor in _actors) {

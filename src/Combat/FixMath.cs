@@ -6,7 +6,7 @@ namespace Protocol1401.Combat;
 public static class FixMath
 {
     /// <summary>
-    /// Raw Q16.16 values (1.0 = 65536). Tau is rounded on its own, so it is one raw unit more than
+    /// Raw Q47.16 values (1.0 = 65536). Tau is rounded on its own, so it is one raw unit more than
     /// 2·PI.
     /// </summary>
     public static readonly Fix PI = new(205887);

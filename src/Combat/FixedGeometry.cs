@@ -1,6 +1,6 @@
 namespace Protocol1401.Combat;
 
-/// <summary>Value-pure deterministic geometry over Q16.16 fixed-point values.</summary>
+/// <summary>Value-pure deterministic geometry over Q47.16 fixed-point values.</summary>
 public static class FixedGeometry
 {
     /// <summary>
@@ -41,7 +41,7 @@ public static class FixedGeometry
     static bool Short(V2d v) => Short(v.X.Raw) && Short(v.Z.Raw);
     static bool Short(V3d v) => Short(v.X.Raw) && Short(v.Y.Raw) && Short(v.Z.Raw);
     /// <summary>
-    /// The &gt;&gt; 16 shift floors the Q32 product back to Q16.16.
+    /// The &gt;&gt; 16 shift floors the Q32 product back to Q47.16.
     /// </summary>
     public static Fix Dot(V2d a, V2d b) => Short(a) && Short(b)
         ? new Fix((a.X.Raw * b.X.Raw + a.Z.Raw * b.Z.Raw) >> 16)
