@@ -106,8 +106,7 @@ public partial class CombatBridge : RefCounted
     });
     public Godot.Collections.Dictionary ReconfigurePreparedCarry(long[] ids, long[] health, long[] attackCooldown, long[] skillCooldown) => Boundary(() =>
     {
-        var frame = _worker.Invoke(world => world.ReconfigurePreparedCarry(ids, health, attackCooldown, skillCooldown));
-        return WriteFrame(frame);
+        return WriteFrame(_worker.Invoke(world => world.ReconfigurePreparedCarry(ids, health, attackCooldown, skillCooldown)));
     });
     public void ConfigureDrops(string json)
     {
@@ -459,8 +458,7 @@ public partial class CombatBridge : RefCounted
         // Only one STEP may be in flight. A second submit fails until PollStep or Step has taken
         // the frame.
         if (bridge._stepPending) throw new CombatInputException("STEP already in flight", ResultCode.InvalidInput);
-        var input = bridge.ReadTick(value);
-        return bridge.SubmitDecoded(input);
+        return bridge.SubmitDecoded(bridge.ReadTick(value));
     });
 
     /// <summary>Submit an empty header-only STEP without asking Godot for an empty native dictionary view.</summary>

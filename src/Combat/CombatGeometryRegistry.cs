@@ -64,8 +64,7 @@ public sealed class CombatGeometryRegistry : IDisposable
         // Epochs must be positive, and Get rejects a handle whose epoch differs from its lease.
         if (init.WorldEpoch <= 0)
             throw new CombatInputException("Invalid geometry epoch", ResultCode.InvalidInput);
-        var created = new CombatGeometry(init, false);
-        return AdoptPrepared(created);
+        return AdoptPrepared(new CombatGeometry(init, false));
     }
 
     internal GeometryHandle AdoptPrepared(CombatGeometry geometry)

@@ -259,8 +259,7 @@ public sealed partial class CombatWorld : IDisposable
                 var sensor=_sensorProfiles[actor.SensorProfileId];
                 if((actor.Position-victimPosition).LengthSquared>sensor.AssistRadius*sensor.AssistRadius)
                     continue;
-                var copy=hit with{Direct=false};
-                MergeReaction(reactions,actor.Id,copy);
+                MergeReaction(reactions,actor.Id,hit with{Direct=false});
             }
         }
         foreach(var pair in reactions)
@@ -314,9 +313,7 @@ public sealed partial class CombatWorld : IDisposable
         // The latest hit wins, and ties go to the larger source id, so the result does not depend
         // on the order hits are merged. Direct is sticky once any merged hit was direct.
         var selected=(hit.Seq>existing.Seq || (hit.Seq==existing.Seq && hit.SourceId>existing.SourceId))?hit:existing;
-        var merged=selected;
-        merged=merged with{Direct=existing.Direct||hit.Direct};
-        responders[id]=merged;
+        responders[id]=selected with{Direct=existing.Direct||hit.Direct};
     }
     private void BeginCombatTick()
     {

@@ -137,7 +137,7 @@ public sealed partial class CombatWorld : IDisposable
         // ChannelId of zero or less are cancelled.
         for (int i = list.Count - 1; i >= 0; i--) if (list[i].ChannelId <= 0) FinishPrepared(list[i], ResultCode.Cancelled);
         CancelNavigation(id);
-        if (TryActor(id, out var a)) { a.Route = (FrameSlice<V3d>)Array.Empty<V3d>(); a.RouteCursor = 0; ResetCrossfeed(a); }
+        if (TryActor(id, out var a)) { a.Route = Array.Empty<V3d>(); a.RouteCursor = 0; ResetCrossfeed(a); }
     }
 
     ResultCode ApplyAnchor(Command command, ActorState source)
@@ -203,7 +203,7 @@ public sealed partial class CombatWorld : IDisposable
             // The deferred command runs only if the anchor ended Ok. Its ExpectedRevision is
             // zeroed because anchoring bumped the actor's Revision. Otherwise the anchor's own
             // result is reported for it.
-            var apply=result; if(apply==ResultCode.Ok){var deferred=command with{ExpectedRevision=0};command=deferred; apply=ValidateCommand(command,out var actor); if(apply==ResultCode.Ok)apply=ExecuteCommand(command,actor);}
+            var apply=result; if(apply==ResultCode.Ok){command=command with{ExpectedRevision=0}; apply=ValidateCommand(command,out var actor); if(apply==ResultCode.Ok)apply=ExecuteCommand(command,actor);}
             Emit(EventKind.CommandResult,anchor.SourceId,0,command.Seq,-1,default,default,0,0,apply);
         }
     }

@@ -183,8 +183,7 @@ var floor=_geometry.HeightAt(a.Position.XZ);
 if(a.Position.Y<=floor+Fix.FromRaw(1))return;
 // The fall per tick is capped and never goes below the floor.
 var free=a.Position with{Y=FixMath.Max(floor,a.Position.Y-Fix.FromRaw(642253)/Fix.FromInt(30))};
-var desired=free;
-var next=_geometry.ProjectTerrain(a.Position,desired,profile,true);
+var next=_geometry.ProjectTerrain(a.Position,free,profile,true);
 next=SeparateBodies(a,a.Position,next,0);
 SetPosition(a,next,_geometry.SurfaceUp(next.XZ));}
 FrameSlice<FlightView> GetFlightViews()

@@ -32,8 +32,7 @@ public sealed partial class CombatWorld:IDisposable
     // noise older than the memory window is dropped, and that window is at least one tick.
     if(range<=Fix.Zero||((other.Position-payload.Goal).LengthSquared>range*range)||(_tick-origin)>=ticks)continue;
     var uncertainty=FixMath.Max(new Fix(6554),sensors.HearingUncertainty);
-    var goal=payload.Goal;
-    contacts.Add(new(other.Id,command.ActorId,origin,checked(origin+ticks),goal,uncertainty));
+    contacts.Add(new(other.Id,command.ActorId,origin,checked(origin+ticks),payload.Goal,uncertainty));
    }
   int newContacts=0;
   // Only keys not already in _hearing add to the count, because existing keys are overwritten. The
@@ -534,7 +533,6 @@ public sealed partial class CombatWorld:IDisposable
   // whole.
   _abilities.Clear();_abilityIndex.Clear();
   foreach(var actor in _actors)BindActorEffects(actor);
-  var frame=BuildFrame();
-  return frame;
+  return BuildFrame();
  }
 }

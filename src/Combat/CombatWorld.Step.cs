@@ -151,8 +151,7 @@ public sealed partial class CombatWorld : IDisposable
         a.SurfaceUp = up;
         a.PoseRevision++;
         a.Revision++;
-        var b = ActorBounds(a);
-        _actorIndex.Upsert(a.Id, b);
+        _actorIndex.Upsert(a.Id, ActorBounds(a));
     }
 
     bool BodyRecoveryHeld(ActorState actor)
@@ -197,8 +196,7 @@ public sealed partial class CombatWorld : IDisposable
         a.Revision++;
         if (_definitions.Actors[a.DefinitionId].Body is not null)
         {
-            var bounds = ActorBounds(a);
-            _actorIndex.Upsert(a.Id, bounds);
+            _actorIndex.Upsert(a.Id, ActorBounds(a));
         }
     }
     void TickPoses()

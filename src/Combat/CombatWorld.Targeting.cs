@@ -508,8 +508,7 @@ public sealed partial class CombatWorld : IDisposable
         if (!AutonomousMovement(actor) &&
             (actor.CommandKind != CommandKind.Attack || !TryActor(actor.DirectTargetId, out var directTarget) || !directTarget.Enabled))
             return false;
-        var terminal = _finished || !actor.Enabled || actor.CommandKind is CommandKind.Move or CommandKind.Interact;
-        if (terminal) return false;
+        if (_finished || !actor.Enabled || actor.CommandKind is CommandKind.Move or CommandKind.Interact) return false;
         var behavior = Behavior(actor);
         if (behavior.Program is not null && !PlayerBehaviorOverride(actor))
         { goal = behavior.Goal; range = behavior.Range; return behavior.HasGoal; }

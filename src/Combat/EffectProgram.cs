@@ -78,14 +78,13 @@ public sealed class EffectProgram
 		// without them.
 		var program = e.TryGetProperty("rules", out _) ? Parse(json, attack) : null;
 		var muzzle = ReadPoint(e, "muzzle_offset");
-		var profile = new AttackProfile {
+		return new AttackProfile {
 			AdditionalHitChance = AuthoringSyntax.Number("effect.root", "additional_hit_chance", e), AdditionalDamageRatio = AuthoringSyntax.Number("effect.root", "additional_damage_ratio", e), ArmorPenetration = AuthoringSyntax.Number("effect.root", "armor_penetration", e),
 			Damage = attack ?? AuthoringSyntax.Number("effect.root", "damage", e, (Fix)10), Program = program, Enabled = B(e, "enabled", true),
 			Range = AuthoringSyntax.Number("effect.root", "range", e, (Fix)5), MinRange = AuthoringSyntax.Number("effect.root", "min_range", e), CooldownSeconds = AuthoringSyntax.Number("effect.root", "cooldown", e, (Fix)1),
 			Muzzle = e.TryGetProperty("muzzle_offset", out _) ? new V3d(muzzle.Z, AuthoringSyntax.Number("effect.root", "muzzle_height", e, CombatAbi.TorsoHeight) + muzzle.Y, -muzzle.X) : new V3d(Fix.Zero, AuthoringSyntax.Number("effect.root", "muzzle_height", e, CombatAbi.TorsoHeight), Fix.Zero),
 			MuzzleOffsets = ReadMounts(e, "muzzle_offsets", false), MuzzlePivots = ReadMounts(e, "muzzle_pivots", true), AimArcRadians = AuthoringSyntax.Number("effect.root", "aim_arc_deg", e, (Fix)360) * FixMath.PI / (Fix)180,
 			ProjectileRadius = AuthoringSyntax.Number("effect.root", "projectile_radius", e, new Fix(1966L)), MinElevation = AuthoringSyntax.Number("effect.root", "min_target_altitude", e, (Fix)(-100)), MaxElevation = AuthoringSyntax.Number("effect.root", "max_target_altitude", e, (Fix)100), MaxAimRadians = AuthoringSyntax.Number("effect.root", "max_elevation_angle", e, (Fix)180) * FixMath.PI / (Fix)180, MovingPlatform = B(e, "moving_fire", true), Ballistic = B(e, "ballistic"), RelationGround = AuthoringSyntax.Number("effect.root", "ground_scale", e, Fix.One), RelationHover = AuthoringSyntax.Number("effect.root", "hover_scale", e, Fix.One), RelationFlight = AuthoringSyntax.Number("effect.root", "flight_scale", e, Fix.One), TargetLayers = ReadLayers(e), DamageType = E<DamageType>(e, "damage_type", "piercing") };
-		return profile;
 	}
 
 	static LayerMask ReadLayers(JsonElement root)

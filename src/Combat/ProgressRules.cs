@@ -107,7 +107,7 @@ internal sealed class ProgressRules
    device.Defend=device.Definition.TryGetProperty("body",out var body)&&ProgressSource.Text(body,"kind","")=="defend";
    device.Binding=item.GetProperty("binding").Clone();
    // The "p" array holds x and z, and y is always 0.
-   if(item.TryGetProperty("p",out var position))device.Position=new V3d((Fix)FixedJson.ReadFix(position[0]),(Fix)0,(Fix)FixedJson.ReadFix(position[1]));
+   if(item.TryGetProperty("p",out var position))device.Position=new V3d(FixedJson.ReadFix(position[0]),(Fix)0,FixedJson.ReadFix(position[1]));
    if(device.Definition.TryGetProperty("cargo",out var cargo))
    {
     device.CargoSource=ProgressSource.Text(cargo,"source","");device.Receiver=ProgressSource.Text(cargo,"receiver","");device.CargoAmount=(int)ProgressSource.Number(cargo,"amount");

@@ -45,7 +45,7 @@ public sealed partial class CombatWorld : System.IDisposable
                 continue;
             actor.HasGoal = false;
             CancelNavigation(actor.Id);
-            actor.Route = (FrameSlice<V3d>)System.Array.Empty<V3d>();
+            actor.Route = System.Array.Empty<V3d>();
             actor.RouteCursor = 0;
         }
     }
@@ -199,7 +199,7 @@ public sealed partial class CombatWorld : System.IDisposable
                 actor.Goal = slot;
                 actor.GroupArrived = false;
                 CancelNavigation(actor.Id);
-                actor.Route = (FrameSlice<V3d>)System.Array.Empty<V3d>();
+                actor.Route = System.Array.Empty<V3d>();
                 actor.RouteCursor = 0;
             }
             actor.GroupCenter = leaderGoal;
@@ -302,7 +302,7 @@ public sealed partial class CombatWorld : System.IDisposable
         ++actor.CommandRevision;
         ++actor.Revision;
         CancelNavigation(actor.Id);
-        actor.Route = (FrameSlice<V3d>)System.Array.Empty<V3d>();
+        actor.Route = System.Array.Empty<V3d>();
         actor.RouteCursor = 0;
         // Landing clears the airborne flag only once the descent has completed.
         if (actor.Landing)
