@@ -29,7 +29,7 @@ public sealed record ActorDefinition
     public int MoveProfileId { get; init; } = 0;
     public int SensorProfileId { get; init; } = 0;
     public int AttackProfileId { get; init; } = 0;
-    public long GuardFrontHalfPhase { get; init; } = 1073741824L;
+    public long GuardFrontHalfPhase { get; init; } = FixTrig.Quarter;
     public Fix GuardFrontScale { get; init; } = (Fix)1;
     public Fix GuardSideScale { get; init; } = (Fix)1;
     public Fix GuardRearScale { get; init; } = (Fix)1;

@@ -164,8 +164,8 @@ public partial class CombatBridge : RefCounted {
     }
 
     static Godot.Collections.Dictionary Tables(Godot.Collections.Dictionary packet) {
-        // Only ABI version 2 is accepted. This check runs before any table is read.
-        if (Integer(packet, "abi_version") != 2) throw new CombatInputException("Unsupported ABI");
+        // Only ABI version CombatAbi.Version is accepted. This check runs before any table is read.
+        if (Integer(packet, "abi_version") != CombatAbi.Version) throw new CombatInputException("Unsupported ABI");
         using var tables = ReadOwnedValue(packet, "tables", Variant.Type.Dictionary, "Missing tables");
         return tables.AsGodotDictionary();
     }

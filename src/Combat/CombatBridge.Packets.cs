@@ -105,7 +105,7 @@ public partial class CombatBridge : RefCounted
             var row = i * 3;
             bindings[i] = new MechanismBinding(bindingsRows.I[row], bindingsRows.I[row + 1], bindingsRows.Int(row + 2));
         }
-        if (Integer(packet, "core_version") != 2) throw new CombatInputException("Unsupported core version", ResultCode.InvalidInput);
+        if (Integer(packet, "core_version") != CombatAbi.CoreVersion) throw new CombatInputException("Unsupported core version", ResultCode.InvalidInput);
         var movement = definitions.Movement;
         var searchRows = new Rows(tables, "search_rooms");
         // Each search room is four floats with no integer columns.

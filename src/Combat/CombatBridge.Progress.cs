@@ -272,8 +272,8 @@ public partial class CombatBridge : RefCounted
         Godot.Collections.Dictionary packet = _outputPacket;
         SetOwnedValue(packet, "ok", true);
         SetOwnedValue(packet, "terrain_revision", _terrainRevision);
-        SetOwnedValue(packet, "abi_version", 2);
-        SetOwnedValue(packet, "core_version", 2);
+        SetOwnedValue(packet, "abi_version", CombatAbi.Version);
+        SetOwnedValue(packet, "core_version", CombatAbi.CoreVersion);
         SetOwnedValue(packet, "world_epoch", frame.WorldEpoch);
         SetOwnedValue(packet, "tick", frame.Tick);
         // tables is attached only on tick 0. Later ticks depend on the same dictionary being

@@ -243,8 +243,8 @@ public partial class CombatBridge : RefCounted
             {
                 var row = BuildDropDictionary(drop, true);
                 row["fly_to"] = new Vector3((float)drop.Destination.X, (float)drop.Destination.Y, (float)drop.Destination.Z);
-                // Ticks since birth divided by 30, so 45 ticks gives 1.5.
-                row["flight_age"] = (frame.Tick - drop.BornTick) / 30.0;
+                // Ticks since birth divided by CombatAbi.TickRate, so 45 ticks gives 1.5.
+                row["flight_age"] = (frame.Tick - drop.BornTick) / (double)CombatAbi.TickRate;
                 _visibleDrops.Add(row);
             }
             foreach (var drop in drops.Collected)
@@ -270,7 +270,7 @@ public partial class CombatBridge : RefCounted
             _battleRead["pickup_distance"] = frame.PickupDistance;
         }
     }
-    public int RuntimeCoreVersion() => 2;
+    public int RuntimeCoreVersion() => CombatAbi.CoreVersion;
 
     public string ReadEditorView() => _worker.Invoke(world => world.EditorView());
     /// <summary>

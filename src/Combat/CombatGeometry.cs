@@ -1164,7 +1164,7 @@ public sealed partial class CombatGeometry : IDisposable
     /// </summary>
     internal static Fix RoundedRatio(Int128 numerator, Int128 denominator, bool ceiling)
     {
-        numerator = checked(numerator * 65536);
+        numerator = checked(numerator * Fix.Scale);
         Int128 quotient = numerator / denominator, remainder = numerator % denominator;
         if (ceiling && remainder > 0) quotient++;
         // Integer division truncates toward zero, so negative quotients step down to get the
@@ -2547,8 +2547,8 @@ public sealed partial class CombatGeometry : IDisposable
     {
         if (a / _navCount != b / _navCount) return false;
         a %= _navCount; b %= _navCount;
-        return a % _navWidth / 8 == b % _navWidth / 8 &&
-            a / _navWidth / 8 == b / _navWidth / 8;
+        return a % _navWidth / SectorSide == b % _navWidth / SectorSide &&
+            a / _navWidth / SectorSide == b / _navWidth / SectorSide;
     }
     private IEnumerable<int> BuildSectors(Components map)
     {
@@ -2709,15 +2709,15 @@ public sealed partial class CombatGeometry : IDisposable
     internal Fix[] CameraDistances(V3d origin, Fix range, Fix facing, Fix cone, Fix[] distances)
     {
         // Callers must use the returned array; a wrong-length input is replaced.
-        if (distances.Length != 16) distances = new Fix[16];
+        if (distances.Length != CombatAbi.CameraSectorCount) distances = new Fix[CombatAbi.CameraSectorCount];
         Array.Fill(distances, range);
         Span<V2d> planes = stackalloc V2d[32];
         Span<V2d> corners = stackalloc V2d[4];
-        for (int i = 0; i < 16; i++)
+        for (int i = 0; i < CombatAbi.CameraSectorCount; i++)
         {
             // The cone is split into 16 equal wedges, each bounded by two half-plane normals.
-            Fix from = facing - cone * Fix.Half + i * cone / 16;
-            Fix to = facing - cone * Fix.Half + (i + 1) * cone / 16;
+            Fix from = facing - cone * Fix.Half + i * cone / CombatAbi.CameraSectorCount;
+            Fix to = facing - cone * Fix.Half + (i + 1) * cone / CombatAbi.CameraSectorCount;
             planes[i * 2] = new V2d(-FixMath.Sin(from), FixMath.Cos(from));
             planes[i * 2 + 1] = new V2d(FixMath.Sin(to), -FixMath.Cos(to));
         }
@@ -2744,7 +2744,7 @@ public sealed partial class CombatGeometry : IDisposable
                 corners[2] = new(b.MaxX, b.MaxZ); corners[3] = new(b.MinX, b.MaxZ);
                 points = corners;
             }
-            for (int i = 0; i < 16; i++)
+            for (int i = 0; i < CombatAbi.CameraSectorCount; i++)
             {
                 for (int j = 0; j < points.Length; j++)
                 {

@@ -15,13 +15,13 @@ private ResultCode ApplyEffect(Command command)
         BeginCombatTick();
         CommandPayload payload= command.Payload;
         ActorState? actor=TryActor(command.ActorId,out var found)? found:null;
-        bool line=payload.Effect==EffectKind.Line||(command.Flags&1L)!=0;
-        bool area=payload.Effect==EffectKind.Area||(command.Flags&2L)!=0;
-        bool direction=(command.Flags&4L)!=0;
-        // Flag bit 1 forces a line, bit 2 forces an area and bit 4 aims along a direction. Any
+        bool line=payload.Effect==EffectKind.Line||(command.Flags&CombatAbi.EffectLineFlag)!=0;
+        bool area=payload.Effect==EffectKind.Area||(command.Flags&CombatAbi.EffectAreaFlag)!=0;
+        bool direction=(command.Flags&CombatAbi.EffectRayFlag)!=0;
+        // CombatAbi.EffectLineFlag forces a line, CombatAbi.EffectAreaFlag forces an area and CombatAbi.EffectRayFlag aims along a direction. Any
         // other bit, or line and area together, is rejected. Direction mode needs a line, an
         // acting actor, a positive range and an unset End, because End is computed below.
-        if((command.Flags&~7L)!=0||line&&area||direction&&(!line||area||actor is null||payload.Range<=Fix.Zero||payload.End!=default)||command.DefinitionId<-1||command.DefinitionId>=_attackProfiles.Length)return ResultCode.InvalidInput;
+        if((command.Flags&~(CombatAbi.EffectLineFlag|CombatAbi.EffectAreaFlag|CombatAbi.EffectRayFlag))!=0||line&&area||direction&&(!line||area||actor is null||payload.Range<=Fix.Zero||payload.End!=default)||command.DefinitionId<-1||command.DefinitionId>=_attackProfiles.Length)return ResultCode.InvalidInput;
         // Clearing a damage-taken lease (zero duration) runs before the disabled-actor check, so a
         // disabled caster can still lift its own lease. The presentation event is sent even when
         // no lease was removed.
@@ -30,7 +30,7 @@ private ResultCode ApplyEffect(Command command)
             if(payload.Token<=0||command.TargetId==0||payload.Amount>MaximumDamageTakenScale)return ResultCode.InvalidInput;
             if(!TryActor(command.TargetId,out var taker))return ResultCode.MissingActor;
             if(_statuses.TryGetValue(taker.Id,out var clearScales)&&clearScales.DamageScales.Remove((command.ActorId,payload.Token))){++taker.HealthRevision;++taker.Revision;}
-            Emit(EventKind.Presentation,command.ActorId,taker.Id,command.Seq, (int)payload.Effect,Aim(taker),DamageTakenScale(taker),274877906944L,taker.Revision);
+            Emit(EventKind.Presentation,command.ActorId,taker.Id,command.Seq, (int)payload.Effect,Aim(taker),DamageTakenScale(taker),CombatAbi.EffectAppliedFlag,taker.Revision);
             return ResultCode.Ok;
         }
         if(actor is {Enabled:false})return ResultCode.Dead;
@@ -159,7 +159,7 @@ switch(payload.Effect){
    break;
  default:throw new CombatInputException("Unimplemented typed effect",ResultCode.InvalidInput);
 }
-Emit(EventKind.Presentation,source?.Id??0,target.Id,command.Seq, (int)payload.Effect,contact,applied,274877906944L,target.Revision);
+Emit(EventKind.Presentation,source?.Id??0,target.Id,command.Seq, (int)payload.Effect,contact,applied,CombatAbi.EffectAppliedFlag,target.Revision);
 }
 internal(int Current,int Capacity)DropCapacity=>(_battleActors.Count,_dropCapacity);
 
@@ -356,7 +356,7 @@ var halfHeight=baseSize*new Fix(32768L)+Number(_periodic,"view_padding")+Number(
 var halfWidth=baseSize*new Fix(32768L)*Number(_periodic,"view_max_aspect")+Number(_periodic,"view_padding");
 V2d total=default;int count=0;foreach(var actor in _actors)if(actor.Team==Team.Allies&&actor.Hp>Fix.Zero){total+=actor.Position.XZ;count++;}
 // count is nonzero here, so the division cannot fault.
-if(count==0)return false;total*=new Fix(65536L)/(Fix)count;
+if(count==0)return false;total*=Fix.One/(Fix)count;
 var view=new DetectionVolumeContext{point=point,pitch=pitch,right=right,depth=depth,halfHeight=halfHeight,halfWidth=halfWidth};
 if(InsideDetection(CameraTrackingRules.Target<V3d>(new V3d(total.X,Fix.Zero,total.Z),default,false,default,false).XZ,ref view))return false;
 if(InsideDetection(CameraTrackingRules.Target<V3d>(default,default,false,_objectiveCenter,true).XZ,ref view))return false;

@@ -76,9 +76,9 @@ public sealed partial class CombatWorld : IDisposable
             case CommandKind.Rescue:
                 return ApplyRescue(c, a);
             case CommandKind.Move:
-                // Bits 1, 2 and 4 are the only flags allowed. With bit 2 set, Amount must lie
+                // Bits 1, 2 and 4 are the only flags allowed. With CombatAbi.MoveSpeedFlag set, Amount must lie
                 // between 0 and 1,000,000.
-                if ((c.Flags & ~(1L | 2L | 4L)) != 0 || ((c.Flags & 2L) != 0 && (p.Amount < (Fix)0 || p.Amount > (Fix)1_000_000))) return ResultCode.InvalidInput;
+                if ((c.Flags & ~(1L | CombatAbi.MoveSpeedFlag | CombatAbi.AttackMoveFlag)) != 0 || ((c.Flags & CombatAbi.MoveSpeedFlag) != 0 && (p.Amount < (Fix)0 || p.Amount > (Fix)1_000_000))) return ResultCode.InvalidInput;
                 // Bit 1 is an AI-only soft move. It yields while the actor is fighting or still
                 // remembers a target.
                 if ((c.Flags & 1L) != 0)

@@ -146,16 +146,16 @@ public sealed partial class CombatWorld : IDisposable
         if (victim.Team == Team.Enemies)
             _hitScratch.Add(new(checked(++_hitSeq),sourceId,victim.Id,origin,victim.Position,Aim(victim),victim.Layer,true));
         // Hit carries the total. The hp and shield parts follow as separate Presentation
-        // events, told apart by bit 44 or bit 45.
+        // events, told apart by CombatAbi.HpDamageFlag or CombatAbi.ShieldDamageFlag.
         Emit(EventKind.Hit,sourceId,victim.Id,commandSeq,-1,contactPosition??Aim(victim),actualDamage,critical ? 1L : 0L,victim.HitRevision);
         Fix hpLoss=previousHp-victim.Hp, shieldLoss=previousShield-victim.Shield;
         if (hpLoss > Fix.Zero)
             Emit(EventKind.Presentation, sourceId, victim.Id, commandSeq, -1, contactPosition ?? Aim(victim), hpLoss,
-                1L << 44,
+                CombatAbi.HpDamageFlag,
                 victim.HealthRevision);
         if (shieldLoss > Fix.Zero)
             Emit(EventKind.Presentation, sourceId, victim.Id, commandSeq, -1, contactPosition ?? Aim(victim), shieldLoss,
-                1L << 45,
+                CombatAbi.ShieldDamageFlag,
                 victim.HealthRevision);
         var actualDamageType=damageType ?? relations?.DamageType ?? attack?.DamageType ?? DamageType.Piercing;
         OwnerEvent(victim.Id,EffectEvent.Damaged,sourceId,victim.Position,incoming:actualDamageType);

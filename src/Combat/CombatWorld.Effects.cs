@@ -211,7 +211,7 @@ public sealed partial class CombatWorld {
         AttackProfile profile = _attackProfiles[slot.Context.Profile];
         if (a.At == EffectAnchor.Owner) slot.Position = Muzzle(owner, profile);
         if (a.Track && TryActor(slot.Context.Target, out ActorState? tracked) && tracked.Alive) {
-            V3d wanted = (Aim(tracked) - slot.Position).Normalized, turn = wanted - slot.Direction; Fix step = a.TurnSpeed / (Fix)30;
+            V3d wanted = (Aim(tracked) - slot.Position).Normalized, turn = wanted - slot.Direction; Fix step = a.TurnSpeed / (Fix)CombatAbi.TickRate;
             slot.Direction = a.TurnSpeed <= 0 || turn.Length <= step ? wanted : (slot.Direction + turn * (step / turn.Length)).Normalized;
         }
         V3d start = slot.Position, end = start + slot.Direction * (a.Length > 0 ? a.Length : profile.Range);

@@ -110,7 +110,7 @@ public sealed partial class CombatWorld : IDisposable
         var heading = actor.HasDriveHeading ? actor.DriveHeading : to;
         // The turn per call is capped at a thirtieth of DriveTurnRate. A rate of 3 allows 0.1 per
         // call.
-        var turn = FixMath.Clamp(FixMath.Atan2(heading.Cross(to), heading.Dot(to)), -definition.DriveTurnRate / 30, definition.DriveTurnRate / 30);
+        var turn = FixMath.Clamp(FixMath.Atan2(heading.Cross(to), heading.Dot(to)), -definition.DriveTurnRate / CombatAbi.TickRate, definition.DriveTurnRate / CombatAbi.TickRate);
         heading = Numeric.Rotate(heading, turn);
         // Renormalised so fixed-point rounding from rotation does not shrink or grow the heading.
         heading *= 1 / heading.Length;
@@ -197,7 +197,7 @@ public sealed partial class CombatWorld : IDisposable
         // Remove acts as a guard, so a second end for the same anchor does nothing.
         if (!_anchors.Remove(anchor.SourceId)) return;
         if (TryActor(anchor.SourceId,out var source)) { ReleaseAnchor(source,false); UpdateBasicReady(source); }
-        Emit(EventKind.Presentation,anchor.SourceId,anchor.SourceId,anchor.CommandSeq,1,source?.Position ?? anchor.Origin,default,8796093022208,0,result);
+        Emit(EventKind.Presentation,anchor.SourceId,anchor.SourceId,anchor.CommandSeq,1,source?.Position ?? anchor.Origin,default,CombatAbi.EquipmentCompletedFlag,0,result);
         if (anchor.Deferred is { } command)
         {
             // The deferred command runs only if the anchor ended Ok. Its ExpectedRevision is
@@ -252,7 +252,7 @@ public sealed partial class CombatWorld : IDisposable
     {
         if(!_rescues.Remove(lease.SourceId))return; _rescueParticipants.Remove(lease.SourceId);_rescueParticipants.Remove(lease.RecipientId);
         if(TryActor(lease.SourceId,out var source))source.Revision++;if(TryActor(lease.RecipientId,out var recipient))recipient.Revision++;
-        Emit(EventKind.Presentation,lease.SourceId,lease.RecipientId,lease.CommandSeq,2,recipient?.Position??lease.Goal,default,8796093022208,0,result);
+        Emit(EventKind.Presentation,lease.SourceId,lease.RecipientId,lease.CommandSeq,2,recipient?.Position??lease.Goal,default,CombatAbi.EquipmentCompletedFlag,0,result);
     }
 
     void CancelEquipmentFor(long actorId)
@@ -311,14 +311,14 @@ public sealed partial class CombatWorld : IDisposable
             var delta=g-p;
             Fix len=delta.Length;
             if(len<=new Fix(3277)){EndRescue(lease,ResultCode.Ok);continue;}
-            // The step is at most WinchSpeed/30 and never overshoots. A speed of 6 at distance 1
+            // The step is at most WinchSpeed/CombatAbi.TickRate and never overshoots. A speed of 6 at distance 1
             // moves a fifth of the way.
-            var next=p+delta*FixMath.Min((Fix)1,def.WinchSpeed/30/len);
+            var next=p+delta*FixMath.Min((Fix)1,def.WinchSpeed/CombatAbi.TickRate/len);
             if(!elevated)next=next with{Y=_geometry.HeightAt(next.XZ)};
             var sweep=SweepBody(target,p,next,true);
             var position=sweep.Position;
             SetPosition(target,position,elevated?target.SurfaceUp:_geometry.SurfaceUp(position.XZ));
-            target.Velocity=(target.Position-p)*30;target.RelativeElevation=target.Position.Y-_geometry.HeightAt(target.Position.XZ);
+            target.Velocity=(target.Position-p)*CombatAbi.TickRate;target.RelativeElevation=target.Position.Y-_geometry.HeightAt(target.Position.XZ);
             if(target.Position!=p)Emit(EventKind.Moved,target.Id,default,lease.CommandSeq,-1,target.Position,default,0,target.PoseRevision,ResultCode.Ok);
             // A closed sweep or a move below the minimum counts as stalled and ends the rescue as
             // Blocked.
@@ -413,11 +413,11 @@ public sealed partial class CombatWorld : IDisposable
         // Any change to terrain, smoke or an allied sensor marks all three bands dirty.
         if (stamp != _fogStamp || _fogRevision == 0) { _fogStamp = stamp; _fogDirtyRows = 7; }
         // The first pass after a rebuild scans every row. After that, each tick scans only rows
-        // whose index modulo 3 equals tick modulo 3.
-        int band = _fogRevision == 0 ? -1 : (int)(_tick % 3);
+        // whose index modulo FogRefreshTicks equals tick modulo FogRefreshTicks.
+        int band = _fogRevision == 0 ? -1 : (int)(_tick % FogRefreshTicks);
         // A clean band returns early, without bumping the revision.
         if (band >= 0 && (_fogDirtyRows & (1 << band)) == 0) return;
-        int stride = band < 0 ? 1 : 3, start = band < 0 ? 0 : band;
+        int stride = band < 0 ? 1 : FogRefreshTicks, start = band < 0 ? 0 : band;
         for (int z = start; z < _fogHeight; z += stride) for (int x = 0; x < _fogWidth; x++)
         {
             // Cells seen before drop to 110 rather than 0, so 0 stays only on cells never seen
@@ -438,7 +438,7 @@ public sealed partial class CombatWorld : IDisposable
             int maxZ = FixMath.Clamp((int)((actor.Position.Z + range - bounds.MinZ) / height), 0, _fogHeight - 1);
             // Picks the first row at or after minZ that belongs to the band. With minZ 4 and band
             // 2 this gives 5.
-            int firstZ = band < 0 ? minZ : minZ + (band - minZ % 3 + 3) % 3;
+            int firstZ = band < 0 ? minZ : minZ + (band - minZ % FogRefreshTicks + FogRefreshTicks) % FogRefreshTicks;
             for (int z = firstZ; z <= maxZ; z += stride) for (int x = minX; x <= maxX; x++)
             {
                 int index = z * _fogWidth + x;

@@ -36,7 +36,7 @@ if(!a.HasGoal)continue;
 if(NavigationWaiting(a.Id)&&!PlayerBehaviorOverride(a))continue;
 if(profile.Kind==LocomotionKind.Hover&&profile.HoverDurationSeconds>Fix.Zero
 &&(a.Flags&ActorFlags.Airborne)==0&&a.FlightReadyTick<=_tick&&TryBeginTimedHover(a,profile))MoveFlightLifecycle(a,profile);
-else{var speed=CommandMoveSpeed(a,profile.Speed)*CombatMoveScale(a)*DriveScale(a,a.Goal);a.MoveSpeed=speed;var budget=speed/Fix.FromInt(30);if(budget<=Fix.Zero)continue;
+else{var speed=CommandMoveSpeed(a,profile.Speed)*CombatMoveScale(a)*DriveScale(a,a.Goal);a.MoveSpeed=speed;var budget=speed/Fix.FromInt(CombatAbi.TickRate);if(budget<=Fix.Zero)continue;
 // The guard bounds the loop to one pass per waypoint plus one, so it ends even if the budget is
 // never used up.
 for(int guard=a.Route.Length+1;guard-->0&&budget>Fix.FromRaw(1)&&a.HasGoal;){
@@ -86,8 +86,8 @@ if(to.XZ.LengthSquared>Fix.FromRaw(1))SetFacing(a,FixMath.Atan2(to.Z,to.X));
 budget=FixMath.Max(Fix.Zero,budget-distanceBudget/scale);
 // A clamped step means terrain or bodies are in the way, so the actor stops for this tick.
 if((raw-desired).LengthSquared>Fix.FromRaw(1))break;}
-// Velocity is this tick's displacement times 30. A 0.2 step gives 6 per second.
-a.Velocity=(a.Position-p)*Fix.FromInt(30);if(a.Position!=p)Emit(EventKind.Moved,a.Id,0,0,-1,a.Position,Fix.Zero,0,a.PoseRevision);}}}
+// Velocity is this tick's displacement times CombatAbi.TickRate. A 0.2 step gives 6 per second.
+a.Velocity=(a.Position-p)*Fix.FromInt(CombatAbi.TickRate);if(a.Position!=p)Emit(EventKind.Moved,a.Id,0,0,-1,a.Position,Fix.Zero,0,a.PoseRevision);}}}
 
 /// <summary>
 /// Over a live support the floor is its rounded crest plus climb clearance. The rounding must match
@@ -131,7 +131,7 @@ var p2=new V3d(top.X,crest,top.Z);
 var entry=footing?p2:p0;
 // The climb may only start within about one tick's travel of its first node, so it never jumps the
 // actor.
-if((entry.XZ-a.Position.XZ).Length>FixMath.Max(Fix.FromRaw(5243),CommandMoveSpeed(a,profile.Speed)/Fix.FromInt(30)+Fix.FromRaw(1311)))return false;
+if((entry.XZ-a.Position.XZ).Length>FixMath.Max(Fix.FromRaw(5243),CommandMoveSpeed(a,profile.Speed)/Fix.FromInt(CombatAbi.TickRate)+Fix.FromRaw(1311)))return false;
 // Every contour and both horizontal changes from the entry node to the opposite rim
 // must already be terrain-clear before this atomic climb body changes mode.
 if(!_geometry.StraightOpen(p0,p1,profile,true,terrain.Id)||!_geometry.StraightOpen(p1,p2,profile,true,terrain.Id))return false;
@@ -148,7 +148,7 @@ var start=a.Position;
 // Surgical removal can leave validated navigation behind a body without bypassing it.
 // Resume ground locomotion immediately instead of forcing the terminal vertical knot.
 if(_geometry.Terrain(a.SupportId) is not {Active:true,Hp.Raw:>0}){EndSurface(a,false);SettleSupport(a,profile);return;}
-var remaining=profile.ClimbSpeed*CombatMoveScale(a)/Fix.FromInt(30);
+var remaining=profile.ClimbSpeed*CombatMoveScale(a)/Fix.FromInt(CombatAbi.TickRate);
 a.MoveSpeed=profile.ClimbSpeed*CombatMoveScale(a);
 while(remaining>Fix.FromRaw(1)&&a.SurfaceCursor<a.SurfaceNodes.Length){
 var node=a.SurfaceNodes[a.SurfaceCursor];
@@ -170,7 +170,7 @@ var body=_geometry.Terrain(a.SupportId);
 bool rim=a.Position.Y>=body.Shape.BaseHeight+body.Shape.Height;
 EndSurface(a,rim);}
 a.RelativeElevation=a.Position.Y-_geometry.HeightAt(a.Position.XZ);
-a.Velocity=(a.Position-start)*Fix.FromInt(30);if(a.Position!=start)Emit(EventKind.Moved,a.Id,0,0,-1,a.Position,Fix.Zero,0,a.PoseRevision);}
+a.Velocity=(a.Position-start)*Fix.FromInt(CombatAbi.TickRate);if(a.Position!=start)Emit(EventKind.Moved,a.Id,0,0,-1,a.Position,Fix.Zero,0,a.PoseRevision);}
 
 void EndSurface(ActorState a,bool keepSupport){a.SurfaceNodes=Array.Empty<V3d>();a.SurfaceNormals=Array.Empty<V3d>();a.SurfaceCursor=0;if(!keepSupport)a.SupportId=0;SetPosition(a,a.Position,V3d.Up);}
 
@@ -182,7 +182,7 @@ a.SupportId=0;
 var floor=_geometry.HeightAt(a.Position.XZ);
 if(a.Position.Y<=floor+Fix.FromRaw(1))return;
 // The fall per tick is capped and never goes below the floor.
-var free=a.Position with{Y=FixMath.Max(floor,a.Position.Y-Fix.FromRaw(642253)/Fix.FromInt(30))};
+var free=a.Position with{Y=FixMath.Max(floor,a.Position.Y-Fix.FromRaw(642253)/Fix.FromInt(CombatAbi.TickRate))};
 var next=_geometry.ProjectTerrain(a.Position,free,profile,true);
 next=SeparateBodies(a,a.Position,next,0);
 SetPosition(a,next,_geometry.SurfaceUp(next.XZ));}
@@ -265,7 +265,7 @@ bool MoveFlightLifecycle(ActorState actor,MovementProfile profile)
         goal=actor.Position with{Y=_geometry.HeightAt(actor.Position.XZ)+profile.Altitude};
     }
     var from=actor.Position;var to=goal-from;
-    var distance=CommandMoveSpeed(actor,profile.Speed)*CombatMoveScale(actor)/Fix.FromInt(30);
+    var distance=CommandMoveSpeed(actor,profile.Speed)*CombatMoveScale(actor)/Fix.FromInt(CombatAbi.TickRate);
     actor.MoveSpeed=CommandMoveSpeed(actor,profile.Speed)*CombatMoveScale(actor);
     if(to.Length>Fix.FromRaw(1)&&distance>Fix.Zero)
     {
@@ -274,7 +274,7 @@ bool MoveFlightLifecycle(ActorState actor,MovementProfile profile)
         SetPosition(actor,result.Position,V3d.Up);
     }
     actor.RelativeElevation=actor.Position.Y-_geometry.HeightAt(actor.Position.XZ);
-    actor.Velocity=(actor.Position-from)*Fix.FromInt(30);
+    actor.Velocity=(actor.Position-from)*Fix.FromInt(CombatAbi.TickRate);
     if(actor.Position!=from)Emit(EventKind.Moved,actor.Id,0,0,-1,actor.Position,
         Fix.Zero,0,actor.PoseRevision);
     if((actor.Position-goal).Length>Fix.FromRaw(1))return true;

@@ -271,10 +271,10 @@ public sealed partial class CombatWorld:IDisposable
    sight.Value.DisabledUntil=FixMath.Max(sight.Value.DisabledUntil,checked(_tick+payload.DurationTicks));
    sight.Value.Exposure.Clear();camera.Exposure=Fix.Zero;SetTarget(camera,0);camera.Revision++;
    Emit(EventKind.Presentation,command.ActorId,camera.Id,command.Seq,(int)payload.Effect,
-    camera.Position,Numeric.Seconds(payload.DurationTicks),274877906944L);
+    camera.Position,Numeric.Seconds(payload.DurationTicks),CombatAbi.EffectAppliedFlag);
   }
   Emit(EventKind.Presentation,command.ActorId,command.TargetId,command.Seq,(int)payload.Effect,
-   payload.Goal,Numeric.Seconds(payload.DurationTicks),274877906944L);
+   payload.Goal,Numeric.Seconds(payload.DurationTicks),CombatAbi.EffectAppliedFlag);
   return ResultCode.Ok;
  }
  void ClearPerception()

@@ -198,7 +198,7 @@ public sealed partial class CombatWorld
                 if (!motion.Issued || !actor.HasGoal)
                 {
                     SetCommand(actor, new Command { Kind = CommandKind.Move, ActorId = actor.Id,
-                        Flags = 2, Payload = new CommandPayload {
+                        Flags = CombatAbi.MoveSpeedFlag, Payload = new CommandPayload {
                         Goal = destination, Range = arrivalRange, Amount = ProgressSource.Number(definition, "speed"),
                         Issuer = CommandIssuer.Ai } }, CommandGoalSpace.GroundDestination);
                     motion.Issued = true;
@@ -491,8 +491,8 @@ public sealed partial class CombatWorld
         V3d start = slot.Position;
         // One tick is 1/30 s. Position moves by velocity/30, less half of gravity times (1/30)²,
         // which is gravity/1800.
-        V3d end = start + slot.Velocity * (new Fix(65536) / (Fix)30) - V3d.Up * (action.Gravity / (Fix)1800);
-        slot.Velocity -= V3d.Up * (action.Gravity / (Fix)30);
+        V3d end = start + slot.Velocity * (Fix.One / (Fix)CombatAbi.TickRate) - V3d.Up * (action.Gravity / (Fix)1800);
+        slot.Velocity -= V3d.Up * (action.Gravity / (Fix)CombatAbi.TickRate);
         // Excluded is rebuilt every tick from the owner (unless it targets Self) and the recorded
         // hits.
         slot.Excluded.Clear();
@@ -560,14 +560,14 @@ public sealed partial class CombatWorld
             { FreeEffect(slot, true); return; }
         // The step is capped by the remaining length, and the clamp below keeps it from going
         // backwards once Travelled exceeds Length.
-        Fix step = FixMath.Min(slot.Action.Speed / (Fix)30, slot.Action.Length - slot.Travelled);
+        Fix step = FixMath.Min(slot.Action.Speed / (Fix)CombatAbi.TickRate, slot.Action.Length - slot.Travelled);
         V3d start = actor.Position;
         SweepResult sweep = SweepBody(actor, start, start + slot.Direction * FixMath.Max((Fix)0, step),
             dynamicBodies: true, excludeActorId: 0);
         SetPosition(actor, sweep.Position, actor.SurfaceUp);
-        // Velocity comes from the swept displacement at 30 ticks per second, so a blocked dash
+        // Velocity comes from the swept displacement at CombatAbi.TickRate ticks per second, so a blocked dash
         // reports the smaller speed.
-        actor.Velocity = (sweep.Position - start) * (Fix)30;
+        actor.Velocity = (sweep.Position - start) * (Fix)CombatAbi.TickRate;
         slot.Position = actor.Position;
         slot.Travelled += (actor.Position - start).Length;
         if (sweep.BodyId > 0 && TryActor(sweep.BodyId, out ActorState blocker) && Hostile(actor, blocker))

@@ -46,7 +46,7 @@ public sealed partial class CombatWorld : IDisposable {
 		internal bool Ending;
 		internal Fix Travelled,ShieldRemaining;
 		internal V3d Position,Velocity,Direction;
-		internal readonly long[] Hits=new long[64];
+		internal readonly long[] Hits=new long[AbilityObjectLimit];
 		internal readonly HashSet<long> Excluded=new(65);
 		internal EffectContext Context;
 		internal EffectEvent Event;
@@ -68,9 +68,9 @@ public sealed partial class CombatWorld : IDisposable {
 		internal ActorState OwnerState;
 		internal EffectProgram Program;
 		/// <summary>
-		/// Holds 64 flags for each EffectEvent value; the size follows the enum's length.
+		/// Holds AbilityObjectLimit flags for each EffectEvent value; the size follows the enum's length.
 		/// </summary>
-		internal readonly bool[] Fired=new bool[64*Enum.GetValues<EffectEvent>().Length];
+		internal readonly bool[] Fired=new bool[AbilityObjectLimit*Enum.GetValues<EffectEvent>().Length];
 		internal V3d ChannelOrigin,ChannelAim;
 		internal ActorVariables Variables = null;
 		internal long ChannelStarted = -1;

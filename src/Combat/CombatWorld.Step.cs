@@ -181,10 +181,10 @@ public sealed partial class CombatWorld : IDisposable
             a.TurnTick = _tick;
             a.TurnSpent = Fix.Zero;
         }
-        // The per-tick turn budget is TurnSpeedRadians / 30, shared by every call in the same tick
+        // The per-tick turn budget is TurnSpeedRadians / CombatAbi.TickRate, shared by every call in the same tick
         // through TurnSpent. With a speed of 3 the budget is 0.1; if SetFacing already turned 0.04
         // this tick, TickPoses can turn only 0.06 more.
-        var turnBudget = FixMath.Max(Fix.Zero, _definitions.Actors[a.DefinitionId].TurnSpeedRadians / (Fix)30 - a.TurnSpent);
+        var turnBudget = FixMath.Max(Fix.Zero, _definitions.Actors[a.DefinitionId].TurnSpeedRadians / (Fix)CombatAbi.TickRate - a.TurnSpent);
         var delta = Numeric.AngleDelta(a.Facing, a.DesiredFacing);
         var step = FixMath.Min(FixMath.Abs(delta), turnBudget);
         var next = Numeric.AngleDelta(Fix.Zero, a.Facing + (Fix)FixMath.Sign(delta) * step);
@@ -441,9 +441,9 @@ public sealed partial class CombatWorld : IDisposable
         a.HasGoal = command.Kind == CommandKind.Move;
         a.ChangingAltitude = false;
         a.Landing = false;
-        a.CommandAttackMove = a.HasGoal && (command.Flags & 4) != 0;
-        // Flag bit 4 marks attack-move and bit 2 a speed override; -1 means no override.
-        a.CommandMoveSpeed = a.HasGoal && (command.Flags & 2) != 0 ? command.Payload.Amount : (Fix)(-1);
+        a.CommandAttackMove = a.HasGoal && (command.Flags & CombatAbi.AttackMoveFlag) != 0;
+        // CombatAbi.AttackMoveFlag marks attack-move and CombatAbi.MoveSpeedFlag a speed override; -1 means no override.
+        a.CommandMoveSpeed = a.HasGoal && (command.Flags & CombatAbi.MoveSpeedFlag) != 0 ? command.Payload.Amount : (Fix)(-1);
         var destination = command.Payload.Goal;
         // Only ground moves by actors that are not airborne are snapped to a reachable movement
         // destination.

@@ -99,7 +99,7 @@ public sealed partial class CombatWorld : IDisposable
 
     private static void ValidateInit(InitPacket p)
     {
-        if (p is null || p.AbiVersion != 2 || p.CoreVersion != 2 || p.WorldEpoch <= 0 || p.Definitions is null || p.Actors is null || p.Limits is null || p.Terrain is null || p.ContentDigest is null || p.RosterDigest is null || p.ContentDigest.Length != 32 || p.RosterDigest.Length != 32)
+        if (p is null || p.AbiVersion != CombatAbi.Version || p.CoreVersion != CombatAbi.CoreVersion || p.WorldEpoch <= 0 || p.Definitions is null || p.Actors is null || p.Limits is null || p.Terrain is null || p.ContentDigest is null || p.RosterDigest is null || p.ContentDigest.Length != 32 || p.RosterDigest.Length != 32)
             throw new CombatInputException("Invalid initialization header", ResultCode.InvalidInput);
         if (p.Limits.MaxActors <= 0 || p.Limits.MaxActors > 1000000 || p.Actors.Length > p.Limits.MaxActors || p.Limits.MaxCommands <= 0 || p.Limits.MaxGeometryCells <= 0)
             throw new CombatInputException("Invalid limits", ResultCode.InvalidInput);
@@ -126,8 +126,8 @@ public sealed partial class CombatWorld : IDisposable
             if (a is not null && (a.TurnSpeedRadians < Fix.Zero || a.TurnSpeedRadians > 10000 ||
                 a.FireAngleToleranceRadians < Fix.Zero || a.FireAngleToleranceRadians > FixMath.PI))
                 throw new CombatInputException("Invalid pose definition", ResultCode.InvalidInput);
-            // The guard half-arc is capped at half of the 4294967296 cap used for ConePhase.
-            if (a is not null && (a.GuardFrontHalfPhase < 0 || a.GuardFrontHalfPhase > 2147483648L))
+            // The guard half-arc is capped at half of the FixTrig.Full cap used for ConePhase.
+            if (a is not null && (a.GuardFrontHalfPhase < 0 || a.GuardFrontHalfPhase > FixTrig.Half))
                 throw new CombatInputException("Invalid guard arc", ResultCode.InvalidInput);
             if (a is not null && (a.KnockbackMultiplier < Fix.Zero || a.KnockbackMultiplier > Fix.One))
                 throw new CombatInputException("Invalid knockback multiplier", ResultCode.InvalidInput);
@@ -142,7 +142,7 @@ public sealed partial class CombatWorld : IDisposable
         foreach (var s in d.Sensors)
         {
             if (s is null || !Numeric.Finite(s.Range) || s.Range < Fix.Zero || !Numeric.Finite(s.ConeRadians) ||
-                s.ConePhase < 0 || s.ConePhase > 4294967296L || !Numeric.Finite(s.HearingRange) ||
+                s.ConePhase < 0 || s.ConePhase > FixTrig.Full || !Numeric.Finite(s.HearingRange) ||
                 s.HearingRange < Fix.Zero || !Numeric.Finite(s.AssistRadius) ||
                 s.AssistRadius < Fix.Zero || !Numeric.Finite(s.MinElevation) || !Numeric.Finite(s.MaxElevation) ||
                 s.MinElevation > s.MaxElevation) throw new CombatInputException("Invalid sensor", ResultCode.InvalidInput);

@@ -215,7 +215,7 @@ namespace Protocol1401.Combat
             var context = Context(binding, target?.Id ?? 0, point, commandSeq);
             if (eventOrigin.HasValue) context.Position = eventOrigin.Value;
             DispatchOwnerRule(binding, cast ? EffectEvent.Cast : EffectEvent.Attack, context);
-            Emit(EventKind.Presentation, source.Id, target?.Id ?? 0, commandSeq, profileId, point, default, 1L << 36, 0, ResultCode.Ok);
+            Emit(EventKind.Presentation, source.Id, target?.Id ?? 0, commandSeq, profileId, point, default, CombatAbi.AttackStartedFlag, 0, ResultCode.Ok);
         }
         private void Fire()
         {
@@ -278,10 +278,10 @@ namespace Protocol1401.Combat
             state.PushDirection = new V3d(fromTarget.X, (Fix)0, fromTarget.Z) * ((Fix)1 / fromTarget.Length);
             var duration = FixMath.Max(1L, Numeric.Ticks(seconds));
             state.PushUntil = checked(_tick + duration); state.PushImmuneUntil = checked(_tick + Numeric.Ticks(immunity));
-            // The factor 30 cancels the division by 30 in ResolveContacts, so each tick moves
+            // The factor CombatAbi.TickRate cancels the division by CombatAbi.TickRate in ResolveContacts, so each tick moves
             // distance / duration. For example, distance 3 over 15 ticks gives PushSpeed 6 and a
             // step of 0.2 per tick, which adds up to 3.
-            state.PushSpeed = distance * (Fix)30 / (Fix)duration;
+            state.PushSpeed = distance * (Fix)CombatAbi.TickRate / (Fix)duration;
             Emit(EventKind.PoseSnapped, 0, target.Id, 0, -1, target.Position, default, 0, 0, ResultCode.Ok);
             var attacks = AttacksFor(target.Id);
             // A push cancels body attacks but leaves channelled ones running. The loop runs
@@ -298,7 +298,7 @@ namespace Protocol1401.Combat
                 if (!actor.Enabled) { CancelCombatActor(actor.Id); continue; }
                 // If the swept move is blocked, the push ends at once instead of pressing into the
                 // obstacle.
-                if (status.PushUntil > _tick) { var next = actor.Position + status.PushDirection * (status.PushSpeed / (Fix)30); var swept = SweepBody(actor, actor.Position, next, true, 0L); SetPosition(actor, swept.Position, actor.SurfaceUp); if (!swept.Open) status.PushUntil = _tick; }
+                if (status.PushUntil > _tick) { var next = actor.Position + status.PushDirection * (status.PushSpeed / (Fix)CombatAbi.TickRate); var swept = SweepBody(actor, actor.Position, next, true, 0L); SetPosition(actor, swept.Position, actor.SurfaceUp); if (!swept.Open) status.PushUntil = _tick; }
                 // When the restriction expires, the allowed targets are cleared and the sensor is
                 // rebuilt so targeting is re-evaluated.
                 if (status.AcquisitionUntil > 0 && status.AcquisitionUntil <= _tick) { status.AcquisitionUntil = 0; status.AllowedTargets.Clear(); InvalidateSensor(actor); }

@@ -307,7 +307,7 @@ public sealed partial class CombatWorld {
         else if (action.Id == "rescue") ApplyRescue(new Command { ActorId = owner.Id, TargetId = context.Target, Seq = context.Seq, Payload = new() { Goal = context.Aim, Token = context.Seq > 0 ? context.Seq : owner.Id, Generation = owner.CommandGeneration, EquipmentOperation = EquipmentOperation.Start } }, owner);
         else if (action.Id == "observe") { RecordVisiblePosition(owner, context.Direction, action.Radius, action.Seconds); EmitEffectVisual(owner, context, action, point, action.Radius, EffectShape.Circle, 0); }
         else if (action.Id == "flash") {
-            long flashPhase = Math.Min(2147483648L, _sensorProfiles[owner.SensorProfileId].ConePhase); EmitEffectVisual(owner, context, action, owner.Position, action.Radius, EffectShape.Cone, checked((uint)(flashPhase / 2))); uint heading = FixTrig.Atan2(context.Direction.Z, context.Direction.X);
+            long flashPhase = Math.Min(FixTrig.Half, _sensorProfiles[owner.SensorProfileId].ConePhase); EmitEffectVisual(owner, context, action, owner.Position, action.Radius, EffectShape.Cone, checked((uint)(flashPhase / 2))); uint heading = FixTrig.Atan2(context.Direction.Z, context.Direction.X);
             foreach (ActorState target in _actors) {
                 if (!target.Enabled || !Hostile(owner, target) || !SenseGeometry.InCone(owner.Position, heading, target.Position, action.Radius, 0, flashPhase)) continue;
                 // Bosses have the blind duration scaled by BossDurationScale.

@@ -49,7 +49,7 @@ public sealed record EffectAction
     /// Init-only does not stop its entries being changed.
     /// </summary>
     public Fix[] TakenTypes { get; init; } = new[] { (Fix)1, (Fix)1, (Fix)1, (Fix)1 };
-    public uint HalfAnglePhase { get; init; } = 0x8000_0000U;
+    public uint HalfAnglePhase { get; init; } = FixTrig.Half;
     public Fix Restitution { get; init; } = new(32768L);
     public Fix MinElevation { get; init; } = (Fix)(-100);
     public Fix MaxElevation { get; init; } = (Fix)100;

@@ -52,7 +52,7 @@ public static class FixMath
     public static long ArcDegrees(Fix degrees)
     {
         if (degrees < Fix.Zero || degrees > (Fix)360) throw new ArgumentOutOfRangeException(nameof(degrees));
-        var phase = ((Int128)degrees.Raw << 32) / ((Int128)360 * 65536);
+        var phase = ((Int128)degrees.Raw << 32) / ((Int128)360 * Fix.Scale);
         return checked((long)phase);
     }
     public static Fix ArcRadians(long phase) => new(checked((long)(((Int128)phase * Tau.Raw) >> 32)));

@@ -151,7 +151,7 @@ public static class FixedGeometry
         if (halfPhase > FixTrig.Quarter && dot >= 0) return true;
         // With forward limited to ±1.0 the Int128 products fit. Otherwise BigInteger avoids
         // overflow.
-        if (Short(delta) && forward.X.Raw is >= -65536 and <= 65536 && forward.Z.Raw is >= -65536 and <= 65536)
+        if (Short(delta) && forward.X.Raw is >= -Fix.Scale and <= Fix.Scale && forward.Z.Raw is >= -Fix.Scale and <= Fix.Scale)
             return halfPhase <= FixTrig.Quarter
                 ? checked(cross * cos.Raw) <= checked(dot * sin.Raw)
                 : checked(cross * -cos.Raw) >= checked(-dot * sin.Raw);
@@ -271,7 +271,7 @@ public static class FixedGeometry
         /// <summary>
         /// The lower bound never drops below zero, so truncating division here equals floor.
         /// </summary>
-        internal readonly Fix FloorStart => new(checked((long)(LowerNumerator * 65536 / LowerDenominator)));
+        internal readonly Fix FloorStart => new(checked((long)(LowerNumerator * Fix.Scale / LowerDenominator)));
 
         /// <summary>
         /// True when some t in the interval puts origin + t·delta strictly inside the circle. With

@@ -11,8 +11,8 @@ public readonly record struct MechanismBinding(long Token, long EntityId, int De
 public sealed record InitPacket
 {
     public string BattlePolicyJson { get; init; } = "";
-    public int AbiVersion { get; init; } = 2;
-    public int CoreVersion { get; init; } = 2;
+    public int AbiVersion { get; init; } = CombatAbi.Version;
+    public int CoreVersion { get; init; } = CombatAbi.CoreVersion;
     public long WorldEpoch { get; init; }
     public ulong Seed { get; init; }
     public uint Round { get; init; }

@@ -14,14 +14,14 @@ public static class Numeric
     {
         if (!Finite(seconds) || seconds < Fix.Zero)
             throw new CombatInputException("Invalid duration", ResultCode.InvalidInput);
-        var product = (Int128)seconds.Raw * 30;
-        var micro = product + 65536 - 1 - 15;
-        return checked((long)(micro / 65536));
+        var product = (Int128)seconds.Raw * CombatAbi.TickRate;
+        var micro = product + Fix.Scale - 1 - 15;
+        return checked((long)(micro / Fix.Scale));
     }
     /// <summary>
     /// Truncates, so Seconds(Ticks(s)) may differ from s.
     /// </summary>
-    public static Fix Seconds(long ticks) => new(checked((long)(((Int128)ticks * 65536) / 30)));
+    public static Fix Seconds(long ticks) => new(checked((long)(((Int128)ticks * Fix.Scale) / CombatAbi.TickRate)));
     public static Fix Dot(V3d a, V3d b) => a.Dot(b);
     public static Fix DistanceSquared(V3d a, V3d b) => (a - b).LengthSquared;
     public static Fix DistanceSquared(V2d a, V2d b) => (a - b).LengthSquared;

@@ -39,7 +39,7 @@ public sealed record SensorProfile
     public Fix HearingUncertainty { get; init; } = new(98304); // 1.5 m
     public Fix InvestigationHoldSeconds { get; init; }
     public Fix Range { get; init; } = (Fix)8;
-    public long ConePhase { get; init; } = 4294967296L;
+    public long ConePhase { get; init; } = FixTrig.Full;
     /// <summary>cone half-angle in radians.</summary>
     public Fix ConeRadians => FixMath.ArcRadians(ConePhase);
     public Fix EyeHeight { get; init; } = CombatAbi.TorsoHeight;

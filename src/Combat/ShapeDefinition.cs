@@ -53,8 +53,8 @@ public sealed record ShapeDefinition
             // raw 65535 with sin 0 misses it, so x raw 65536 maps to about 65537. Results beyond
             // long throw OverflowException.
             if (denom != 4294967296L)
-                return new(new Fix(checked((long)(((Int128)point.X.Raw * _cos.Raw + (Int128)point.Z.Raw * _sin.Raw) * 65536 / denom))),
-                           new Fix(checked((long)(((Int128)point.Z.Raw * _cos.Raw - (Int128)point.X.Raw * _sin.Raw) * 65536 / denom))));
+                return new(new Fix(checked((long)(((Int128)point.X.Raw * _cos.Raw + (Int128)point.Z.Raw * _sin.Raw) * Fix.Scale / denom))),
+                           new Fix(checked((long)(((Int128)point.Z.Raw * _cos.Raw - (Int128)point.X.Raw * _sin.Raw) * Fix.Scale / denom))));
         }
         // A unit-norm inverse is the transpose: negating sin gives (x·cos + z·sin, z·cos − x·sin),
         // the same as the divided branch.

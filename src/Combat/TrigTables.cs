@@ -9,8 +9,8 @@ namespace Protocol1401.Combat;
 /// </summary>
 internal static class TrigTables
 {
-    internal static readonly long[] SinQuarter = Build(i => 65536 * Math.Sin(i * (Math.PI / 2) / 4096));
-    internal static readonly long[] AtanOctant = Build(i => Math.Atan(i / 4096.0) / (2 * Math.PI) * 4294967296.0);
+    internal static readonly long[] SinQuarter = Build(i => Fix.Scale * Math.Sin(i * (Math.PI / 2) / 4096));
+    internal static readonly long[] AtanOctant = Build(i => Math.Atan(i / 4096.0) / (2 * Math.PI) * FixTrig.Full);
 
     private static long[] Build(Func<int, double> value)
     {

@@ -110,7 +110,7 @@ public sealed partial class CombatWorld : System.IDisposable
             }
         // count is at least 1, so an empty team does not divide by zero. The centre averages every
         // enabled teammate, the leader included.
-        center *= new Fix(65536L) / (Fix)FixMath.Max(1, count);
+        center *= Fix.One / (Fix)FixMath.Max(1, count);
         foreach (var actor in _actors)
             if (actor.Team == leader.Team && actor.Enabled)
                 spread = FixMath.Max(spread, (actor.Position.XZ - center).Length);
