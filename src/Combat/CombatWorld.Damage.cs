@@ -89,7 +89,8 @@ public sealed partial class CombatWorld : IDisposable
         ActorDefinition definition=_definitions.Actors[victim.DefinitionId];
         // Damage type fallback order: the explicit argument, then the payload, then the attack
         // profile, then Piercing.
-        amount *= DamageRelationScale(victim, definition, attack, relations, damageType ?? relations?.DamageType ?? attack?.DamageType ?? DamageType.Piercing);
+        DamageType resolvedDamageType = damageType ?? relations?.DamageType ?? attack?.DamageType ?? DamageType.Piercing;
+        amount *= DamageRelationScale(victim, definition, attack, relations, resolvedDamageType);
         Fix armor = definition.Armor;
         V2d front=new V2d(FixTrig.Cos(victim.FacingPhase),FixTrig.Sin(victim.FacingPhase)), relative = origin.XZ - victim.Position.XZ;
         // When the origin sits on the victim's own XZ position, no facing scale is applied.
@@ -116,7 +117,7 @@ public sealed partial class CombatWorld : IDisposable
                 : (victim.Layer & LayerMask.Surface)!=0 ? attack.SurfaceDamageScale
                 : attack.GroundDamageScale;
         }
-        amount *= EffectStatusScale(victim.Id,3,damageType ?? relations?.DamageType ?? attack?.DamageType ?? DamageType.Piercing)*DamageTakenScale(victim)
+        amount *= EffectStatusScale(victim.Id,3,resolvedDamageType)*DamageTakenScale(victim)
             *(Fix.One-DefenseRules.Rate(armor,_definitions.ArmorConstant));
         // Shield absorbs first. With shield 10 and amount 25, the shield drops to 0 and hp loses
         // 15.
@@ -157,8 +158,7 @@ public sealed partial class CombatWorld : IDisposable
             Emit(EventKind.Presentation, sourceId, victim.Id, commandSeq, -1, contactPosition ?? Aim(victim), shieldLoss,
                 CombatAbi.ShieldDamageFlag,
                 victim.HealthRevision);
-        var actualDamageType=damageType ?? relations?.DamageType ?? attack?.DamageType ?? DamageType.Piercing;
-        OwnerEvent(victim.Id,EffectEvent.Damaged,sourceId,victim.Position,incoming:actualDamageType);
+        OwnerEvent(victim.Id,EffectEvent.Damaged,sourceId,victim.Position,incoming:resolvedDamageType);
         // The value passed is the hp fraction before this hit.
         OwnerEvent(victim.Id,EffectEvent.HpBelow,sourceId,victim.Position,previousHp/victim.MaxHp);
         foreach(var effect in _effectPool)
