@@ -2083,7 +2083,10 @@ public sealed partial class CombatGeometry : IDisposable
                     air != _airPlan || minimumAir != _minimumAirAltitude;
                 if (changed)
                 {
-                    // A plan change invalidates any in-flight relabel, which is dropped.
+                    // A plan change invalidates any in-flight relabel, which is dropped. Its map
+                    // may already hold the new edges, so a restarted refresh would find no change;
+                    // it is rebuilt instead.
+                    Components dropped = _updatingReach;
                     _reachWork?.Dispose(); _reachWork = null; _updatingReach = null;
                     bool movementChanged =
                         spider != _spiderPlan || air != _airPlan ||
@@ -2101,8 +2104,9 @@ public sealed partial class CombatGeometry : IDisposable
                     else
                     {
                         // Only the ground plan changed, so only ground maps whose label no longer
-                        // matches the current template are dropped.
-                        _components.RemoveAll(map =>
+                        // matches the current template, and the map whose relabel was dropped,
+                        // are dropped.
+                        _components.RemoveAll(map => map == dropped ||
                             map.Profile != ComponentProfile(map.Profile, map.Profile.Radius));
                     }
                     // _profileComponents is rebuilt in profile order so it indexes by profile id.

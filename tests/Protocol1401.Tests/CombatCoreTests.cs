@@ -227,4 +227,25 @@ public class CombatCoreTests
         Assert.Equal(expected, geometry.Reach(new V3d(from.X, geometry.HeightAt(from), from.Z),
             new V3d(to.X, geometry.HeightAt(to), to.Z), 0));
     }
+
+    [Fact]
+    public void ReachRefreshDroppedByAGroundPlanChangeIsRedone()
+    {
+        var wall = new TerrainBody { Id = 1, Shape = new ShapeDefinition { Kind = ShapeKind.Wall, Center = new(0, -5), End = new(0, 5), Radius = R(1, 10), Height = 20 } };
+        using var geometry = new CombatGeometry(new GeometryInit
+        {
+            WorldEpoch = 1,
+            Bounds = new Bounds2d(-8, -4, 8, 4),
+            Bodies = [wall],
+            Profiles = [new MovementProfile(), new MovementProfile { Kind = LocomotionKind.Flight }],
+        });
+        V3d west = new(-3, 0, 0), east = new(3, 0, 0);
+        Assert.Equal(ResultCode.Blocked, geometry.Reach(west, east, 1));
+        geometry.PatchTerrain(wall, TerrainOperation.Remove);
+        // Ten advances finish the ground map and leave the flight map between its edges and labels.
+        for (int i = 0; i < 10; i++) geometry.AdvanceReachUpdates();
+        geometry.RegisterProfiles([new MovementProfile { Height = 3 }]);
+        for (int i = 0; i < 10; i++) geometry.AdvanceReachUpdates();
+        Assert.Equal(ResultCode.Ok, geometry.Reach(west, east, 1));
+    }
 }
